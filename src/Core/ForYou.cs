@@ -71,7 +71,7 @@ public static class ForYou
                 var since = now - shown.GetValueOrDefault($"{p.t.Type}:{p.t.Id}");
                 // Недавно показанное не убираем, а понижаем в весе.
                 var f = since < 6 * 3_600_000L ? 0.15 : since < 24 * 3_600_000L ? 0.35 : 1.0;
-                return (p.t, p.score * f);
+                return (p.t, score: p.score * f);
             }).ToList(), x => x.score, Row)
             .Select(x => x.t).ToList();
         // Only the titles actually returned are stamped, and with the same time that was used for
