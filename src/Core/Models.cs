@@ -185,6 +185,7 @@ public sealed class AggregatedStreams
     public List<VoiceOption> Voices { get; set; } = [];
     public List<string> Qualities { get; set; } = [];
     public List<TitleMatch> Matches { get; set; } = [];
+    public int CapHeight { get; set; } // потолок высоты кадра у ссылок (LinkCap), 0 — нет
 }
 
 public sealed class TvChannel
