@@ -13,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 
+using Path = Avalonia.Controls.Shapes.Path;
 namespace Brivebex.UI.Controls;
 
 /// <summary>The BRIVEBEX 10-foot design language, as one class: colour tokens, text,
@@ -260,13 +261,14 @@ public static partial class Tv
         return grid;
     }
 
-    /// <summary>Focus ring: an outer border with the fring class around an inner fcont border.</summary>
-    public static Border Ring(double radius, bool always = false)
+    /// <summary>Focus ring: an outer border with the fring class around an inner fcont border.
+    /// The default radius is a card's (14); the dark fcont contour is drawn only over posters.</summary>
+    public static Border Ring(double radius = 14, bool always = false, bool poster = true)
     {
         var b = new Border { CornerRadius = new CornerRadius(radius) };
         // The inner radius is 4 less than the outer one, clamped at 0, so the ring and content
         // corners stay concentric.
-        b.Child = new Border { Classes = { "fcont" }, CornerRadius = new CornerRadius(Math.Max(0, radius - 4)) };
+        if (poster) b.Child = new Border { Classes = { "fcont" }, CornerRadius = new CornerRadius(Math.Max(0, radius - 4)) };
         b.Classes.Add("fring");
         if (always) b.Classes.Add("frd");   // always-on ring for tiles the other axis is pointing at
         return b;
@@ -313,6 +315,9 @@ public static partial class Tv
             Child = grid,
         };
     }
+
+    /// <summary>The page background colour at the given opacity, for scrims and fades.</summary>
+    public static Color A(double alpha) => Color.FromArgb((byte)Math.Round(Math.Clamp(alpha, 0, 1) * 255), BgColor.R, BgColor.G, BgColor.B);
 
     /// <summary>The bottom shade behind on-video chrome.</summary>
     public static Border BottomShade(double fromAlpha = 0, double toAlpha = 0.9, double h = double.NaN)
