@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Brivebex.Core;
 
-namespace Brivebex;
+namespace Brivebex.Core;
 
 /// Диагностика для САМОГО АЛПАКА (не прокси): файловый лог на диске + телеметрия в панель
 /// (weblog). Нужна чтобы баги установки находили и фиксили без моего доступа — пользователь не

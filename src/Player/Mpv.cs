@@ -4,6 +4,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
+using Brivebex.Core;
+
 namespace Brivebex.Player;
 
 /// <summary>

@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Brivebex.Core;
 using static Brivebex.Core.Platforms;
 
 namespace Brivebex.UI.Controls;

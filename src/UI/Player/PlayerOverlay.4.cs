@@ -12,7 +12,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Media.Immutable;
 using Brivebex.Core;
-using Brivebex.Player.Mpv;
+using static Brivebex.Player.Mpv;
 using Brivebex.UI.Controls;
 
 namespace Brivebex.UI.Player;

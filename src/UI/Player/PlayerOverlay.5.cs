@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using Brivebex.Core;
 using Brivebex.UI;
 using Brivebex.UI.Controls;
-using Brivebex.Player.Mpv;
+using static Brivebex.Player.Mpv;
 using QRCoder;
 using Avalonia;
 using Avalonia.Controls;
