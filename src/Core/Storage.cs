@@ -49,5 +49,5 @@ public static class Storage
 
     /// Секрет (хеш PIN) лежит в том же файле: Get видит, что он задан.
     public static void SetSecret(string key, string? value) => Set(key, value);
-    public static string? GetSecret(string key) => Get(key, "") is { Length: > 0 } v ? v : null;
+    public static string GetSecret(string key) => Get(key, "");
 }

@@ -89,6 +89,7 @@ public class SettingsLockTests
         Clear();
         Assert.False(IsSet);
         Assert.Equal(TimeSpan.Zero, PauseLeft);
+        Assert.False(await Verify("1234"));
     }
 
     [Theory]
