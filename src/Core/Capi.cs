@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace Brivebex.Core;
 
 /// Клиентский API нашего сервера: /capi/… на Hosts.Current. Токен добавляет Http,
-/// активный профиль уходит заголовком X-Profile. Не 2xx → HttpError.
+/// активный профиль уходит заголовком X-Profile-Id. Не 2xx → HttpError.
 public sealed class Capi
 {
     public static Capi Instance { get; } = new();
@@ -27,7 +27,7 @@ public sealed class Capi
             return JsonDocument.Parse(await File.ReadAllTextAsync(file)).RootElement.Clone();
         }
         using var req = new HttpRequestMessage(method, Hosts.Current + "/capi" + path);
-        if (ProfileId != "") req.Headers.TryAddWithoutValidation("X-Profile", ProfileId);
+        if (ProfileId != "") req.Headers.TryAddWithoutValidation("X-Profile-Id", ProfileId);
         foreach (var (k, v) in headers ?? new()) req.Headers.TryAddWithoutValidation(k, v);
         if (body != null) req.Content = new StringContent(JsonSerializer.Serialize(body, Web), Encoding.UTF8, "application/json");
         using var res = await Http.Client.SendAsync(req);
