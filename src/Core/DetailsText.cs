@@ -80,6 +80,9 @@ public static class DetailsText
         _ => "ended",
     };
 
+    /// <summary>Первая непустая роль человека; нет — пусто.</summary>
+    public static string FirstRole(IEnumerable<string> roles) => roles.Select(r => r.Trim()).FirstOrDefault(r => r != "") ?? "";
+
     /// <summary>«1 сезон, 5 серия» / «5 серия».</summary>
     public static string EpWord(MediaDetails d, int s, int e) =>
         d.Seasons.Count > 1 ? $"{s} сезон, {e} серия" : $"{e} серия";

@@ -92,7 +92,8 @@ public sealed class CastMember
     public string? Role { get; set; }
     public string? Photo { get; set; }
     public string? ProfilePath { get; set; }
-    public List<string> Roles { get; set; } = [];
+    /// Роли через «/» или запятую («Тони Старк / Железный человек», «Режиссёр, Сценарист»).
+    public IEnumerable<string> Roles => (Role ?? "").Split(['/', ','], StringSplitOptions.RemoveEmptyEntries);
 }
 
 public sealed class MediaDetails : CatalogItem
@@ -314,8 +315,11 @@ public sealed class ContinueItem
     public int Episode { get; set; }
     public double Position { get; set; }
     public bool Resume { get; set; }
+    public double Progress { get; set; } // 0..1
     public int NextSeason { get; set; }
     public int NextEpisode { get; set; }
+    /// «1 сезон, 5 серия» у сериала; у фильма пусто.
+    public string EpisodeLabel => Season > 0 && Episode > 0 ? $"{Season} сезон, {Episode} серия" : "";
 }
 
 public sealed class TitleMarks

@@ -13,6 +13,12 @@ public static class Tmdb
     /// Size is inserted between the image root and the path, e.g. size "w500" with path "/abc.jpg"
     /// gives ".../t/p/w500/abc.jpg"; an empty or null path yields null rather than a broken URL.
     /// </summary>
+    /// <summary>Фото людей на плитках 112×168: w185 хватает и на плотных экранах.</summary>
+    public static class PeopleCase40
+    {
+        public static string? W(string? path) => ImgUrl(path, "w185");
+    }
+
     public static string? ImgUrl(string? path, string size) =>
         string.IsNullOrEmpty(path) ? null : Img + "/" + size + path;
 
@@ -155,7 +161,7 @@ public static class Tmdb
         {
             // TMDB отдаёт роли многосезонных сериалов на каждую серию → дубликаты; схлопываем по person id (первый = главный/старший).
             d.Cast = JsonExt.Arr(cr, "cast").GroupBy(c => JsonExt.Int(c, "id")).Select(g => g.First()).Take(20)
-                .Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = JsonExt.Str(c, "character"), Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300") })
+                .Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = JsonExt.Str(c, "character"), Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300"), ProfilePath = JsonExt.Str(c, "profile_path") })
                 .ToList();
             var crew = JsonExt.Arr(cr, "crew").ToList();
             // Caps are applied per role before merging, so at most 3 creators, 3 directors and 2
@@ -165,7 +171,7 @@ public static class Tmdb
                 .Concat(crew.Where(c => JsonExt.Str(c, "job") is "Screenplay" or "Writer" or "Story").Take(2).Select(c => (c, "Сценарист")));
             // То же дедуплицирование crew-списка по person id: создатель мог проявиться и в crew.
             d.Crew = picks.GroupBy(x => JsonExt.Int(x.c, "id"))
-                .Select(g => new CastMember { Id = g.Key, Name = JsonExt.Str(g.First().c, "name") ?? "", Role = string.Join(", ", g.Select(x => x.Item2).Distinct()), Photo = ImgUrl(JsonExt.Str(g.First().c, "profile_path"), "w300") })
+                .Select(g => new CastMember { Id = g.Key, Name = JsonExt.Str(g.First().c, "name") ?? "", Role = string.Join(", ", g.Select(x => x.Item2).Distinct()), Photo = ImgUrl(JsonExt.Str(g.First().c, "profile_path"), "w300"), ProfilePath = JsonExt.Str(g.First().c, "profile_path") })
                 .ToList();
             var dirs = type == "movie"
                 ? crew.Where(c => JsonExt.Str(c, "job") == "Director").ToList()
@@ -173,7 +179,7 @@ public static class Tmdb
             // Entries with id 0 or missing ids are skipped before grouping so they cannot collapse
             // into a single nameless person.
             d.Directors = dirs.Where(c => JsonExt.Int(c, "id") > 0).GroupBy(c => JsonExt.Int(c, "id")).Select(g => g.First()).Take(3)
-                .Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = type == "movie" ? "Режиссёр" : "Создатель", Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300") })
+                .Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = type == "movie" ? "Режиссёр" : "Создатель", Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300"), ProfilePath = JsonExt.Str(c, "profile_path") })
                 .ToList();
             // Сценаристы: Screenplay, затем Writer и Story,
             // без тех, кто уже в режиссёрах.
@@ -184,12 +190,12 @@ public static class Tmdb
                 .OrderBy(c => Array.IndexOf(jobs, JsonExt.Str(c, "job")))
                 .Where(c => dirIds.Add(JsonExt.Int(c, "id")))
                 .Take(2)
-                .Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = "Сценарист", Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300") })
+                .Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = "Сценарист", Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300"), ProfilePath = JsonExt.Str(c, "profile_path") })
                 .ToList();
         }
         else if (type == "tv")
             // Без credits у сериала создатели берутся из created_by.
-            d.Directors = JsonExt.Arr(j, "created_by").Take(3).Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = "Создатель", Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300") }).ToList();
+            d.Directors = JsonExt.Arr(j, "created_by").Take(3).Select(c => new CastMember { Id = JsonExt.Int(c, "id"), Name = JsonExt.Str(c, "name") ?? "", Role = "Создатель", Photo = ImgUrl(JsonExt.Str(c, "profile_path"), "w300"), ProfilePath = JsonExt.Str(c, "profile_path") }).ToList();
 
         // Студия/платформа: для сериалов — телеканал/платформа (networks), иначе — киностудия.
         bool nets = type == "tv" && JsonExt.Arr(j, "networks").Any();

@@ -72,11 +72,11 @@ public static class Modal
     }
 
     /// Side sheet docked to the right: detail of a record + its methods.
-    public static void ShowSheet(string title, string? sub, Control body, string? note, Action? onClose = null, double width = 540)
+    public static void ShowSheet(string title, string? sub, Control body, string? note = null, Action? onClosed = null, double width = 540)
     {
         if (_layer is null) return;
         Close();
-        _onClose = onClose;
+        _onClose = onClosed;
         var dock = new DockPanel();
         var hdr = new StackPanel { Spacing = 4, Margin = new Thickness(40, 44, 40, 12) };
         hdr.Children.Add(Tv.T(title, 30, FontWeight.ExtraBold, Tv.White, -0.5));
@@ -153,14 +153,14 @@ public static class Modal
     }
 
     /// Single-line text prompt (e.g. alpaca name). Returns null on dismiss; the entered text otherwise.
-    public static Task<string?> Prompt(string title, string hint, bool password = false)
+    public static Task<string?> Prompt(string title, string hint, bool secret = false)
     {
         var tcs = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Null on dismiss; an empty box submitted by OK or Enter can also give null or an empty
         // string.
         string? result = null;
         var box = new TextBox { Watermark = hint, FontSize = 22, TextAlignment = Avalonia.Media.TextAlignment.Center };
-        if (password) box.PasswordChar = '•';
+        if (secret) box.PasswordChar = '•';
         var ok = new Button { Classes = { "primary" }, Content = "Готово" };
         ok.Click += (_, _) => { result = box.Text; Close(); };
         // Enter submits just like the OK button.

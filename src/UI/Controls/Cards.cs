@@ -6,9 +6,40 @@ using Brivebex.Core;
 
 namespace Brivebex.UI.Controls;
 
+/// <summary>Tile shapes: Cover is a portrait cover with small corners.</summary>
+public enum CardShape { Cover }
+
+/// <summary>What fills a tile behind its picture: PersonSeed is a gradient seeded by the person's initials.</summary>
+public enum BackdropSlot { PersonSeed }
+
 /// <summary>Poster/landscape cards and person tiles.</summary>
 public static class Cards
 {
+    /// <summary>A picture tile: the first url that loads over a seeded backdrop with initials, and a focus ring.</summary>
+    public static Control Tile(double w, double h, CardShape shape, string initials, BackdropSlot slot, string[]? urls)
+    {
+        const double radius = 6;
+        var seed = initials.Aggregate(17, (a, ch) => a * 31 + ch);
+        var hue = (seed & 0x7FFFFFFF) % 360;
+        var grid = new Grid { Width = w, Height = h };
+        grid.Children.Add(new Border
+        {
+            CornerRadius = new CornerRadius(radius),
+            Background = new LinearGradientBrush
+            {
+                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
+                GradientStops = { new GradientStop(HsvColor.ToRgb(hue, 0.45, 0.42), 0), new GradientStop(HsvColor.ToRgb((hue + 40) % 360, 0.55, 0.22), 1) },
+            },
+            Child = new TextBlock { Text = initials, FontSize = w * 0.28, FontWeight = FontWeight.Bold, Foreground = Brush("#CCFFFFFF"),
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+        });
+        if (urls?.FirstOrDefault(u => !string.IsNullOrEmpty(u)) is { } url)
+            grid.Children.Add(new Border { CornerRadius = new CornerRadius(radius), ClipToBounds = true,
+                Child = new AsyncImage { Url = url, Stretch = Stretch.UniformToFill, DecodeWidth = (int)(w * 2) } });
+        grid.Children.Add(Tv.Ring(radius, poster: false).Also(x => x.ZIndex = 100));
+        return grid;
+    }
+
     public const double PosterW = 168, PosterH = 252;
 
     public static Control Poster(CatalogItem it, Action<CatalogItem> onClick, double w = PosterW, double h = PosterH)

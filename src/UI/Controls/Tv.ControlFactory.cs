@@ -124,7 +124,7 @@ public static partial class Tv
     }
 
     /// <summary>A plain dot; pulse adds the pulse class.</summary>
-    public static Control Dot(double size, IBrush fill, bool pulse)
+    public static Control Dot(double size, IBrush fill, bool pulse = false)
     {
         var e = new Ellipse { Width = size, Height = size, Fill = fill, VerticalAlignment = VerticalAlignment.Center };
         // The pulse class only tags the ellipse. The animation must come from a style that targets
@@ -206,11 +206,11 @@ public static partial class Tv
 
     /// <summary>A round glass button: watchlist, heart, rate, dots, studio.
     /// On renders with an ink glyph.</summary>
-    public static Button Circle(string icon, double size, string tip, bool on = false, bool fill = false)
+    public static Button Circle(string icon, double size, string tip, bool on = false, bool closed = false)
     {
         var b = new Button { Width = size, Height = size, CornerRadius = new CornerRadius(size / 2), Padding = new Thickness(0), Classes = { "glass" } };
         ToolTip.SetTip(b, tip);
-        SetCircle(b, icon, on, fill, size);
+        SetCircle(b, icon, on, closed, size);
         return b;
     }
 
@@ -236,7 +236,7 @@ public static partial class Tv
         };
 
     /// <summary>Progress rail: dim track, bright fill. The fill is a fraction 0-1.</summary>
-    public static Control Progress(double fraction, double h, IBrush fill = null, IBrush track = null, double width = double.NaN)
+    public static Control Progress(double fraction, double h = 4, IBrush fill = null, IBrush track = null, double width = double.NaN)
     {
         // Fractions outside 0 to 1 are clamped, so 1.4 draws a full rail and -0.2 an empty one.
         double f = Math.Clamp(fraction, 0, 1);
@@ -315,6 +315,9 @@ public static partial class Tv
             Child = grid,
         };
     }
+
+    /// <summary>Sets a top margin and returns the control, for builder chains.</summary>
+    public static T Mt<T>(this T c, double top) where T : Control { c.Margin = new Thickness(0, top, 0, 0); return c; }
 
     /// <summary>The page background colour at the given opacity, for scrims and fades.</summary>
     public static Color A(double alpha) => Color.FromArgb((byte)Math.Round(Math.Clamp(alpha, 0, 1) * 255), BgColor.R, BgColor.G, BgColor.B);

@@ -35,7 +35,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 // loading state instead of retry.
                 _streams = null;
                 _resolveFailed = false;
-                Resolve();
+                _ = PreResolve();
                 UpdateActions();
             };
             _acts.Children.Add(retry);
@@ -48,7 +48,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 Cards.Brush("#B8FFFFFF", "#7C5CFF"), 0, 1));
             var spin = new Button { Content = loadRow, Height = 48, CornerRadius = new CornerRadius(24), Padding = new Thickness(22, 0) };
             spin.Classes.Add("glass");
-            spin.Click += (_, _) => Resolve();
+            spin.Click += (_, _) => _ = PreResolve();
             _acts.Children.Add(spin);
         }
         else
@@ -74,7 +74,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         {
             var next = DetailsText.EpWord(d, ns, ne);
             var nx = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9 };
-            nx.Children.Add(Tv.Icon("M5 5.5 V18.5 L14 12 Z M16 5 H19 V19 H16 Z", 17, Tv.White, closed: true, caps: 2));
+            nx.Children.Add(Tv.Icon("M5 5.5 V18.5 L14 12 Z M16 5 H19 V19 H16 Z", 17, Tv.White, fill: true, stroke: 2));
             nx.Children.Add(Tv.T($"Следующая · {next}", 16.5, FontWeight.SemiBold, Tv.White, 0, 1));
             var nb = new Button { Content = nx, Height = 48, CornerRadius = new CornerRadius(24), Padding = new Thickness(20, 0) };
             nb.Classes.Add("glass");
@@ -87,17 +87,17 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         if (d.TrailerKey != null)
             _acts.Children.Add(IconPill("Трейлер",
                 Tv.Icon2("M3.5 12 A8.5 8.5 0 1 0 20.5 12 A8.5 8.5 0 1 0 3.5 12 Z", "M10.2 8.6 V15.4 L15.8 12 Z", 18, Tv.White),
-                OpenTrailer));
+                () => PlayTrailer(d)));
         _acts.Children.Add(IconPill("Торренты",
             Tv.Icon("M6.5 3.5 V11.5 A5.5 5.5 0 0 0 17.5 11.5 V3.5 M6.5 8 H9.7 M14.3 8 H17.5", 18, Tv.White),
-            OpenTorrents));
+            () => OpenTorrents(d)));
 
         var fav = Tv.Circle("M12 20.3 S4.4 15.8 4.4 10.2 A4.3 4.3 0 0 1 12 7.5 A4.3 4.3 0 0 1 19.6 10.2 C19.6 15.8 12 20.3 12 20.3 Z",
             48, _fav ? "В избранном" : "В избранное", _fav, closed: true);
-        fav.Click += (_, _) => ToggleFav();
+        fav.Click += (_, _) => OnFavoriteClick(d);
         var bm = Tv.Circle("M6.5 3.5 H17.5 V20.5 L12 16.5 L6.5 20.5 Z",
             48, _bm ? "В закладках" : "В закладки", _bm, closed: true);
-        bm.Click += (_, _) => ToggleBm();
+        bm.Click += (_, _) => OnBookmarkClick(d);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 11, Margin = new Thickness(5, 0, 0, 0) };
         row.Children.Add(fav);
         row.Children.Add(bm);
@@ -107,7 +107,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             var subbed = Subscribed;
             var bellPill = Tv.Circle("M12 3 A6 6 0 0 0 6 9 C6 13 4 14 4 14 H20 S18 13 18 9 A6 6 0 0 0 12 3 Z M10.5 20 A1.8 1.8 0 0 0 13.5 20",
                 48, subbed ? "Уведомления включены" : "Уведомить о выходе", subbed, closed: true);
-            bellPill.Click += (_, _) => ToggleNotify();
+            bellPill.Click += (_, _) => _ = ToggleSubscribe(false);
             row.Children.Add(bellPill);
         }
 
@@ -120,7 +120,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 : $"Отметить: {DetailsText.EpWord(d, _season, _selEp)} просмотрена")
             : (_seen ? "Просмотрено — нажмите, чтобы снять отметку" : "Отметить просмотренным");
         var watchedPill = Tv.Circle("M5 12.5 L9.5 17 L19 7.5", 48, unwatchStr, seen);
-        watchedPill.Click += (_, _) => ToggleWatched();
+        watchedPill.Click += (_, _) => { if (IsTv) _ = ToggleWatched(_selEp, false); else ToggleSeen(); };
         row.Children.Add(watchedPill);
         _acts.Children.Add(row);
 
@@ -164,7 +164,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             content.Children.Add(new ProgressBar
                 { IsIndeterminate = true, Width = 18, Height = 3, MinHeight = 3, VerticalAlignment = VerticalAlignment.Center, Foreground = Tv.Ink });
         else
-            content.Children.Add(Tv.Icon("M7 4.5 V19.5 L19.5 12 Z", 16, Tv.Ink, closed: true, caps: 2));
+            content.Children.Add(Tv.Icon("M7 4.5 V19.5 L19.5 12 Z", 16, Tv.Ink, fill: true, stroke: 2));
         content.Children.Add(Tv.T(label, 18, FontWeight.Bold, Tv.Ink, 0, 1));
         var left = DetailsText.ResumeLeft(pos, CurRuntime());
         if (left != "")
@@ -207,11 +207,11 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         // Level 2 and above narrow the voice label from 285 to 170.
         nameTb.MaxWidth = _actsFit >= 2 ? 170 : 285;
         content.Children.Add(nameTb);
-        content.Children.Add(Tv.Icon("M6 9.5 L12 15.5 L18 9.5", 15, Tv.White, caps: 2));
+        content.Children.Add(Tv.Icon("M6 9.5 L12 15.5 L18 9.5", 15, Tv.White, stroke: 2));
         var btn = new Button { Content = content, Height = 48, CornerRadius = new CornerRadius(24), Padding = new Thickness(20, 0) };
         btn.Classes.Add("glass");
         ToolTip.SetTip(btn, "Озвучка и качество" + (_voiceMissed.Count > 0 ? " (нет любимой озвучки)" : ""));
-        btn.Click += (_, _) => OpenSheet();
+        btn.Click += (_, _) => _ = OpenSourceSheet();
         return btn;
     }
 
@@ -318,7 +318,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             tag.Children.Add(Tv.T(p.Name, 14, FontWeight.SemiBold, null, 0, 1).Mt(9));
             var role = DetailsText.FirstRole(p.Roles);
             if (role != "") tag.Children.Add(Tv.T(role, 13, FontWeight.Normal, Tv.Muted2, 0, 1).Mt(3));
-            return new Button { Focusable = true, Content = tag };
+            return new Button { Focusable = true, Content = tag }.Also(b => b.Click += (_, _) => Nav.Push(new PersonView(p)));
         }), 112, 14, 56).Root;
 
     private static string Initials(string name)

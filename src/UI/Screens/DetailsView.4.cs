@@ -151,7 +151,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         {
             if (e.InitialPressMouseButton == MouseButton.Right)
             {
-                _ = ToggleEpisodeSeen(ep.Number);
+                _ = ToggleWatched(ep.Number, false);
             }
         };
         return btn;
@@ -392,7 +392,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         _voice = _streams.Voices[Math.Clamp(pick.Index, 0, _streams.Voices.Count - 1)];
         // Voices that could not be matched are kept only when the pick is not a direct match; the
         // toast and OnVoicePicked read them.
-        if (pick.Why != VoicePick.Reason.Match)
+        if (pick.Why == VoicePick.Why.Default)
         {
             _voiceMissed = pick.Missed.ToList();
         }

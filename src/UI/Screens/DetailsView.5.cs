@@ -208,7 +208,38 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         }
     }
 
-    private void OnSubscribeClick(object? sender, RoutedEventArgs e) => ToggleSubscribe(false);
+    /// <summary>Подписка на выход новых серий или релиза; loud — с подтверждением тостом.</summary>
+    private async Task ToggleSubscribe(bool loud)
+    {
+        // One toggle at a time: a second press while the server answers is ignored.
+        if (_subBusy) return;
+        _subBusy = true;
+        try
+        {
+            var on = await Notify.ToggleSubscription(_id, _type);
+            if (loud) MainWindow.Instance?.ShowToast(on ? "Напомним, как только выйдет" : "Напоминание выключено", 3000);
+        }
+        catch (Exception ex) { MainWindow.Instance?.ShowToast("Не удалось: " + ex.Message, 3000); }
+        finally { _subBusy = false; }
+    }
+
+    /// <summary>Фильм просмотрен / не просмотрен: досмотренная запись в истории или её удаление.</summary>
+    private async void ToggleSeen()
+    {
+        var d = _d;
+        if (d == null) return;
+        try
+        {
+            if (_seen) await Capi.Instance.DeleteHistory(d.Id, d.Type);
+            else await Capi.Instance.PutHistory(d.Id, d.Type, d.Title, d.Poster, 1, d.RuntimeMin * 60, 0, 0, null, 0, null, null);
+            // As with favourites, the flag flips only after the server call succeeds.
+            _seen = !_seen;
+            UpdateActions();
+        }
+        catch (Exception ex) { MainWindow.Instance?.ShowToast("Не удалось: " + ex.Message, 3000); }
+    }
+
+    private void OnSubscribeClick(object? sender, RoutedEventArgs e) => _ = ToggleSubscribe(false);
 
     private void OnSeenClick(object? sender, RoutedEventArgs e) => ToggleSeen();
 }

@@ -52,7 +52,7 @@ namespace Brivebex.UI.Screens
                 else await PreResolve(false);
 
                 // dev-only: exercise the title sheet
-                if (Brivebex.Core.DevFixtures.On && DevAction == "voices") await OpenSheet();
+                if (Brivebex.Core.DevFixtures.On && DevAction == "voices") await OpenSourceSheet();
                 else if (Brivebex.Core.DevFixtures.On && DevAction == "play") await Play(0, 0);
                 else if (Brivebex.Core.DevFixtures.On && DevAction == "scroll")
                     // lands below the hero on the rail

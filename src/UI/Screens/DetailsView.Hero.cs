@@ -169,7 +169,7 @@ namespace Brivebex.UI.Screens
             if (!_synOpen)   // can this text even spill past the folded lines at this width?
                 Dispatcher.UIThread.Post(() =>
                 {
-                    var probe = Fixed(new TextBlock { Text = text, FontSize = tb.FontSize, LineHeight = tb.LineHeight, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+                    var probe = Look.Fixed(new TextBlock { Text = text, FontSize = tb.FontSize, LineHeight = tb.LineHeight, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
                     // The probe is measured at the real laid-out width, clamped to at least 100
                     // and at most the 645 cap, with unlimited height, so the full text height can
                     // be compared with the folded one.
@@ -210,7 +210,7 @@ namespace Brivebex.UI.Screens
             bool sub = Subscribed;
             var bell = Tv.Pill(sub ? "Напомним" : "Напомнить",
                 sub, sub ? Tv.Icon("M5 12.5 L9.5 17 L19 7.5", 16, Tv.Ink, false, 2.6)
-                         : Tv.Icon("M12 3 A6 6 0 0 0 6 9 C6 13 4 14 4 14 H20 S18 13 18 9 A6 6 0 0 0 12 3 Z M10.5 20 A1.8 1.8 0 0 0 13.5 20", 16, Tv.White, false, 2.0), height: 39, fontSize: 15);
+                         : Tv.Icon("M12 3 A6 6 0 0 0 6 9 C6 13 4 14 4 14 H20 S18 13 18 9 A6 6 0 0 0 12 3 Z M10.5 20 A1.8 1.8 0 0 0 13.5 20", 16, Tv.White, false, 2.0), h: 39, font: 15);
             // The pill is built icon first; when subscribed the check icon is moved behind the
             // label. This only runs when the content is a two-child StackPanel, otherwise the
             // order stays.

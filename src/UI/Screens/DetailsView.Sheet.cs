@@ -119,7 +119,7 @@ public sealed partial class DetailsView
         lefts.Children.Add(Tv.T(v.Name, 18.0, FontWeight.Bold, ink, 0, 1));
         // The star marks voices whose name matches any entry in the favourite chain under
         // VoicePrefs.SameName, independently of which voice is selected.
-        bool pinned = VoicePrefs.Chain().Any(p => VoicePrefs.SameName(p, v.Name));
+        bool pinned = VoicePrefs.Chain().Any(p => VoiceMatch.Same(p, v.Name));
         if (pinned)
         {
             var star = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };

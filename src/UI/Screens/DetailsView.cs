@@ -149,7 +149,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         // meanwhile.
         if (_loaded) Dispatcher.UIThread.Post(() =>
         { if (Equals(Nav.Current, this)) MainWindow.Instance?.SetHeaderScrolled(_sv.Offset.Y > 4); }, DispatcherPriority.Background);
-        else { _loaded = true; _ = Load(); }
+        else { _loaded = true; _ = LoadDetails(); }
     }
 
     private bool IsTv => _d?.IsTv ?? _type == "tv";

@@ -54,7 +54,7 @@ public sealed class FavoritesView : UserControl, IScreen
                 var ctiles = cont.Select(c => (Control)Cards.Landscape(
                     c.Poster, c.Title, c.EpisodeLabel,
                     c.Resume ? c.Progress : 0,
-                    () => Nav.Push(new DetailsView(c.Type, c.TmdbId, preCard: c)),
+                    () => Nav.Push(new DetailsView(c.Type, c.TmdbId, autoPlay: c)),
                     300, 168)).ToList();
                 root.Children.Add(Cards.Rail("Продолжить просмотр", ctiles));
             }

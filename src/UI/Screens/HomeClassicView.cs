@@ -233,7 +233,7 @@ public sealed class HomeClassicView : UserControl, IScreen, ISection
 
     /// <summary>Тап по «Продолжить просмотр»: страница деталей с сохранённой позицией.</summary>
     private static void OpenContinue(ContinueItem c) =>
-        Nav.Push(new DetailsView(c.Type, c.TmdbId, play: false, resume: c));
+        Nav.Push(new DetailsView(c.Type, c.TmdbId, autoStart: false, autoPlay: c));
     private void BuildHero(CatalogItem it)
     {
         // _heroItem has to track the built hero, so that ApplyCamFilter checks the title actually
@@ -270,7 +270,7 @@ public sealed class HomeClassicView : UserControl, IScreen, ISection
                 Foreground = Cards.Brush("#CFD3E0", "#7C5CFF"), MaxWidth = 640 });
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
         var play = new Button { Classes = { "primary" }, Content = "▶   Смотреть", MinWidth = 160 };
-        play.Click += (_, _) => Nav.Push(new DetailsView(it.Type, it.Id, play: true));
+        play.Click += (_, _) => Nav.Push(new DetailsView(it.Type, it.Id, autoStart: true));
         var info = new Button { Content = "Подробнее" };
         info.Click += (_, _) => Nav.Push(new DetailsView(it.Type, it.Id));
         btns.Children.Add(play); btns.Children.Add(info);

@@ -475,7 +475,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         {
             // With cam hiding on, badge lookups are requested for every live and weekly card;
             // their answers come back through QualityBadges.Changed and the debounced rebuild.
-            if (QualityBadges.HideCam) foreach (var act in resp.Live.Items.Concat(resp.Popular.Items)) QualityBadges.Request(act.Key, deep: true);
+            if (QualityBadges.HideCam) foreach (var act in resp.Live.Items.Concat(resp.Popular.Items)) QualityBadges.Request(act.Key, force: true);
             var live = resp.Live.Items.Where(v => !HF.Blocked(v) && !CamOut(v.Key)).ToList();
             if (live.Count > 0)
                 list.Add(new Row { Id = "nowwatching", Kind = Kind.Live, Title = resp.Live.Title, Sub = resp.Live.Sub,
@@ -729,7 +729,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         // крупный номер места слева от постера
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto") };
         if (v.Rank > 0)
-            grid.Children.Add(new OutlineText(v.Rank.ToString(), 112, Cards.Brush("#8CFFFFFF", "#7C5CFF"), thick: 2)
+            grid.Children.Add(new OutlineText(v.Rank.ToString(), 112, Cards.Brush("#8CFFFFFF", "#7C5CFF"), thickness: 2)
                 { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, -14, 38) });
         Grid.SetColumn(c, 1);
         grid.Children.Add(c);
@@ -767,7 +767,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     /// <summary>Слово подборки: крупный текст с подчёркиванием, открывает каталог с этим запросом.</summary>
     Control PhraseWord(Row row, HF.Phrase p)
     {
-        var col = new StackPanel { Spacing = 5, Children = { Tv.T(p.Label, 30, FontWeight.Bold, Tv.White, letter: -0.4, maxLines: 1) } };
+        var col = new StackPanel { Spacing = 5, Children = { Tv.T(p.Label, 30, FontWeight.Bold, Tv.White, spacing: -0.4, maxLines: 1) } };
         col.Children.Add(new Border { Height = 2.5, CornerRadius = new CornerRadius(1.5), Background = Cards.Brush("#47FFFFFF", "#7C5CFF") });
         var b = new Button { Classes = { "word" }, Content = col, Margin = new Thickness(0, 0, 22, 12), Padding = new Thickness(8, 4) };
         Tv.Hover(b, () => Select(row.Id, p.Key));
@@ -940,18 +940,18 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             var item = new ContinueItem { TmdbId = id, Type = type, Title = title,
                 Resume = p.Resume, Position = p.Position, Season = p.Season, Episode = p.Episode,
                 NextSeason = p.Season, NextEpisode = p.Episode };
-            Nav.Push(new DetailsView(type, id, autoplay: false, continueItem: item));
+            Nav.Push(new DetailsView(type, id, autoStart: false, autoPlay: item));
         }
-        else Nav.Push(new DetailsView(type, id, autoplay: true));
+        else Nav.Push(new DetailsView(type, id, autoStart: true));
     }
 
     /// <summary>«Открыть»: карточка тайтла; у сериала с известной серией — сразу на ней.</summary>
     static void OpenTitle(string type, int id, HF.Play? p)
     {
         if (type == "tv" && p is not null && p.Season > 0 && p.Episode > 0)
-            Nav.Push(new DetailsView(type, id, autoplay: false, seasonNumber: p.Season, episodeNumber: p.Episode));
+            Nav.Push(new DetailsView(type, id, autoStart: false, season: p.Season, episode: p.Episode));
         else
-            Nav.Push(new DetailsView(type, id, autoplay: false));
+            Nav.Push(new DetailsView(type, id, autoStart: false));
     }
 
     /// <summary>Герой от сервера — с приветствием по имени профиля.</summary>
@@ -1071,7 +1071,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         TextBlock? greet = null, meta = null, text = null;
         if (h.Greet != "") _hero.Children.Add(greet = Tv.T(h.Greet, 17, FontWeight.Medium, Tv.Text2));
         if (h.Kicker != "") _hero.Children.Add(Tv.Kicker(h.Kicker, h.Tone).Also(k => k.Margin = new Thickness(0, greet is null ? 0 : 10, 0, 0)));
-        var title = Tv.T(h.Title, 52, FontWeight.ExtraBold, Tv.White, letter: -1.0, maxLines: 2);
+        var title = Tv.T(h.Title, 52, FontWeight.ExtraBold, Tv.White, spacing: -1.0, maxLines: 2);
         title.Margin = new Thickness(0, 8, 0, 0);
         title.LineHeight = 58;
         _hero.Children.Add(title);
@@ -1097,13 +1097,13 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(0, 20, 0, 0) };
             if (h.Primary != "")
             {
-                var play = Tv.Pill(h.Primary, primary: true, h.PlayIcon ? Tv.Icon("M7 4.5 V19.5 L19.5 12 Z", 15, Tv.Ink, true, 2) : null, fs: 17);
+                var play = Tv.Pill(h.Primary, white: true, h.PlayIcon ? Tv.Icon("M7 4.5 V19.5 L19.5 12 Z", 15, Tv.Ink, true, 2) : null, font: 17);
                 play.Click += (_, _) => HeroPress(0);
                 row.Children.Add(play);
             }
             if (h.Secondary != "")
             {
-                var b = Tv.Pill(h.Secondary, primary: false, fs: 17);
+                var b = Tv.Pill(h.Secondary, white: false, font: 17);
                 b.Click += (_, _) => HeroPress(1);
                 row.Children.Add(b);
             }

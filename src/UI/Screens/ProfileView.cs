@@ -442,7 +442,7 @@ public sealed class ProfileView : UserControl, IScreen
     // Настройки → Главная: какие категории показывать и в каком порядке.
     // Детский режим: только детские ряды (KidsRails).
     static List<(string key, string label)> HomeRows()
-        => HomePrefs.Editable(Family.KidsOnly, Family.KidsOnly ? HomeClassicView.KidsRails().Select(r => r.key) : null);
+        => HomePrefs.Editable(Family.KidsOnly, Family.KidsOnly ? HomeClassicView.KidsRails().Select(r => r.Title) : null);
 
     static string HomeCount()
     {
