@@ -25,7 +25,10 @@ public sealed class App : Application
     {
         Look.Init();
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
+            desktop.MainWindow = new Brivebex.UI.MainWindow();
+        }
         base.OnFrameworkInitializationCompleted();
     }
 }
