@@ -169,4 +169,27 @@ public sealed class Capi
     /// Бейджи качества пачкой: "movie:123" → "4K".
     public async Task<Dictionary<string, string>> GetQualityBadges(List<string> keys) =>
         As<Dictionary<string, string>>(await Send(HttpMethod.Post, "/quality/batch", new { keys })) ?? new();
+
+    public async Task<List<CatalogItem>> GetBookmarks() => As<List<CatalogItem>>(await Get("/bookmarks")) ?? new();
+
+    /// Вход по устройству: код, ссылка на Telegram-бота с ним и срок кода. Токена ещё нет.
+    public async Task<(string code, string url, DateTime? expires)> AuthStart()
+    {
+        var j = await Send(HttpMethod.Post, "/auth/start");
+        var exp = DateTime.TryParse(j.Str("expires"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var t) ? t : (DateTime?)null;
+        return (j.Str("code") ?? "", j.Str("url") ?? "", exp);
+    }
+
+    /// Токен, когда вход подтверждён в боте; пока ждём — null. Код неизвестен или устарел — HttpError 404/410.
+    public async Task<string?> AuthPoll(string code) =>
+        (await Get("/auth/poll?code=" + Http.Enc(code))).Str("token") is { Length: > 0 } t ? t : null;
+
+    /// Перенос из Лампы: {server, id} или {code, profile} (профиль CUB). Сервер отвечает итогом
+    /// или {error: код} — код для LampaImport.ErrorText.
+    public async Task<(ImportResult? result, string? error)> ImportLampa(string? server, string? id, string? code, string? cubProfile = null)
+    {
+        object body = code != null ? new { code, profile = cubProfile } : new { server, id };
+        var j = await Send(HttpMethod.Post, "/import/lampa", body);
+        return j.Str("error") is { Length: > 0 } err ? (null, err) : (As<ImportResult>(j), null);
+    }
 }
