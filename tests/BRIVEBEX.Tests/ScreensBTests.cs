@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -11,18 +10,9 @@ using Brivebex.UI.Screens;
 namespace Brivebex.Tests;
 
 /// Торренты, вход, перенос из Лампы, «Моё» — по одной работе экрана.
+[Collection("state")]
 public class ScreensBTests
 {
-    /// Ответы сервера — файлы capi/*.json во временной папке (DevFixtures), если папку не задали раньше.
-    [ModuleInitializer]
-    internal static void Fixtures()
-    {
-        if (Environment.GetEnvironmentVariable("BRIVEBEX_DEV_FIXTURES") is { Length: > 0 }) return;
-        var dir = Path.Combine(Path.GetTempPath(), "brivebex-fixtures-" + Environment.ProcessId);
-        Directory.CreateDirectory(Path.Combine(dir, "capi"));
-        Environment.SetEnvironmentVariable("BRIVEBEX_DEV_FIXTURES", dir);
-    }
-
     static T Shown<T>(T view) where T : Control
     {
         new Window { Content = view, Width = 1280, Height = 800 }.Show();
@@ -80,11 +70,10 @@ public class ScreensBTests
     [AvaloniaFact]
     public async Task MyViewCountsListsAndSwitchesTabs()
     {
-        var capi = Path.Combine(DevFixtures.Dir, "capi");
-        Directory.CreateDirectory(capi);
-        File.WriteAllText(Path.Combine(capi, "history.json"), """[{"tmdbId":1399,"type":"tv","title":"Игра престолов","season":2,"episode":5,"progress":0.4}]""");
-        File.WriteAllText(Path.Combine(capi, "favorites.json"), """[{"id":550,"type":"movie","title":"Бойцовский клуб"},{"id":603,"type":"movie","title":"Матрица"}]""");
-        File.WriteAllText(Path.Combine(capi, "bookmarks.json"), "[]");
+        await Backend.SignIn(paid: true);
+        await Capi.Instance.PutHistory(201, "tv", "Северный ветер", null, 0.4, 600, 2, 5, null, 8, null, null);
+        await Capi.Instance.ToggleFavorite(new CatalogItem { Id = 101, Type = "movie", Title = "Тихая гавань" });
+        await Capi.Instance.ToggleFavorite(new CatalogItem { Id = 102, Type = "movie", Title = "Матрица" });
         (int, int, int) counts = default;
         var v = new MyView("favorites", addOnly: false);
         v.CountsChanged += (h, f, b) => counts = (h, f, b);
