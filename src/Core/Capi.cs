@@ -169,4 +169,35 @@ public sealed class Capi
     /// Бейджи качества пачкой: "movie:123" → "4K".
     public async Task<Dictionary<string, string>> GetQualityBadges(List<string> keys) =>
         As<Dictionary<string, string>>(await Send(HttpMethod.Post, "/quality/batch", new { keys })) ?? new();
+
+    /// Страница каталога: Title — заголовок запроса от сервера (для фразы), Query — как сервер понял запрос.
+    public sealed record CatalogPage(List<CatalogItem> Items, int Pages, string? Title, Dictionary<string, string> Query);
+
+    /// Каталог сервера: параметры как есть (kind, genre, country, year, platform, sort, phrase, studio, network);
+    /// сервер без каталога — 404.
+    public async Task<CatalogPage> GetCatalog(IReadOnlyDictionary<string, string> query, int page)
+    {
+        var q = string.Join("&", query.Where(kv => kv.Value != "").Select(kv => Http.Enc(kv.Key) + "=" + Http.Enc(kv.Value)).Append("page=" + page));
+        var j = await Get("/catalog?" + q);
+        var echo = j.Obj("query") is { } o ? o.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.ToString()) : new();
+        return new(j.Arr("items").Select(x => x.Deserialize<CatalogItem>(Web)!).ToList(), j.Int("pages", 1), j.Str("title"), echo);
+    }
+
+    /// Что скоро выйдет: серия ("episode"), новый сезон ("season") или релиз фильма ("release"); Date — "yyyy-MM-dd".
+    public sealed class SoonItem
+    {
+        public int TmdbId { get; set; }
+        public string Type { get; set; } = "movie";
+        public string Title { get; set; } = "";
+        public string? Poster { get; set; }
+        public string? Backdrop { get; set; }
+        public string Date { get; set; } = "";
+        public int Season { get; set; }
+        public int Episode { get; set; }
+        public string? EpisodeTitle { get; set; }
+        public string Kind { get; set; } = "";
+    }
+
+    /// Календарь: ближайшие серии и релизы того, на что подписан профиль, и его избранного.
+    public async Task<List<SoonItem>> GetSoon() => (await Get("/soon")).Arr("items").Select(x => x.Deserialize<SoonItem>(Web)!).ToList();
 }

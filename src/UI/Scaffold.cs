@@ -14,10 +14,6 @@ namespace Brivebex.UI.Player
 namespace Brivebex.UI.Screens
 {
     public class MyView : UserControl { }
-    public class CatalogView : UserControl { }
-    public class LiveTvView : UserControl { }
-    public class SoonView : UserControl { }
-    public class NotificationsView : UserControl { }
     public class TorrentsView : UserControl { }
     public class LoginView : UserControl { }
     public static class LampaImportSheet { }
