@@ -13,9 +13,5 @@ namespace Brivebex.UI.Player
 }
 namespace Brivebex.UI.Screens
 {
-    public class CatalogView : UserControl { }
-    public class LiveTvView : UserControl { }
-    public class SoonView : UserControl { }
-    public class NotificationsView : UserControl { }
 }
 namespace Brivebex.Core.Players { }
