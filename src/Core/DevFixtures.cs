@@ -37,8 +37,9 @@ public static class DevFixtures
             .Select(s => s.GetString() ?? "").Where(s => s != "").ToList();
         if (shows.Count == 0) return new();
         var day = DateTime.UtcNow.Date;
-        // Сутки назад и полсуток вперёд, как у настоящей программы.
-        return Enumerable.Range(-48, 72).Select(i => new EpgProgram
+        var now = (int)((DateTime.UtcNow - day).TotalMinutes / 30);
+        // Сутки назад и полсуток вперёд от текущего слота, как у настоящей программы.
+        return Enumerable.Range(now - 48, 72).Select(i => new EpgProgram
         {
             Title = shows[((i % shows.Count) + shows.Count) % shows.Count],
             Start = day.AddMinutes(30 * i), Stop = day.AddMinutes(30 * (i + 1)),
