@@ -278,9 +278,9 @@ public sealed record class PlayRequest
     public List<Torrents.TorrentFile>? TorrentFiles { get; set; }
     public int TorrentFileIndex { get; set; } = -1;
     public string? YtVideoId { get; set; }
-    public List<YtAudioTrack>? YtAudio { get; set; }
+    public List<YtAudioTrack> YtAudio { get; set; } = [];
     public string? YtAudioLang { get; set; }
-    public List<SponsorSegment>? Sponsor { get; set; }
+    public List<SponsorSegment> Sponsor { get; set; } = [];
 
     public bool IsLive => Channel != null && Archive == null;
     public bool IsArchive => Archive != null;

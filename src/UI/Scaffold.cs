@@ -1,16 +1,5 @@
 // TEMPORARY SCAFFOLD: empty declarations so the whole UI binds; each is replaced by its real class.
 using Avalonia.Controls;
-namespace Brivebex.UI.Player
-{
-    public static class Pk { }
-    public class PlButton : Decorator { }
-    public class PlText : TextBlock { }
-    public class LoaderWheel : Control { }
-    public class CountRing : Control { }
-    public class SeekTrack : Control { }
-    public class VolumeBar : Control { }
-    public class FavFilled : Control { }
-}
 namespace Brivebex.UI.Screens
 {
     public class MyView : UserControl { }
@@ -22,4 +11,3 @@ namespace Brivebex.UI.Screens
     public class LoginView : UserControl { }
     public static class LampaImportSheet { }
 }
-namespace Brivebex.Core.Players { }

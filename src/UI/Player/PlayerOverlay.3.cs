@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Brivebex.Core;
-using Brivebex.Core.Players;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;

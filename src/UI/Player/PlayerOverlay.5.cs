@@ -291,7 +291,7 @@ public sealed partial class PlayerOverlay : Window
     {
         var label = _s.NextLabel;
         if (label == "") return;
-        CloseMenu(back: false);
+        CloseMenu(false);
         // After three or more automatic advances the card switches to the "still" prompt, which
         // has no countdown, so the player cannot run episodes forever unattended; "off" is kept as
         // given.
@@ -438,42 +438,6 @@ public sealed partial class PlayerOverlay : Window
         return t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss") : t.ToString(@"m\:ss");
     }
     // MARK:  Разработка: проверка раскладки
-
-    void DevScript(string script)
-    {
-        // BRIVEBEX_DEV_SNAP_SIZE=AxB — проверка при фиксированном разрешении.
-        var size = Environment.GetEnvironmentVariable("BRIVEBEX_DEV_SNAP_SIZE")?.Split('x');
-        // The size is applied only when both parts parse as numbers, e.g. "1920x1080"; otherwise
-        // the window keeps its own size.
-        if (size is { Length: 2 } && double.TryParse(size[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var w)
-            && double.TryParse(size[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var h))
-        { _root.Width = w; _root.Height = h; }
-        var steps = new Queue<string>(script.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-        var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-        t.Tick += (_, _) =>
-        {
-            // An empty queue ends the script and closes the window.
-            if (!steps.TryDequeue(out var cmd) || cmd == "") { t.Stop(); Close(); return; }
-            if (cmd.StartsWith("menu:")) { _menuKind = cmd[5..]; OpenMenu(); }
-            else if (cmd.StartsWith("toast:")) ShowToast(cmd[6..]);
-            else if (cmd.StartsWith("focus:")) DevFocus(cmd[6..]);
-            else if (cmd == "hover:more")
-            {
-                if (_ctrlMore != null) { _seekFoc = false; _focus = _more; ApplyFocus(); _ctrlMore.IsPointerOverOverride = true; }
-            }
-            else if (cmd == "seek:0.25") { _seek = _dur * 0.25; JumpSeek(); Render(); }
-            else if (cmd == "scrub:300") { _seek = 300; Render(); }
-            else if (cmd == "next") ControlsUserSet(true);
-            else if (cmd == "offernext") OfferNext(_s.Request.IsTorrent ? "next" : "credits");
-            else if (cmd == "nextgo") NextGo(false);
-            else if (cmd == "offerover") OfferNext("end");
-            else if (cmd == "offerstill") OfferNext("still");
-            else if (cmd == "show") { _visible = true; _overVisible = true; _hideAt = DateTime.UtcNow.AddHours(1); ForceHover(); Render(); }
-            else if (cmd == "hide") { _visible = false; _overVisible = false; ForceHover(); Render(); }
-            else { _menuKind = cmd; _s.Request = _s.Request with { Direct = false }; OpenMenu(); }
-        };
-        t.Start();
-    }
 
     // Снимок всех иконок
     void DevIcons()

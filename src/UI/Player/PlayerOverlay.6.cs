@@ -221,6 +221,7 @@ public sealed partial class PlayerOverlay : Window
         _s.Changed -= Render;
         _s.Toast -= ShowToast;
         _s.NextOffer -= OfferNext;
+        _s.CopyAsk -= AskCopy;
         if (MainWindow.Instance != null)
             MainWindow.Instance.PipChanged -= OnPip;
     }

@@ -1,6 +1,8 @@
 using Avalonia;
+using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -171,4 +173,183 @@ public sealed partial class PlayerOverlay : Window
     /// long past on first use.
     /// </summary>
     private DateTime _pokeLogAt;
+
+    public PlayerOverlay(PlayerSession s, Action close)
+    {
+        _s = s;
+        _close = close;
+        _hoverFrac = _dragFrac = double.NaN;
+        _busy = "";
+        _stats = Storage.GetBool("player_stats");
+
+        // A borderless see-through window: the video shows through everything not drawn.
+        SystemDecorations = SystemDecorations.None;
+        TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
+        Background = Brushes.Transparent;
+        ShowInTaskbar = false;
+        CanResize = false;
+        Title = "BRIVEBEX";
+
+        // ----- root
+        _root = new Grid { Background = Brushes.Transparent };
+        _root.SetValue(Avalonia.Controls.Documents.TextElement.ForegroundProperty, Pk.White);
+        _scrimTop = new Border { Height = Pk.P(320), VerticalAlignment = VerticalAlignment.Top, Background = Scrim(0.72, 0, 0), IsHitTestVisible = false };
+        _scrimBottom = new Border { VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
+        _top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), VerticalAlignment = VerticalAlignment.Top };
+        _back = PlButton.Pill("back", "Назад", 200);
+        ToolTip.SetTip(_back, "Закрыть плеер");
+        _titles = new StackPanel { Spacing = Pk.P(10), VerticalAlignment = VerticalAlignment.Center };
+        _titleRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(14) };
+        _logo = new Image { MaxHeight = Pk.P(120), MaxWidth = Pk.P(560), Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left, IsVisible = false };
+        _title = Pk.T(40, FontWeight.ExtraBold, 1);
+        _meta = Pk.T(21, FontWeight.SemiBold, 0.72);
+        _chipDot = new Avalonia.Controls.Shapes.Ellipse { Width = Pk.P(10), Height = Pk.P(10), VerticalAlignment = VerticalAlignment.Center };
+        _chipText = Pk.T(15, FontWeight.Bold, 1);
+        _chip = new Border { CornerRadius = new CornerRadius(Pk.P(10)), Padding = new Thickness(Pk.P(12), Pk.P(6), Pk.P(14), Pk.P(6)), VerticalAlignment = VerticalAlignment.Center };
+        _chNum = Pk.T(38, FontWeight.ExtraBold, 1, bold: true);
+        _chNumBox = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        _chLogo = new Image { MaxWidth = Pk.P(84), MaxHeight = Pk.P(64), Stretch = Stretch.Uniform };
+        _chTile = new Border { Width = Pk.P(112), Height = Pk.P(112), CornerRadius = new CornerRadius(Pk.P(24)), Background = Pk.Glass };
+        _clock = Pk.T(34, FontWeight.Bold, 1, bold: true);
+        _ends = Pk.T(19, FontWeight.SemiBold, 0.65);
+
+        // ----- transport
+        _big = new PlButton { Width = Pk.P(124), Height = Pk.P(124), CornerRadius = new CornerRadius(Pk.P(62)), Base = Cards.Brush("#33FFFFFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
+        _wheel = new LoaderWheel { Width = Pk.P(76), Height = Pk.P(76), HorizontalAlignment = HorizontalAlignment.Center };
+        _loadText = Pk.T(26, FontWeight.Bold, 1);
+        _loadSub = Pk.T(19, FontWeight.SemiBold, 0.7);
+        _loader = new StackPanel { Spacing = Pk.P(20), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, IsVisible = false };
+        _errorText = Pk.T(22, FontWeight.SemiBold, 1);
+        _errorBox = new Border { Background = Pk.MenuBg, BoxShadow = Pk.MenuShadow, CornerRadius = new CornerRadius(Pk.P(24)), Padding = new Thickness(Pk.P(28), Pk.P(22)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, IsVisible = false };
+
+        // ----- the seek bar and the bottom row
+        _bottom = new Panel { VerticalAlignment = VerticalAlignment.Bottom };
+        _panel = new Border();
+        _timeRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+        _tCur = Pk.T(20, FontWeight.SemiBold, 1, bold: true);
+        _tRem = Pk.T(20, FontWeight.SemiBold, 0.75, bold: true);
+        // The bubble's layer lies exactly over the track, so a fraction of one is a fraction of the other.
+        _track = new SeekTrack { Margin = new Thickness(Pk.P(18), 0), VerticalAlignment = VerticalAlignment.Center };
+        _bubbleLayer = new Canvas { Margin = _track.Margin, IsHitTestVisible = false };
+        _bubble = new Border { Background = Pk.White, BoxShadow = Pk.RowHotShadow, CornerRadius = new CornerRadius(Pk.P(12)), Padding = new Thickness(Pk.P(14), Pk.P(8)), IsVisible = false };
+        _bubbleTime = Pk.T(22, FontWeight.Bold, 1, bold: true);
+        _bubbleDelta = Pk.T(16, FontWeight.SemiBold, 0.6, bold: true);
+        _bar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto") };
+        _left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(12), VerticalAlignment = VerticalAlignment.Center };
+        _right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(12), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
+        _zapPrev = PlButton.Circle("prev", 60, 28, "Предыдущий канал");
+        _back10 = PlButton.Circle("back10", 60, 30, "Назад на 10 секунд");
+        _play = PlButton.Circle("play", 60, 28, "Смотреть");
+        _fwd10 = PlButton.Circle("fwd10", 60, 30, "Вперёд на 10 секунд");
+        _zapNext = PlButton.Circle("next", 60, 28, "Следующий канал");
+        _mute = PlButton.Circle("volume", 60, 28, "Выключить звук");
+        _vol = new VolumeBar { VerticalAlignment = VerticalAlignment.Center };
+        _toLive = LivePill();
+        _channels = PlButton.Circle("channels", 60, 28, "Каналы");
+        _guide = PlButton.Circle("guide", 60, 28, "Программа передач");
+        _fav = PlButton.Circle("fav", 60, 28, "В избранное");
+        _sound = PlButton.Circle("sound", 60, 28, "Звук");
+        _nextEp = PlButton.Pill("next", "Следующая", 220);
+        _voice = PlButton.Pill("voice", "—", 260);
+        _subs = PlButton.Pill("subs", "Выкл", 200);
+        _quality = PlButton.Pill("quality", "—", 160);
+        _speed = PlButton.Pill("speed", "1×", 120);
+        _more = PlButton.Circle("more", 60, 28, "Ещё");
+        _full = PlButton.Circle("full", 60, 28, "Во весь экран");
+        _pipBtn = PlButton.Circle("pip", 60, 28, "Картинка в картинке");
+        ToolTip.SetTip(_voice, "Озвучка");
+        ToolTip.SetTip(_subs, "Субтитры");
+        ToolTip.SetTip(_quality, "Качество");
+
+        // ----- PiP
+        _pipLayer = new Grid { IsVisible = false };
+        _pipPlay = PlButton.Circle("play", 64, 30, "Пауза");
+        _pipBack = PlButton.Circle("back", 44, 22, "Вернуть плеер");
+        _pipClose = PlButton.Circle("close", 44, 22, "Закрыть");
+        _pipProgress = new Border { Height = 3, Background = Pk.White, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
+        _favFilled = new FavFilled(Pk.P(28));
+
+        // ----- menus: the layer has no background, so a press outside the card reaches the root
+        _menuLayer = new Panel();
+
+        // ----- the next-episode card
+        _nextStill = new Image { Stretch = Stretch.UniformToFill };
+        _nextFrame = new Border { Height = Pk.P(280), CornerRadius = new CornerRadius(Pk.P(20)), ClipToBounds = true, IsVisible = false };
+        _ringBig = new CountRing { Width = Pk.P(96), Height = Pk.P(96) };
+        _ringSm = new CountRing { Width = Pk.P(64), Height = Pk.P(64) };
+        _nextRingBig = new Grid { Width = Pk.P(96), Height = Pk.P(96), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        _nextRingSm = new Grid { Width = Pk.P(64), Height = Pk.P(64), Margin = new Thickness(0, 0, Pk.P(12), 0), VerticalAlignment = VerticalAlignment.Center };
+        _ringBigNum = Pk.T(34, FontWeight.Bold, 1, bold: true);
+        _ringSmNum = Pk.T(24, FontWeight.Bold, 1, bold: true);
+        _nextCaps = Pk.Caps("Далее", 14, 0.6);
+        _nextTitle = Pk.T(28, FontWeight.Bold, 1);
+        _nextSub = Pk.T(18, FontWeight.SemiBold, 0.65);
+        _nextGoText = Pk.T(22, FontWeight.Bold, 1);
+        _nextAltText = Pk.T(22, FontWeight.SemiBold, 1);
+        _nextGo = new PlButton { Height = Pk.P(64), CornerRadius = new CornerRadius(Pk.P(32)), HotScale = 1.03 };
+        _nextAlt = new PlButton { Height = Pk.P(64), CornerRadius = new CornerRadius(Pk.P(32)), HotScale = 1.03, Padding = new Thickness(Pk.P(28), 0) };
+        _nextCard = new Border { Width = Pk.P(540), Background = Pk.MenuBg, BoxShadow = Pk.MenuShadow, CornerRadius = new CornerRadius(Pk.P(30)), Padding = new Thickness(Pk.P(22)), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, IsVisible = false };
+        _nextTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+
+        // ----- toast and stats
+        _toastWheel = new LoaderWheel { Width = Pk.P(30), Height = Pk.P(30), IsVisible = false };
+        _toastIcon = Pk.Icon("info", 30);
+        _toastText = Pk.T(21, FontWeight.SemiBold, 1);
+        _toastBox = new Border { Background = Pk.MenuBg, BoxShadow = Pk.MenuShadow, CornerRadius = new CornerRadius(Pk.P(22)), Padding = new Thickness(Pk.P(24), Pk.P(16)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, IsVisible = false, IsHitTestVisible = false };
+        _statRows = new StackPanel { Spacing = Pk.P(10) };
+        _statBox = new Border { Width = Pk.P(460), Background = Pk.MenuBg, CornerRadius = new CornerRadius(Pk.P(24)), Padding = new Thickness(Pk.P(22)), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsVisible = false, IsHitTestVisible = false };
+        _statLines = new Dictionary<string, (Grid row, PlText value)>();
+        _chrome = new List<PlButton>();
+        _waitKick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(420) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+
+        // Bottom to top: scrims, the rows, the boxes, the menu card, the mini player.
+        _root.Add(_scrimTop).Add(_scrimBottom).Add(BuildTop()).Add(BuildCentre()).Add(BuildPanel());
+        BuildStats();
+        _root.Add(_statBox).Add(BuildToast()).Add(BuildNextCard()).Add(_menuLayer).Add(BuildPip());
+        _statBox.IsVisible = _stats;
+        // The rows fade in and out rather than blink.
+        foreach (var c in new Control[] { _top, _bottom, _scrimTop, _scrimBottom })
+            c.Transitions = new Transitions { new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(250) } };
+        Content = _root;
+
+        // Keys come here before the focused control, so the player's keys hold everywhere;
+        // Key_Down still sees the ones a control took.
+        AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, Key_Down, RoutingStrategies.Bubble, handledEventsToo: true);
+        PointerMoved += Mouse_Move;
+        // A press outside an open menu closes it before anything under the pointer sees it.
+        _root.AddHandler(PointerPressedEvent, MenuPress, RoutingStrategies.Tunnel);
+        _root.PointerPressed += Pip_Down;
+        _root.PointerReleased += Pip_Up;
+        _root.PointerWheelChanged += Wheel;
+        _root.SizeChanged += OnRootSize;
+        _bottom.SizeChanged += OnHostSize;
+        _bar.LayoutUpdated += OnBarLayout;
+        Closed += OnClosed;
+        _nextTimer.Tick += OnNextTimer;
+        _waitKick.Tick += OnWaitKick;
+        _timer.Tick += OnTick;
+        _s.Changed += Render;
+        _s.Toast += ShowToast;
+        _s.NextOffer += OfferNext;
+        _s.CopyAsk += AskCopy;
+        if (MainWindow.Instance != null) MainWindow.Instance.PipChanged += OnPip;
+
+        SetDeep(false);
+        _lastMove = DateTime.UtcNow;
+        SetVisible(true);
+        Render();
+        _timer.Start();
+
+        // BRIVEBEX_DEV_PLAYER="menu:voice,wait:2,snap:voice,…" — в режиме фикстур сценарий по шагам DevStep.
+        if (DevFixtures.On && Environment.GetEnvironmentVariable("BRIVEBEX_DEV_PLAYER") is { Length: > 0 } script)
+        {
+            var steps = new Queue<string>(script.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+            t.Tick += (_, _) => DevStep(t, steps);
+            Closed += (_, _) => t.Stop();
+            t.Start();
+        }
+    }
 }

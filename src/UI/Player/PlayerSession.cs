@@ -149,7 +149,7 @@ public sealed class PlayerSession : IDisposable
         Request.Url = Torrents.PlayUrl(Request.Magnet, f);
         Request.Subtitle = f.Name;
         // A parsed season of 0 keeps the current season.
-        if (ep.HasValue) { if (ep.Value.s > 0) Request.Season = ep.Value.s; Request.Episode = ep.Value.e; }
+        if (ep.HasValue) { if (ep.Value.Item1 > 0) Request.Season = ep.Value.Item1; Request.Episode = ep.Value.Item2; }
         Position = 0; Duration = 0;
         ResetRecovery();
         NewEpisode();
@@ -1433,7 +1433,7 @@ public sealed class PlayerSession : IDisposable
     public bool CanPlayNext => Request.IsTorrent ? HasNextTorrentFile : Request.Type == "tv" && Request.Details != null && NextEpisode() != null;
     public string NextLabel => Request.IsTorrent && HasNextTorrentFile
         ? Torrents.EpisodeOf(Request.TorrentFiles![Request.TorrentFileIndex + 1].Path) is { } e
-            ? $"S{(e.s > 0 ? e.s : Request.Season)}:E{e.e}" : Request.TorrentFiles[Request.TorrentFileIndex + 1].Name
+            ? $"S{(e.Item1 > 0 ? e.Item1 : Request.Season)}:E{e.Item2}" : Request.TorrentFiles[Request.TorrentFileIndex + 1].Name
         : NextEpisode() is var n && n != null ? $"S{n.Value.s}:E{n.Value.e}" : "";
 
     public void PlayNext(bool auto)
