@@ -58,6 +58,19 @@ public sealed class Mpv : IDisposable
     [DllImport(Lib)] private static extern int mpv_request_log_messages(IntPtr ctx, [MarshalAs(UnmanagedType.LPUTF8Str)] string level);
     [DllImport(Lib)] private static extern int mpv_command(IntPtr ctx, IntPtr[] args);
 
+    // X11: видеовывод mpv ставит свой обработчик ошибок X, а при закрытии сбрасывает его на
+    // стандартный Xlib, который на первой же ошибке X самого приложения завершает процесс.
+    // Обработчик приложения запоминаем до запуска mpv и возвращаем после его закрытия.
+    [DllImport("libX11.so.6")] private static extern IntPtr XSetErrorHandler(IntPtr handler);
+    private IntPtr _xErrors;
+
+    private static IntPtr XErrorHandler()
+    {
+        if (!OperatingSystem.IsLinux()) return IntPtr.Zero;
+        try { var cur = XSetErrorHandler(IntPtr.Zero); XSetErrorHandler(cur); return cur; }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return IntPtr.Zero; }
+    }
+
     // mpv_format
     private const int FmtNone = 0, FmtString = 1, FmtFlag = 3, FmtInt64 = 4, FmtDouble = 5;
     // mpv_event_id
@@ -132,10 +145,11 @@ public sealed class Mpv : IDisposable
                 int r = mpv_set_option_string(h, k, v);
                 if (r < 0) Diag.Log("mpv", $"option {k}={v}: {Err(r)}");
             }
+            var xErrors = XErrorHandler();
             int ir = mpv_initialize(h);
             if (ir < 0) throw new InvalidOperationException("mpv_initialize: " + Err(ir));
 
-            var m = new Mpv(h);
+            var m = new Mpv(h) { _xErrors = xErrors };
             mpv_request_log_messages(h, debug ? "debug" : "info");
             foreach (var (name, fmt) in Observed) mpv_observe_property(h, 0, name, fmt);
             return m;
@@ -319,6 +333,7 @@ public sealed class Mpv : IDisposable
         // Из обработчика события поток ждать сам себя не может — он выйдет после него по _stop.
         if (_thread != null && _thread != Thread.CurrentThread) _thread.Join();
         mpv_terminate_destroy(h);
+        if (_xErrors != IntPtr.Zero) XSetErrorHandler(_xErrors);
         foreach (var ud in _pending.Keys)
             if (_pending.TryRemove(ud, out var t)) t.TrySetResult(null);
     }
