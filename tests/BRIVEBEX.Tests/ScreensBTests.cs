@@ -44,12 +44,15 @@ public class ScreensBTests
     }
 
     [AvaloniaFact]
-    public void LoginShowsTheMessageAndAQrAndOffersRetryWithoutServer()
+    public async Task LoginSignsInThroughTheBotByPolling()
     {
-        Assert.NotNull(LoginView.Qr("https://t.me/bot?start=ABC234"));
+        Auth.Token = "";
+        LoginView.PollEvery = TimeSpan.FromMilliseconds(50);
         var v = Shown(new LoginView("Устройство отвязано от аккаунта"));
         Assert.Contains("Устройство отвязано от аккаунта", Texts(v));
-        Assert.True(Btn(v, "Повторить").IsVisible);
+        for (var i = 0; i < 250 && !Auth.IsAuthed; i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.True(Auth.IsAuthed);
+        Assert.Contains(v.GetLogicalDescendants(), c => c is Image { Source: not null });
     }
 
     [AvaloniaFact]
