@@ -20,6 +20,29 @@ public sealed class Backdrop : Panel
 
     public double Fraction { get; init; }
 
+    public Backdrop()
+    {
+        Fraction = 0.75;
+        IsHitTestVisible = false;
+        _want = "\0";
+        // Two stacked slots; opacity transitions make the swap in Load a cross-fade.
+        _img = new AsyncImage[2];
+        _box = new Grid { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+        for (int i = 0; i < 2; i++)
+        {
+            _img[i] = new AsyncImage
+            {
+                Stretch = Avalonia.Media.Stretch.UniformToFill, Opacity = 0,
+                Transitions = [new Avalonia.Animation.DoubleTransition { Property = OpacityProperty, Duration = System.TimeSpan.FromMilliseconds(450) }],
+            };
+            _box.Children.Add(_img[i]);
+        }
+        Children.Add(_box);
+        // Later changes wait a moment, so quick moves across cards don't load every backdrop.
+        _timer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(350) };
+        _timer.Tick += OnTimerTick;
+    }
+
     protected override Size ArrangeOverride(Size finalSize)
     {
         double w = finalSize.Width * Fraction;
