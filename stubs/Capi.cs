@@ -160,6 +160,51 @@ public static class CapiApi
 		};
 	}
 
+	// catalogue browser: query filters plus those a phrase names («комедии 90-х»); explicit ones win
+	static object Catalog(X x)
+	{
+		var f = "kind genre country year platform sort studio network".Split().Where(k => x.Q(k).Trim() != "").ToDictionary(k => k, k => x.Q(k).Trim());
+		string F(string k) => f.GetValueOrDefault(k, "");
+		int I(string k) => int.TryParse(F(k), out var i) ? i : 0;
+		string phrase = x.Q("phrase").Trim(), title = "";
+		if (phrase != "")
+		{
+			var said = phrase.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(w =>
+			{
+				var l = w.ToLower().Trim(",.!?«»".ToCharArray());
+				var g = Data.Genres.FirstOrDefault(g => l.StartsWith(g.Value.ToLowerInvariant()[..Math.Clamp(g.Value.Length - 2, 4, 6)]));
+				var c = Regex.Match(l, "^(?:(?<RU>рус|рос|сов)|(?<US>амер)|(?<GB>брит|англ)|(?<FR>фран))");
+				var m = Regex.Match(l, @"^(\d\d|\d{4})-?[хx]$");
+				int d = m.Success ? int.Parse(m.Groups[1].Value) : 0;
+				d += d > 99 ? 0 : d < 30 ? 2000 : 1900;
+				(string, string)? u = m.Success ? ("year", $"{d}-{d + 9}") : Regex.IsMatch(l, @"^\d{4}(-\d{4})?$") ? ("year", l)
+					: l.StartsWith("сериал") ? ("kind", "tv") : l.StartsWith("фильм") ? ("kind", "movie") : g.Value != null ? ("genre", g.Key + "")
+					: c.Success ? ("country", c.Groups.Values.Last(v => v.Success).Name) : l is "новые" or "новинки" ? ("sort", "new") : l.StartsWith("лучш") ? ("sort", "rating") : null;
+				if (u is { } v) f.TryAdd(v.Item1, v.Item2);
+				return u != null;
+			}).ToList();
+			if (said.Count == 0) f["text"] = phrase;
+			title = string.Join(" ", said.Count > 0 ? said : [phrase]);
+			title = char.ToUpper(title[0]) + title[1..];
+		}
+		f["sort"] = F("sort") is "new" or "rating" ? F("sort") : "pop";
+		var yr = F("year").Split('-').Select(s => int.TryParse(s, out var i) ? i : 0).ToArray();
+		int y0 = yr[0], y1 = yr[^1] > 0 ? yr[^1] : 9999;
+		var pl = Data.Platforms.GetValueOrDefault(F("platform"));
+		var all = Data.Titles.Where(t => t.Released && (!x.Prof.Kids || t.Kids) && (F("kind") == "" || t.Type == F("kind"))
+			&& (I("genre") == 0 || t.Genres.Contains(I("genre"))) && (F("country") == "" || t.Countries.Contains(F("country").ToUpperInvariant()))
+			&& t.Date.Year >= y0 && t.Date.Year <= y1 && new[] { I("studio"), I("network") }.All(i => i == 0 || t.Cos.Contains(i))
+			&& (F("platform") == "" || (pl?[t.Tv ? 1 : 2] ?? "").Split('|').Any(s => t.Cos.Any(i => i + "" == s)))
+			&& (F("text") == "" || (t.Name + " " + t.Orig).Contains(F("text"), StringComparison.OrdinalIgnoreCase)));
+		var list = all.OrderByDescending<Title, IComparable>(t => F("sort") switch { "new" => t.Date, "rating" => t.Vote, _ => t.Pop }).ThenBy(t => t.Id).ToList();
+		if (title == "") title = pl?[5] ?? Data.Genre(I("genre"));
+		int page = Math.Max(1, x.QI("page", 1));
+		return new
+		{
+			items = list.Skip((page - 1) * 20).Take(20).Select(t => Item(x, t)), page, pages = Math.Max(1, (list.Count + 19) / 20), title, query = f,
+		};
+	}
+
 	// streams
 	/// <summary>Which stream server carries which dub: server 3 finds titles by name, server 4 is down (see /capi/sources/health).</summary>
 	static bool Carries(Title t, int vi, int n) => vi switch
@@ -337,8 +382,7 @@ public static class CapiApi
 				else if (into.Count >= 1000) full++;
 				else
 				{
-					into.Insert(0, new Fav { Id = t.Id, Type = t.Type, Title = t.Name, OriginalTitle = t.Orig, Year = t.Year, ReleaseDate = t.D, Poster = x.Img(t.Poster),
-						Backdrop = x.Img(t.Backdrop, "w1280"), Rating = t.Vote, Overview = t.Overview, GenreIds = t.Genres.ToList() });
+					into.Insert(0, Item(x, t));
 					n++;
 				}
 			return n;
@@ -354,6 +398,9 @@ public static class CapiApi
 		};
 	}
 
+	/// <summary>A catalogue title as the app's CatalogItem, with absolute picture URLs.</summary>
+	static Fav Item(X x, Title t) => new() { Id = t.Id, Type = t.Type, Title = t.Name, OriginalTitle = t.Orig, Year = t.Year, ReleaseDate = t.D, Poster = x.Img(t.Poster),
+		Backdrop = x.Img(t.Backdrop, "w1280"), Rating = t.Vote, Overview = t.Overview, GenreIds = t.Genres.ToList() };
 	static List<Fav> List(X x, string which) => which == "favorites" ? x.P.Favs : x.P.Books;
 
 	public static void Map(WebApplication app)
@@ -430,6 +477,7 @@ public static class CapiApi
 		// home
 		Get(app, "/capi/home", Home);
 		Get(app, "/capi/home/live", x => LiveRow(x.Prof.Kids));
+		Get(app, "/capi/catalog", Catalog);
 
 		// history, continue
 		Get(app, "/capi/history", x => x.P.Hist.Values.OrderByDescending(h => h.Updated).Select(h => new

@@ -15,7 +15,7 @@ public sealed class Title
 	public int Id, Runtime, Director, Writer, Studio, Collection, Votes, MaxQ = 1080;
 	public double Vote, Pop;
 	public DateTime Date;
-	public int[] Genres = [], Cast = [];
+	public int[] Genres = [], Cast = [], Also = []; // platforms' networks/companies
 	public string[] Countries = [];
 	public List<Season> Seasons = [];
 	public bool Videos = true;
@@ -29,6 +29,7 @@ public sealed class Title
 	public bool Released => Date <= Data.Today;
 	public bool Cam => MaxQ < 720;
 	public bool Kids => Genres.Any(g => g is 16 or 10751 or 10762) && Age is "0+" or "6+";
+	public IEnumerable<int> Cos => Also.Prepend(Studio);
 	public string Poster => $"/p{Id}.png";
 	public string Backdrop => $"/b{Id}.png";
 	public IEnumerable<Ep> Episodes => Seasons.SelectMany(s => Enumerable.Range(1, s.Count).Select(e => new Ep(s.N, e, s.Start.AddDays(7 * (e - 1)))));
@@ -66,12 +67,25 @@ public static class Data
 	public static readonly Dictionary<string, string> CountryNames = new()
 	{ ["RU"] = "Россия", ["US"] = "США", ["GB"] = "Великобритания", ["FR"] = "Франция", ["NZ"] = "Новая Зеландия" };
 
-	// Studios 5xx are film companies, 6xx are networks (series).
+	// Studios 5xx are film companies, 6xx are networks (series); platforms' ones added in Data().
 	public static readonly Dictionary<int, (string Name, string Country)> Studios = new()
 	{
 		[501] = ("Северная студия", "RU"), [502] = ("Киностудия «Ладога»", "RU"), [503] = ("Brightline Pictures", "US"),
 		[504] = ("Atelier Sept", "FR"), [601] = ("Первый стрим", "RU"), [602] = ("Nova+", "US"), [603] = ("Малыш ТВ", "RU"),
 	};
+	// The app's platforms: [id, TMDB networks (tv), companies (movies; "-" none), titles they carry, country, name].
+	public static readonly Dictionary<string, string[]> Platforms = ("kinopoisk 3871 105339 101,110,201 RU Кинопоиск;okko 3923 118254 103,104,203 RU Okko;"
+		+ "ivi 3827 121178 102,107,206 RU Иви;wink 4070 - 206 RU Wink;start 2859 111271 113,205 RU START;premier 2493 - 205 RU Premier;kion 4185 - 201 RU KION;"
+		+ "netflix 213 178464 105,202 US Netflix;hbo 49|3186 3268 106,204 US HBO;apple 2552 194232 109,202 US Apple TV+;disney 2739 2 104,111,203 US Disney+;"
+		+ "amazon 1024 20580 105,204 US Prime Video").Split(';').Select(s => s.Split(' ', 6)).ToDictionary(p => p[0]);
+	static Data()
+	{
+		foreach (var p in Platforms.Values)
+		{
+			foreach (var n in (p[1] + "|" + p[2]).Split('|')) if (int.TryParse(n, out var i)) Studios[i] = (p[5], p[4]);
+			foreach (var t in Titles.Where(t => p[3].Split(',').Contains(t.Id + ""))) t.Also = [.. t.Also, int.Parse(p[t.Tv ? 1 : 2].Split('|')[0])];
+		}
+	}
 	public static readonly Dictionary<int, string> Collections = new() { [901] = "Северный ветер — коллекция" };
 
 	public static readonly List<Person> People =

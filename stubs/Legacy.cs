@@ -54,7 +54,7 @@ public static class Legacy
 					: [($"{t.Orig.Replace(' ', '.')}.{t.Year}.{q}p.mkv", t.Runtime * mbMin << 20), ("Subs/rus.srt", 90_000L)];
 				string orig = t.Orig != t.Name ? " / " + t.Orig : "";
 				string name = t.Tv
-					? $"{t.Name}{orig} / Сезон: 1-{eps.Max(e => e.S)} / Серии: 1-{eps.Count} ({t.Year}-{eps.Max(e => e.Air).Year}) {rip} {q}p"
+					? $"{t.Name}{orig} / Сезон {(eps.Max(e => e.S) is var n and > 1 ? "1-" + n : "1")} ({t.Year}-{eps.Max(e => e.Air).Year}) {rip} {q}p"
 					: $"{t.Name}{orig} ({t.Year}) {rip} {q}p";
 				var hash = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(name))).ToLowerInvariant();
 				int seeds = (int)(t.Pop * (i == 0 ? 3 : 1)) + (int)(Data.Hash(name) % 20);

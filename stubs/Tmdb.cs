@@ -53,7 +53,7 @@ public static class TmdbApi
 			&& Match(P("with_original_language"), x => t.Lang == x)
 			&& Match(P("with_crew"), x => x == t.Director.ToString() || x == t.Writer.ToString())
 			&& Match(P("with_cast"), x => t.Cast.Select(i => i.ToString()).Contains(x))
-			&& Match(type == "tv" ? P("with_networks") : P("with_companies"), x => x == t.Studio.ToString())
+			&& Match(type == "tv" ? P("with_networks") : P("with_companies"), x => t.Cos.Any(i => i + "" == x))
 			&& t.Votes >= c.QI("vote_count.gte", 0) && t.Vote >= (double.TryParse(P("vote_average.gte"), CultureInfo.InvariantCulture, out var va) ? va : 0));
 		foreach (var f in new[] { "primary_release_date", "release_date", "first_air_date", "air_date" })
 		{
@@ -108,14 +108,14 @@ public static class TmdbApi
 		d["genres"] = t.Genres.Select(g => new { id = g, name = Data.Genre(g) });
 		d["tagline"] = "";
 		d["status"] = t.Tv ? t.Status : t.Released ? "Released" : "Post Production";
-		var studio = new { id = t.Studio, name = Data.Studios[t.Studio].Name, logo_path = (string?)null, origin_country = Data.Studios[t.Studio].Country };
-		d["production_companies"] = t.Tv ? Array.Empty<object>() : new[] { studio };
+		var studio = t.Cos.Select(i => new { id = i, name = Data.Studios[i].Name, logo_path = (string?)null, origin_country = Data.Studios[i].Country }).ToArray();
+		d["production_companies"] = t.Tv ? Array.Empty<object>() : studio;
 		d["production_countries"] = t.Countries.Select(x => new { iso_3166_1 = x, name = Data.CountryNames.GetValueOrDefault(x, x) });
 		if (t.Tv)
 		{
 			var next = t.NextEp; var last = t.LastEp;
 			object? Ep(Ep? e) => e == null ? null : new { season_number = e.S, episode_number = e.E, air_date = Data.Iso(e.Air), name = $"Серия {e.E}", runtime = t.Runtime };
-			d["networks"] = new[] { studio };
+			d["networks"] = studio;
 			d["created_by"] = new[] { new { id = t.Director, name = Data.Who(t.Director)?.Name, profile_path = $"/h{t.Director}.png" } };
 			d["episode_run_time"] = new[] { t.Runtime };
 			d["seasons"] = t.Seasons.Select(s => new { id = t.Id * 100 + s.N, season_number = s.N, name = $"Сезон {s.N}", episode_count = s.Count, air_date = Data.Iso(s.Start), poster_path = t.Poster });
