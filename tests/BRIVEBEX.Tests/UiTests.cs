@@ -1,0 +1,93 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Brivebex.Core;
+using Brivebex.UI;
+
+namespace Brivebex.Tests;
+
+/// Navigation, dialogs and the update card, as the screens use them.
+[Collection("state")]
+public class UiTests
+{
+    sealed class Wizard : UserControl, IBackHandler
+    {
+        public int Step = 2;
+        public bool CanGoBack => Step > 0;
+        public bool HandleBack() => Step > 0 && Step-- > 0;
+    }
+
+    static Grid Layer()
+    {
+        var layer = new Grid();
+        new Window { Content = layer }.Show();
+        Modal.Attach(layer);
+        return layer;
+    }
+
+    static void Click(Control root, string text) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public void BackAsksTheScreenFirstThenPops()
+    {
+        Nav.Host = new ContentControl();
+        var home = new UserControl();
+        var wizard = new Wizard();
+        Nav.Reset(home);
+        Nav.Push(wizard);
+        Assert.True(Nav.Back());
+        Assert.True(Nav.Back());
+        Assert.Same(wizard, Nav.Current);
+        Assert.True(Nav.Back());
+        Assert.Same(home, Nav.Host.Content);
+        Assert.False(Nav.Back());
+    }
+
+    [AvaloniaFact]
+    public async Task PromptPickAndSheetResolveOnClose()
+    {
+        var layer = Layer();
+        var prompt = Modal.Prompt("PIN", "4 цифры", secret: true);
+        var box = layer.GetLogicalDescendants().OfType<TextBox>().Single();
+        Assert.Equal('•', box.PasswordChar);
+        box.Text = "1234";
+        Click(layer, "Готово");
+        Assert.Equal("1234", await prompt);
+
+        var pick = Modal.Pick("ВЫБОР", "Озвучка", new[] { ("a", "Дубляж", (string?)null, true), ("b", "Оригинал", null, false) });
+        layer.GetLogicalDescendants().OfType<Button>().Last().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("b", await pick);
+        var none = Modal.Pick("ВЫБОР", "Пусто", Array.Empty<(string, string, string?, bool)>());
+        Modal.Close();
+        Assert.Null(await none);
+
+        var closed = false;
+        Modal.ShowSheet("Лист", null, new TextBlock(), onClosed: () => closed = true);
+        Modal.Close();
+        Assert.True(closed);
+        Assert.False(Modal.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateCardSnoozesAndShowsAFailedDownload()
+    {
+        var layer = Layer();
+        var banner = new UpdateBanner();
+        var r = new Updater.Release("98.1.0", 0, "Исправления", Hosts.Current + "/nowhere.zip", null);
+        banner.Show(r);
+        Click(layer, "Позже");
+        Assert.True(Updater.SnoozedFor("98.1.0"));
+        banner.Show(r);
+        Assert.False(Modal.IsOpen);
+
+        banner.Show(r, force: true);
+        Click(layer, "Обновить");
+        for (var i = 0; i < 200 && !layer.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == "Повторить"); i++)
+        { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.Contains(layer.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == Updater.Status && t.Text.StartsWith("Не удалось скачать"));
+        Modal.Close();
+    }
+}
