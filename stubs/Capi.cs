@@ -169,7 +169,7 @@ public static class CapiApi
 		string phrase = x.Q("phrase").Trim(), title = "";
 		if (phrase != "")
 		{
-			var said = phrase.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(w =>
+			var said = phrase.Split().Where(w =>
 			{
 				var l = w.ToLower().Trim(",.!?«»".ToCharArray());
 				var g = Data.Genres.FirstOrDefault(g => l.StartsWith(g.Value.ToLowerInvariant()[..Math.Clamp(g.Value.Length - 2, 4, 6)]));
@@ -197,7 +197,7 @@ public static class CapiApi
 			&& (F("platform") == "" || (pl?[t.Tv ? 1 : 2] ?? "").Split('|').Any(s => t.Cos.Any(i => i + "" == s)))
 			&& (F("text") == "" || (t.Name + " " + t.Orig).Contains(F("text"), StringComparison.OrdinalIgnoreCase)));
 		var list = all.OrderByDescending<Title, IComparable>(t => F("sort") switch { "new" => t.Date, "rating" => t.Vote, _ => t.Pop }).ThenBy(t => t.Id).ToList();
-		if (title == "") title = pl?[5] ?? Data.Genre(I("genre"));
+		if (title == "") title = pl?[5] ?? Data.Studios.GetValueOrDefault(I("studio") + I("network")).Name ?? Data.Genre(I("genre"));
 		int page = Math.Max(1, x.QI("page", 1));
 		return new
 		{
