@@ -60,7 +60,8 @@ public sealed class Mpv : IDisposable
 
     // X11: видеовывод mpv ставит свой обработчик ошибок X, а при закрытии сбрасывает его на
     // стандартный Xlib, который на первой же ошибке X самого приложения завершает процесс.
-    // Обработчик приложения запоминаем до запуска mpv и возвращаем после его закрытия.
+    // Поэтому видеовывод живёт, пока жив mpv (force-window, в том числе между файлами и после
+    // конца), а обработчик приложения запоминаем до запуска mpv и возвращаем после его закрытия.
     [DllImport("libX11.so.6")] private static extern IntPtr XSetErrorHandler(IntPtr handler);
     private IntPtr _xErrors;
 
@@ -133,7 +134,7 @@ public sealed class Mpv : IDisposable
             // gpu-sw: без аппаратного OpenGL (виртуалки) рисуем программно, но всё так же в wid.
             var all = new Dictionary<string, string>
             {
-                ["vo"] = "gpu", ["gpu-sw"] = "yes", ["hwdec"] = "auto-safe", ["idle"] = "yes", ["keep-open"] = "no",
+                ["vo"] = "gpu", ["gpu-sw"] = "yes", ["hwdec"] = "auto-safe", ["idle"] = "yes", ["force-window"] = "yes", ["keep-open"] = "no",
                 ["osc"] = "no", ["osd-level"] = "0", ["ytdl"] = "no",
                 ["input-default-bindings"] = "no", ["input-vo-keyboard"] = "no", ["input-cursor"] = "no",
                 ["cursor-autohide"] = "no", ["audio-client-name"] = "BRIVEBEX",

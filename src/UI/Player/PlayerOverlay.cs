@@ -339,6 +339,7 @@ public sealed partial class PlayerOverlay : Window
         SetDeep(false);
         _lastMove = DateTime.UtcNow;
         SetVisible(true);
+        UpdateDefault();
         Render();
         _timer.Start();
 
