@@ -188,10 +188,11 @@ public sealed class PlayerView : UserControl
             double ovH = b.Height * winScale / overlayScale;
 
             // Properties are assigned only when they actually change, so the LayoutUpdated handler
-            // does not trigger resize loops over sub-pixel jitter.
+            // does not trigger resize loops over sub-pixel jitter. A size not yet set (NaN) counts
+            // as changed.
             if (_overlay.Position != pos) _overlay.Position = pos;
-            if (System.Math.Abs(_overlay.Width  - ovW) > 0.5) _overlay.Width  = ovW;
-            if (System.Math.Abs(_overlay.Height - ovH) > 0.5) _overlay.Height = ovH;
+            if (!(System.Math.Abs(_overlay.Width  - ovW) <= 0.5)) _overlay.Width  = ovW;
+            if (!(System.Math.Abs(_overlay.Height - ovH) <= 0.5)) _overlay.Height = ovH;
         }
         catch
         {
