@@ -108,9 +108,9 @@ public sealed partial class PlayerOverlay {
         }
         _errorText.Text   = _s.Error ?? "";
         _errorBox.IsVisible = _s.Error != null;
-        // The big play button also stays hidden while a menu is open, the track is dragged, or an
-        // error is shown.
-        _big.IsVisible     = _s.Paused && !stalled && _menu == null && !_track.Dragging
+        // The big play button also stays hidden while a menu is open, the track is dragged, in
+        // the mini player (it has its own), or an error is shown.
+        _big.IsVisible     = _s.Paused && !stalled && _menu == null && !_track.Dragging && !_pip
                            && _s.Error == null && !_nextCard.IsVisible;      // the card holds the screen — no two at once
 
         if (live) {

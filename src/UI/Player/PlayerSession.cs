@@ -74,6 +74,8 @@ public sealed class PlayerSession : IDisposable
             opts["audio-spdif"] = "ac3,eac3,dts,dts-hd,truehd";
         var vol = Storage.GetInt("player_volume", 100);
         opts["volume"] = vol.ToString();
+        // Без поверхности (wid 0: проверки, прогон без экрана) — без картинки, но с тем же ходом.
+        if (wid == 0) opts["vo"] = "null";
         Volume = vol;
 
         try { Mpv = await Mpv.CreateAsync(wid, Storage.GetBool("player_debug"), opts); }

@@ -1,0 +1,95 @@
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using Brivebex.Core;
+using Brivebex.UI.Player;
+
+namespace Brivebex.Tests;
+
+/// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео и субтитры) без окна;
+/// сигналы mpv сеанс переносит в UI-поток, поэтому тесты идут на нём (AvaloniaFact).
+public class PlayerSessionTests
+{
+
+    static readonly Lazy<string> Clip = new(() =>
+    {
+        var dir = Directory.CreateTempSubdirectory("brivebex-clip").FullName;
+        File.WriteAllText(Path.Combine(dir, "s.srt"), "1\n00:00:00,000 --> 00:00:02,000\nПривет\n");
+        var clip = Path.Combine(dir, "clip.mkv");
+        var ff = Process.Start(new ProcessStartInfo("ffmpeg",
+            "-v error -y -f lavfi -i testsrc2=size=320x180:rate=25 -i s.srt -t 2 -g 5 -c:v mpeg4 -c:s srt clip.mkv")
+            { WorkingDirectory = dir, RedirectStandardError = true })!;
+        var err = ff.StandardError.ReadToEnd();
+        ff.WaitForExit();
+        Assert.True(ff.ExitCode == 0 && File.Exists(clip), "ffmpeg: " + err);
+        return clip;
+    });
+
+    /// Что сеанс сообщил, пока играл: позиции, дорожки, тосты, предложение следующей серии.
+    sealed record Run(List<double> Positions, List<string> Tracks, List<string> Toasts, string? Offer, bool Ended,
+        string? Voice, string Next, string? Error);
+
+    /// Играет запрос до конца файла (Ended или NextOffer), не дольше 20 с.
+    static async Task<Run> Play(PlayRequest req)
+    {
+        Assert.True(Brivebex.Player.Mpv.IsAvailable, "libmpv не найдена");
+        var s = new PlayerSession(req);
+        var pos = new List<double>();
+        var toasts = new List<string>();
+        string? offer = null;
+        bool ended = false;
+        s.Changed += () => { if (s.Position > 0 && (pos.Count == 0 || pos[^1] != s.Position)) pos.Add(s.Position); };
+        s.Toast += toasts.Add;
+        s.NextOffer += k => offer = k;
+        s.Ended += () => ended = true;
+        await s.Start(0);
+        var tracks = new List<string>();
+        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 20 && !ended && offer == null;)
+        {
+            await Task.Delay(50);
+            if (s.Tracks.Count > tracks.Count) tracks = s.Tracks.Select(x => x.Type).ToList();
+        }
+        var run = new Run(pos, tracks, toasts, offer, ended, s.CurrentVoice?.Name, s.NextLabel, s.Error);
+        s.Dispose();
+        return run;
+    }
+
+    [AvaloniaFact]
+    public async Task ALocalClipPlaysToItsEnd()
+    {
+        var r = await Play(new PlayRequest { Url = Clip.Value, Title = "clip" });
+        Assert.True(r.Ended, "конец файла не пришёл");
+        Assert.Null(r.Error);
+        Assert.Contains("video", r.Tracks);
+        Assert.Contains("sub", r.Tracks);
+        // Позиция шла вперёд и дошла почти до конца двухсекундного ролика.
+        Assert.True(r.Positions.Count >= 3, string.Join(" ", r.Positions));
+        Assert.True(r.Positions[^1] > 1.5, string.Join(" ", r.Positions));
+    }
+
+    static VoiceOption Voice(string id, string url) => new() { Id = id, Name = id, ByQuality = { ["1080p"] = url } };
+
+    [AvaloniaFact]
+    public async Task ADeadLinkFallsDownTheLadderToTheNextVoice()
+    {
+        var dead = Path.Combine(Path.GetTempPath(), "brivebex-no-such-clip.mkv");
+        var r = await Play(new PlayRequest
+        {
+            Url = dead, Title = "ladder", Type = "movie", VoiceId = "A", Quality = "1080p",
+            Streams = new AggregatedStreams { Voices = { Voice("A", dead), Voice("B", Clip.Value) } },
+        });
+        Assert.Contains("Источник не отвечает — пробую B · 1080p", r.Toasts);
+        Assert.Equal("B", r.Voice);
+        Assert.True(r.Ended, "запасная озвучка не доиграла");
+        Assert.Null(r.Error);
+    }
+
+    [AvaloniaFact]
+    public async Task AnEpisodeThatEndsOffersTheNextOne()
+    {
+        var details = new MediaDetails { Seasons = { new Season { Number = 1, EpisodeCount = 2 } } };
+        var r = await Play(new PlayRequest { Url = Clip.Value, Title = "show", Type = "tv", Season = 1, Episode = 1, Details = details });
+        Assert.Equal("end", r.Offer);
+        Assert.Equal("S1:E2", r.Next);
+        Assert.False(r.Ended);
+    }
+}
