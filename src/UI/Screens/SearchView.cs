@@ -80,7 +80,7 @@ public sealed class SearchView : UserControl, IScreen
                 _grid.Children.Add(tile);
             }
             // The count covers filtered titles, including those skipped for having no poster.
-            _hint.Text = items.Count == 0 && cast.Count == 0 ? "Ничего не найдено" : $"{items.Count} тайтлов";
+            _hint.Text = items.Count == 0 && cast.Count == 0 ? "Ничего не найдено" : $"{items.Count} {RuText.Plural(items.Count, "тайтл", "тайтла", "тайтлов")}";
         }
         catch (Exception ex) { _hint.Text = "Ошибка: " + ex.Message; }
     }
