@@ -464,7 +464,7 @@ public static class CapiApi
 		Get(app, "/capi/profiles", x => new
 		{
 			profiles = x.A.Profiles.Select(p => new { id = p.Id, name = p.Name, avatar = p.Avatar, color = p.Color, kids = p.Kids, locked = p.Pin != "" }),
-			active = x.A.Active, chosen = x.A.Chosen,
+			active = x.A.Active, chosen = !x.A.Chosen, // true: the app asks which profile watches on this device
 		});
 		Send(app, "POST", "/capi/profiles/active", x =>
 		{

@@ -180,9 +180,8 @@ public class ScreensCTests
         await Backend.SignIn(paid: true);
         var w = new MainWindow();
         w.Show();
-        await Until(() => Nav.Current is HomeView);
+        await Until(() => Nav.Current is ProfileSelectView);        // a new account picks its profile first
         var locked = Session.Profiles.First(p => p.Locked);
-        Nav.Reset(new ProfileSelectView(Session.Profiles));
         var modal = w.FindControl<Grid>("ModalLayer")!;
         async Task Try(string pin)
         {
@@ -211,7 +210,7 @@ public class ScreensCTests
         using var http = new HttpClient();
         await http.PostAsync(Hosts.Current + "/_stub/paid?token=" + token, null);
         Click(Btn((Control)Nav.Current!, "Проверить снова"));
-        await Until(() => Nav.Current is HomeView);
+        await Until(() => Nav.Current is ProfileSelectView);
         w.Close();
     }
 }

@@ -39,9 +39,11 @@ public class StartTests
     }
 
     [AvaloniaFact]
-    public async Task PaidSeesHomeWithItsRows()
+    public async Task PaidPicksAProfileThenSeesHomeWithItsRows()
     {
         await Backend.SignIn(paid: true);
+        await Boot<ProfileSelectView>();
+        await Capi.Instance.SetActiveProfile("p1", null);
         var home = await Boot<HomeView>(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Сейчас смотрят"));
         Assert.Contains(home.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Популярное за неделю");
     }
