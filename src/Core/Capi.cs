@@ -14,7 +14,7 @@ public sealed class Capi
     /// Активный профиль; при старте — сохранённый "profile_id".
     public string ProfileId { get; set; } = Storage.Get("profile_id", "");
 
-    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    internal static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     internal async Task<JsonElement> Send(HttpMethod method, string path, object? body = null, Dictionary<string, string>? headers = null)
     {

@@ -6,7 +6,6 @@ namespace Brivebex.Core;
 /// Кеш — файл в Diag.Dir в той же форме JSON, что и ответ сервера: читается тем же Parse.
 public static class HomeFeed
 {
-    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     /// Общее у карточек ленты: тайтл, картинки, описание, оценки и жанры (для детского режима).
     public abstract class Item
@@ -243,7 +242,7 @@ public static class HomeFeed
         {
             Directory.CreateDirectory(Diag.Dir);
             var f = CacheFile(profile);
-            File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(new { at = at.ToString("O"), resp }, Web));
+            File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(new { at = at.ToString("O"), resp }, Capi.Web));
             File.Move(f + ".tmp", f, true);
         }
         catch (Exception ex) { Diag.Log("home", "кеш: " + ex.Message); }

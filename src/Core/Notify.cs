@@ -18,7 +18,6 @@ public static class Notify
         public string? Poster { get; set; }
     }
 
-    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     static HashSet<string> _subs = new();
 
     public static List<Item> Items { get; private set; } = new();
@@ -31,7 +30,7 @@ public static class Notify
         try
         {
             var j = await Capi.Instance.Get("/notify");
-            Items = j.Arr("items").Select(x => x.Deserialize<Item>(Web)!).ToList();
+            Items = j.Arr("items").Select(x => x.Deserialize<Item>(Capi.Web)!).ToList();
             SetUnread(j.Int("unread", Items.Count(i => !i.Read)));
         }
         catch (Exception ex) { Diag.Log("notify", ex.Message); }
