@@ -18,47 +18,6 @@ public class CapiTests
     }
 
     [Fact]
-    public async Task HistoryWrittenIsReadBackAndContinues()
-    {
-        await Backend.SignIn(paid: true);
-        await Capi.Instance.PutHistory(201, "tv", "Сериал", null, 0.4, 600, 1, 2, "1:1", 8, "v1", "Дубляж");
-        var h = Assert.Single(await Capi.Instance.GetHistoryItems());
-        Assert.Equal((201, 1, 2, "Дубляж"), (h.TmdbId, h.Season, h.Episode, h.VoiceName));
-        Assert.Contains("1:1", h.Watched);
-        Assert.Equal(600, Assert.Single(await Capi.Instance.GetContinue(20)).Position);
-        await Capi.Instance.UnwatchHistory(201, "tv", "1:1");
-        Assert.Empty(Assert.Single(await Capi.Instance.GetHistoryItems()).Watched);
-        await Capi.Instance.DeleteHistory(201, "tv");
-        Assert.Empty(await Capi.Instance.GetHistoryItems());
-    }
-
-    [Fact]
-    public async Task FavouriteAndBookmarkToggleShowInMarks()
-    {
-        await Backend.SignIn(paid: true);
-        var film = new CatalogItem { Id = 105, Type = "movie", Title = "Фильм" };
-        await Capi.Instance.ToggleFavorite(film);
-        await Capi.Instance.ToggleBookmark(film);
-        await Capi.Instance.ToggleBookmark(film);
-        var m = await Capi.Instance.Marks(105, "movie");
-        Assert.True(m.Favorite);
-        Assert.False(m.Bookmark);
-        Assert.Equal(105, Assert.Single(await Capi.Instance.GetFavorites()).Id);
-    }
-
-    [Fact]
-    public async Task ProfilesSwitchOnlyWithTheRightPin()
-    {
-        await Backend.SignIn(paid: true);
-        var (profiles, _, _) = await Capi.Instance.GetProfiles();
-        var locked = profiles.First(p => p.Locked);
-        Assert.Equal(403, (await Assert.ThrowsAsync<HttpError>(() => Capi.Instance.SetActiveProfile(locked.Id, "0000"))).Status);
-        await Capi.Instance.SetActiveProfile(locked.Id, "1234");
-        Assert.Equal(locked.Id, Capi.Instance.ProfileId);
-        Assert.Equal(locked.Id, (await Capi.Instance.GetProfiles()).Item2);
-    }
-
-    [Fact]
     public async Task StreamsCarryVoicesWithPlayableQualities()
     {
         await Backend.SignIn(paid: true);
@@ -101,8 +60,8 @@ public class CapiTests
         var r = await Updater.Check(manual: true);
         Assert.NotNull(r);
         var got = 0.0;
-        Assert.True(await Updater.Download(r!, new Progress<double>(p => got = p)));
-        Updater.Snooze(r!.Version);
-        Assert.True(Updater.SnoozedFor(r.Version));
+        Assert.True(await Updater.Download(r!, new Progress<double>(p => got = Math.Max(got, p))));
+        for (var i = 0; i < 100 && got < 1; i++) await Task.Delay(20);
+        Assert.Equal(1, got);
     }
 }

@@ -96,23 +96,6 @@ public class VoiceCopiesTests
     }
 
     [Fact]
-    public void PinnedServerComesFirstThenCopiesSkippingTried()
-    {
-        var v = Voice();
-        var tried = new HashSet<string>();
-        // Как в PlayerSession.SwitchVoice / DetailsView.OpenPlayer.
-        string Pick(int pin) => VoiceCopies.PinnedUrl(v, "1080p", pin) is { Length: > 0 } p ? p : VoiceCopies.First(v, "1080p") ?? v.ByQuality["1080p"];
-        Assert.Equal("b1080", Pick(7));
-        Assert.Equal("a1080", Pick(0));
-        // У закреплённого сервера 9 нет 1080p — первая копия.
-        Assert.Equal("a1080", Pick(9));
-        tried.Add("a1080");
-        Assert.Equal("b1080", VoiceCopies.Urls(v, "1080p").FirstOrDefault(u => !tried.Contains(u)));
-        tried.Add("b1080");
-        Assert.Null(VoiceCopies.Urls(v, "1080p").FirstOrDefault(u => !tried.Contains(u)));
-    }
-
-    [Fact]
     public void VoiceWithoutCopiesOffersItsOwnLink()
     {
         var v = new VoiceOption { Server = 3, ByQuality = { ["480p"] = "x" } };

@@ -7,6 +7,7 @@ namespace Brivebex.Tests;
 
 /// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео и субтитры) без окна;
 /// сигналы mpv сеанс переносит в UI-поток, поэтому тесты идут на нём (AvaloniaFact).
+[Collection("state")]
 public class PlayerSessionTests
 {
 
@@ -54,9 +55,10 @@ public class PlayerSessionTests
     }
 
     [AvaloniaFact]
-    public async Task ALocalClipPlaysToItsEnd()
+    public async Task AFilmPlaysToItsEndAndIsWrittenToHistoryAsSeen()
     {
-        var r = await Play(new PlayRequest { Url = Clip.Value, Title = "clip" });
+        await Backend.SignIn(paid: true);
+        var r = await Play(new PlayRequest { Url = Clip.Value, Title = "Тихая гавань", Type = "movie", TmdbId = 101 });
         Assert.True(r.Ended, "конец файла не пришёл");
         Assert.Null(r.Error);
         Assert.Contains("video", r.Tracks);
@@ -64,6 +66,29 @@ public class PlayerSessionTests
         // Позиция шла вперёд и дошла почти до конца двухсекундного ролика.
         Assert.True(r.Positions.Count >= 3, string.Join(" ", r.Positions));
         Assert.True(r.Positions[^1] > 1.5, string.Join(" ", r.Positions));
+        async Task<bool> Seen() => (await Capi.Instance.GetHistoryItems()).Any(h => h.TmdbId == 101 && h.Progress == 1);
+        for (var i = 0; i < 100 && !await Seen(); i++) await Task.Delay(20);
+        Assert.True(await Seen(), "история не записана");
+    }
+
+    [AvaloniaFact]
+    public async Task SwitchingVoiceTakesThePinnedServersCopyFirst()
+    {
+        SourcePins.Set(SourcePins.Title("movie", 9001), "B", 7);
+        var b = new VoiceOption
+        {
+            Id = "B", Name = "B", ByQuality = { ["1080p"] = "own" },
+            Variants = { new() { N = 1, Server = 5, ByQuality = { ["1080p"] = "first" } }, new() { N = 2, Server = 7, ByQuality = { ["1080"] = Clip.Value } } },
+        };
+        var s = new PlayerSession(new PlayRequest
+        {
+            Url = Clip.Value, Type = "movie", TmdbId = 9001, VoiceId = "A", Quality = "1080p",
+            Streams = new AggregatedStreams { Voices = { Voice("A", Clip.Value), b } },
+        });
+        await s.Start(0);
+        s.SwitchVoice(b);
+        Assert.Equal(Clip.Value, s.Request.Url);
+        s.Dispose();
     }
 
     static VoiceOption Voice(string id, string url) => new() { Id = id, Name = id, ByQuality = { ["1080p"] = url } };

@@ -84,6 +84,8 @@ public class ScreensCTests
         await Until(() => HasTip(v, t => t == "В закладках"));
         var m = await Capi.Instance.Marks(105, "movie");
         Assert.True(m.Favorite && m.Bookmark);
+        var again = Shown(new DetailsView("movie", 105));                       // marks are read back on reopening
+        await Until(() => HasTip(again, t => t == "В избранном") && HasTip(again, t => t == "В закладках"));
         Click(Tip(v, "Уведомить о выходе"));
         await Until(() => Notify.IsSubscribed(105, "movie") && HasTip(v, t => t == "Уведомления включены"));
         Click(Btn(v, "Elena Marsh"));
@@ -99,6 +101,8 @@ public class ScreensCTests
         Click(Btn(v, b => (ToolTip.GetTip(b) as string ?? "").StartsWith("Отметить: ")));
         await Until(async () => (await Capi.Instance.GetHistoryItems()).Any(h => h.TmdbId == 205 && h.Watched.Contains("1:1")));
         await Until(() => Texts(v).Contains("Просмотрено 1 из 36"));
+        Click(Btn(v, b => (ToolTip.GetTip(b) as string ?? "").EndsWith("снять отметку")));
+        await Until(async () => (await Capi.Instance.GetHistoryItems()).Single(h => h.TmdbId == 205).Watched.Count == 0);
     }
 
     /// Needs the stand-in's platform networks/companies (stubs on main, ee30337).
