@@ -232,7 +232,8 @@ public static class CapiApi
 		var voices = new List<object>();
 		foreach (var vi in t.Lang == "ru" ? [3] : new[] { 0, 1, 2, 3 })
 		{
-			var on = servers.Where(n => Carries(t, vi, n)).ToList();
+			// Server 3 comes first for Russian titles' original, so that voice reaches the app matched by title.
+			var on = servers.Where(n => Carries(t, vi, n)).OrderBy(n => n == 3 && t.Lang == "ru" ? 0 : n).ToList();
 			if (on.Count == 0) continue;
 			var (name, names, generic) = Data.Voices[vi];
 			string lang = vi == 3 ? t.Lang : "ru";

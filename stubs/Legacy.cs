@@ -258,12 +258,13 @@ public static class Legacy
 		// skip marks, weblog, device binding
 		app.MapGet("/api/skip", (HttpContext c) =>
 		{
+			// Marks fall inside what every link serves (the sample), also when the app asks before it knows the length.
 			var t = Data.Titles.FirstOrDefault(x => x.Imdb == c.Q("imdb_id")) ?? Data.Titles.FirstOrDefault(x => x.Id == c.QI("tmdb_id"));
 			if (t == null || t.Tv && (c.QI("s") <= 0 || c.QI("e") <= 0)) return H.J(new { segments = Array.Empty<object>() });
-			double dur = c.QI("duration") > 0 ? c.QI("duration") : t.Runtime * 60.0, credits = dur < 300 ? 4 : t.Tv ? 90 : 300;
+			double dur = c.QI("duration") > 0 ? c.QI("duration") : Media.VideoSeconds;
 			var segs = new List<object>();
-			if (t.Tv) segs.Add(new { start = dur < 300 ? 1.0 : 60.0, end = dur < 300 ? 3.0 : 95.0, type = "intro" });
-			segs.Add(new { start = dur - credits, end = dur, type = "credits" });
+			if (t.Tv) segs.Add(new { start = 1.0, end = 3.0, type = "intro" });
+			segs.Add(new { start = dur - 4, end = dur, type = "credits" });
 			return H.J(new { imdb_id = t.Imdb, segments = segs });
 		});
 		app.MapPost("/lite/weblog", H.A(async c =>
@@ -288,7 +289,7 @@ public static class Legacy
 				if (uid == "") return H.Err(400, "uid required");
 				if (Store.UidOwner.TryGetValue(uid, out var owner) && owner != a)
 					return H.J(new { authorized = false, revoked = false, uid_conflict = true, proof_uid = "", proof_key = "" });
-				if (a.Revoked.Contains(uid))
+				if (a.Revoked.Remove(uid)) // only the next check after a revoke; then the uid may bind again
 					return H.J(new { authorized = false, revoked = true, uid_conflict = false, proof_uid = "", proof_key = "" });
 				if (!a.Devices.TryGetValue(uid, out var d))
 					a.Devices[uid] = d = new Dev { Uid = uid, Key = Store.Rand(16), BoundAt = DateTime.UtcNow };

@@ -59,6 +59,20 @@ public class CapiTests
     }
 
     [Fact]
+    public async Task ARevokedDeviceIsSignedOutOnceThenBindsAgain()
+    {
+        var token = await Backend.SignIn(paid: true);
+        await Device.Bind(token);
+        Assert.True(await Capi.Instance.RemoveDevice(Device.Uid));
+        await Device.Bind(token);
+        Assert.True(Auth.Revoked);
+        await Auth.Logout();
+        Auth.Token = token;                       // signed in again to the same account
+        await Device.Bind(token);
+        Assert.False(Auth.Revoked);
+    }
+
+    [Fact]
     public async Task StreamsCarryVoicesWithPlayableQualities()
     {
         await Backend.SignIn(paid: true);

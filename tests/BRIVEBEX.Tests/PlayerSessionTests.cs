@@ -7,6 +7,7 @@ namespace Brivebex.Tests;
 
 /// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео и субтитры) без окна;
 /// сигналы mpv сеанс переносит в UI-поток, поэтому тесты идут на нём (AvaloniaFact).
+[Collection("state")]
 public class PlayerSessionTests
 {
 
@@ -91,5 +92,16 @@ public class PlayerSessionTests
         Assert.Equal("end", r.Offer);
         Assert.Equal("S1:E2", r.Next);
         Assert.False(r.Ended);
+    }
+
+    [AvaloniaFact]
+    public async Task AStandInEpisodeOffersTheNextOneAtItsCredits()
+    {
+        await Backend.SignIn(paid: true);
+        var d = await Tmdb.Full("tv", 201);
+        var s = await Capi.Instance.GetStreams(d, 1, 1, force: false);
+        var r = await Play(new PlayRequest { Url = VoiceCopies.First(s.Voices[0], s.Qualities[0])!, Title = d.Title, Type = "tv",
+            TmdbId = 201, Season = 1, Episode = 1, StartSeconds = 12, Details = d, Streams = s, VoiceId = s.Voices[0].Id });
+        Assert.Equal("credits", r.Offer);
     }
 }

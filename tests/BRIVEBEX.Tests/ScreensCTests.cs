@@ -101,6 +101,24 @@ public class ScreensCTests
         await Until(() => Texts(v).Contains("Просмотрено 1 из 36"));
     }
 
+    [AvaloniaFact]
+    public async Task AFilmFoundByTitleAsksWhichFilmBeforePlaying()
+    {
+        await Backend.SignIn(paid: true);
+        await Capi.Instance.SetActiveProfile("p1", null);
+        var w = new MainWindow();
+        w.Show();
+        await Until(() => Nav.Current is HomeView);
+        var v = new DetailsView("movie", 102);
+        Nav.Push(v);
+        await Until(() => HasTip(v, t => t == "Озвучка и качество"));
+        Click(Btn(v, "Смотреть"));
+        var modal = w.FindControl<Grid>("ModalLayer")!;                 // both films of that name are offered
+        await Until(() => Texts(modal).Contains("Это нужный фильм?") && Texts(modal).Any(t => t.StartsWith("2021 · Quiet Harbor")));
+        Modal.Close();
+        w.Close();
+    }
+
     /// Needs the stand-in's platform networks/companies (stubs on main, ee30337).
     [AvaloniaFact]
     public async Task PlatformsShowRowsOfTheSelectedPlatform()
