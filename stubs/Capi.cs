@@ -525,8 +525,7 @@ public static class CapiApi
 		Get(app, "/capi/marks", x =>
 		{
 			var key = x.Q("type") + ":" + x.Q("id");
-			var w = x.P.Hist.GetValueOrDefault(key)?.Watched.Keys.ToList() ?? [];
-			return new { favorite = x.P.Favs.Any(f => f.Key == key), bookmark = x.P.Books.Any(f => f.Key == key), subscribed = x.P.Subs.ContainsKey(key), watched = w, count = w.Count };
+			return new { favorite = x.P.Favs.Any(f => f.Key == key), bookmark = x.P.Books.Any(f => f.Key == key) };
 		});
 
 		// playback
@@ -611,15 +610,14 @@ public static class CapiApi
 		Get(app, "/capi/soon", x =>
 		{
 			var followed = x.P.Subs.Keys.Concat(x.P.Favs.Select(f => f.Key)).Concat(x.P.Books.Select(f => f.Key)).ToHashSet();
-			bool all = x.Q("all") == "1";
-			var items = Data.Titles.Where(t => all || followed.Contains(t.Key)).SelectMany(t => t.Tv
+			var items = Data.Titles.Where(t => followed.Contains(t.Key)).SelectMany(t => t.Tv
 					? t.Episodes.Where(e => e.Air > Data.Today && e.Air <= Data.Today.AddDays(120)).Take(3).Select(e => (T: t, Air: e.Air, e.S, e.E, Kind: e.E == 1 ? "season" : "episode"))
 					: t.Released ? [] : new[] { (T: t, Air: t.Date, S: 0, E: 0, Kind: "release") })
 				.OrderBy(z => z.Air).ThenBy(z => z.T.Id)
 				.Select(z => new
 				{
 					tmdbId = z.T.Id, type = z.T.Type, title = z.T.Name, poster = x.Img(z.T.Poster), backdrop = x.Img(z.T.Backdrop, "w1280"), date = Data.Iso(z.Air),
-					days = (z.Air - Data.Today).Days, season = z.S, episode = z.E, episodeTitle = z.S > 0 ? $"Серия {z.E}" : "", kind = z.Kind, followed = followed.Contains(z.T.Key),
+					season = z.S, episode = z.E, episodeTitle = z.S > 0 ? $"Серия {z.E}" : "", kind = z.Kind,
 				}).ToList();
 			return new { items };
 		});

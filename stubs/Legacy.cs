@@ -87,7 +87,7 @@ public static class Legacy
 		app.MapGet("/api/iptv/playlists", (HttpContext c) => Gate(c, true) ?? H.J(new { playlists = Data.Playlists.Select(p => new { id = p.Id, name = p.Name }) }));
 		app.MapGet("/api/iptv/channels", (HttpContext c) => Gate(c, true) ?? H.J(new
 		{
-			channels = Data.Channels.Where(x => c.Q("playlist_id") == "" || x.Lists.Split(',').Contains(c.Q("playlist_id"))).Take(c.QI("limit", 3000))
+			channels = Data.Channels.Where(x => x.Lists.Split(',').Contains(c.Q("playlist_id"))).Take(c.QI("limit", 3000))
 				.Select(x => new { id = x.Id, name = x.Name, logo = $"/tmdb/img/t/p/w185/t{x.Id}.png", group = x.Group, genre = x.Genre, tvg_id = x.Tvg, catchup = new { days = x.Catchup }, quality = x.Q }),
 		}));
 		app.MapGet("/api/iptv/epg/now", (HttpContext c) =>
@@ -234,11 +234,10 @@ public static class Legacy
 				voices = t.Voices, types = t.Types, relased = t.Year, createTime = Data.IsoT(t.Pub),
 			}).ToArray<object>());
 		});
-		app.MapGet("/ts/stream", H.A(async c =>
+		app.MapGet("/ts/stream", (HttpContext c) =>
 		{
 			if (Gate(c, false) is { } g) return g;
 			if (ByMagnet(c.Q("link")) is not { } t) return H.Err(404, "unknown torrent");
-			if (c.Request.Query.ContainsKey("play")) return await Media.Video();
 			DateTime first; lock (Store.L) first = Store.Swarm.TryGetValue(t.Hash, out var f) ? f : Store.Swarm[t.Hash] = DateTime.UtcNow;
 			double sec = (DateTime.UtcNow - first).TotalSeconds;
 			long speed = 2_000_000 + t.Seeds * 20_000L + (long)(Math.Sin(sec / 3) * 500_000), preload = 64L << 20;
@@ -248,7 +247,7 @@ public static class Legacy
 				connected_seeders = Math.Min(t.Seeds, 2 + (int)(sec / 2)), preloaded_bytes = Math.Min(preload, (long)(speed * sec)), preload_size = preload,
 				file_stats = t.Files.Select((x, i) => new { id = i + 1, path = x.Path, length = x.Len }),
 			});
-		}));
+		});
 		app.MapMethods("/ts/stream/{name}", ["GET", "HEAD"], async (HttpContext c, string name) =>
 		{
 			if (Gate(c, false) is { } g) return g;
@@ -267,18 +266,7 @@ public static class Legacy
 			segs.Add(new { start = dur - 4, end = dur, type = "credits" });
 			return H.J(new { imdb_id = t.Imdb, segments = segs });
 		});
-		app.MapPost("/lite/weblog", H.A(async c =>
-		{
-			var b = await H.Body(c);
-			lock (Store.L)
-			{
-				Store.WeblogPosts++;
-				if (b.ValueKind == System.Text.Json.JsonValueKind.Object && b.TryGetProperty("entries", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Array)
-					Store.WeblogEntries += e.GetArrayLength();
-				return H.J(new { ok = true, posts = Store.WeblogPosts, entries = Store.WeblogEntries });
-			}
-		}));
-		app.MapGet("/lite/weblog", () => { lock (Store.L) return H.J(new { posts = Store.WeblogPosts, entries = Store.WeblogEntries }); });
+		app.MapPost("/lite/weblog", H.A(async c => { app.Logger.LogInformation("weblog: {Body}", (await H.Body(c)).GetRawText()); return H.J(new { ok = true }); }));
 		app.MapGet("/tg/auth/status", (HttpContext c) =>
 		{
 			lock (Store.L)

@@ -76,7 +76,6 @@ public static class Store
 	public static readonly Dictionary<string, Account> UidOwner = new();
 	public static readonly Dictionary<string, (DateTime Expires, int Polls, string? Token)> Codes = new();
 	public static readonly Dictionary<string, DateTime> Swarm = new();       // torrent hash → first stat
-	public static int WeblogPosts, WeblogEntries;
 
 	public static Account? Acc(HttpContext c) { var t = c.Token(); return t != "" && Tokens.TryGetValue(t, out var a) ? a : null; }
 	public static string Rand(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();

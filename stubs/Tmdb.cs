@@ -29,8 +29,6 @@ public static class TmdbApi
 	}
 
 	static IEnumerable<Title> OfType(string type) => Data.Titles.Where(t => type == "all" || t.Type == type);
-	static IEnumerable<Title> Similar(Title t) => Data.Titles.Where(x => x != t && x.Type == t.Type && x.Genres.Intersect(t.Genres).Any())
-		.OrderByDescending(x => x.Genres.Intersect(t.Genres).Count()).ThenByDescending(x => x.Pop);
 	static IEnumerable<Title> Recs(Title t) => Data.Titles.Where(x => x != t && x.Type == t.Type && x.Released && (x.Genres.Intersect(t.Genres).Any() || x.Director == t.Director))
 		.OrderByDescending(x => (x.Collection == t.Collection && t.Collection > 0 ? 10 : 0) + x.Genres.Intersect(t.Genres).Count() + (x.Director == t.Director ? 2 : 0)).ThenByDescending(x => x.Pop);
 
@@ -52,27 +50,18 @@ public static class TmdbApi
 			&& Match(P("with_origin_country"), x => t.Countries.Contains(x.ToUpperInvariant()))
 			&& Match(P("with_original_language"), x => t.Lang == x)
 			&& Match(P("with_crew"), x => x == t.Director.ToString() || x == t.Writer.ToString())
-			&& Match(P("with_cast"), x => t.Cast.Select(i => i.ToString()).Contains(x))
 			&& Match(type == "tv" ? P("with_networks") : P("with_companies"), x => t.Cos.Any(i => i + "" == x))
-			&& t.Votes >= c.QI("vote_count.gte", 0) && t.Vote >= (double.TryParse(P("vote_average.gte"), CultureInfo.InvariantCulture, out var va) ? va : 0));
-		foreach (var f in new[] { "primary_release_date", "release_date", "first_air_date", "air_date" })
-		{
-			if (DateTime.TryParse(P(f + ".gte"), CultureInfo.InvariantCulture, out var gte)) q = q.Where(t => t.Date >= gte);
-			if (DateTime.TryParse(P(f + ".lte"), CultureInfo.InvariantCulture, out var lte)) q = q.Where(t => t.Date <= lte);
-		}
+			&& t.Votes >= c.QI("vote_count.gte", 0));
+		var f = type == "tv" ? "first_air_date" : "primary_release_date";
+		if (DateTime.TryParse(P(f + ".gte"), CultureInfo.InvariantCulture, out var gte)) q = q.Where(t => t.Date >= gte);
+		if (DateTime.TryParse(P(f + ".lte"), CultureInfo.InvariantCulture, out var lte)) q = q.Where(t => t.Date <= lte);
 		if (P("certification.lte") is { Length: > 0 } cl && Array.IndexOf(UsCerts, cl) is var ci and >= 0)
 			q = q.Where(t => t.Tv || Array.IndexOf(UsCerts, t.CertUs) is >= 0 and var k && k <= ci);
-		if (P("certification") is { Length: > 0 } ce) q = q.Where(t => t.CertUs == ce);
-		var sort = P("sort_by") is { Length: > 0 } s ? s : "popularity.desc";
-		var (field, desc) = (sort.Split('.')[0], sort.EndsWith(".asc") == false);
-		Func<Title, IComparable> key = field switch
+		Func<Title, IComparable> key = P("sort_by") switch
 		{
-			"vote_average" => t => t.Vote, "vote_count" => t => t.Votes,
-			"primary_release_date" or "release_date" or "first_air_date" => t => t.Date,
-			"title" or "name" or "original_title" or "original_name" => t => field.StartsWith("original") ? t.Orig : t.Name,
-			"revenue" => t => t.Votes * 7919L, _ => t => t.Pop,
+			"vote_average.desc" => t => t.Vote, "primary_release_date.desc" or "first_air_date.desc" => t => t.Date, _ => t => t.Pop,
 		};
-		return desc ? q.OrderByDescending(key).ThenBy(t => t.Id) : q.OrderBy(key).ThenBy(t => t.Id);
+		return q.OrderByDescending(key).ThenBy(t => t.Id);
 	}
 
 	static object Credits(Title t) => new
@@ -140,7 +129,6 @@ public static class TmdbApi
 		"external_ids" => new { id = t.Id, imdb_id = t.Imdb, tvdb_id = t.Tv ? 80000 + t.Id : (int?)null },
 		"credits" => Credits(t),
 		"recommendations" => Page(Recs(t).Select(Item), 1),
-		"similar" => Page(Similar(t).Select(Item), 1),
 		"videos" => new { id = t.Id, results = Videos(t, c.Q("include_video_language")) },
 		"reviews" => Reviews(t),
 		"content_ratings" when t.Tv => new { results = new[] { new { iso_3166_1 = "RU", rating = t.Age }, new { iso_3166_1 = "US", rating = t.Age == "0+" ? "TV-Y" : t.Age == "18+" ? "TV-MA" : "TV-14" } } },
@@ -167,8 +155,8 @@ public static class TmdbApi
 	public static void Map(WebApplication app)
 	{
 		var g = app.MapGroup("/tmdb/api/3");
-		g.MapGet("/trending/{type}/{window}", (HttpContext c, string type, string window) =>
-			H.J(Page(OfType(type).Where(t => t.Released && (window != "day" || t.Date > Data.Today.AddYears(-2)))
+		g.MapGet("/trending/{type}/week", (HttpContext c, string type) =>
+			H.J(Page(OfType(type).Where(t => t.Released)
 				.OrderByDescending(t => t.Pop * (t.Date > Data.Today.AddYears(-1) ? 2 : 1)).Select(Item), c.QI("page", 1))));
 		g.MapGet("/{type}/popular", (HttpContext c, string type) => H.J(Page(OfType(type).Where(t => t.Released).OrderByDescending(t => t.Pop).Select(Item), c.QI("page", 1))));
 		g.MapGet("/{type}/top_rated", (HttpContext c, string type) =>
@@ -181,13 +169,13 @@ public static class TmdbApi
 			return H.J(res);
 		});
 		g.MapGet("/discover/{type}", (HttpContext c, string type) => type is "movie" or "tv" ? H.J(Page(Discover(c, type).Select(Item), c.QI("page", 1))) : NotFound());
-		g.MapGet("/search/{kind}", (HttpContext c, string kind) =>
+		g.MapGet("/search/multi", (HttpContext c) =>
 		{
 			var q = c.Q("query").Trim().ToLowerInvariant();
 			if (q == "") return H.J(Page([], 1));
-			var titles = Data.Titles.Where(t => (kind == "multi" || kind == t.Type) && (t.Name.ToLowerInvariant().Contains(q) || t.Orig.ToLowerInvariant().Contains(q)))
+			var titles = Data.Titles.Where(t => t.Name.ToLowerInvariant().Contains(q) || t.Orig.ToLowerInvariant().Contains(q))
 				.Select(t => (Pop: t.Pop, O: (object)Item(t)));
-			var people = Data.People.Where(p => (kind is "multi" or "person") && p.Name.ToLowerInvariant().Contains(q))
+			var people = Data.People.Where(p => p.Name.ToLowerInvariant().Contains(q))
 				.Select(p => (Pop: Works(p.Id).Sum(t => t.Pop) / 10, O: PersonItem(p)));
 			return H.J(Page(titles.Concat(people).OrderByDescending(x => x.Pop).Select(x => x.O), c.QI("page", 1)));
 		});
@@ -223,7 +211,6 @@ public static class TmdbApi
 			part switch
 			{
 				"recommendations" => H.J(Page(Recs(t).Select(Item), c.QI("page", 1))),
-				"similar" => H.J(Page(Similar(t).Select(Item), c.QI("page", 1))),
 				_ => Part(c, t, part) is { } v ? H.J(v) : NotFound(),
 			});
 	}
