@@ -87,7 +87,7 @@ public static class Legacy
 		app.MapGet("/api/iptv/playlists", (HttpContext c) => Gate(c, true) ?? H.J(new { playlists = Data.Playlists.Select(p => new { id = p.Id, name = p.Name }) }));
 		app.MapGet("/api/iptv/channels", (HttpContext c) => Gate(c, true) ?? H.J(new
 		{
-			channels = Data.Channels.Where(x => c.Q("playlist_id") == "" || x.Lists.Split(',').Contains(c.Q("playlist_id"))).Take(c.QI("limit", 3000))
+			channels = Data.Channels.Where(x => x.Lists.Split(',').Contains(c.Q("playlist_id"))).Take(c.QI("limit", 3000))
 				.Select(x => new { id = x.Id, name = x.Name, logo = $"/tmdb/img/t/p/w185/t{x.Id}.png", group = x.Group, genre = x.Genre, tvg_id = x.Tvg, catchup = new { days = x.Catchup }, quality = x.Q }),
 		}));
 		app.MapGet("/api/iptv/epg/now", (HttpContext c) =>
@@ -234,11 +234,10 @@ public static class Legacy
 				voices = t.Voices, types = t.Types, relased = t.Year, createTime = Data.IsoT(t.Pub),
 			}).ToArray<object>());
 		});
-		app.MapGet("/ts/stream", H.A(async c =>
+		app.MapGet("/ts/stream", (HttpContext c) =>
 		{
 			if (Gate(c, false) is { } g) return g;
 			if (ByMagnet(c.Q("link")) is not { } t) return H.Err(404, "unknown torrent");
-			if (c.Request.Query.ContainsKey("play")) return await Media.Video();
 			DateTime first; lock (Store.L) first = Store.Swarm.TryGetValue(t.Hash, out var f) ? f : Store.Swarm[t.Hash] = DateTime.UtcNow;
 			double sec = (DateTime.UtcNow - first).TotalSeconds;
 			long speed = 2_000_000 + t.Seeds * 20_000L + (long)(Math.Sin(sec / 3) * 500_000), preload = 64L << 20;
@@ -248,7 +247,7 @@ public static class Legacy
 				connected_seeders = Math.Min(t.Seeds, 2 + (int)(sec / 2)), preloaded_bytes = Math.Min(preload, (long)(speed * sec)), preload_size = preload,
 				file_stats = t.Files.Select((x, i) => new { id = i + 1, path = x.Path, length = x.Len }),
 			});
-		}));
+		});
 		app.MapMethods("/ts/stream/{name}", ["GET", "HEAD"], async (HttpContext c, string name) =>
 		{
 			if (Gate(c, false) is { } g) return g;
@@ -258,26 +257,16 @@ public static class Legacy
 		// skip marks, weblog, device binding
 		app.MapGet("/api/skip", (HttpContext c) =>
 		{
+			// Marks fall inside what every link serves (the sample), also when the app asks before it knows the length.
 			var t = Data.Titles.FirstOrDefault(x => x.Imdb == c.Q("imdb_id")) ?? Data.Titles.FirstOrDefault(x => x.Id == c.QI("tmdb_id"));
 			if (t == null || t.Tv && (c.QI("s") <= 0 || c.QI("e") <= 0)) return H.J(new { segments = Array.Empty<object>() });
-			double dur = c.QI("duration") > 0 ? c.QI("duration") : t.Runtime * 60.0, credits = dur < 300 ? 4 : t.Tv ? 90 : 300;
+			double dur = c.QI("duration") > 0 ? c.QI("duration") : Media.VideoSeconds;
 			var segs = new List<object>();
-			if (t.Tv) segs.Add(new { start = dur < 300 ? 1.0 : 60.0, end = dur < 300 ? 3.0 : 95.0, type = "intro" });
-			segs.Add(new { start = dur - credits, end = dur, type = "credits" });
+			if (t.Tv) segs.Add(new { start = 1.0, end = 3.0, type = "intro" });
+			segs.Add(new { start = dur - 4, end = dur, type = "credits" });
 			return H.J(new { imdb_id = t.Imdb, segments = segs });
 		});
-		app.MapPost("/lite/weblog", H.A(async c =>
-		{
-			var b = await H.Body(c);
-			lock (Store.L)
-			{
-				Store.WeblogPosts++;
-				if (b.ValueKind == System.Text.Json.JsonValueKind.Object && b.TryGetProperty("entries", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Array)
-					Store.WeblogEntries += e.GetArrayLength();
-				return H.J(new { ok = true, posts = Store.WeblogPosts, entries = Store.WeblogEntries });
-			}
-		}));
-		app.MapGet("/lite/weblog", () => { lock (Store.L) return H.J(new { posts = Store.WeblogPosts, entries = Store.WeblogEntries }); });
+		app.MapPost("/lite/weblog", H.A(async c => { app.Logger.LogInformation("weblog: {Body}", (await H.Body(c)).GetRawText()); return H.J(new { ok = true }); }));
 		app.MapGet("/tg/auth/status", (HttpContext c) =>
 		{
 			lock (Store.L)
@@ -288,7 +277,7 @@ public static class Legacy
 				if (uid == "") return H.Err(400, "uid required");
 				if (Store.UidOwner.TryGetValue(uid, out var owner) && owner != a)
 					return H.J(new { authorized = false, revoked = false, uid_conflict = true, proof_uid = "", proof_key = "" });
-				if (a.Revoked.Contains(uid))
+				if (a.Revoked.Remove(uid)) // only the next check after a revoke; then the uid may bind again
 					return H.J(new { authorized = false, revoked = true, uid_conflict = false, proof_uid = "", proof_key = "" });
 				if (!a.Devices.TryGetValue(uid, out var d))
 					a.Devices[uid] = d = new Dev { Uid = uid, Key = Store.Rand(16), BoundAt = DateTime.UtcNow };
