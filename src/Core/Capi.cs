@@ -77,7 +77,7 @@ public sealed class Capi
     /// Аккаунт; 401/403 — вход нужен заново, 402 — подписка не оплачена.
     public async Task<Me> GetMe() => As<Me>(await Get("/me")) ?? new();
 
-    /// Профили аккаунта, активный и выбран ли он на этом устройстве.
+    /// Профили аккаунта, активный и chosen — спросить ли, какой профиль смотрит на этом устройстве.
     public async Task<(List<Profile>, string active, bool chosen)> GetProfiles()
     {
         var j = await Get("/profiles");
@@ -118,7 +118,7 @@ public sealed class Capi
         var q = $"/streams?id={d.Id}&type={Http.Enc(d.Type)}&title={Http.Enc(d.Title)}&original={Http.Enc(d.OriginalTitle)}"
             + $"&year={Http.Enc(d.Year)}&imdb={Http.Enc(d.Imdb)}&s={season}&e={episode}" + (force ? "&force=1" : "");
         var pins = MatchPins.Param(d.Type, d.Id);
-        return As<AggregatedStreams>(await Get(q, pins == null ? null : new() { ["X-Match-Pins"] = pins })) ?? new();
+        return As<AggregatedStreams>(await Get(q, pins == null ? null : new() { ["X-Match-Pins"] = Http.Enc(pins) })) ?? new();
     }
 
     /// Дорожки файла по разбору на сервере; не вышло — null.

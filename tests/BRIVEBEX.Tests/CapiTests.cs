@@ -69,6 +69,9 @@ public class CapiTests
         Assert.StartsWith(Hosts.Current, url);
         var probe = await Capi.Instance.Probe(url!);
         Assert.NotEmpty(probe!.Value.audio);
+        // A pinned match (Cyrillic title) reaches the stand-in in the percent-encoded header.
+        MatchPins.Pin("movie", 105, 3, new MatchCand { Title = "Стеклянный город", Year = "2022" });
+        Assert.True(Assert.Single((await Capi.Instance.GetStreams(d, 0, 0, force: false)).Matches).Pinned);
     }
 
     [Fact]
