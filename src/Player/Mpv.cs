@@ -137,7 +137,7 @@ public sealed class Mpv : IDisposable
                 ["vo"] = "gpu", ["gpu-sw"] = "yes", ["hwdec"] = "auto-safe", ["idle"] = "yes", ["force-window"] = "yes", ["keep-open"] = "no",
                 ["osc"] = "no", ["osd-level"] = "0", ["ytdl"] = "no",
                 ["input-default-bindings"] = "no", ["input-vo-keyboard"] = "no", ["input-cursor"] = "no",
-                ["cursor-autohide"] = "no", ["audio-client-name"] = "BRIVEBEX",
+                ["cursor-autohide"] = "no", ["audio-client-name"] = "BRIVEBEX", ["audio-fallback-to-null"] = "yes",
             };
             if (wid != 0) all["wid"] = wid.ToString(CultureInfo.InvariantCulture);
             foreach (var (k, v) in opts) all[k] = v;

@@ -5,7 +5,7 @@ using Brivebex.UI.Player;
 
 namespace Brivebex.Tests;
 
-/// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео и субтитры) без окна;
+/// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео, звук и субтитры) без окна;
 /// сигналы mpv сеанс переносит в UI-поток, поэтому тесты идут на нём (AvaloniaFact).
 public class PlayerSessionTests
 {
@@ -16,7 +16,7 @@ public class PlayerSessionTests
         File.WriteAllText(Path.Combine(dir, "s.srt"), "1\n00:00:00,000 --> 00:00:02,000\nПривет\n");
         var clip = Path.Combine(dir, "clip.mkv");
         var ff = Process.Start(new ProcessStartInfo("ffmpeg",
-            "-v error -y -f lavfi -i testsrc2=size=320x180:rate=25 -i s.srt -t 2 -g 5 -c:v mpeg4 -c:s srt clip.mkv")
+            "-v error -y -f lavfi -i testsrc2=size=320x180:rate=25 -f lavfi -i sine -i s.srt -t 2 -g 5 -c:v mpeg4 -c:a mp2 -c:s srt clip.mkv")
             { WorkingDirectory = dir, RedirectStandardError = true })!;
         var err = ff.StandardError.ReadToEnd();
         ff.WaitForExit();
@@ -60,6 +60,7 @@ public class PlayerSessionTests
         Assert.True(r.Ended, "конец файла не пришёл");
         Assert.Null(r.Error);
         Assert.Contains("video", r.Tracks);
+        Assert.Contains("audio", r.Tracks);
         Assert.Contains("sub", r.Tracks);
         // Позиция шла вперёд и дошла почти до конца двухсекундного ролика.
         Assert.True(r.Positions.Count >= 3, string.Join(" ", r.Positions));
