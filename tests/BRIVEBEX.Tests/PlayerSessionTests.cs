@@ -7,6 +7,7 @@ namespace Brivebex.Tests;
 
 /// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео, звук и субтитры) без окна;
 /// сигналы mpv сеанс переносит в UI-поток, поэтому тесты идут на нём (AvaloniaFact).
+[Collection("state")]
 public class PlayerSessionTests
 {
 
@@ -92,5 +93,22 @@ public class PlayerSessionTests
         Assert.Equal("end", r.Offer);
         Assert.Equal("S1:E2", r.Next);
         Assert.False(r.Ended);
+    }
+
+    [AvaloniaFact]
+    public async Task ASubtitleKeepsItsOwnLabelBesideTheProbedAudio()
+    {
+        await Backend.SignIn(paid: true);
+        var url = Hosts.Current + "/stub/media/movie105/srv1-v0-1080p.mp4?a=en&v=" + Http.Enc("Оригинал");
+        var voice = Voice("v0", url);
+        voice.Subtitles["ru"] = Hosts.Current + "/stub/subs/ru.vtt";
+        var s = new PlayerSession(new PlayRequest { Url = url, Title = "t", Type = "movie", VoiceId = "v0", Quality = "1080p", Streams = new() { Voices = { voice } } });
+        await s.Start(0);
+        string Label(string type) => s.Tracks.Where(t => t.Type == type).Select(s.TrackLabel).FirstOrDefault() ?? "";
+        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 20 && !(Label("audio").StartsWith("Оригинал") && Label("sub") != "");)
+            await Task.Delay(50);
+        Assert.StartsWith("Оригинал · English", Label("audio"));   // the probe's name for audio track 1
+        Assert.StartsWith("Русский", Label("sub"));               // subtitle track 1 keeps its own
+        s.Dispose();
     }
 }

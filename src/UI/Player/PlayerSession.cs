@@ -43,7 +43,7 @@ public sealed class PlayerSession : IDisposable
     public event Action<string>? Toast;
     private DateTime _lastReport = DateTime.MinValue;
     private List<ProbeTrack> _probeAudio = new(), _probeSubs = new();
-    private readonly Dictionary<long, string> _names = new();
+    private readonly Dictionary<(string, long), string> _names = new();
 
     public PlayerSession(PlayRequest req)
     {
@@ -672,12 +672,12 @@ public sealed class PlayerSession : IDisposable
                 else if (!string.IsNullOrEmpty(p.Codec)) tail.Add(p.Codec.ToUpperInvariant());
                 if (p.Flags.Contains("forced")) tail.Add("форс.");
                 if (p.Flags.Contains("hearing_impaired")) tail.Add("SDH");
-                _names[mpvTracks[i].Id] = string.Join(" · ", head) + (tail.Count > 0 ? "   " + string.Join(" · ", tail) : "");
+                _names[(mpvTracks[i].Type, mpvTracks[i].Id)] = string.Join(" · ", head) + (tail.Count > 0 ? "   " + string.Join(" · ", tail) : "");
             }
         }
     }
 
-    public string TrackLabel(Brivebex.Player.Mpv.Track t) => _names.TryGetValue(t.Id, out var name) ? name : BasicLabel(t);
+    public string TrackLabel(Brivebex.Player.Mpv.Track t) => _names.TryGetValue((t.Type, t.Id), out var name) ? name : BasicLabel(t);
 
     public static string BasicLabel(Brivebex.Player.Mpv.Track t)
     {
