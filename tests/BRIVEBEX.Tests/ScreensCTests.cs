@@ -168,8 +168,10 @@ public class ScreensCTests
         await Until(() => Texts(v).Any(t => t.EndsWith("это устройство")));
         Click(Btn(v, "Источники"));
         await Shows(v, "5 работают  ·  1 с перебоями  ·  1 недоступны");
+        foreach (var ep in new[] { "1:1", "1:2" })
+            await Capi.Instance.PutHistory(201, "tv", "Участок 9", null, 1, 0, 1, 2, ep, 8, null, null);
         Click(Btn(v, "Год в кино"));
-        await Shows(v, "фильмов", "35 мин", "Драма");
+        await Shows(v, "фильмов", "2 ч", "Драма", "Самый длинный марафон — «Участок 9», 2 серии подряд");
         Click(Btn(v, "Настройки"));
         await Shows(v, "ПЛЕЕР", "АККАУНТ");
     }

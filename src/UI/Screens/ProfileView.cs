@@ -996,7 +996,7 @@ public sealed class ProfileView : UserControl, IScreen
             col.Children.Add(tiles);
 
             if (d.LongestBinge != null)
-                col.Children.Add(new TextBlock { Text = $"Самый длинный марафон — «{d.LongestBinge}», {d.LongestBingeEps} серий подряд", FontSize = 15 });
+                col.Children.Add(new TextBlock { Text = $"Самый длинный марафон — «{d.LongestBinge}», {d.LongestBingeEps} {RuText.Plural(d.LongestBingeEps, "серия", "серии", "серий")} подряд", FontSize = 15 });
 
             // Топы: жанры, актёры, режиссёры.
             var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*") };
