@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Brivebex.Core;
 using Brivebex.UI;
 
@@ -89,5 +90,19 @@ public class UiTests
         { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
         Assert.Contains(layer.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == Updater.Status && t.Text.StartsWith("Не удалось скачать"));
         Modal.Close();
+    }
+
+    [AvaloniaFact]
+    public void ChosenTextSizeAppliesFromTheStartToInheritedText()
+    {
+        UiPrefs.SetText(150);
+        try
+        {
+            // Both texts inherit 15: one from the Window style, one from the Button style.
+            var w = new Window { Content = new StackPanel { Children = { new TextBlock { Text = "a" }, new Button { Content = "b" } } } };
+            w.Show();
+            Assert.All(w.GetVisualDescendants().OfType<TextBlock>(), t => Assert.Equal(UiPrefs.Fs(15), t.FontSize));
+        }
+        finally { UiPrefs.SetText(100); }
     }
 }

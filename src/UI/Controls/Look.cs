@@ -43,12 +43,13 @@ public static class Look
         _inited = true;
         try
         {
-            // FontSize масштабируется через coerce: у TextBlock — всегда,
-            // у Run — только если размер задан ему явно.
+            // FontSize масштабируется через coerce: у TextBlock и у контролов, от которых текст
+            // наследует размер, — всегда, у Run — только если размер задан ему явно.
             double dTextBlock = TextElement.FontSizeProperty.GetDefaultValue(typeof(TextBlock));
             // If the metadata override fails, the error is only logged. The handlers below are
             // still attached.
             TextBlock.FontSizeProperty.OverrideMetadata<TextBlock>(new StyledPropertyMetadata<double>(dTextBlock, coerce: CoerceText));
+            TemplatedControl.FontSizeProperty.OverrideMetadata<TemplatedControl>(new StyledPropertyMetadata<double>(TemplatedControl.FontSizeProperty.GetDefaultValue(typeof(TemplatedControl)), coerce: CoerceText));
             TextElement.FontSizeProperty.OverrideMetadata<Run>(new StyledPropertyMetadata<double>(TextElement.FontSizeProperty.GetDefaultValue(typeof(Run)), coerce: CoerceRun));
         }
         catch (Exception ex)
@@ -56,9 +57,9 @@ public static class Look
             Diag.Log("look", "размер текста не подключился: " + ex.Message);
         }
 
-        // Toggling Fixed re-runs the coercion, so the text block switches between scaled and
+        // Toggling Fixed re-runs the coercion, so the text block or control switches between scaled and
         // unscaled size.
-        FixedProperty.Changed.AddClassHandler<TextBlock>((tb, _) => tb.CoerceValue(TextBlock.FontSizeProperty));
+        FixedProperty.Changed.AddClassHandler<Visual>((v, _) => Coerce(v));
         TextBlock.FontSizeProperty.Changed.AddClassHandler<TextBlock>((tb, _) => SyncLineHeight(tb));
         // При внешнем изменении LineHeight запоминаем его как номинал и пересчитываем.
         TextBlock.LineHeightProperty.Changed.AddClassHandler<TextBlock>((tb, e) =>
@@ -123,14 +124,21 @@ public static class Look
 
     private static void Refresh(Visual root)
     {
-        foreach (var tb in root.GetSelfAndVisualDescendants().OfType<TextBlock>())
+        foreach (var v in root.GetSelfAndVisualDescendants())
         {
-            tb.CoerceValue(TextBlock.FontSizeProperty);
+            Coerce(v);
             // Runs inside Inlines are not visual descendants, so they are re-coerced here.
-            if (tb.Inlines is { } inlines)
+            if (v is TextBlock { Inlines: { } inlines })
                 foreach (var run in inlines.OfType<Run>())
                     run.CoerceValue(TextElement.FontSizeProperty);
         }
+    }
+
+    /// <summary>Coerces a size set on the element itself; an inherited size comes already scaled from the
+    /// element that sets it (coercing it here would pin the scaled default instead).</summary>
+    private static void Coerce(Visual v)
+    {
+        if (v is TextBlock or TemplatedControl && v.IsSet(TextElement.FontSizeProperty)) v.CoerceValue(TextElement.FontSizeProperty);
     }
 
     /// <summary>Цвет фокуса и толщины трёх слоёв обводки (внешний, промежуточный, внутренний)
