@@ -254,7 +254,7 @@ public sealed class YtRow
     public List<YtVideo> Videos { get; set; } = [];
 }
 
-public sealed record class PlayRequest
+public sealed class PlayRequest
 {
     public string Url { get; set; } = "";
     public string Title { get; set; } = "";
@@ -270,7 +270,6 @@ public sealed record class PlayRequest
     public AggregatedStreams? Streams { get; set; }
     public string? VoiceId { get; set; }
     public string? Quality { get; set; }
-    public bool Direct { get; set; }
     public string? Notice { get; set; }
     public TvChannel? Channel { get; set; }
     public List<TvChannel>? ChannelList { get; set; }

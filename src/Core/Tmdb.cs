@@ -9,16 +9,16 @@ public static class Tmdb
     static string Api => Hosts.Current + "/tmdb/api/3";
     static string Img => Hosts.Current + "/tmdb/img/t/p";
 
-    /// <summary>
-    /// Size is inserted between the image root and the path, e.g. size "w500" with path "/abc.jpg"
-    /// gives ".../t/p/w500/abc.jpg"; an empty or null path yields null rather than a broken URL.
-    /// </summary>
     /// <summary>Фото людей на плитках 112×168: w185 хватает и на плотных экранах.</summary>
     public static class PeopleCase40
     {
         public static string? W(string? path) => ImgUrl(path, "w185");
     }
 
+    /// <summary>
+    /// Size is inserted between the image root and the path, e.g. size "w500" with path "/abc.jpg"
+    /// gives ".../t/p/w500/abc.jpg"; an empty or null path yields null rather than a broken URL.
+    /// </summary>
     public static string? ImgUrl(string? path, string size) =>
         string.IsNullOrEmpty(path) ? null : Img + "/" + size + path;
 

@@ -75,7 +75,6 @@ public sealed class ScreensTests : IDisposable
               { "id": "2", "name": "Мульт", "group": "Детские", "genre": "детский", "shows": ["Смешарики"] } ]
             """);
         var w = Show(new LiveTvView());
-        // Now/next is not asserted: the stand's programme (DevFixtures.AirTimeline) covers only the first half of a UTC day.
         await Until(() => Texts(w).Contains("Первый") && Texts(w).Contains("Мульт"));
 
         Family.Load("kids-test", true);

@@ -118,7 +118,7 @@ public sealed partial class DetailsView
         var lefts = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         lefts.Children.Add(Tv.T(v.Name, 18.0, FontWeight.Bold, ink, 0, 1));
         // The star marks voices whose name matches any entry in the favourite chain under
-        // VoicePrefs.SameName, independently of which voice is selected.
+        // VoiceMatch.Same, independently of which voice is selected.
         bool pinned = VoicePrefs.Chain().Any(p => VoiceMatch.Same(p, v.Name));
         if (pinned)
         {
