@@ -5,7 +5,7 @@ using Brivebex.UI.Player;
 
 namespace Brivebex.Tests;
 
-/// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео и субтитры) без окна;
+/// Сеанс плеера на настоящей libmpv: двухсекундный ролик (ffmpeg: видео, звук и субтитры) без окна;
 /// сигналы mpv сеанс переносит в UI-поток, поэтому тесты идут на нём (AvaloniaFact).
 [Collection("state")]
 public class PlayerSessionTests
@@ -17,7 +17,7 @@ public class PlayerSessionTests
         File.WriteAllText(Path.Combine(dir, "s.srt"), "1\n00:00:00,000 --> 00:00:02,000\nПривет\n");
         var clip = Path.Combine(dir, "clip.mkv");
         var ff = Process.Start(new ProcessStartInfo("ffmpeg",
-            "-v error -y -f lavfi -i testsrc2=size=320x180:rate=25 -i s.srt -t 2 -g 5 -c:v mpeg4 -c:s srt clip.mkv")
+            "-v error -y -f lavfi -i testsrc2=size=320x180:rate=25 -f lavfi -i sine -i s.srt -t 2 -g 5 -c:v mpeg4 -c:a mp2 -c:s srt clip.mkv")
             { WorkingDirectory = dir, RedirectStandardError = true })!;
         var err = ff.StandardError.ReadToEnd();
         ff.WaitForExit();
@@ -62,6 +62,7 @@ public class PlayerSessionTests
         Assert.True(r.Ended, "конец файла не пришёл");
         Assert.Null(r.Error);
         Assert.Contains("video", r.Tracks);
+        Assert.Contains("audio", r.Tracks);
         Assert.Contains("sub", r.Tracks);
         // Позиция шла вперёд и дошла почти до конца двухсекундного ролика.
         Assert.True(r.Positions.Count >= 3, string.Join(" ", r.Positions));
@@ -127,5 +128,22 @@ public class PlayerSessionTests
         var r = await Play(new PlayRequest { Url = VoiceCopies.First(s.Voices[0], s.Qualities[0])!, Title = d.Title, Type = "tv",
             TmdbId = 201, Season = 1, Episode = 1, StartSeconds = 12, Details = d, Streams = s, VoiceId = s.Voices[0].Id });
         Assert.Equal("credits", r.Offer);
+    }
+
+    [AvaloniaFact]
+    public async Task ASubtitleKeepsItsOwnLabelBesideTheProbedAudio()
+    {
+        await Backend.SignIn(paid: true);
+        var url = Hosts.Current + "/stub/media/movie105/srv1-v0-1080p.mp4?a=en&v=" + Http.Enc("Оригинал");
+        var voice = Voice("v0", url);
+        voice.Subtitles["ru"] = Hosts.Current + "/stub/subs/ru.vtt";
+        var s = new PlayerSession(new PlayRequest { Url = url, Title = "t", Type = "movie", VoiceId = "v0", Quality = "1080p", Streams = new() { Voices = { voice } } });
+        await s.Start(0);
+        string Label(string type) => s.Tracks.Where(t => t.Type == type).Select(s.TrackLabel).FirstOrDefault() ?? "";
+        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 20 && !(Label("audio").StartsWith("Оригинал") && Label("sub") != "");)
+            await Task.Delay(50);
+        Assert.StartsWith("Оригинал · English", Label("audio"));   // the probe's name for audio track 1
+        Assert.StartsWith("Русский", Label("sub"));               // subtitle track 1 keeps its own
+        s.Dispose();
     }
 }
