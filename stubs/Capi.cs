@@ -86,11 +86,11 @@ public static class CapiApi
 			image = t == null ? null : t.Tv ? $"/s{t.Id}_{c.S}_{c.E}.png" : t.Backdrop, backdrop = t?.Backdrop, poster = t?.Poster ?? c.H.Poster,
 			badge = c.Fresh ? "новая" : "", line = c.H.Type == "tv" ? $"{c.S} сезон · {c.E} серия" : t?.Meta ?? "Фильм",
 			note = c.Resume ? (left > 0 ? "осталось " + Data.Dur(left) : "") : c.Fresh ? "новая серия" : "следующая серия", gold = c.Fresh,
-			progress = c.Resume ? c.Progress : 0, ratings = Ratings(t), meta = t?.Meta ?? "", overview = t?.Overview ?? "", play = Play(c),
+			progress = c.Resume ? c.Progress : 0, ratings = Ratings(t), meta = t?.Meta ?? "", overview = t?.Overview ?? "", genres = t?.Genres ?? [], play = Play(c),
 		};
 	}
 	static object Viewed(Title t, int rank, int viewers) => new
-	{ key = t.Key, id = t.Id, type = t.Type, title = t.Name, poster = t.Poster, backdrop = t.Backdrop, rank, viewers, ratings = Ratings(t), meta = t.Meta, overview = t.Overview };
+	{ key = t.Key, id = t.Id, type = t.Type, title = t.Name, poster = t.Poster, backdrop = t.Backdrop, rank, viewers, ratings = Ratings(t), meta = t.Meta, overview = t.Overview, genres = t.Genres };
 
 	/// <summary>Viewers = distinct profiles (all accounts) active on the title in the window + an audience modelled from its popularity.</summary>
 	static List<(Title T, int N)> Audience(bool kids, TimeSpan window, Func<Title, double> model)
@@ -118,14 +118,14 @@ public static class CapiApi
 		var next = t.NextEp;
 		var (status, tone) = fresh != null ? ($"Новая серия · {fresh.S} сезон, {fresh.E} серия", "new")
 			: next != null ? ($"{next.S} сезон, {next.E} серия — {RuDate(next.Air)}", "soon") : (t.RuStatus, "");
-		return new { key = t.Key, id = t.Id, type = t.Type, title = t.Name, poster = t.Poster, backdrop = t.Backdrop, status, tone, ratings = Ratings(t), meta = t.Meta, overview = t.Overview };
+		return new { key = t.Key, id = t.Id, type = t.Type, title = t.Name, poster = t.Poster, backdrop = t.Backdrop, status, tone, ratings = Ratings(t), meta = t.Meta, overview = t.Overview, genres = t.Genres };
 	}
 	static List<object> Phrases()
 	{
 		var genres = Data.Titles.SelectMany(t => t.Genres.Select(g => (G: g, t.Type))).GroupBy(x => x.G).Where(g => g.Count() >= 2).OrderByDescending(g => g.Count()).Take(8)
-			.Select(g => (object)new { key = "genre:" + g.Key, label = Data.Genre(g.Key), kind = "genre", type = g.Count(x => x.Type == "tv") > g.Count() / 2 ? "tv" : "movie", genreId = g.Key, count = g.Count() });
+			.Select(g => (object)new { key = $"kind={(g.Count(x => x.Type == "tv") > g.Count() / 2 ? "tv" : "movie")}&genre={g.Key}", label = Data.Genre(g.Key) });
 		var studios = Data.Titles.GroupBy(t => t.Studio).Where(g => g.Count() >= 2).OrderByDescending(g => g.Count())
-			.Select(g => (object)new { key = "studio:" + g.Key, label = Data.Studios[g.Key].Name, kind = "studio", type = g.First().Type, studioId = g.Key, studioNet = g.Key >= 600, studioName = Data.Studios[g.Key].Name, count = g.Count() });
+			.Select(g => (object)new { key = $"kind={g.First().Type}&{(g.Key >= 600 ? "network" : "studio")}={g.Key}", label = Data.Studios[g.Key].Name });
 		return genres.Concat(studios).ToList();
 	}
 	static JsonNode Node(object card, string kind, string kicker, string tone)
@@ -143,13 +143,13 @@ public static class CapiApi
 		var series = x.P.Hist.Values.Where(h => h.Type == "tv").OrderByDescending(h => h.Updated).Select(h => h.Key)
 			.Concat(x.P.Subs.Keys).Concat(x.P.Favs.Select(f => f.Key)).Distinct().Select(k => Data.Find(k))
 			.Where(t => t is { Tv: true } && (!kids || t.Kids)).Select(t => Show(x.P, t!)).ToList();
-		// Hero: the first card to continue (kind "continue"), else the week's №1 (kind "weektop"); row card fields + kind, kicker, tone.
+		// Hero: the first card to continue (kind "continue"), else the week's №1 (kind "top"); row card fields + kind, kicker, tone.
 		JsonNode? hero = null;
 		if ((cont.FirstOrDefault(c => c.T != null) ?? cont.FirstOrDefault()) is { } c0)
 			hero = Node(Card(c0), "continue", c0.Resume ? "Продолжите просмотр" : c0.Fresh ? "Вышла новая серия" : "Следующая серия", c0.Fresh ? "new" : "plain");
 		else if (Week(kids).FirstOrDefault() is { T: not null } top)
 		{
-			hero = Node(Viewed(top.T, 1, top.N), "weektop", "№1 за неделю", "gold");
+			hero = Node(Viewed(top.T, 1, top.N), "top", "№1 за неделю", "gold");
 			hero["progress"] = 0; hero["play"] = JsonSerializer.SerializeToNode(new { label = "Смотреть", resume = false, position = 0, season = 0, episode = 0 }, H.Json);
 		}
 		return new
@@ -484,6 +484,7 @@ public static class CapiApi
 		{
 			tmdbId = h.TmdbId, type = h.Type, title = h.Title, poster = h.Poster, progress = h.Progress, position = h.Position, season = h.Season, episode = h.Episode,
 			watched = h.Watched.Keys.ToList(), voice = h.Voice, voiceName = h.VoiceName, totalEpisodes = h.Total, updated = Data.IsoT(h.Updated),
+			genreIds = Data.Find(h.Type, h.TmdbId)?.Genres ?? [],
 		}).ToList());
 		Send(app, "PUT", "/capi/history", x =>
 		{

@@ -302,6 +302,8 @@ public sealed class HistoryItem
     public List<string> Watched { get; set; } = [];
     public string? Voice { get; set; }
     public string? VoiceName { get; set; }
+    /// Жанры TMDB тайтла — для детского режима (Family).
+    public List<int> GenreIds { get; set; } = [];
 }
 
 public sealed class ContinueItem

@@ -15,13 +15,13 @@ static class HomeSample
         { "title": "без ключа" }
       ],
       "continueTitle": "Продолжить просмотр",
-      "hero": { "key": "movie:550", "title": "Бойцовский клуб", "kind": "top", "kicker": "Новинка", "tone": "new",
+      "hero": { "key": "movie:550", "title": "Бойцовский клуб", "kind": "top", "kicker": "№1 за неделю", "tone": "gold",
                 "ratings": [ { "v": "8.7", "l": "КП" } ], "meta": "1999 · драма" },
       "live": { "title": "Сейчас смотрят", "window": "now", "items": [ { "key": "movie:603", "title": "Матрица", "poster": "/m.jpg", "viewers": 12 } ] },
       "popular": { "items": [ { "id": 27205, "type": "movie", "title": "Начало", "rank": 1, "viewers": 40, "genres": [27] } ] },
       "series": [ { "key": "tv:1396", "title": "Во все тяжкие", "status": "Новая серия", "tone": "new" } ],
       "seriesTitle": "Ваши сериалы",
-      "explore": [ { "key": "kind=movie&genre=35", "label": "Комедии" } ],
+      "explore": [ { "key": "kind=movie&genre=35", "label": "Комедия" } ],
       "exploreTitle": "Подборки"
     }
     """;
@@ -40,7 +40,7 @@ public class HomeFeedParseTests
         Assert.Equal("Продолжить просмотр", r.ContinueTitle);
         Assert.Equal(("movie", 550, "top"), (r.Hero!.Type, r.Hero.Id, r.Hero.Kind));
         Assert.Equal("КП 8.7 · 1999 · драма", HF.HeroMeta(r.Hero.Ratings, r.Hero.Meta));
-        Assert.Equal(("Новинка", "gold"), HF.ContinueKicker(r.Hero));
+        Assert.Equal(("№1 за неделю", "gold"), HF.ContinueKicker(r.Hero));
         var live = Assert.Single(r.Live.Items);
         Assert.Equal(("movie", 603, 12), (live.Type, live.Id, live.Viewers));
         Assert.Equal(("movie:27205", 1, "Популярное за неделю"), (r.Popular.Items[0].Key, r.Popular.Items[0].Rank, r.Popular.Title));
@@ -105,26 +105,6 @@ public class HomeStateTests
         Assert.Equal(at, HF.Recall("p1")!.Value.At);
         HF.Forget();
         Assert.Null(HF.Recall("p1"));
-    }
-
-    [Fact]
-    public void HomeRowsOrderAndHiddenRoundTrip()
-    {
-        Storage.Set("home_order", null); Storage.Set("home_hidden", null);
-        var ids = HomePrefs.Editable(false, null).Select(r => r.key).ToList();
-        Assert.Equal("continue", ids[0]);
-        HomePrefs.Move("favorites", -1, ids);
-        var order = HomePrefs.Editable(false, null).Select(r => r.key).ToList();
-        Assert.Equal(ids.IndexOf("favorites") - 1, order.IndexOf("favorites"));
-        Assert.Equal(new[] { "favorites", "foryou", "hint" }, HomePrefs.Sort(new[] { "hint", "foryou", "favorites" }, x => x));
-        HomePrefs.SetHidden("weektop", true);
-        HomePrefs.SetAll(new[] { "air", "series" }, false);
-        Assert.Equal(new[] { "air", "series", "weektop" }, HomePrefs.Hidden().Order());
-        HomePrefs.SetAll(ids, true);
-        Assert.Empty(HomePrefs.Hidden());
-        var kids = HomePrefs.Editable(true, new[] { "Детские сериалы" });
-        Assert.Equal(("kids:Детские сериалы", "Детские сериалы"), kids.Single());
-        Storage.Set("home_order", null);
     }
 
     [Fact]

@@ -63,6 +63,40 @@ public class ScreensCTests
     }
 
     [AvaloniaFact]
+    public async Task HomeHeroIsTheWeeksTopAndAPhraseOpensItsCatalog()
+    {
+        await Backend.SignIn(paid: true);
+        HomePrefs.SetHidden("nowwatching", true);   // the week's №1 may lead «Сейчас смотрят» too, and that row comes first
+        try
+        {
+            var v = Shown(new HomeView());
+            await Until(() => Texts(v).Any(t => t.StartsWith("Добр")));   // only the server hero greets
+            Click(Btn(v, "Комедия"));
+            await Shows(Assert.IsType<CatalogView>(Nav.Current), "Лисий хвост", "Шумный праздник");
+        }
+        finally { HomePrefs.SetHidden("nowwatching", false); }
+    }
+
+    [AvaloniaFact]
+    public async Task KidsToggleHidesAdultTitlesFromHomeAndHistory()
+    {
+        await Backend.SignIn(paid: true);
+        await Watch(110, "movie", "Полярная ночь");
+        await Watch(107, "movie", "Лисий хвост");
+        Family.SetToggle("", true);
+        try
+        {
+            var v = Shown(new HomeView());
+            await Shows(v, "Продолжить просмотр", "Лисий хвост");
+            Assert.DoesNotContain("Полярная ночь", Texts(v));
+            var my = Shown(new MyView("history"));
+            await Shows(my, "Лисий хвост");
+            Assert.DoesNotContain("Полярная ночь", Texts(my));
+        }
+        finally { Family.SetToggle("", false); }
+    }
+
+    [AvaloniaFact]
     public async Task HomeClassicShowsCatalogueRowsAndContinue()
     {
         await Backend.SignIn(paid: true);

@@ -54,6 +54,7 @@ public sealed class Backend : IDisposable
         if (paid) await Plain.PostAsync(Hosts.Current + "/_stub/paid?token=" + token, null);
         Auth.Token = token;
         Capi.Instance.ProfileId = "";
+        HomeFeed.Forget();                         // the previous account's cached home feed
         return token;
     }
 

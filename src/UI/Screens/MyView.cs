@@ -79,7 +79,7 @@ public sealed class MyView : UserControl, IScreen
     /// Запись истории как карточка: под постером — серия, на постере — прогресс.
     private static CatalogItem FromHistory(HistoryItem h) => new()
     {
-        Id = h.TmdbId, Type = h.Type, Title = h.Title, Poster = h.Poster, Progress = h.Progress,
+        Id = h.TmdbId, Type = h.Type, Title = h.Title, Poster = h.Poster, Progress = h.Progress, GenreIds = h.GenreIds,
         // Cards.Poster подписывает карточку полем Year — сюда кладём серию.
         Year = h.Type == "tv" && h.Season > 0 ? $"S{h.Season} E{h.Episode}" : null,
     };
