@@ -539,7 +539,7 @@ public static class CapiApi
 			: new
 			{
 				ratings = Ratings(t), age = t.Age, kpId = t.KpId, partial = false,
-				release = (object?)new { theatrical = t.D, region = "RU", digital = t.Tv ? "" : Data.Iso(t.Date.AddDays(45)), physical = t.Tv ? "" : Data.Iso(t.Date.AddDays(120)), pending = !t.Released },
+				release = (object?)new { theatrical = t.D, region = "RU", digital = t.Tv ? "" : Data.Iso(t.Date.AddDays(45)), physical = t.Tv ? "" : Data.Iso(t.Date.AddDays(120)), pending = !t.Tv && t.Date.AddDays(45) > Data.Today },
 			});
 		Send(app, "POST", "/capi/quality/batch", x =>
 		{
@@ -573,7 +573,7 @@ public static class CapiApi
 			var cur = Store.TokenUid.GetValueOrDefault(x.C.Token());
 			var list = x.A.Devices.Values.OrderByDescending(d => d.LastSeen)
 				.Select(d => new { uid = d.Uid, label = d.Label, current = d.Uid == cur, lastSeen = Data.IsoT(d.LastSeen), boundAt = Data.IsoT(d.BoundAt) }).ToList();
-			return new { devices = list, total = list.Count };
+			return new { devices = list, total = x.A.DeviceLimit };
 		});
 		Send(app, "DELETE", "/capi/devices/{uid}", x =>
 		{

@@ -57,6 +57,7 @@ public sealed class Account
 		new("p3", "Взрослый", "", "4", false, "1234"),
 	];
 	public Dictionary<string, Dev> Devices = new();
+	public int DeviceLimit = 5; // devices the account may bind (/capi/devices total)
 	public HashSet<string> Revoked = [];
 	public Dictionary<string, PState> P = new();
 	public HashSet<string> YtSubs = ["ch_kino", "ch_nauka"];

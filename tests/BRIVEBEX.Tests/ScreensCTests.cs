@@ -125,6 +125,14 @@ public class ScreensCTests
     }
 
     [AvaloniaFact]
+    public async Task DetailsOfAFilmInCinemasShowsItsDigitalReleaseAndTheCamWarning()
+    {
+        await Backend.SignIn(paid: true);
+        var v = Shown(new DetailsView("movie", 110));
+        await Until(() => Texts(v).Contains("Экранка · CAM") && Texts(v).Any(t => t.StartsWith("В хорошем качестве — ")));
+    }
+
+    [AvaloniaFact]
     public async Task DetailsMarksASeriesEpisodeWatched()
     {
         await Backend.SignIn(paid: true);
@@ -200,6 +208,7 @@ public class ScreensCTests
         await Shows(v, "Тихая гавань", "История  1");
         Click(Btn(v, "Устройства"));
         await Until(() => Texts(v).Any(t => t.EndsWith("это устройство")));
+        Assert.Contains(Texts(v), t => t.StartsWith("Привязано 1 из 5."));   // total is the account's limit
         Click(Btn(v, "Источники"));
         await Shows(v, "5 работают  ·  1 с перебоями  ·  1 недоступны");
         Click(Btn(v, "Год в кино"));
