@@ -63,6 +63,40 @@ public class ScreensCTests
     }
 
     [AvaloniaFact]
+    public async Task HomeHeroIsTheWeeksTopAndAPhraseOpensItsCatalog()
+    {
+        await Backend.SignIn(paid: true);
+        HomePrefs.SetHidden("nowwatching", true);   // the week's №1 may lead «Сейчас смотрят» too, and that row comes first
+        try
+        {
+            var v = Shown(new HomeView());
+            await Until(() => Texts(v).Any(t => t.StartsWith("Добр")));   // only the server hero greets
+            Click(Btn(v, "Комедия"));
+            await Shows(Assert.IsType<CatalogView>(Nav.Current), "Лисий хвост", "Шумный праздник");
+        }
+        finally { HomePrefs.SetHidden("nowwatching", false); }
+    }
+
+    [AvaloniaFact]
+    public async Task KidsToggleHidesAdultTitlesFromHomeAndHistory()
+    {
+        await Backend.SignIn(paid: true);
+        await Watch(110, "movie", "Полярная ночь");
+        await Watch(107, "movie", "Лисий хвост");
+        Family.SetToggle("", true);
+        try
+        {
+            var v = Shown(new HomeView());
+            await Shows(v, "Продолжить просмотр", "Лисий хвост");
+            Assert.DoesNotContain("Полярная ночь", Texts(v));
+            var my = Shown(new MyView("history"));
+            await Shows(my, "Лисий хвост");
+            Assert.DoesNotContain("Полярная ночь", Texts(my));
+        }
+        finally { Family.SetToggle("", false); }
+    }
+
+    [AvaloniaFact]
     public async Task HomeClassicShowsCatalogueRowsAndContinue()
     {
         await Backend.SignIn(paid: true);
@@ -90,6 +124,14 @@ public class ScreensCTests
         await Until(() => Notify.IsSubscribed(105, "movie") && HasTip(v, t => t == "Уведомления включены"));
         Click(Btn(v, "Elena Marsh"));
         await Shows(Assert.IsType<PersonView>(Nav.Current), "Elena Marsh", "Код молчания");
+    }
+
+    [AvaloniaFact]
+    public async Task DetailsOfAFilmInCinemasShowsItsDigitalReleaseAndTheCamWarning()
+    {
+        await Backend.SignIn(paid: true);
+        var v = Shown(new DetailsView("movie", 110));
+        await Until(() => Texts(v).Contains("Экранка · CAM") && Texts(v).Any(t => t.StartsWith("В хорошем качестве — ")));
     }
 
     [AvaloniaFact]
@@ -188,6 +230,7 @@ public class ScreensCTests
         await Shows(v, "Тихая гавань", "История  1");
         Click(Btn(v, "Устройства"));
         await Until(() => Texts(v).Any(t => t.EndsWith("это устройство")));
+        Assert.Contains(Texts(v), t => t.StartsWith("Привязано 1 из 5."));   // total is the account's limit
         Click(Btn(v, "Источники"));
         await Shows(v, "5 работают  ·  1 с перебоями  ·  1 недоступны");
         foreach (var ep in new[] { "1:1", "1:2" })
