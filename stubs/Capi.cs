@@ -546,7 +546,7 @@ public static class CapiApi
 			var res = new Dictionary<string, string>();
 			if (x.B.ValueKind == JsonValueKind.Object && x.B.TryGetProperty("keys", out var keys) && keys.ValueKind == JsonValueKind.Array)
 				foreach (var k in keys.EnumerateArray().Select(k => k.GetString() ?? "").Distinct())
-					if (Data.Find(k) is { Released: true } t) res[k] = t.MaxQ >= 2160 ? "4K" : t.MaxQ >= 720 ? "HD" : "SD";
+					if (Data.Find(k) is { Released: true } t) res[k] = t.Cam ? "CAM" : t.MaxQ >= 2160 ? "4K" : "HD";
 			return res;
 		});
 		Get(app, "/capi/reviews", x =>

@@ -22,7 +22,7 @@ public static class QualityBadges
     const int MaxBatches = 2;
     const int MaxEntries = 5000;
     const int SaveDelayMs = 5000;
-    public const string Cam = "SD";
+    public const string Cam = "CAM";
 
     static readonly string CachePath = Path.Combine(Diag.Dir, "quality_cache.json");
     static readonly object Lock = new();

@@ -121,10 +121,10 @@ public static class SegmentProbe
     {
         // Zero bytes, zero media length or zero time give 0, which Result treats as failure.
         if (got <= 0 || mediaMs <= 0 || ms <= 0) return 0;
-        // A whole HLS segment: 6000 ms of media fetched in 2000 ms gives 3.0.
-        if (eof && !file) return (double)mediaMs / ms; // сегмент целиком — точно
+        // A whole HLS segment or file: 6000 ms of media fetched in 2000 ms gives 3.0.
+        if (eof) return (double)mediaMs / ms; // скачано целиком — точно
         // Partial download scaled by fraction received: 1 MB of 4 MB for 10000 ms media in 1000 ms
-        // gives 2.5. A file read to its end falls through to 0.
+        // gives 2.5.
         if (!eof && total > got) return (double)got * mediaMs / (total * ms);
         return 0;
     }

@@ -22,7 +22,7 @@ public static class SettingsLock
     private static long _pauseUntil;
 
     /// <summary>Задан ли PIN.</summary>
-    public static bool IsSet => Storage.Get(Key, "") != "";
+    public static bool IsSet => Storage.GetSecret(Key) != "";
 
     public static int Fails => _fails;
 

@@ -47,7 +47,7 @@ public static class Storage
     public static void Set(string key, bool value) => Set(key, value ? "1" : "0");
     public static void Set(string key, int value) => Set(key, value.ToString());
 
-    /// Секрет (хеш PIN) лежит в том же файле: Get видит, что он задан.
+    /// Секрет (хеш PIN) лежит в том же файле.
     public static void SetSecret(string key, string? value) => Set(key, value);
     public static string GetSecret(string key) => Get(key, "");
 }

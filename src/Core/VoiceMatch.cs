@@ -85,8 +85,10 @@ public static class VoiceMatch
     {
         var c = Compact(name);
         // Names outside the table fall back to their compact form, so unknown studios still
-        // compare by spelling.
-        return Aliases.TryGetValue(c, out var k) ? k : c;
+        // compare by spelling; a build number after an alias ("HD Rezka (2)") keeps the alias's key.
+        if (Aliases.TryGetValue(c, out var k)) return k;
+        var t = c.TrimEnd("0123456789".ToCharArray());
+        return t != c && Aliases.TryGetValue(t, out k) ? k + c[t.Length..] : c;
     }
 
     public static bool Same(string a, string b)

@@ -172,12 +172,13 @@ public class CachesTests
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), day = 86_400_000;
         Directory.CreateDirectory(Diag.Dir);
         File.WriteAllText(Path.Combine(Diag.Dir, "quality_cache.json"), $$$"""
-            {"movie:1":{"badge":"4K","ts":{{{now}}}},"movie:2":{"badge":"SD","ts":{{{now - 6 * day}}}},
+            {"movie:1":{"badge":"4K","ts":{{{now}}}},"movie:2":{"badge":"CAM","ts":{{{now - 6 * day}}}},
              "movie:3":{"badge":"4K","ts":{{{now - 8 * day}}}},"movie:4":{"badge":"","ts":{{{now}}}},
-             "movie:5":{"badge":"4K","ts":{{{now + 120_000}}}},"movie:6":{"badge":4,"ts":{{{now}}}}}
+             "movie:5":{"badge":"4K","ts":{{{now + 120_000}}}},"movie:6":{"badge":4,"ts":{{{now}}}},"movie:7":{"badge":"SD","ts":{{{now}}}}}
             """);
         Assert.Equal("4K", Peek("movie:1"));
         Assert.True(IsCam("movie:2"));
+        Assert.False(IsCam("movie:7"));
         Assert.All(new[] { "movie:3", "movie:4", "movie:5", "movie:6", "movie:9" }, k => Assert.Null(Peek(k)));
         Assert.Equal(["movie:5", null, null], new[] { new CatalogItem { Id = 5 }, new() { Id = 0 }, new() { Id = 5, Type = "person" } }.Select(Key));
     }

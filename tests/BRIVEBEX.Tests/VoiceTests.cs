@@ -10,6 +10,7 @@ public class VoiceMatchTests
     [Theory]
     [InlineData("HDRezka", "Резка", true)]
     [InlineData("LostFilm.TV (2)", "LostFilm", true)] // prefix of 5+
+    [InlineData("HD Rezka", "HD Rezka (2)", true)] // alias with a build number
     [InlineData("Ёлка Студио", "елка студио", true)]
     [InlineData("AniLibria", "AniDub", false)]
     [InlineData("Kra", "Kraken", false)] // prefix too short
