@@ -183,6 +183,10 @@ public class ScreensCTests
         await Until(() => Texts(v).Any(t => t.StartsWith("Фильмы  1")) && Texts(v).Contains("Стеклянный город"));
         Click(Btn(v, "Стеклянный город"));
         Assert.IsType<DetailsView>(Nav.Current);
+        // страница из одних повторов — ещё не конец: следующая всё равно загружается
+        var films = (await Tmdb.Discover("movie", page: 1)).Items;
+        var more = Shown(new CollectionView("Всё", async p => p <= 2 ? films : p == 3 ? (await Tmdb.Discover("tv", page: 1)).Items : new()));
+        await Shows(more, "Участок 9");
     }
 
     [AvaloniaFact]

@@ -47,7 +47,8 @@ public sealed class CollectionView : UserControl, IScreen
         _busy = true;
         try
         {
-            var page = Family.Filter(await _load(++_page));
+            var raw = await _load(++_page);
+            var page = Family.Filter(raw);
             int added = 0;
             foreach (var i in page.Where(i => i.Id > 0 && _seen.Add($"{i.Type}:{i.Id}")))
             {
@@ -56,9 +57,10 @@ public sealed class CollectionView : UserControl, IScreen
                 _grid.Children.Add(card);
                 added++;
             }
-            if (added == 0) _end = true;
+            // only an empty page ends the list: one emptied by the family filter or by repeats is not the end
+            if (raw.Count == 0) _end = true;
             _head.Text = _grid.Children.Count > 0 ? $"{_title}  {_grid.Children.Count}" : _title;
-            if (_grid.Children.Count == 0) _grid.Children.Add(Cards.Empty("Пусто"));
+            if (_end && _grid.Children.Count == 0) _grid.Children.Add(Cards.Empty("Пусто"));
         }
         catch (Exception e)
         {

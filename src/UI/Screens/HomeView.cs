@@ -276,10 +276,12 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             {
                 _partialAsked = true;
                 // ContinueWith runs off the UI thread, so the reload is posted back to the
-                // dispatcher before touching view state.
+                // dispatcher before touching view state. A view left meanwhile does not reload;
+                // its data is marked stale so OnShown reloads it on return.
                 _ = Task.Delay(3000).ContinueWith(_ => Dispatcher.UIThread.Post(() =>
                 {
-                    if (VisualRoot is not null || _resp is not null) _ = Load(true);
+                    if (VisualRoot is not null && _resp is not null) _ = Load(true);
+                    else _loadedAt = default;
                 }));
             }
         }

@@ -66,8 +66,9 @@ public sealed class SearchView : UserControl, IScreen
         {
             var (items, cast) = await Tmdb.Search(q);
             // A slower earlier request finishing after a newer keystroke is discarded here, so old
-            // results never overwrite newer ones.
-            if (ct.IsCancellationRequested) return;
+            // results never overwrite newer ones. When the query was shortened below two characters
+            // no search follows, so the "searching" hint is cleared.
+            if (ct.IsCancellationRequested) { if ((_box.Text ?? "").Trim().Length < 2) _hint.Text = ""; return; }
             items = Family.Filter(items);
             _grid.Children.Clear();
             // At most six people are shown ahead of the titles.

@@ -114,8 +114,8 @@ public sealed class YouTubeView : UserControl, IScreen
     }
 
     /// <summary>
-    /// Calls are not cancelled, so when two sections load at once, whichever finishes last writes
-    /// into _content, even if it was requested first.
+    /// Calls are not cancelled; when two sections load at once, only the one still selected
+    /// (_section) writes into _content, so a slower earlier request never overwrites a newer one.
     /// </summary>
     async Task Show(string key)
     {
@@ -123,7 +123,7 @@ public sealed class YouTubeView : UserControl, IScreen
         // _section while building.
         _section = key; BuildMenu();
         // The spinner replaces the old content at once; each branch clears it again only after its
-        // await finishes.
+        // await finishes, and only if its key is still the selected section.
         _content.Children.Clear();
         _content.Children.Add(Cards.Spinner());
         _sv.Offset = new Vector(0, 0);
@@ -136,6 +136,7 @@ public sealed class YouTubeView : UserControl, IScreen
                 // Recommendations and feed load in parallel; if either fails, the whole home view
                 // falls to the catch block.
                 await Task.WhenAll(tRec, tFeed);
+                if (_section != key) return;
                 _content.Children.Clear();
                 var rec = tRec.Result;
                 int rails = 0;
@@ -165,6 +166,7 @@ public sealed class YouTubeView : UserControl, IScreen
             else if (key == "subs")
             {
                 var res = await Youtube.Subscriptions();
+                if (_section != key) return;
                 _content.Children.Clear();
                 Header("Подписки", res.Count == 0 ? "Привяжите YouTube-аккаунт в Telegram-боте, чтобы видеть новые видео каналов" : $"{res.Count} новых видео");
                 VideoGrid(res);
@@ -174,6 +176,7 @@ public sealed class YouTubeView : UserControl, IScreen
                 // key[3..] strips the "ch:" prefix; the "q:" branch does the same with two
                 // characters.
                 var (ch, res) = await Youtube.Channel(key[3..]);
+                if (_section != key) return;
                 _content.Children.Clear();
                 // The title falls back first to the cached channel list and then to a fixed label,
                 // because Channel may return no channel.
@@ -183,6 +186,7 @@ public sealed class YouTubeView : UserControl, IScreen
             else if (key.StartsWith("q:"))
             {
                 var res = await Youtube.Feed(key[2..]);
+                if (_section != key) return;
                 _content.Children.Clear();
                 Header("Результаты: " + key[2..], res.Sum(r => r.Videos.Count) + " видео");
                 // Search returns rows; they are flattened into one grid, and the header count is
@@ -193,6 +197,7 @@ public sealed class YouTubeView : UserControl, IScreen
         catch (Exception ex)
         {
             Brivebex.Core.Diag.Error("yt", Brivebex.Core.Diag.Short(ex), ex.ToString());
+            if (_section != key) return;
             _content.Children.Clear();
             _content.Children.Add(Cards.Empty("YouTube недоступен: " + ex.Message));
         }
