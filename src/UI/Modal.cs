@@ -178,8 +178,9 @@ public static class Modal
             if (!string.IsNullOrEmpty(dev))
             {
                 var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-                // Stopped on its first tick so it fills the value only once.
-                timer.Tick += (_, _) => { timer.Stop(); box.Text = dev; result = dev; Close(); };
+                // Stopped on its first tick so it fills the value only once; a prompt already closed
+                // is left alone, so a later dialog is not closed in its place.
+                timer.Tick += (_, _) => { timer.Stop(); if (tcs.Task.IsCompleted) return; box.Text = dev; result = dev; Close(); };
                 timer.Start();
             }
         }

@@ -131,6 +131,35 @@ public class PlayerSessionTests
     }
 
     [AvaloniaFact]
+    public async Task AVoiceChosenWhileTheLinkIsRefreshedStays()
+    {
+        await Backend.SignIn(paid: true);
+        var d = await Tmdb.Full("tv", 201);
+        var v0 = (await Capi.Instance.GetStreams(d, 1, 1, force: false)).Voices[0];
+        // 70 s по заголовку, а данных на ~5 с: поток обрывается посреди серии, ссылку перевыпускают.
+        var cut = Path.Combine(Path.GetDirectoryName(Clip.Value)!, "cut.mkv");
+        Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc2=size=320x180:rate=25 -t 70 -g 25 -c:v mpeg4 {cut}")!.WaitForExit();
+        var bytes = File.ReadAllBytes(cut);
+        File.WriteAllBytes(cut, bytes[..(bytes.Length / 14)]);
+        var b = Voice("B", Clip.Value);
+        var s = new PlayerSession(new PlayRequest
+        {
+            Url = cut, Title = d.Title, Type = "tv", TmdbId = 201, Season = 1, Episode = 1, Details = d, VoiceId = v0.Id, Quality = "1080p",
+            Streams = new AggregatedStreams { Voices = { new() { Id = v0.Id, Name = v0.Name, ByQuality = { ["1080p"] = cut } }, b } },
+        });
+        bool asked = false;
+        // Зритель выбирает озвучку B, пока ответ с новыми ссылками ещё в пути.
+        s.Toast += t => { if (t.StartsWith("Ссылка устарела")) { asked = true; Avalonia.Threading.Dispatcher.UIThread.Post(() => s.SwitchVoice(b)); } };
+        await s.Start(0);
+        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 20 && !asked;) await Task.Delay(50);
+        Assert.True(asked, "перевыпуск не начался");
+        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 2 && s.CurrentVoice == b;) await Task.Delay(50);
+        Assert.Equal("B", s.CurrentVoice?.Name);
+        Assert.Equal(Clip.Value, s.Request.Url);
+        s.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task ASubtitleKeepsItsOwnLabelBesideTheProbedAudio()
     {
         await Backend.SignIn(paid: true);

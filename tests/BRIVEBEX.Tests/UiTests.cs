@@ -9,7 +9,7 @@ using Brivebex.UI;
 
 namespace Brivebex.Tests;
 
-/// Navigation, dialogs and the update card, as the screens use them.
+/// Navigation, dialogs, the update card and the picture cache, as the screens use them.
 [Collection("state")]
 public class UiTests
 {
@@ -90,6 +90,17 @@ public class UiTests
         { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
         Assert.Contains(layer.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == Updater.Status && t.Text.StartsWith("Не удалось скачать"));
         Modal.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task APictureThatFailedLoadsOnTheNextRequest()
+    {
+        var png = await Http.Client.GetByteArrayAsync(Hosts.Current + "/tmdb/img/t/p/w185/p201.png");
+        // A local picture that is not there yet at the first request, and is there at the second.
+        var f = Path.Combine(Path.GetTempPath(), "brivebex-pic-" + Guid.NewGuid().ToString("N") + ".png");
+        Assert.Null(await Brivebex.UI.Controls.ImageCache.Get("file://" + f, 100));
+        File.WriteAllBytes(f, png);
+        Assert.NotNull(await Brivebex.UI.Controls.ImageCache.Get("file://" + f, 100));
     }
 
     [AvaloniaFact]

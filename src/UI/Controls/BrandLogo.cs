@@ -30,8 +30,8 @@ public sealed class BrandLogo : Image
         lock (Cache)
         {
             // The cache key combines the URL and the ink, and the Task is stored so parallel logos
-            // share one recolour.
-            if (!Cache.TryGetValue(url + "|" + ink, out task!))
+            // share one recolour. One that finished without an image is made again.
+            if (!Cache.TryGetValue(url + "|" + ink, out task!) || task.IsCompleted && task.Result is null)
                 Cache[url + "|" + ink] = task = Make(url, ink);
         }
 

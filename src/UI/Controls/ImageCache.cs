@@ -31,11 +31,15 @@ public static class ImageCache
         string key = url + "@" + width;
 
         // The Task itself is cached, so concurrent requests for one key share a single download
-        // and decode.
+        // and decode. A load that finished without a bitmap is not kept: the next request loads again.
         lock (Mem)
         {
             if (Mem.TryGetValue(key, out var hit))
-                return hit;
+            {
+                if (!hit.IsCompleted || hit.Result != null)
+                    return hit;
+                Order.Remove(key);
+            }
 
             Task<Bitmap?> t = Load(url, width);
             Mem[key] = t;
@@ -56,12 +60,12 @@ public static class ImageCache
 
     private static async Task<Bitmap?> Load(string url, int width)
     {
+        // The file name is the SHA-1 of the URL only, so every decode width of one URL shares
+        // a single disk file.
+        string hash = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url))).ToLowerInvariant();
+        string file = System.IO.Path.Combine(DiskDir, hash);
         try
         {
-            // The file name is the SHA-1 of the URL only, so every decode width of one URL shares
-            // a single disk file.
-            string hash = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url))).ToLowerInvariant();
-            string file = System.IO.Path.Combine(DiskDir, hash);
             byte[]? data = null;
 
             if (url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
@@ -83,8 +87,10 @@ public static class ImageCache
                     data = await Http.Client.GetByteArrayAsync(url, cts.Token);
                     Directory.CreateDirectory(DiskDir);
                     // The disk write is not awaited and its failure is not observed, so the bitmap
-                    // returns without waiting for the file.
-                    _ = File.WriteAllBytesAsync(file, data);
+                    // returns without waiting for the file. The bytes take the file's name only once
+                    // all are written, so no reader meets a half-written file.
+                    string part = file + "." + Guid.NewGuid().ToString("N");
+                    _ = File.WriteAllBytesAsync(part, data).ContinueWith(w => File.Move(part, file, true), TaskContinuationOptions.OnlyOnRanToCompletion);
                 }
                 finally
                 {
@@ -114,6 +120,8 @@ public static class ImageCache
         catch (Exception ex)
         {
             Diag.Log("img", url + ": " + ex.Message);
+            // A cached file that does not decode is dropped, so the next request downloads it again.
+            try { File.Delete(file); } catch { }
             return null;
         }
     }

@@ -33,7 +33,8 @@ public sealed class OutlineText : Control
             FlowDirection.LeftToRight,
             new Typeface(TextElement.GetFontFamily(this), weight: FontWeight.ExtraBold),
             _size, Brushes.White);
-        _geo    = ft.BuildGeometry(new Point(0, 0));
+        // Set in by half the stroke, so the stroke's outer half stays inside on the left and top too.
+        _geo    = ft.BuildGeometry(new Point(_pen.Thickness / 2, _pen.Thickness / 2));
         // Empty text can yield no geometry, leaving zero bounds.
         _bounds = _geo?.Bounds ?? default;
     }
@@ -41,9 +42,9 @@ public sealed class OutlineText : Control
     protected override Size MeasureOverride(Size availableSize)
     {
         Build();
-        // The full thickness covers half the stroke on each side of the outline.
-        return new Size(_bounds.Right + _pen.Thickness,     // advance + half the stroke hanging off each side
-                        _bounds.Bottom + _pen.Thickness);
+        // The geometry already sits half a stroke in; the other half hangs off the right and bottom.
+        return new Size(_bounds.Right + _pen.Thickness / 2,     // advance + half the stroke hanging off the right
+                        _bounds.Bottom + _pen.Thickness / 2);
     }
 
     public override void Render(DrawingContext context)

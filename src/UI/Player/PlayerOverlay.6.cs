@@ -143,6 +143,7 @@ public sealed partial class PlayerOverlay : Window
 
     private void Wheel(object? sender, PointerWheelEventArgs e)
     {
+        if (e.Delta.Y == 0) return;   // горизонтальная прокрутка громкость не трогает
         _s.SetVolume(_s.Volume + (e.Delta.Y > 0 ? 5 : -5));
         Poke();
     }

@@ -392,16 +392,16 @@ public sealed class PlayerSession : IDisposable
     /// <summary>Ссылка умерла: перевыпускаем ту же озвучку со свежими ссылками, иначе — лестница.</summary>
     private async Task RefreshSameVoice(string why)
     {
-        // Recover only calls this with Details and CurrentVoice set. The resume position is taken
-        // before the network wait.
-        var details = Request.Details!; var prev = CurrentVoice!; double pos = RecoverPos(); string q0 = CurrentQuality;
+        // Recover only calls this with Details and CurrentVoice set. The resume position and the
+        // dead URL are taken before the network wait.
+        var details = Request.Details!; var prev = CurrentVoice!; double pos = RecoverPos(); string q0 = CurrentQuality, url0 = Request.Url;
         Toast?.Invoke("Ссылка устарела — обновляю…");
         AggregatedStreams fresh;
         try { fresh = await Capi.Instance.GetStreams(details, Request.Season, Request.Episode, force: true); }
-        catch (Exception e) { Diag.Log("player", "перевыпуск: " + e.Message); Ladder(why); return; }
-        // The session may have been disposed, or recovery exhausted, while the request was in
-        // flight.
-        if (_exhausted || Mpv == null) return;   // пока ждали сеть, перебор уже решал
+        catch (Exception e) { Diag.Log("player", "перевыпуск: " + e.Message); if (Request.Url == url0) Ladder(why); return; }
+        // The session may have been disposed, recovery exhausted, or the viewer may have switched
+        // episode, voice or quality while the request was in flight.
+        if (_exhausted || Mpv == null || Request.Url != url0) return;   // пока ждали сеть, перебор или зритель уже решили
 
         // Match by Id first, then by name through VoiceMatch, because ids can differ between
         // responses.
