@@ -212,6 +212,11 @@ public class ScreensCTests
         var v = Shown(new GuideView(chs));
         await Until(() => chs.All(c => Texts(v).Contains(c.Name)) && !Texts(v).Contains("загрузка…"));
         Assert.Contains(Texts(v), t => t.Length >= 11 && t[2] == ':' && t[5] == '–');   // «18:00–19:00» у передачи
+        // Открыт ещё раз (каналы без логотипов, чтобы не ждать картинок) и закрыт: часы его не держат.
+        var guide = new WeakReference(Shown(new GuideView(chs.Select(c => new TvChannel { Id = c.Id, Name = c.Name, TvgId = c.TvgId }).ToList())));
+        ((Panel)((Control)guide.Target!).Parent!).Children.Remove((Control)guide.Target!);
+        await Until(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !guide.IsAlive; });
+        GC.WaitForPendingFinalizers(); await Task.Delay(300); Dispatcher.UIThread.RunJobs();   // что начали финализаторы, доходит в этом тесте
     }
 
     [AvaloniaFact]
@@ -228,6 +233,12 @@ public class ScreensCTests
         await Watch(101, "movie", "Тихая гавань");
         var v = Shown(new ProfileView());
         await Shows(v, "Тихая гавань", "История  1");
+        Click(Btn(v, "Устройства"));
+        Click(Btn(v, "Настройки"));                  // до ответа об устройствах
+        await Capi.Instance.GetDevices();
+        for (var i = 0; i < 10; i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.Contains("ПЛЕЕР", Texts(v));           // поздний список не лёг под «Настройки»
+        Assert.DoesNotContain(Texts(v), t => t.EndsWith("это устройство"));
         Click(Btn(v, "Устройства"));
         await Until(() => Texts(v).Any(t => t.EndsWith("это устройство")));
         Assert.Contains(Texts(v), t => t.StartsWith("Привязано 1 из 5."));   // total is the account's limit

@@ -38,9 +38,9 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             return;
         }
         var season = _d?.Seasons.FirstOrDefault(s => s.Number == _season);
-        // The index is taken from the raw episode list, not the list RenderEpisodes deduplicates,
-        // so the offset can shift when the season holds duplicate numbers.
-        var idx = season?.Episodes.FindIndex(e => e.Number == _selEp) ?? -1;
+        // The index is taken from the episode numbers deduplicated as RenderEpisodes does, so it is
+        // the card's place on the rail even when the season holds duplicate numbers.
+        var idx = season?.Episodes.GroupBy(e => e.Number).Select(g => g.Key).ToList().IndexOf(_selEp) ?? -1;
         if (idx < 0)
         {
             return;
@@ -179,6 +179,10 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         {
             return;
         }
+        // _pendingEp draws the spinner overlay on this card in EpisodeCard; the finally block
+        // resets it to 0 and redraws, so the spinner is cleared even when Play throws. It is set
+        // before the season loads, so a second request meanwhile is ignored too.
+        _pendingEp = episode;
         // Another season is loaded first, so _season and the rail match the episode before it is
         // marked as selected.
         if (season != _season)
@@ -186,9 +190,6 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             await LoadSeason(season, true);
         }
         _selEp = episode;
-        // _pendingEp draws the spinner overlay on this card in EpisodeCard; the finally block
-        // resets it to 0 and redraws, so the spinner is cleared even when Play throws.
-        _pendingEp = episode;
         RenderEpisodes();
         RebuildHero();
         try
@@ -390,11 +391,16 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         // The chooser's index is clamped into range, so an out-of-range index still selects a real
         // voice.
         _voice = _streams.Voices[Math.Clamp(pick.Index, 0, _streams.Voices.Count - 1)];
-        // Voices that could not be matched are kept only when the pick is not a direct match; the
+        // Voices that could not be matched are set by a default pick and kept while the same
+        // (sticky) voice is picked again; a direct match of a remembered voice drops them. The
         // toast and OnVoicePicked read them.
         if (pick.Why == VoicePick.Why.Default)
         {
             _voiceMissed = pick.Missed.ToList();
+        }
+        else if (pick.Why != VoicePick.Why.Sticky)
+        {
+            _voiceMissed = new();
         }
         _stickyId = _voice.Id;
         _stickyName = _voice.Name;

@@ -148,7 +148,9 @@ public sealed class GuideView : UserControl, IScreen
         _nowHost.SizeChanged += (_, _) => Relayout();
         _flush.Tick += (_, _) => Flush();
         _clock.Tick += (_, _) => Relayout(); // «сейчас» сдвигается, пересчёт выделений
-        _clock.Start();
+        // Часы идут, только пока телегид на экране: вернулся — «сейчас» сразу на месте.
+        AttachedToVisualTree += (_, _) => { if (_loaded) Relayout(); _clock.Start(); };
+        DetachedFromVisualTree += (_, _) => _clock.Stop();
         KeyDown += OnKey;
         Focusable = true;
     }

@@ -834,6 +834,8 @@ public sealed class ProfileView : UserControl, IScreen
         try
         {
             var (list, total) = await Capi.Instance.GetDevices();
+            // Another tab was opened meanwhile and owns the page now, so a late answer is dropped.
+            if (_tab != "devices") return;
             _page.Children.Clear();
             var col = new StackPanel { Spacing = 6 };
             // "N из M" only when the server reports a positive limit; otherwise just the count.
@@ -875,6 +877,7 @@ public sealed class ProfileView : UserControl, IScreen
         }
         catch (Exception e)
         {
+            if (_tab != "devices") return;
             _page.Children.Clear();
             _page.Children.Add(new TextBlock { Text = "Не удалось загрузить: " + e.Message, Classes = { "muted" } });
         }
@@ -902,6 +905,7 @@ public sealed class ProfileView : UserControl, IScreen
         try
         {
             var list = await Capi.Instance.GetSourcesHealth();
+            if (_tab != "sources") return;
             _page.Children.Clear();
             var col = new StackPanel { Spacing = 10 };
             col.Children.Add(new TextBlock { Text = "Доступность источников для вашего аккаунта прямо сейчас. Названия скрыты намеренно — в плеере они видны как «Сервер N».", Classes = { "muted" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Thickness(4, 0, 0, 4) });
@@ -942,7 +946,7 @@ public sealed class ProfileView : UserControl, IScreen
             col.Children.Insert(1, new TextBlock { Text = summary, Classes = { "h2" }, Margin = new Thickness(4, 0, 0, 6) });
             _page.Children.Add(col);
         }
-        catch (Exception e) { _page.Children.Clear(); _page.Children.Add(new TextBlock { Text = "Не удалось загрузить: " + e.Message, Classes = { "muted" } }); }
+        catch (Exception e) { if (_tab != "sources") return; _page.Children.Clear(); _page.Children.Add(new TextBlock { Text = "Не удалось загрузить: " + e.Message, Classes = { "muted" } }); }
     }
 
     // Версия libmpv; если библиотека недоступна или не загрузилась — «нет».
@@ -958,6 +962,7 @@ public sealed class ProfileView : UserControl, IScreen
         try
         {
             var d = await Capi.Instance.GetWatchStats(year);
+            if (_tab != "stats") return;
             _page.Children.Clear();
             var col = new StackPanel { Spacing = 14 };
 
@@ -1035,7 +1040,7 @@ public sealed class ProfileView : UserControl, IScreen
 
             _page.Children.Add(col);
         }
-        catch (Exception e) { _page.Children.Clear(); _page.Children.Add(new TextBlock { Text = "Не удалось загрузить: " + e.Message, Classes = { "muted" } }); }
+        catch (Exception e) { if (_tab != "stats") return; _page.Children.Clear(); _page.Children.Add(new TextBlock { Text = "Не удалось загрузить: " + e.Message, Classes = { "muted" } }); }
     }
 
     static Control Section(string title, IEnumerable<Control> rows)
