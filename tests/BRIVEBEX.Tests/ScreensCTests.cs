@@ -212,11 +212,13 @@ public class ScreensCTests
         var v = Shown(new GuideView(chs));
         await Until(() => chs.All(c => Texts(v).Contains(c.Name)) && !Texts(v).Contains("загрузка…"));
         Assert.Contains(Texts(v), t => t.Length >= 11 && t[2] == ':' && t[5] == '–');   // «18:00–19:00» у передачи
-        // Открыт ещё раз (каналы без логотипов, чтобы не ждать картинок) и закрыт: часы его не держат.
-        var guide = new WeakReference(Shown(new GuideView(chs.Select(c => new TvChannel { Id = c.Id, Name = c.Name, TvgId = c.TvgId }).ToList())));
-        ((Panel)((Control)guide.Target!).Parent!).Children.Remove((Control)guide.Target!);
-        await Until(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !guide.IsAlive; });
-        GC.WaitForPendingFinalizers(); await Task.Delay(300); Dispatcher.UIThread.RunJobs();   // что начали финализаторы, доходит в этом тесте
+        // Ушёл с экрана — часы стоят и не держат его, вернулся — снова идут.
+        var clock = (DispatcherTimer)typeof(GuideView).GetField("_clock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(v)!;
+        var host = (Panel)v.Parent!;
+        host.Children.Remove(v);
+        Assert.False(clock.IsEnabled);
+        host.Children.Insert(0, v);
+        Assert.True(clock.IsEnabled);
     }
 
     [AvaloniaFact]
