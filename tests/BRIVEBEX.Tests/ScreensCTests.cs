@@ -216,6 +216,13 @@ public class ScreensCTests
         var v = Shown(new GuideView(chs));
         await Until(() => chs.All(c => Texts(v).Contains(c.Name)) && !Texts(v).Contains("загрузка…"));
         Assert.Contains(Texts(v), t => t.Length >= 11 && t[2] == ':' && t[5] == '–');   // «18:00–19:00» у передачи
+        // Ушёл с экрана — часы стоят и не держат его, вернулся — снова идут.
+        var clock = (DispatcherTimer)typeof(GuideView).GetField("_clock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(v)!;
+        var host = (Panel)v.Parent!;
+        host.Children.Remove(v);
+        Assert.False(clock.IsEnabled);
+        host.Children.Insert(0, v);
+        Assert.True(clock.IsEnabled);
     }
 
     [AvaloniaFact]
@@ -232,6 +239,12 @@ public class ScreensCTests
         await Watch(101, "movie", "Тихая гавань");
         var v = Shown(new ProfileView());
         await Shows(v, "Тихая гавань", "История  1");
+        Click(Btn(v, "Устройства"));
+        Click(Btn(v, "Настройки"));                  // до ответа об устройствах
+        await Capi.Instance.GetDevices();
+        for (var i = 0; i < 10; i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.Contains("ПЛЕЕР", Texts(v));           // поздний список не лёг под «Настройки»
+        Assert.DoesNotContain(Texts(v), t => t.EndsWith("это устройство"));
         Click(Btn(v, "Устройства"));
         await Until(() => Texts(v).Any(t => t.EndsWith("это устройство")));
         Assert.Contains(Texts(v), t => t.StartsWith("Привязано 1 из 5."));   // total is the account's limit
