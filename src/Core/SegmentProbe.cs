@@ -116,8 +116,7 @@ public static class SegmentProbe
     }
 
     /// <summary>Скорость относительно длительности медиа: 1 — скачивается в реальном времени.</summary>
-    public static double SpeedOf(long got, long total, long ms, long mediaMs, bool eof,
-        bool file)
+    public static double SpeedOf(long got, long total, long ms, long mediaMs, bool eof)
     {
         // Zero bytes, zero media length or zero time give 0, which Result treats as failure.
         if (got <= 0 || mediaMs <= 0 || ms <= 0) return 0;
@@ -125,7 +124,7 @@ public static class SegmentProbe
         if (eof) return (double)mediaMs / ms; // скачано целиком — точно
         // Partial download scaled by fraction received: 1 MB of 4 MB for 10000 ms media in 1000 ms
         // gives 2.5.
-        if (!eof && total > got) return (double)got * mediaMs / (total * ms);
+        if (total > got) return (double)got * mediaMs / (total * ms);
         return 0;
     }
 
@@ -255,7 +254,7 @@ public static class SegmentProbe
         }
         // At least 1 ms so the speed and Kbps divisions never divide by zero.
         var ms = Math.Max(1, Ms(t0));
-        var speed = SpeedOf(got, total, ms, mediaMs, eof, file);
+        var speed = SpeedOf(got, total, ms, mediaMs, eof);
         var unit = file ? "файл" : "сегмент";
         var desc = eof && !file
             ? $"{unit} целиком"

@@ -84,12 +84,12 @@ public class SegmentProbeTests
     }
 
     [Theory]
-    [InlineData(0, 100, 1000, 6000, true, false, 0)]
-    [InlineData(500, 500, 2000, 6000, true, false, 3.0)]
-    [InlineData(1 << 20, 4 << 20, 1000, 10000, false, true, 2.5)]
-    [InlineData(4 << 20, 4 << 20, 1000, 10000, true, true, 10.0)] // a file read whole in time
-    public void SpeedOfComparesDownloadToMedia(long got, long total, long ms, long media, bool eof, bool file, double want) =>
-        Assert.Equal(want, SpeedOf(got, total, ms, media, eof, file), 3);
+    [InlineData(0, 100, 1000, 6000, true, 0)]
+    [InlineData(500, 500, 2000, 6000, true, 3.0)]
+    [InlineData(1 << 20, 4 << 20, 1000, 10000, false, 2.5)]
+    [InlineData(4 << 20, 4 << 20, 1000, 10000, true, 10.0)] // a file read whole in time
+    public void SpeedOfComparesDownloadToMedia(long got, long total, long ms, long media, bool eof, double want) =>
+        Assert.Equal(want, SpeedOf(got, total, ms, media, eof), 3);
 }
 
 public class SmallRulesTests

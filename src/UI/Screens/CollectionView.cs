@@ -49,13 +49,11 @@ public sealed class CollectionView : UserControl, IScreen
         {
             var raw = await _load(++_page);
             var page = Family.Filter(raw);
-            int added = 0;
             foreach (var i in page.Where(i => i.Id > 0 && _seen.Add($"{i.Type}:{i.Id}")))
             {
                 var card = Cards.Poster(i, it => Nav.Push(new DetailsView(it.Type, it.Id)));
                 card.Margin = new Thickness(0, 0, 14, 18);
                 _grid.Children.Add(card);
-                added++;
             }
             // only an empty page ends the list: one emptied by the family filter or by repeats is not the end
             if (raw.Count == 0) _end = true;
