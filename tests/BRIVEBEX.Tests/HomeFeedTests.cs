@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Avalonia.Headless.XUnit;
 using Brivebex.Core;
 using HF = Brivebex.Core.HomeFeed;
 
@@ -123,7 +124,7 @@ public class HomeStateTests
         Assert.Empty(NavPrefs.Effective());
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void TextSizeScalesSmallTextAndInverts()
     {
         UiPrefs.SetText(130);

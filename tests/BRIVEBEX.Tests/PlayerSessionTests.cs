@@ -151,7 +151,7 @@ public class PlayerSessionTests
         // Зритель выбирает озвучку B, пока ответ с новыми ссылками ещё в пути.
         s.Toast += t => { if (t.StartsWith("Ссылка устарела")) { asked = true; Avalonia.Threading.Dispatcher.UIThread.Post(() => s.SwitchVoice(b)); } };
         await s.Start(0);
-        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 20 && !asked;) await Task.Delay(50);
+        for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 20 && s.CurrentVoice != b;) await Task.Delay(50);
         Assert.True(asked, "перевыпуск не начался");
         for (var t = Stopwatch.StartNew(); t.Elapsed.TotalSeconds < 2 && s.CurrentVoice == b;) await Task.Delay(50);
         Assert.Equal("B", s.CurrentVoice?.Name);

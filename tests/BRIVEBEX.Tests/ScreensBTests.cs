@@ -11,6 +11,7 @@ namespace Brivebex.Tests;
 
 /// Торренты, вход, перенос из Лампы, «Моё» — по одной работе экрана.
 [Collection("state")]
+[CloseWindows]
 public class ScreensBTests
 {
     static T Shown<T>(T view) where T : Control

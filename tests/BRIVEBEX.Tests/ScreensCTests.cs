@@ -14,6 +14,7 @@ namespace Brivebex.Tests;
 
 /// Прежние экраны против стенда: по одной работе экрана.
 [Collection("state")]
+[CloseWindows]
 public class ScreensCTests
 {
     static T Shown<T>(T view) where T : Control

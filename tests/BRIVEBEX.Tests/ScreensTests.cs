@@ -16,6 +16,7 @@ public class FixturesCollection { }
 /// Экраны на фикстурах стенда. BRIVEBEX_DEV_FIXTURES указывает на папку, которой нет, пока тест её
 /// не создаст: остальные тесты идут без фикстур, эти — отдельно от них.
 [Collection("fixtures")]
+[CloseWindows]
 public sealed class ScreensTests : IDisposable
 {
     static readonly string Dir = Path.Combine(Path.GetTempPath(), "brivebex-fixtures-" + Environment.ProcessId);

@@ -11,6 +11,7 @@ namespace Brivebex.Tests;
 
 /// The start through the main window against the backend stand-in: who sees which screen.
 [Collection("state")]
+[CloseWindows]
 public class StartTests
 {
     static async Task<T> Boot<T>(Func<T, bool>? ready = null) where T : Control

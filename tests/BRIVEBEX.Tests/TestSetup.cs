@@ -63,3 +63,21 @@ public sealed class Backend : IDisposable
 
 [CollectionDefinition("state")]
 public sealed class StateCollection : ICollectionFixture<Backend> { }
+
+/// After a screen test: closes the windows it left open and runs the jobs they queued, so that with one
+/// application for the whole run their timers and loads don't carry on into the next tests.
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class CloseWindowsAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+{
+    static readonly List<Avalonia.Controls.Window> Open = new();
+
+    static CloseWindowsAttribute() =>
+        Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<Avalonia.Controls.Window>((w, _) => Open.Add(w));
+
+    public override void After(System.Reflection.MethodInfo test)
+    {
+        foreach (var w in Open.ToList()) w.Close();
+        Open.Clear();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+    }
+}

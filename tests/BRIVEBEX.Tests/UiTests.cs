@@ -11,6 +11,7 @@ namespace Brivebex.Tests;
 
 /// Navigation, dialogs, the update card and the picture cache, as the screens use them.
 [Collection("state")]
+[CloseWindows]
 public class UiTests
 {
     sealed class Wizard : UserControl, IBackHandler
