@@ -17,7 +17,7 @@ public sealed class App : Application
         Styles.Add(new FluentTheme());
         // The app's own styles come after the theme, so they win.
         var styles = new Styles();
-        CompiledAvaloniaXaml.StylesXaml.Populate(new StylesRoot(styles), styles);
+        Brivebex.UI.AppStyles.Populate(new StylesRoot(styles), styles);
         Styles.Add(styles);
     }
 
@@ -33,7 +33,7 @@ public sealed class App : Application
     }
 }
 
-/// The root the compiled styles resolve their deferred resources against: the Styles object itself.
+/// The root AppStyles resolves its deferred resources against: the Styles object itself.
 sealed class StylesRoot(Styles styles) : IServiceProvider, IRootObjectProvider, IAvaloniaXamlIlParentStackProvider
 {
     public object RootObject => styles;

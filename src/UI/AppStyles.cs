@@ -16,12 +16,11 @@ using Avalonia.Media.Transformation;
 using Avalonia.Styling;
 using Path = Avalonia.Controls.Shapes.Path;
 
-namespace CompiledAvaloniaXaml
+namespace Brivebex.UI
 {
-    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-    public partial class StylesXaml
+    public partial class AppStyles
     {
-        // Builds the styles of avares://BRIVEBEX/UI/Styles.axaml.
+        // Builds the app's own styles and the colour resources they use.
         public static unsafe void Populate(IServiceProvider serviceProvider, Styles styles)
         {
             // Every brush below is read through this one dictionary, and it is assigned to
@@ -50,17 +49,17 @@ namespace CompiledAvaloniaXaml
             // Stored as a plain Color rather than a brush, so it suits properties that take a
             // Color. Setters that want a background use the deferred "Bg" key below instead.
             resources.Add("BgColor", Color.FromUInt32(0xFF0B0C10));
-            AddDeferred("Bg", &XamlClosure_1.Build_1);
-            AddDeferred("Surface", &XamlClosure_1.Build_2);
-            AddDeferred("Surface2", &XamlClosure_1.Build_3);
-            AddDeferred("Surface3", &XamlClosure_1.Build_4);
-            AddDeferred("Text", &XamlClosure_1.Build_5);
-            AddDeferred("Muted", &XamlClosure_1.Build_6);
-            AddDeferred("Dim", &XamlClosure_1.Build_7);
-            AddDeferred("White", &XamlClosure_1.Build_8);
-            AddDeferred("Ink", &XamlClosure_1.Build_9);
-            AddDeferred("Gold", &XamlClosure_1.Build_10);
-            AddDeferred("Danger", &XamlClosure_1.Build_11);
+            AddDeferred("Bg", &StyleBrushes.Bg);
+            AddDeferred("Surface", &StyleBrushes.Surface);
+            AddDeferred("Surface2", &StyleBrushes.Surface2);
+            AddDeferred("Surface3", &StyleBrushes.Surface3);
+            AddDeferred("Text", &StyleBrushes.Text);
+            AddDeferred("Muted", &StyleBrushes.Muted);
+            AddDeferred("Dim", &StyleBrushes.Dim);
+            AddDeferred("White", &StyleBrushes.White);
+            AddDeferred("Ink", &StyleBrushes.Ink);
+            AddDeferred("Gold", &StyleBrushes.Gold);
+            AddDeferred("Danger", &StyleBrushes.Danger);
             // Must come after every key above is added and before the first Res call, which is the
             // Window style directly below.
             styles.Resources = resources;
