@@ -114,8 +114,8 @@ public sealed class UpdateBanner : Border
         wrap.Children.Add(fade);
         // The 2-pixel slack hides the fade once the view is within 2 pixels of the bottom, which
         // absorbs fractional offsets left after scrolling.
-        void Ctr(object? _2, ScrollChangedEventArgs _3) => fade.IsVisible = sv.Offset.Y < sv.Extent.Height - sv.Viewport.Height - 2.0;
-        sv.ScrollChanged += Ctr;
+        void UpdateFade(object? sender, ScrollChangedEventArgs e) => fade.IsVisible = sv.Offset.Y < sv.Extent.Height - sv.Viewport.Height - 2.0;
+        sv.ScrollChanged += UpdateFade;
         // This handler covers the case where content changes size without any scrolling. When
         // everything fits, Extent does not exceed Viewport, and the fade stays hidden before the
         // user scrolls.
