@@ -71,7 +71,7 @@ public static class Modal
         StateChanged?.Invoke();
     }
 
-    /// Side sheet docked to the right: detail of a record + its methods.
+    /// Side sheet docked to the right: a title, an optional subtitle and note, and a scrolling body.
     public static void ShowSheet(string title, string? sub, Control body, string? note = null, Action? onClosed = null, double width = 540)
     {
         if (_layer is null) return;
@@ -139,7 +139,7 @@ public static class Modal
             if (!string.IsNullOrEmpty(meta)) { m = new TextBlock { Text = meta, Classes = { "muted" }, FontSize = 12 }; stack.Children.Add(m); }
             var btn = new Button { Content = stack, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(16, 10) };
             btn.Classes.Set("primary", primary);
-            if (primary) { n.Foreground = Cards.Brush("#0B0C10", "#7C5CFF"); if (m is not null) m.Foreground = Cards.Brush("#4A4F5E", "#7C5CFF"); } // dark-on-mint contrast
+            if (primary) { n.Foreground = Cards.Brush("#0B0C10", "#7C5CFF"); if (m is not null) m.Foreground = Cards.Brush("#4A4F5E", "#7C5CFF"); } // dark-on-white contrast
             // Set the choice before Close, because Close triggers the callback that completes the
             // task.
             btn.Click += (_, _) => { chosen = v; Close(); };
@@ -152,7 +152,7 @@ public static class Modal
         return tcs.Task;
     }
 
-    /// Single-line text prompt (e.g. alpaca name). Returns null on dismiss; the entered text otherwise.
+    /// Single-line text prompt (e.g. a PIN or a voice name). Returns null on dismiss; the entered text otherwise.
     public static Task<string?> Prompt(string title, string hint, bool secret = false)
     {
         var tcs = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
