@@ -30,7 +30,7 @@ public static class Modal
     {
         _layer = layer;
         layer.IsVisible = false;
-        layer.Background = Cards.Brush("#A60B0C10", "#7C5CFF");
+        layer.Background = Cards.Brush("#A60B0C10");
         // Only clicks landing on the layer itself close it; clicks inside a child have another
         // Source.
         layer.PointerPressed += (_, e) => { if (e.Source == layer) Close(); }; // click on scrim
@@ -51,7 +51,7 @@ public static class Modal
         _onClose = onClose;
         var wrap = new Border
         {
-            Background = Cards.Brush("#F5161922", "#7C5CFF"),
+            Background = Cards.Brush("#F5161922"),
             CornerRadius = new CornerRadius(22),
             Width = width,
             MaxHeight = 720,
@@ -61,7 +61,7 @@ public static class Modal
             Child = card
         };
         // Reset because ShowSheet sets a different scrim brush on the same layer.
-        _layer.Background = Cards.Brush("#A60B0C10", "#7C5CFF");
+        _layer.Background = Cards.Brush("#A60B0C10");
         _layer.Children.Clear();
         _layer.Children.Add(wrap);
         _layer.IsVisible = true;
@@ -92,9 +92,9 @@ public static class Modal
         }
         // body claims the remaining height and scrolls on its own so the note always shows
         dock.Children.Add(new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Content = new Border { Padding = new Thickness(40, 8, 40, 16), Child = body } });
-        var wrap = new Border { Background = Cards.Brush("#F70E1018", "#7C5CFF"), Width = width, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Stretch, BoxShadow = BoxShadows.Parse("-24 0 60 0 #80000000"), Child = dock };
+        var wrap = new Border { Background = Cards.Brush("#F70E1018"), Width = width, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Stretch, BoxShadow = BoxShadows.Parse("-24 0 60 0 #80000000"), Child = dock };
         // Sheet uses its own scrim brush; Show restores the card scrim.
-        _layer.Background = Cards.Brush("#9E07080D", "#7C5CFF");
+        _layer.Background = Cards.Brush("#9E07080D");
         _layer.Children.Clear();
         _layer.Children.Add(wrap);
         _layer.IsVisible = true;
@@ -139,7 +139,7 @@ public static class Modal
             if (!string.IsNullOrEmpty(meta)) { m = new TextBlock { Text = meta, Classes = { "muted" }, FontSize = 12 }; stack.Children.Add(m); }
             var btn = new Button { Content = stack, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(16, 10) };
             btn.Classes.Set("primary", primary);
-            if (primary) { n.Foreground = Cards.Brush("#0B0C10", "#7C5CFF"); if (m is not null) m.Foreground = Cards.Brush("#4A4F5E", "#7C5CFF"); } // dark-on-white contrast
+            if (primary) { n.Foreground = Cards.Brush("#0B0C10"); if (m is not null) m.Foreground = Cards.Brush("#4A4F5E"); } // dark-on-white contrast
             // Set the choice before Close, because Close triggers the callback that completes the
             // task.
             btn.Click += (_, _) => { chosen = v; Close(); };

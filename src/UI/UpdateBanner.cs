@@ -86,13 +86,13 @@ public sealed class UpdateBanner : Border
                     grid.Children.Add(new Border { Width = 6, Height = 6, CornerRadius = new CornerRadius(3), Background = Brushes.White, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(2, 8, 0, 0) });
                     // Bullet text uses the same size, line height and brush as plain paragraphs,
                     // so the two read as one style.
-                    var body15 = new TextBlock { Text = p.Text, TextWrapping = TextWrapping.Wrap, FontSize = 15, LineHeight = 22, Foreground = Controls.Cards.Brush("#D5D8E3", "#7C5CFF") };
+                    var body15 = new TextBlock { Text = p.Text, TextWrapping = TextWrapping.Wrap, FontSize = 15, LineHeight = 22, Foreground = Controls.Cards.Brush("#D5D8E3") };
                     Grid.SetColumn(body15, 1);
                     grid.Children.Add(body15);
                     body.Children.Add(grid);
                     break;
                 default:
-                    body.Children.Add(new TextBlock { Text = p.Text, TextWrapping = TextWrapping.Wrap, FontSize = 15, LineHeight = 22, Foreground = Controls.Cards.Brush("#D5D8E3", "#7C5CFF") });
+                    body.Children.Add(new TextBlock { Text = p.Text, TextWrapping = TextWrapping.Wrap, FontSize = 15, LineHeight = 22, Foreground = Controls.Cards.Brush("#D5D8E3") });
                     break;
             }
         }
@@ -180,13 +180,13 @@ public sealed class UpdateBanner : Border
     private static Control Chip(string text, bool dim = false) =>
         new Border
         {
-            Background = Controls.Cards.Brush(dim ? "#14FFFFFF" : "#FFFFFF", "#7C5CFF"),
+            Background = Controls.Cards.Brush(dim ? "#14FFFFFF" : "#FFFFFF"),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10, 4),
             Child = new TextBlock
             {
                 Text = text, FontSize = 12, FontWeight = FontWeight.SemiBold,
-                Foreground = Controls.Cards.Brush(dim ? "#9298AD" : "#0B0C10", "#7C5CFF"),
+                Foreground = Controls.Cards.Brush(dim ? "#9298AD" : "#0B0C10"),
             },
         };
 }

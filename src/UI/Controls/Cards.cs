@@ -174,7 +174,7 @@ public static class Cards
     {
         var photo = new AsyncImage { Url = c.Photo, Stretch = Stretch.UniformToFill, DecodeWidth = 300 };
         var face = new Border { Width = 96, Height = 96, CornerRadius = new CornerRadius(48),
-            ClipToBounds = true, Background = Brush("#1AFFFFFF", "#7C5CFF"),
+            ClipToBounds = true, Background = Brush("#1AFFFFFF"),
             Child = new Grid { Children = { photo, Tv.Ring(48, poster: false) } } };
         var col = new StackPanel { Width = 120, Children =
         {

@@ -32,22 +32,22 @@ public static partial class Tv
     public static readonly Color BgColor = Color.Parse("#07080D");
     public static readonly IBrush Bg = new SolidColorBrush(BgColor);
     public static readonly IBrush White = Brushes.White;
-    public static readonly IBrush Text2 = Cards.Brush("#C9CEDC", "#7C5CFF");
-    public static readonly IBrush Muted = Cards.Brush("#9298AD", "#7C5CFF");
-    public static readonly IBrush Muted2 = Cards.Brush("#A3A9BF", "#7C5CFF");
-    public static readonly IBrush Hint = Cards.Brush("#7D8398", "#7C5CFF");
-    public static readonly IBrush Ink = Cards.Brush("#0B0D14", "#7C5CFF"); // ink on a light surface
-    public static readonly IBrush Gold = Cards.Brush("#F6C453", "#7C5CFF");
-    public static readonly IBrush Amber = Cards.Brush("#FFB86B", "#7C5CFF");
-    public static readonly IBrush Green = Cards.Brush("#4CD38C", "#7C5CFF");
-    public static readonly IBrush LiveRed = Cards.Brush("#FF5A5F", "#7C5CFF");
-    public static readonly IBrush LiveText = Cards.Brush("#FF8C8F", "#7C5CFF");
+    public static readonly IBrush Text2 = Cards.Brush("#C9CEDC");
+    public static readonly IBrush Muted = Cards.Brush("#9298AD");
+    public static readonly IBrush Muted2 = Cards.Brush("#A3A9BF");
+    public static readonly IBrush Hint = Cards.Brush("#7D8398");
+    public static readonly IBrush Ink = Cards.Brush("#0B0D14"); // ink on a light surface
+    public static readonly IBrush Gold = Cards.Brush("#F6C453");
+    public static readonly IBrush Amber = Cards.Brush("#FFB86B");
+    public static readonly IBrush Green = Cards.Brush("#4CD38C");
+    public static readonly IBrush LiveRed = Cards.Brush("#FF5A5F");
+    public static readonly IBrush LiveText = Cards.Brush("#FF8C8F");
 
-    public static readonly IBrush Glass08 = Cards.Brush("#14FFFFFF", "#7C5CFF");
-    public static readonly IBrush Glass10 = Cards.Brush("#1AFFFFFF", "#7C5CFF");
-    public static readonly IBrush Glass12 = Cards.Brush("#1FFFFFFF", "#7C5CFF");
-    public static readonly IBrush Glass16 = Cards.Brush("#29FFFFFF", "#7C5CFF");
-    public static readonly IBrush Glass18 = Cards.Brush("#2EFFFFFF", "#7C5CFF");
+    public static readonly IBrush Glass08 = Cards.Brush("#14FFFFFF");
+    public static readonly IBrush Glass10 = Cards.Brush("#1AFFFFFF");
+    public static readonly IBrush Glass12 = Cards.Brush("#1FFFFFFF");
+    public static readonly IBrush Glass16 = Cards.Brush("#29FFFFFF");
+    public static readonly IBrush Glass18 = Cards.Brush("#2EFFFFFF");
 
     #endregion
 
@@ -253,7 +253,7 @@ public static partial class Tv
         // first, so the fill sits on top.
         grid.Children.Add(new Border
         {
-            Background = track ?? Cards.Brush("#38FFFFFF", "#7C5CFF"),
+            Background = track ?? Cards.Brush("#38FFFFFF"),
             CornerRadius = new CornerRadius(h / 2),
         }.Also(b => Grid.SetColumnSpan(b, 2)));
         // The fill has no column set, so it sits in column 0 and is exactly the fraction wide.
