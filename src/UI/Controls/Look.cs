@@ -45,10 +45,9 @@ public static class Look
         {
             // FontSize масштабируется через coerce: у TextBlock и у контролов, от которых текст
             // наследует размер, — всегда, у Run — только если размер задан ему явно.
-            double dTextBlock = TextElement.FontSizeProperty.GetDefaultValue(typeof(TextBlock));
             // If the metadata override fails, the error is only logged. The handlers below are
             // still attached.
-            TextBlock.FontSizeProperty.OverrideMetadata<TextBlock>(new StyledPropertyMetadata<double>(dTextBlock, coerce: CoerceText));
+            TextBlock.FontSizeProperty.OverrideMetadata<TextBlock>(new StyledPropertyMetadata<double>(TextElement.FontSizeProperty.GetDefaultValue(typeof(TextBlock)), coerce: CoerceText));
             TemplatedControl.FontSizeProperty.OverrideMetadata<TemplatedControl>(new StyledPropertyMetadata<double>(TemplatedControl.FontSizeProperty.GetDefaultValue(typeof(TemplatedControl)), coerce: CoerceText));
             TextElement.FontSizeProperty.OverrideMetadata<Run>(new StyledPropertyMetadata<double>(TextElement.FontSizeProperty.GetDefaultValue(typeof(Run)), coerce: CoerceRun));
         }
