@@ -24,13 +24,13 @@ public sealed class UpdateBanner : Border
         IsVisible = false;
         // The event may fire off the UI thread, so Show is posted to the dispatcher before it
         // touches any controls.
-        Brivebex.Core.Updater.Available += r => Dispatcher.UIThread.Post(() => Show(r));
+        Updater.Available += r => Dispatcher.UIThread.Post(() => Show(r));
     }
 
     public void Show(Release r, bool force = false)
     {
         // The force flag skips both the snooze check and the open-player check below.
-        if (!force && Brivebex.Core.Updater.SnoozedFor(r.Version)) return;
+        if (!force && Updater.SnoozedFor(r.Version)) return;
         // Пока окно плеера открыто — не перебиваем просмотр всплывающей карточкой.
         if (MainWindow.Instance?.IsPlayerVisible == true && !force) return;
         _rel = r;
@@ -59,7 +59,7 @@ public sealed class UpdateBanner : Border
         // A size of 0 or less is treated as unknown and no chip is shown. The value is in bytes,
         // shown as whole megabytes: 52428800 becomes "50 МБ".
         if (r.Size > 0) meta.Children.Add(Chip($"{r.Size / (1024.0 * 1024.0):0} МБ"));
-        meta.Children.Add(Chip("у вас " + Brivebex.Core.Config.Version, dim: true));
+        meta.Children.Add(Chip("у вас " + Config.Version, dim: true));
         vrow.Children.Add(meta);
         head.Children.Add(vrow);
         head.Children.Add(new TextBlock
@@ -138,7 +138,7 @@ public sealed class UpdateBanner : Border
         Grid.SetRow(foot, 2);
         root.Children.Add(foot);
 
-        later.Click += (_, _) => { Brivebex.Core.Updater.Snooze(r.Version); Modal.Close(); };
+        later.Click += (_, _) => { Updater.Snooze(r.Version); Modal.Close(); };
         go.Click += async (_, _) =>
         {
             // Both buttons are disabled so Snooze cannot run, and Download cannot start a second
@@ -148,7 +148,7 @@ public sealed class UpdateBanner : Border
             bar.IsVisible = true;
             status.IsVisible = true;
             status.Text = "Загрузка обновления…";
-            var ok = await Brivebex.Core.Updater.Download(r, new Progress<double>(p =>
+            var ok = await Updater.Download(r, new Progress<double>(p =>
             {
                 // Download reports progress as a fraction from 0 to 1, and the bar runs from 0 to
                 // 100. For example, 0.42 becomes 42 and "42%".
@@ -157,17 +157,17 @@ public sealed class UpdateBanner : Border
             }));
             // On failure, the buttons are re-enabled and the Updater's Status text is shown, so
             // the same handler runs again as "Повторить".
-            if (!ok) { go.IsEnabled = later.IsEnabled = true; go.Content = "Повторить"; status.Text = Brivebex.Core.Updater.Status; bar.IsVisible = false; return; }
+            if (!ok) { go.IsEnabled = later.IsEnabled = true; go.Content = "Повторить"; status.Text = Updater.Status; bar.IsVisible = false; return; }
             // Архив цел — устанавливаем и перезапускаем сами, без повторного клика.
             bar.IsIndeterminate = true;
             status.Text = "Проверено, устанавливаю и перезапускаю…";
             go.Content = "Устанавливаю…";
             // The short pause lets the "устанавливаю" state render before ApplyAndRestart runs on
             // the UI thread.
-            await System.Threading.Tasks.Task.Delay(400);
+            await Task.Delay(400);
             // A non-null return is an error message. On failure the card returns to its retry
             // state.
-            var err = Brivebex.Core.Updater.ApplyAndRestart();
+            var err = Updater.ApplyAndRestart();
             if (err != null) { bar.IsIndeterminate = false; bar.IsVisible = false; go.IsEnabled = later.IsEnabled = true; go.Content = "Повторить"; status.Text = err; }
         };
         // Focus is posted at Background priority so it runs after the modal has attached the card
