@@ -10,7 +10,7 @@ public static class Tmdb
     static string Img => Hosts.Current + "/tmdb/img/t/p";
 
     /// <summary>Фото людей на плитках 112×168: w185 хватает и на плотных экранах.</summary>
-    public static class PeopleCase40
+    public static class PersonPhoto
     {
         public static string? W(string? path) => ImgUrl(path, "w185");
     }

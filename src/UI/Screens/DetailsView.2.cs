@@ -308,7 +308,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             var tag = new StackPanel { Width = 112 };
             var holder = new Grid { Width = 112, Height = 168 };
             holder.Children.Add(Cards.Tile(112, 168, CardShape.Cover, initials,
-                BackdropSlot.PersonSeed, p.Id == 0 ? null : [Tmdb.PeopleCase40.W(p.ProfilePath)]));
+                BackdropSlot.PersonSeed, p.Id == 0 ? null : [Tmdb.PersonPhoto.W(p.ProfilePath)]));
             var av = new Border
             {
                 Width = 108, Height = 164, CornerRadius = new CornerRadius(6), ClipToBounds = false,
