@@ -12,7 +12,7 @@ namespace Brivebex.Core;
 public static class SegmentProbe
 {
     /// <summary>
-    /// Used nowhere in the code shown; semantics not stated by it.
+    /// Больше стольких копий за один раз не замеряем.
     /// </summary>
     public const int Max = 2;
 
@@ -20,11 +20,13 @@ public static class SegmentProbe
     public const long BudgetMs = 5000;
 
     /// <summary>
-    /// Used nowhere in the code shown; semantics not stated by it.
+    /// Запас буфера, при котором замеряем до Max копий; с меньшим — одну.
     /// </summary>
     public const long MinAheadMs = 15000;
 
+    /// <summary>Копия выигрывает замер, если качается хотя бы во столько раз быстрее реального времени…</summary>
     public const double Win = 1.3;
+    /// <summary>…и во столько раз быстрее нынешнего источника.</summary>
     public const double Gain = 1.3;
 
     /// <summary>Добавка к оставшемуся лимиту на скачивание сегмента.</summary>
