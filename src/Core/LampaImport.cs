@@ -48,13 +48,12 @@ public static class LampaImport
     };
 
     // Код — 6 цифр; пробелы и дефисы при вводе убираются.
-    public static string NormalizeCode(string s)
+    public static string? NormalizeCode(string? s)
     {
         // A null input is treated as empty. Whitespace and hyphens are removed before the length
         // is checked, so "123 456" and "123-456" are both accepted.
         var t = new string((s ?? "").Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
-        // Returns null for anything that is not exactly six ASCII digits. The declared return type
-        // is non-nullable, so callers must still check for null.
+        // Returns null for anything that is not exactly six ASCII digits.
         return t.Length != 6 || !t.All(char.IsAsciiDigit) ? null : t;
     }
 

@@ -211,7 +211,7 @@ public static class QualityBadges
     }
 
     /// <summary>
-    /// Loads lazily on first use. Every caller shown holds Lock, so the load happens once.
+    /// Loads lazily on first use. Every caller holds Lock, so the load happens once.
     /// </summary>
     static Dictionary<string, Entry> Cache => _cache ??= Load();
 
