@@ -55,7 +55,7 @@ public static class DetailsText
     }
 
     /// <summary>Плитка с оценкой: вид, площадка, значение.</summary>
-    public sealed record Tile(string Kind, string Label, string Value) { }
+    public sealed record Tile(string Kind, string Label, string Value);
 
     /// <summary>Плитки с оценками: площадки из справки, затем TMDB (от 10 голосов) и
     /// MyShows — только там, где есть оценка.</summary>
@@ -220,18 +220,11 @@ public static class DetailsText
 
     /// <summary>Блок «Подробно»: оригинальное название, создатели, страны, студии, даты,
     /// бюджет и сборы. Пусто там, где данных нет.</summary>
-    public sealed record Fact
-    {
-        public Fact(string Label, string Value, string Note = "", bool Gold = false)
-        { this.Label = Label; this.Value = Value; this.Note = Note; this.Gold = Gold; }
-        public string Label { get; init; }                  // левый столбик
-        public string Value { get; init; }                  // правый столбик
-        public string Note { get; init; }                   // пояснение к значению
-        public bool Gold { get; init; }                     // ожидаемый цифровой релиз — золотым
-
-        public void Deconstruct(out string Label, out string Value, out string Note, out bool Gold)
-        { Label = this.Label; Value = this.Value; Note = this.Note; Gold = this.Gold; }
-    }
+    /// <param name="Label">левый столбик</param>
+    /// <param name="Value">правый столбик</param>
+    /// <param name="Note">пояснение к значению</param>
+    /// <param name="Gold">ожидаемый цифровой релиз — золотым</param>
+    public sealed record Fact(string Label, string Value, string Note = "", bool Gold = false);
 
     public static List<Fact> Facts(MediaDetails d, TitleInfo? t)
     {
