@@ -189,7 +189,7 @@ public static class Iptv
         if (DevFixtures.On)
         {
             // В деве адрес потока берётся из переменной окружения.
-            var dev = System.Environment.GetEnvironmentVariable("BRIVEBEX_DEV_STREAM");
+            var dev = Environment.GetEnvironmentVariable("BRIVEBEX_DEV_STREAM");
             return dev is { Length: > 0 } ? dev : null;
         }
         var path = "/play?channel_id=" + Http.Enc(channelId);

@@ -58,10 +58,10 @@ public static class LampaImport
     }
 
     // Профили CUB, кроме текущего и уже перенесённых, без повторов.
-    public static List<CubProfile> OtherCubProfiles(ImportResult r, System.Collections.Generic.IReadOnlySet<string> imported)
+    public static List<CubProfile> OtherCubProfiles(ImportResult r, IReadOnlySet<string> imported)
     {
         var current = r.CubProfile?.Id;
-        var seen = new System.Collections.Generic.HashSet<string>();
+        var seen = new HashSet<string>();
         // seen.Add is evaluated last, so only profiles that pass every other filter are recorded.
         // The first occurrence of a repeated id is the one kept.
         return r.CubProfiles.Where(p => p.Id != "" && p.Id != current && !imported.Contains(p.Id) && seen.Add(p.Id)).ToList();

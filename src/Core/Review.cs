@@ -6,7 +6,7 @@ namespace Brivebex.Core;
 public sealed record Review(
     string Id,
     string Author,
-    System.String Avatar,
+    string Avatar,
     double Rating,
     string Content,
     string Date,
