@@ -116,21 +116,21 @@ public static class VoiceMatch
         // The exact, case-sensitive pass runs first, so an identical name wins over an earlier
         // track that only matches by synonym or prefix.
         for (var i = 0; i < names.Count; i++)
-            if ((Ai(i) ?? Enumerable.Empty<string>()).Contains(name)) return i;
+            if ((NamesOf(i) ?? Enumerable.Empty<string>()).Contains(name)) return i;
         var k = Key(name);
         // A name that compacts to "" cannot match by key or prefix, so the looser passes are
         // skipped.
         if (k == "") return -1;
         // Key equality is tried over all tracks before the prefix rule, so a synonym match later
         // in the list beats a prefix match earlier.
-        foreach (var c in new[] { true, false })
+        foreach (var byKey in new[] { true, false })
             for (var i = 0; i < names.Count; i++)
             {
-                IEnumerable<string> ns = Ai(i) ?? Enumerable.Empty<string>();
-                if (c
+                IEnumerable<string> ns = NamesOf(i) ?? Enumerable.Empty<string>();
+                if (byKey
                     && ns.Any(n => Key(n) == k))
                     return i;
-                if (!c
+                if (!byKey
                     && ns.Any(n => Same(n, name)))
                     return i;
             }
@@ -138,7 +138,7 @@ public static class VoiceMatch
 
         // A track's alias list counts only when present and non-empty; its main name always comes
         // first.
-        IEnumerable<string>? Ai(int i)
+        IEnumerable<string>? NamesOf(int i)
             => aliases is { Count: > 0 } && i < aliases.Count && aliases[i] is { Count: > 0 } a
                 ? a.Prepend(names[i])
                 : new[] { names[i] };
