@@ -134,7 +134,7 @@ public static class Torrents
                 {
                     Title = JsonExt.Str(r, "title") ?? "",
                     Tracker = JsonExt.Str(r, "tracker") ?? "",
-                    Size = r.TryGetProperty("size", out JsonElement sz) && sz.TryGetInt64(out long add) ? add : 0,
+                    Size = r.TryGetProperty("size", out JsonElement sz) && sz.TryGetInt64(out long szv) ? szv : 0,
                     Sid = JsonExt.Int(r, "sid", 0),
                     Pir = JsonExt.Int(r, "pir", 0),
                     Magnet = magnet,
@@ -344,10 +344,9 @@ public static class Torrents
         if (!nameOk) return false;
         if (year <= 0) return true;
         List<int> ys = YearRe.Matches(item.Title).Select(m => int.Parse(m.Value)).ToList();
-        int mf = item.Year;
         // The indexer's year field only counts when it lies in 1900..2100; zero or junk values are
         // ignored.
-        if (mf >= 1900 && mf <= 2100) ys.Add(item.Year);
+        if (item.Year >= 1900 && item.Year <= 2100) ys.Add(item.Year);
         // When no year can be found, the release is kept rather than rejected.
         if (ys.Count == 0) return true;
         // Films accept years within ±1. Series accept any year from year-1 on, since later seasons

@@ -25,7 +25,7 @@ public static class VoicePrefs
             // Blank entries are dropped on read; malformed JSON yields an empty chain instead of
             // throwing.
             return (JsonSerializer.Deserialize<List<string>>(raw) ?? new())
-                .Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n).ToList();
+                .Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
         }
         catch { return new(); }
     }
