@@ -53,7 +53,7 @@ public static class Iptv
             Group = JsonExt.Str(o, "group") ?? "",
             Genre = JsonExt.Str(o, "genre") ?? "",
             TvgId = JsonExt.Str(o, "tvg_id") ?? "",
-            CatchupDays = JsonExt.Obj(o, "catchup") is { } cu ? JsonExt.Int(cu, "days", 0) : 0,
+            CatchupDays = JsonExt.Obj(o, "catchup") is { } cu ? JsonExt.Int(cu, "days") : 0,
             Quality = string.IsNullOrEmpty(JsonExt.Str(o, "quality")) ? null : JsonExt.Str(o, "quality"),
         }).Where(c => c.Id != "").ToList();
     }

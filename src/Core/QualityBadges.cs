@@ -45,7 +45,7 @@ public static class QualityBadges
     public static event Action<IReadOnlySet<string>?>? Changed; // null — всё; иначе — только эти ключи.
     public static bool Enabled
     {
-        get => Storage.GetBool(SettingKey, false);
+        get => Storage.GetBool(SettingKey);
         set
         {
             // Writing the same value returns early, so Changed does not fire.
@@ -59,7 +59,7 @@ public static class QualityBadges
     }
     public static bool HideCam
     {
-        get => Storage.GetBool("home_hide_cam", false);
+        get => Storage.GetBool("home_hide_cam");
         set => Storage.Set("home_hide_cam", value);
     }
     public static bool IsCam(string key) => Peek(key) == Cam;

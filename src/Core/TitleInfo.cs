@@ -47,16 +47,16 @@ public sealed class TitleInfo
         string age = (JsonExt.Str(d, "age") ?? "").Trim();
         Release? rel = null;
         if (JsonExt.Obj(d, "release") is { } rr)
-            rel = new Release(Day(rr, "theatrical"), (JsonExt.Str(rr, "region") ?? "").Trim(), Day(rr, "digital"), Day(rr, "physical"), JsonExt.Bool(rr, "pending", false));
+            rel = new Release(Day(rr, "theatrical"), (JsonExt.Str(rr, "region") ?? "").Trim(), Day(rr, "digital"), Day(rr, "physical"), JsonExt.Bool(rr, "pending"));
         // A negative kpId is clamped to 0, meaning unknown. Age accepts one or two digits plus
         // "+", so "6+" passes and "100+" becomes empty.
         return new TitleInfo
         {
             Ratings = ratings,
-            KpId = Math.Max(0, JsonExt.Int(d, "kpId", 0)),
+            KpId = Math.Max(0, JsonExt.Int(d, "kpId")),
             Age = Regex.IsMatch(age, @"^\d{1,2}\+$") ? age : "",
             Rel = rel,
-            Partial = JsonExt.Bool(d, "partial", false)
+            Partial = JsonExt.Bool(d, "partial")
         };
     }
 

@@ -127,7 +127,7 @@ public static class Tmdb
             Year = item.Year, ReleaseDate = item.ReleaseDate,
             Poster = ImgUrl(JsonExt.Str(j, "poster_path"), "w780"),
             Backdrop = ImgUrl(JsonExt.Str(j, "backdrop_path"), "original"),
-            Rating = item.Rating, Overview = item.Overview, Adult = JsonExt.Bool(j, "adult", false),
+            Rating = item.Rating, Overview = item.Overview, Adult = JsonExt.Bool(j, "adult"),
             Tagline = JsonExt.Str(j, "tagline") is { Length: > 0 } tg ? tg.Trim() : null,
             OriginalLanguage = JsonExt.Str(j, "original_language"),
             Imdb = JsonExt.Obj(j, "external_ids") is JsonElement ext ? JsonExt.Str(ext, "imdb_id") : null,
@@ -465,7 +465,7 @@ public static class Tmdb
             Backdrop = ImgUrl(JsonExt.Str(o, "backdrop_path"), "w1280"),
             Rating = JsonExt.Dbl(o, "vote_average"),
             Overview = JsonExt.Str(o, "overview"),
-            Adult = JsonExt.Bool(o, "adult", false),
+            Adult = JsonExt.Bool(o, "adult"),
             GenreIds = JsonExt.Arr(o, "genre_ids").Where(g => g.ValueKind == JsonValueKind.Number).Select(g => g.GetInt32()).ToList(),
         };
     }

@@ -102,13 +102,13 @@ public static class Torrents
                     Title = JsonExt.Str(r, "Title") ?? "",
                     Tracker = JsonExt.Str(r, "Tracker") ?? "",
                     Size = r.TryGetProperty("Size", out JsonElement sz) && sz.TryGetInt64(out long szv) ? szv : 0,
-                    Sid = JsonExt.Int(r, "Seeders", 0),
-                    Pir = JsonExt.Int(r, "Peers", 0),
+                    Sid = JsonExt.Int(r, "Seeders"),
+                    Pir = JsonExt.Int(r, "Peers"),
                     Magnet = magnet,
-                    Quality = info != null ? JsonExt.Int(info.Value, "quality", 0) : 0,
+                    Quality = info != null ? JsonExt.Int(info.Value, "quality") : 0,
                     Voices = info != null ? JsonExt.Arr(info.Value, "voices").Select(v => v.GetString() ?? "").Where(v => v != "").ToList() : new List<string>(),
                     Types  = info != null ? JsonExt.Arr(info.Value, "types").Select(v => v.GetString() ?? "").Where(v => v != "").ToList() : new List<string>(),
-                    Year = info != null ? JsonExt.Int(info.Value, "relased", 0) : 0,
+                    Year = info != null ? JsonExt.Int(info.Value, "relased") : 0,
                     CreateTime = JsonExt.Str(r, "PublishDate") ?? "",
                 });
             }
@@ -135,13 +135,13 @@ public static class Torrents
                     Title = JsonExt.Str(r, "title") ?? "",
                     Tracker = JsonExt.Str(r, "tracker") ?? "",
                     Size = r.TryGetProperty("size", out JsonElement sz) && sz.TryGetInt64(out long szv) ? szv : 0,
-                    Sid = JsonExt.Int(r, "sid", 0),
-                    Pir = JsonExt.Int(r, "pir", 0),
+                    Sid = JsonExt.Int(r, "sid"),
+                    Pir = JsonExt.Int(r, "pir"),
                     Magnet = magnet,
-                    Quality = JsonExt.Int(r, "quality", 0),
+                    Quality = JsonExt.Int(r, "quality"),
                     Voices = JsonExt.Arr(r, "voices").Select(v => v.GetString() ?? "").Where(v => v != "").ToList(),
                     Types = JsonExt.Arr(r, "types").Select(v => v.GetString() ?? "").Where(v => v != "").ToList(),
-                    Year = JsonExt.Int(r, "relased", 0),
+                    Year = JsonExt.Int(r, "relased"),
                     CreateTime = JsonExt.Str(r, "createTime") ?? "",
                 });
             }
@@ -167,7 +167,7 @@ public static class Torrents
                 string ext = !path.Contains('.') ? "" : path[(path.LastIndexOf('.') + 1)..].ToLowerInvariant();
                 if (!VideoExt.Contains(ext)) continue;
                 files.Add(new TorrentFile(
-                    JsonExt.Int(f, "id", 0),
+                    JsonExt.Int(f, "id"),
                     path,
                     f.TryGetProperty("length", out JsonElement len) && len.TryGetInt64(out long l) ? l : 0
                 ));
@@ -188,10 +188,10 @@ public static class Torrents
             using JsonDocument doc = JsonDocument.Parse(body);
             JsonElement r = doc.RootElement;
             return new SwarmStat(
-                (long)JsonExt.Dbl(r, "download_speed", 0),
-                JsonExt.Int(r, "active_peers", 0),
-                JsonExt.Int(r, "total_peers", 0),
-                JsonExt.Int(r, "connected_seeders", 0),
+                (long)JsonExt.Dbl(r, "download_speed"),
+                JsonExt.Int(r, "active_peers"),
+                JsonExt.Int(r, "total_peers"),
+                JsonExt.Int(r, "connected_seeders"),
                 r.TryGetProperty("preloaded_bytes", out JsonElement pb) && pb.TryGetInt64(out long pbv) ? pbv : 0,
                 r.TryGetProperty("preload_size", out JsonElement ps) && ps.TryGetInt64(out long psv) ? psv : 0
             );

@@ -51,7 +51,7 @@ public static class VoicePrefs
     public static bool Asks { get => Storage.GetBool("voice_ask:" + Pid, true); set => Storage.Set("voice_ask:" + Pid, value); }
 
     // Галочка «Всегда показывать»: показывать список даже когда выбор однозначный.
-    public static bool AlwaysAsk { get => Storage.GetBool("voice_always:" + Pid, false); set => Storage.Set("voice_always:" + Pid, value); }
+    public static bool AlwaysAsk { get => Storage.GetBool("voice_always:" + Pid); set => Storage.Set("voice_always:" + Pid, value); }
 
     /// Запомнить выбор: front — в начало цепочки, иначе — в конец, если его там нет и есть место.
     public static void Learn(string? name, bool front = true)

@@ -100,7 +100,7 @@ public static class Youtube {
         var r = new YtResolved {
             Stream = Hosts.Abs(stream),
             Title = JsonExt.Str(c, "title") ?? title,
-            Duration = JsonExt.Dbl(c, "duration", 0),
+            Duration = JsonExt.Dbl(c, "duration"),
             AudioLang = JsonExt.Str(c, "audio_lang") ?? alang, // бэк мог откатиться на оригинал
         };
         // "qualitys" takes priority over "quality". Only keys like "1080p" or "2160p HDR" with a
