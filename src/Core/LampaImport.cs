@@ -48,21 +48,20 @@ public static class LampaImport
     };
 
     // Код — 6 цифр; пробелы и дефисы при вводе убираются.
-    public static string NormalizeCode(string s)
+    public static string? NormalizeCode(string? s)
     {
         // A null input is treated as empty. Whitespace and hyphens are removed before the length
         // is checked, so "123 456" and "123-456" are both accepted.
         var t = new string((s ?? "").Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
-        // Returns null for anything that is not exactly six ASCII digits. The declared return type
-        // is non-nullable, so callers must still check for null.
+        // Returns null for anything that is not exactly six ASCII digits.
         return t.Length != 6 || !t.All(char.IsAsciiDigit) ? null : t;
     }
 
     // Профили CUB, кроме текущего и уже перенесённых, без повторов.
-    public static List<CubProfile> OtherCubProfiles(ImportResult r, System.Collections.Generic.IReadOnlySet<string> imported)
+    public static List<CubProfile> OtherCubProfiles(ImportResult r, IReadOnlySet<string> imported)
     {
         var current = r.CubProfile?.Id;
-        var seen = new System.Collections.Generic.HashSet<string>();
+        var seen = new HashSet<string>();
         // seen.Add is evaluated last, so only profiles that pass every other filter are recorded.
         // The first occurrence of a repeated id is the one kept.
         return r.CubProfiles.Where(p => p.Id != "" && p.Id != current && !imported.Contains(p.Id) && seen.Add(p.Id)).ToList();

@@ -25,7 +25,7 @@ public static class VoicePrefs
             // Blank entries are dropped on read; malformed JSON yields an empty chain instead of
             // throwing.
             return (JsonSerializer.Deserialize<List<string>>(raw) ?? new())
-                .Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n).ToList();
+                .Where(n => !string.IsNullOrWhiteSpace(n)).ToList();
         }
         catch { return new(); }
     }
@@ -51,7 +51,7 @@ public static class VoicePrefs
     public static bool Asks { get => Storage.GetBool("voice_ask:" + Pid, true); set => Storage.Set("voice_ask:" + Pid, value); }
 
     // Галочка «Всегда показывать»: показывать список даже когда выбор однозначный.
-    public static bool AlwaysAsk { get => Storage.GetBool("voice_always:" + Pid, false); set => Storage.Set("voice_always:" + Pid, value); }
+    public static bool AlwaysAsk { get => Storage.GetBool("voice_always:" + Pid); set => Storage.Set("voice_always:" + Pid, value); }
 
     /// Запомнить выбор: front — в начало цепочки, иначе — в конец, если его там нет и есть место.
     public static void Learn(string? name, bool front = true)
