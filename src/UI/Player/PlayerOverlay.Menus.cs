@@ -231,7 +231,7 @@ public sealed partial class PlayerOverlay : Window
     {
         var r=_s.Request;
         // Live and archive streams hide the audio and next-episode entries.
-        var lehk=r.IsLive||r.IsArchive;
+        var tvish=r.IsLive||r.IsArchive;
         Head("Ещё","");
         if(r.IsLive)
         {
@@ -239,7 +239,7 @@ public sealed partial class PlayerOverlay : Window
                 Row("Субтитры",SubsLabel(),false,"subs",true,()=>OpenMenu("subs",_more,SubByKey(),"more"),key:"subs");
         }
         var au=_s.Tracks.Where(t=>t.Type=="audio").ToList();
-        if(!lehk&&au.Count>1)
+        if(!tvish&&au.Count>1)
         {
             var muted=_s.Muted;var sel=au.FirstOrDefault(t=>t.Selected);
             Row("Звук",muted?"Без звука":sel!=null?Short(_s.TrackLabel(sel)):"",false,"sound",true,()=>OpenMenu("audio",_more,SubByKey(),"more"),key:"audio");
@@ -249,7 +249,7 @@ public sealed partial class PlayerOverlay : Window
             var cur=r.YtAudio.FirstOrDefault(t=>t.Lang==r.YtAudioLang);
             Row("Дорожка",cur?.Name,false,"voice",true,()=>OpenMenu("ytaudio",_more,SubByKey(),"more"),key:"ytaudio");
         }
-        if(!lehk&&(r.Type=="tv"||(r.IsTorrent&&_s.HasNextTorrentFile)))
+        if(!tvish&&(r.Type=="tv"||(r.IsTorrent&&_s.HasNextTorrentFile)))
             Row("Следующая серия",NextModeShort(PlayerSession.AutoNextMode),false,"next",true,
                 ()=>OpenMenu("nextmode",_more,SubByKey(),"more"),key:"nextmode");
         Row("Статистика",_stats?"Вкл":"Выкл",false,"stats",false,()=>{CloseMenu(true);SetStats(!_stats);});
