@@ -63,7 +63,7 @@ public sealed partial class PlayerOverlay : Window
         }
     }
 
-    private void Mouse_Move(object? sender, PointerEventArgs e)
+    private void OnMouseMove(object? sender, PointerEventArgs e)
     {
         // Drag offsets are measured in screen pixels because the window itself moves during a
         // drag. Window-relative coordinates would shift under the pointer.
@@ -74,7 +74,7 @@ public sealed partial class PlayerOverlay : Window
             int dx = p.X - _dragFrom.X;
             int dy = p.Y - _dragFrom.Y;
             // A press only becomes a drag after 6 pixels of combined X and Y travel. Smaller
-            // jitter leaves _dragged false, so the release in Pip_Up still counts as a click that
+            // jitter leaves _dragged false, so the release in OnRootReleased still counts as a click that
             // toggles pause.
             if (!_dragged && Math.Abs(dx) + Math.Abs(dy) < 6) return;
             _dragged = true;
@@ -97,7 +97,7 @@ public sealed partial class PlayerOverlay : Window
         if (e.Source == _root) e.Handled = true;
     }
 
-    private void Pip_Down(object? sender, PointerPressedEventArgs e)
+    private void OnRootPressed(object? sender, PointerPressedEventArgs e)
     {
         Poke();
         _s.UserActive();
@@ -133,7 +133,7 @@ public sealed partial class PlayerOverlay : Window
         _s.TogglePause();
     }
 
-    private void Pip_Up(object? sender, PointerReleasedEventArgs e)
+    private void OnRootReleased(object? sender, PointerReleasedEventArgs e)
     {
         if (!_pip || !_dragArmed) return;
         _dragArmed = false;
@@ -166,7 +166,7 @@ public sealed partial class PlayerOverlay : Window
         FitBar();
     }
 
-    private void Key_Down(object? sender, KeyEventArgs e)
+    private void OnAnyKey(object? sender, KeyEventArgs e)
     {
         Poke();
     }

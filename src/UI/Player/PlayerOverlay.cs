@@ -314,14 +314,14 @@ public sealed partial class PlayerOverlay : Window
         Content = _root;
 
         // Keys come here before the focused control, so the player's keys hold everywhere;
-        // Key_Down still sees the ones a control took.
+        // OnAnyKey still sees the ones a control took.
         AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
-        AddHandler(KeyDownEvent, Key_Down, RoutingStrategies.Bubble, handledEventsToo: true);
-        PointerMoved += Mouse_Move;
+        AddHandler(KeyDownEvent, OnAnyKey, RoutingStrategies.Bubble, handledEventsToo: true);
+        PointerMoved += OnMouseMove;
         // A press outside an open menu closes it before anything under the pointer sees it.
         _root.AddHandler(PointerPressedEvent, MenuPress, RoutingStrategies.Tunnel);
-        _root.PointerPressed += Pip_Down;
-        _root.PointerReleased += Pip_Up;
+        _root.PointerPressed += OnRootPressed;
+        _root.PointerReleased += OnRootReleased;
         _root.PointerWheelChanged += Wheel;
         _root.SizeChanged += OnRootSize;
         _bottom.SizeChanged += OnHostSize;
