@@ -25,7 +25,7 @@ public sealed partial class PlayerOverlay : Window
             var g = new Grid { ColumnDefinitions = new("Auto,*") };
             var k = Pk.T(17, FontWeight.Medium, .55);
             k.Text = key; k.Margin = new(0, 0, Pk.P(14), 0); k.VerticalAlignment = VerticalAlignment.Top;
-            var v = Pk.T(17, FontWeight.SemiBold, 1, bold: true);
+            var v = Pk.T(17, FontWeight.SemiBold, 1, figures: true);
             v.TextWrapping = TextWrapping.Wrap;
             v.TextTrimming = TextTrimming.None;
             v.TextAlignment = TextAlignment.Right;

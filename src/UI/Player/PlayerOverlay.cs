@@ -206,11 +206,11 @@ public sealed partial class PlayerOverlay : Window
         _chipDot = new Avalonia.Controls.Shapes.Ellipse { Width = Pk.P(10), Height = Pk.P(10), VerticalAlignment = VerticalAlignment.Center };
         _chipText = Pk.T(15, FontWeight.Bold, 1);
         _chip = new Border { CornerRadius = new CornerRadius(Pk.P(10)), Padding = new Thickness(Pk.P(12), Pk.P(6), Pk.P(14), Pk.P(6)), VerticalAlignment = VerticalAlignment.Center };
-        _chNum = Pk.T(38, FontWeight.ExtraBold, 1, bold: true);
+        _chNum = Pk.T(38, FontWeight.ExtraBold, 1, figures: true);
         _chNumBox = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         _chLogo = new Image { MaxWidth = Pk.P(84), MaxHeight = Pk.P(64), Stretch = Stretch.Uniform };
         _chTile = new Border { Width = Pk.P(112), Height = Pk.P(112), CornerRadius = new CornerRadius(Pk.P(24)), Background = Pk.Glass };
-        _clock = Pk.T(34, FontWeight.Bold, 1, bold: true);
+        _clock = Pk.T(34, FontWeight.Bold, 1, figures: true);
         _ends = Pk.T(19, FontWeight.SemiBold, 0.65);
 
         // ----- transport
@@ -226,14 +226,14 @@ public sealed partial class PlayerOverlay : Window
         _bottom = new Panel { VerticalAlignment = VerticalAlignment.Bottom };
         _panel = new Border();
         _timeRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        _tCur = Pk.T(20, FontWeight.SemiBold, 1, bold: true);
-        _tRem = Pk.T(20, FontWeight.SemiBold, 0.75, bold: true);
+        _tCur = Pk.T(20, FontWeight.SemiBold, 1, figures: true);
+        _tRem = Pk.T(20, FontWeight.SemiBold, 0.75, figures: true);
         // The bubble's layer lies exactly over the track, so a fraction of one is a fraction of the other.
         _track = new SeekTrack { Margin = new Thickness(Pk.P(18), 0), VerticalAlignment = VerticalAlignment.Center };
         _bubbleLayer = new Canvas { Margin = _track.Margin, IsHitTestVisible = false };
         _bubble = new Border { Background = Pk.White, BoxShadow = Pk.RowHotShadow, CornerRadius = new CornerRadius(Pk.P(12)), Padding = new Thickness(Pk.P(14), Pk.P(8)), IsVisible = false };
-        _bubbleTime = Pk.T(22, FontWeight.Bold, 1, bold: true);
-        _bubbleDelta = Pk.T(16, FontWeight.SemiBold, 0.6, bold: true);
+        _bubbleTime = Pk.T(22, FontWeight.Bold, 1, figures: true);
+        _bubbleDelta = Pk.T(16, FontWeight.SemiBold, 0.6, figures: true);
         _bar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto") };
         _left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(12), VerticalAlignment = VerticalAlignment.Center };
         _right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(12), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
@@ -279,8 +279,8 @@ public sealed partial class PlayerOverlay : Window
         _ringSm = new CountRing { Width = Pk.P(64), Height = Pk.P(64) };
         _nextRingBig = new Grid { Width = Pk.P(96), Height = Pk.P(96), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         _nextRingSm = new Grid { Width = Pk.P(64), Height = Pk.P(64), Margin = new Thickness(0, 0, Pk.P(12), 0), VerticalAlignment = VerticalAlignment.Center };
-        _ringBigNum = Pk.T(34, FontWeight.Bold, 1, bold: true);
-        _ringSmNum = Pk.T(24, FontWeight.Bold, 1, bold: true);
+        _ringBigNum = Pk.T(34, FontWeight.Bold, 1, figures: true);
+        _ringSmNum = Pk.T(24, FontWeight.Bold, 1, figures: true);
         _nextCaps = Pk.Caps("Далее", 14, 0.6);
         _nextTitle = Pk.T(28, FontWeight.Bold, 1);
         _nextSub = Pk.T(18, FontWeight.SemiBold, 0.65);
