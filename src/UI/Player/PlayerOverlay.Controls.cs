@@ -13,7 +13,6 @@ namespace Brivebex.UI.Player;
 
 public sealed partial class PlayerOverlay {
     private Control BuildNextCard() {
-        var art = _nextFrame;
         var artView = new Grid();
         artView.Children.Add(_nextStill);                                  // под градиентом —
         artView.Children.Add(new Border {                                   // виден, не тускнеет
@@ -22,7 +21,7 @@ public sealed partial class PlayerOverlay {
                     new GradientStop(Color.Parse("#73000000"), 0),
                     new GradientStop(Color.Parse("#1A000000"), 1)}}});
         artView.Children.Add(_nextRingBig);
-        art.Child = artView;
+        _nextFrame.Child = artView;
         _ringBigNum.HorizontalAlignment = _ringSmNum.HorizontalAlignment = HorizontalAlignment.Center;
         _nextRingBig.Children.Add(_ringBig);
         _nextRingBig.Children.Add(_ringBigNum);
@@ -37,12 +36,11 @@ public sealed partial class PlayerOverlay {
         Grid.SetColumn(info, 1);
         mid.Children.Add(_nextRingSm);
         mid.Children.Add(info);
-        var go = _nextGo;
         var cnt = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(12),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         cnt.Children.Add(Pk.Icon("play", 26));
         cnt.Children.Add(_nextGoText);
-        go.Child = cnt;
+        _nextGo.Child = cnt;
         _nextAlt.Child = _nextAltText;
         _nextAltText.HorizontalAlignment = HorizontalAlignment.Center;
         _nextAlt.Margin = new Avalonia.Thickness(Pk.P(14), 0, 0, 0);

@@ -52,8 +52,7 @@ public sealed partial class PlayerOverlay : Window
                 };
                 dc.DrawRectangle(brush, null, new Rect(size));
             }
-            string path = Path.Combine(dir, name + ".png");
-            bmp.Save(path);
+            bmp.Save(Path.Combine(dir, name + ".png"));
             Diag.Log("dev", $"плеер: снимок {name} {size.Width:0}×{size.Height:0} ×{scale:0.##}");
         }
         catch (Exception ex)
