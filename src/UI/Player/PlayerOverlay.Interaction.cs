@@ -176,7 +176,7 @@ public sealed partial class PlayerOverlay : Window
         _pipPlay.Click += () => _s.TogglePause();
         _pipBack.Click += () => MainWindow.Instance.ExitPip(false);
         _pipClose.Click += () => _close();
-        // UI.jsx:1917-1926 — затемнение маленького окна
+        // затемнение маленького окна
         _pipLayer.Children.Add(new Border { Background = Scrim(.55, .12, .55), IsHitTestVisible = false });
         _pipLayer.Children.Add(_pipPlay);
         _pipLayer.Children.Add(new StackPanel
@@ -318,7 +318,7 @@ public sealed partial class PlayerOverlay : Window
         CloseMenu(false);
         _menu = kind; _menuParent = parent; _menuAnchor = anchor;
         anchor.IsOpen = true;
-        // UI.jsx:2123 — "position: relative, overflow: auto"
+        // пункты — в прокручиваемом списке
         _menuList = new StackPanel { Margin = new(Pk.P(8)) };
         _menuScroll = new ScrollViewer
         {

@@ -36,14 +36,14 @@ public sealed partial class PlayerOverlay : Window
         },
     };
 
-    // макет .plyr-top: пилюля «Назад» · карточка текущего канала · название + логотип, справа
+    // верхняя строка: пилюля «Назад» · карточка текущего канала · название + логотип, справа
     // часы и окончание
     Control BuildTop()
     {
         _back.Click += () => _close();
         _back.VerticalAlignment = VerticalAlignment.Center;
 
-        // .plyr-chanName.is-live — белые буквы с мягкой тенью под логотипом
+        // название — белые буквы с мягкой тенью под логотипом
         _title.LetterSpacing = -0.56;
         _logo.Effect = new DropShadowEffect
         {
@@ -54,7 +54,7 @@ public sealed partial class PlayerOverlay : Window
             Opacity = 0.5,
         };
 
-        // .plyr-liveChip — бейдж с точкой и подписью
+        // бейдж с точкой и подписью
         _chipText.LetterSpacing = 1;
         _chip.Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(8) }
             .Add(_chipDot).Add(_chipText);
@@ -66,7 +66,7 @@ public sealed partial class PlayerOverlay : Window
         // the window re-fits a long name.
         _titles.SizeChanged += (_, e) => FitTitle(e.NewSize.Width);
 
-        // .plyr-chanTile — плашка с номером и подписью «Канал», в той же ячейке лого канала
+        // плашка с номером и подписью «Канал», в той же ячейке лого канала
         _chNum.LetterSpacing = -0.7;
         _chNum.HorizontalAlignment = HorizontalAlignment.Center;
         var chLabel = Pk.Caps("Канал", 12, 0.6);
@@ -106,7 +106,7 @@ public sealed partial class PlayerOverlay : Window
         return _top;
     }
 
-    // макет .plyr-top > div { max-width } — длинное название сжимается до оставшегося места,
+    // длинное название сжимается до оставшегося места,
     // чтобы заголовок не лез в колонку дат
     void FitTitle(double width)
     {
@@ -124,12 +124,12 @@ public sealed partial class PlayerOverlay : Window
     }
 
     // ---------- центральный блок: большая кнопка / спиннер загрузки / окно ошибки ----------
-    // все три в одной точке — 39.8% высоты, как .plyr-big и .plyr-loader (top: 39.8%)
+    // все три в одной точке — на 39.8% высоты
     Control BuildCentre()
     {
         _big.RestShadow = BoxShadows.Parse("inset 0 1 0 0 #1FFFFFFF, 0 14 42 0 #59000000");
         _big.Child = Pk.Icon("play", 54);
-        // макет toggleBig: большая кнопка — второй путь смены паузы
+        // большая кнопка — второй путь смены паузы
         _big.Click += () => { _s.TogglePause(); Poke(); };
         ToolTip.SetTip(_big, "Смотреть");
 
@@ -146,7 +146,7 @@ public sealed partial class PlayerOverlay : Window
         _loader.Add(_wheel).Add(new StackPanel { Spacing = Pk.P(8) }
             .Add(_loadText).Add(_loadSub));
 
-        // ошибочное окно .plyr-errorBox — значок и текст в одну строку
+        // окно ошибки — значок и текст в одну строку
         _errorText.TextWrapping = TextWrapping.Wrap;
         _errorText.TextTrimming = TextTrimming.None;
         _errorText.MaxWidth = Pk.P(900);
@@ -181,7 +181,7 @@ public sealed partial class PlayerOverlay : Window
         Grid.SetColumn(_tRem, 2);
         _timeRow.Add(_tCur).Add(_track).Add(_tRem).Add(_bubbleLayer);
 
-        // макет .plyr-scrub-bubble: табличка над головкой с временем и сдвигом
+        // табличка над головкой с временем и сдвигом
         _bubble.SetValue(TextElement.ForegroundProperty, Pk.Ink);
         _bubbleTime.VerticalAlignment = VerticalAlignment.Bottom;
         _bubbleDelta.VerticalAlignment = VerticalAlignment.Bottom;
@@ -199,7 +199,7 @@ public sealed partial class PlayerOverlay : Window
             UpdateDefault();
         };
 
-        // левая группа — .plyr-transport: 6 кнопок и громкость
+        // левая группа — транспорт: 6 кнопок и громкость
         _zapPrev.Click += () => Zap(-1);
         _back10.Click += () => { _s.SeekBy(-10); Poke(); };
         _play.Click += () => _s.TogglePause();
@@ -251,7 +251,7 @@ public sealed partial class PlayerOverlay : Window
         return _bottom;
     }
 
-    // .plyr-live-cta — «В эфир» в pill-обёртке с точкой перед подписью
+    // «В эфир» в pill-обёртке с точкой перед подписью
     static PlButton LivePill()
     {
         var b = PlButton.Pill(null, "В эфир", 256);
