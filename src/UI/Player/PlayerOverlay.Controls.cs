@@ -84,9 +84,9 @@ public sealed partial class PlayerOverlay {
         }
         // Only the rising edge of Buffering restarts the clock; a fill that keeps on across many
         // renders keeps its first start time.
-        if (_s.Buffering && !_bufWas) {                                     // a new fill — clear it of others'
+        if (_s.Buffering && !_bufWas) {
             _bufSince = now;
-            _waitKick.Stop(); _waitKick.Start();                            // and watch it; no one may hold it
+            _waitKick.Stop(); _waitKick.Start();                            // renders again past the 400 ms mark
         }
         _bufWas = _s.Buffering;
         // Buffering under 400 ms shows no loader, so short refills during seeks do not flash the
@@ -94,7 +94,7 @@ public sealed partial class PlayerOverlay {
         var waiting = _s.Buffering && (now - _bufSince).TotalMilliseconds >= 400;
         // An error hides the loader even while busy or buffering; the error box is the only state
         // shown then.
-        var stalled = _s.Error == null && (_busy != "" || waiting);         // < .4 s reads as a door, not as surrender
+        var stalled = _s.Error == null && (_busy != "" || waiting);
         _loader.IsVisible = _wheel.IsVisible = stalled;
         if (stalled) {
             _loadText.Text = _busy != "" ? _busy : "Загружаем видео";       // и колесо уже крутится в нём
