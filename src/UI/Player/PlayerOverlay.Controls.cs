@@ -209,9 +209,9 @@ public sealed partial class PlayerOverlay {
             _title.IsVisible = true; _logo.IsVisible = false;
             var arch = r.IsArchive;
             _chipText.Text       = arch ? "АРХИВ" : "ЭФИР";
-            _chipText.Foreground = arch ? Cards.Brush("#F6C453", "#7C5CFF") : Cards.Brush("#FF8497", "#7C5CFF");
-            _chipDot.Fill        = arch ? Cards.Brush("#F6C453", "#7C5CFF") : Pk.LiveDot;
-            _chip.Background     = arch ? Cards.Brush("#29F6C453", "#7C5CFF") : Cards.Brush("#2EFF5470", "#7C5CFF");
+            _chipText.Foreground = arch ? Cards.Brush("#F6C453") : Cards.Brush("#FF8497");
+            _chipDot.Fill        = arch ? Cards.Brush("#F6C453") : Pk.LiveDot;
+            _chip.Background     = arch ? Cards.Brush("#29F6C453") : Cards.Brush("#2EFF5470");
             // The channel number is its 1-based position in the list; a channel not in the list,
             // or no list, shows "ТВ".
             var number = ch != null && r.ChannelList != null ? r.ChannelList.IndexOf(ch) : -1;

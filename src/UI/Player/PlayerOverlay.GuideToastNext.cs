@@ -40,7 +40,7 @@ public sealed partial class PlayerOverlay : Window
         n.MinWidth = Pk.P(40);
         n.TextAlignment = TextAlignment.Right;
         n.Margin = new(0, 0, Pk.P(16), 0);
-        var t = Pk.T(21, sel ? FontWeight.Bold : FontWeight.SemiBold, 1, false);
+        var t = Pk.T(21, sel ? FontWeight.Bold : FontWeight.SemiBold, 1);
         t.Text = name;
         Grid.SetColumn(t, 1);
         g.Children.Add(n); g.Children.Add(t);
@@ -68,7 +68,7 @@ public sealed partial class PlayerOverlay : Window
         // flag keeps repeated menu fills from starting parallel loads.
         if (_tl == null || _tlFor != ch?.TvgId)
         {
-            var wait = Pk.T(21, FontWeight.SemiBold, 0.62, false);
+            var wait = Pk.T(21, FontWeight.SemiBold, 0.62);
             wait.Text = "Загружаем программу…";
             _menuList.Children.Add(new StackPanel
             {
@@ -76,7 +76,7 @@ public sealed partial class PlayerOverlay : Window
                 Margin = new(Pk.P(20), Pk.P(12)),
                 Children =
                 {
-                    new LoaderWheel { Width = Pk.P(36), Height = Pk.P(36), Disc = Cards.Brush("#1AFFFFFF", "#7C5CFF") },
+                    new LoaderWheel { Width = Pk.P(36), Height = Pk.P(36), Disc = Cards.Brush("#1AFFFFFF") },
                     wait,
                 },
             });
@@ -99,7 +99,7 @@ public sealed partial class PlayerOverlay : Window
             var row = new PlButton
             {
                 Height = Pk.P(64), CornerRadius = new(Pk.P(18)), Padding = new(Pk.P(20), 0),
-                Base = p.IsNow ? Cards.Brush("#12FFFFFF", "#7C5CFF") : Brushes.Transparent, HotScale = 1.03, HotShadow = Pk.RowHotShadow,
+                Base = p.IsNow ? Cards.Brush("#12FFFFFF") : Brushes.Transparent, HotScale = 1.03, HotShadow = Pk.RowHotShadow,
                 IsEnabled = past || p.IsNow,
                 Margin = RowGap,
             };
@@ -110,13 +110,13 @@ public sealed partial class PlayerOverlay : Window
             t.Text = HHmm(p.Start);
             t.MinWidth = Pk.P(70);
             t.Margin = new(0, 0, Pk.P(12), 0);
-            var n = Pk.T(21, sel ? FontWeight.Bold : FontWeight.SemiBold, 1, false);
+            var n = Pk.T(21, sel ? FontWeight.Bold : FontWeight.SemiBold, 1);
             n.Text = p.Title;
             Grid.SetColumn(t, 1); Grid.SetColumn(n, 2);
             g.Children.Add(dot); g.Children.Add(t); g.Children.Add(n);
             if (meta != "")
             {
-                var mt = Pk.T(17, FontWeight.Medium, 0.55, false);
+                var mt = Pk.T(17, FontWeight.Medium, 0.55);
                 mt.Text = meta;
                 mt.Margin = new(Pk.P(14), 0, 0, 0);
                 Grid.SetColumn(mt, 3);
@@ -269,8 +269,8 @@ public sealed partial class PlayerOverlay : Window
         // The order matters: warning phrases are checked before the topic prefixes, so "Качество
         // недоступно" gets the warning colour.
         if (Has("недоступ") || Has("не найдены") || Has("не отдаёт") || Has("Ошибка") || Has("не ответил"))
-            return (false, "info", Cards.Brush("#F6C453", "#7C5CFF"));
-        if (Has("нет «")) return (false, "voice", Cards.Brush("#F6C453", "#7C5CFF"));
+            return (false, "info", Cards.Brush("#F6C453"));
+        if (Has("нет «")) return (false, "voice", Cards.Brush("#F6C453"));
         if (t.StartsWith("Качество")) return (false, "quality", null);
         if (t.StartsWith("Озвучка")) return (false, "voice", null);
         if (t.StartsWith("Дорожка")) return (false, "voice", null);

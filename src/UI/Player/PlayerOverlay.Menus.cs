@@ -55,7 +55,7 @@ public sealed partial class PlayerOverlay : Window
         if(icon!=null)lead.Children.Add(Pk.Icon(icon,26));
         else if(sel)lead.Children.Add(Pk.Icon("check",24));
         g.Children.Add(lead);
-        var name=Pk.T(21,sel?FontWeight.Bold:FontWeight.SemiBold,1,false);name.Text=label;Grid.SetColumn(name,1);g.Children.Add(name);
+        var name=Pk.T(21,sel?FontWeight.Bold:FontWeight.SemiBold,1);name.Text=label;Grid.SetColumn(name,1);g.Children.Add(name);
         if(!string.IsNullOrEmpty(meta))
         {
             // The source and copyask menus allow wider meta text, because their descriptions are
@@ -113,7 +113,7 @@ public sealed partial class PlayerOverlay : Window
             case "source":
             {
                 var vc=_s.CurrentVoice;
-                Head("Источник","");
+                Head("Источник");
                 Row("Авто","рекомендуем",_s.SourcePin==0,null,false,
                     ()=>{CloseMenu(true);Busy("Переключаем источник");_s.PickSource(0);});
                 // The playing copy is found from the request URL. A row is skipped as a no-op only
@@ -126,7 +126,7 @@ public sealed partial class PlayerOverlay : Window
                 break;
             }
             case "copyask":
-                Head("Источник не отвечает","");
+                Head("Источник не отвечает");
                 Row("Включить другой источник","может быть другая студия",false,null,false,
                     ()=>{CloseMenu(true);Busy("Включаем запасной источник");_s.AcceptCopy();});
                 Row("Выбрать озвучку",null,false,null,false,
@@ -161,7 +161,7 @@ public sealed partial class PlayerOverlay : Window
             }
             case "audio":
             {
-                Head("Звук","");
+                Head("Звук");
                 Row("Без звука",null,_s.Muted,null,false,()=>{CloseMenu(true);_s.ToggleMute();});
                 var au=_s.Tracks.Where(t=>t.Type=="audio").ToList();
                 // The track section appears only when there is an actual choice, that is, two or
@@ -184,7 +184,7 @@ public sealed partial class PlayerOverlay : Window
                         ()=>{CloseMenu(true);if(t.Lang==r.YtAudioLang)return;Busy("Переключаем дорожку");_s.SwitchYtAudio(t);});
                 break;
             case "nextmode":
-                Head("Следующая серия","");
+                Head("Следующая серия");
                 for(var i=0;i<PlayerSession.NextModes.Length;i++)
                 {
                     // Copy i into a local so each handler stores its own mode rather than the
@@ -232,7 +232,7 @@ public sealed partial class PlayerOverlay : Window
         var r=_s.Request;
         // Live and archive streams hide the audio and next-episode entries.
         var tvish=r.IsLive||r.IsArchive;
-        Head("Ещё","");
+        Head("Ещё");
         if(r.IsLive)
         {
             if(_s.Tracks.Any(t=>t.Type=="sub"))
@@ -269,8 +269,8 @@ public sealed partial class PlayerOverlay : Window
     {
         PlButton Step(string glyph,int dir,string tip)
         {
-            var g=Pk.T(26,FontWeight.Medium,1,false);g.Text=glyph;g.HorizontalAlignment=HorizontalAlignment.Center;
-            var b=new PlButton{Width=Pk.P(60),Height=Pk.P(52),CornerRadius=new CornerRadius(Pk.P(16)),Base=Cards.Brush("#12FFFFFF","#7C5CFF")};
+            var g=Pk.T(26,FontWeight.Medium,1);g.Text=glyph;g.HorizontalAlignment=HorizontalAlignment.Center;
+            var b=new PlButton{Width=Pk.P(60),Height=Pk.P(52),CornerRadius=new CornerRadius(Pk.P(16)),Base=Cards.Brush("#12FFFFFF")};
             // A step is disabled near the ends of the range. The thresholds sit just inside 0.25
             // and 3.0 so that floating-point drift from repeated 0.05 nudges still disables the
             // button at the limit.
@@ -283,7 +283,7 @@ public sealed partial class PlayerOverlay : Window
             b.Name="step"+dir;_menuRows.Add(b);
             return b;
         }
-        Head("Скорость","");
+        Head("Скорость");
         // These are the fixed presets. A speed is matched within 0.001, so a nudged value such as
         // 1.05 highlights no preset.
         double[] speeds={0.5,0.75,1.0,1.25,1.5,1.75,2.0};
@@ -297,7 +297,7 @@ public sealed partial class PlayerOverlay : Window
         cur.HorizontalAlignment=HorizontalAlignment.Center;
         Grid.SetColumn(cur,1);Grid.SetColumn(plus,2);
         panel.Children.Add(minus);panel.Children.Add(cur);panel.Children.Add(plus);
-        _menuList.Children.Add(new Border{Height=1,Background=Cards.Brush("#14FFFFFF","#7C5CFF"),Margin=new Thickness(Pk.P(10),Pk.P(6),Pk.P(10),0)});
+        _menuList.Children.Add(new Border{Height=1,Background=Cards.Brush("#14FFFFFF"),Margin=new Thickness(Pk.P(10),Pk.P(6),Pk.P(10),0)});
         _menuList.Children.Add(panel);
         // Reset is offered only when the speed differs from 1.
         if(Math.Abs(_s.Speed-1)>.001)
