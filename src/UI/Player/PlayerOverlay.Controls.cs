@@ -27,12 +27,12 @@ public sealed partial class PlayerOverlay {
         _nextRingBig.Children.Add(_ringBigNum);
         _nextRingSm.Children.Add(_ringSm);
         _nextRingSm.Children.Add(_ringSmNum);
-        _nextTitle.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+        _nextTitle.TextWrapping = TextWrapping.Wrap;
         _nextTitle.MaxLines     = 2;
         var info = new StackPanel { Spacing = Pk.P(6), VerticalAlignment = VerticalAlignment.Center,
             Children = { _nextCaps, _nextTitle, _nextSub } };
         var mid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"),
-            Margin = new Avalonia.Thickness(Pk.P(6), 0) };
+            Margin = new Thickness(Pk.P(6), 0) };
         Grid.SetColumn(info, 1);
         mid.Children.Add(_nextRingSm);
         mid.Children.Add(info);
@@ -43,7 +43,7 @@ public sealed partial class PlayerOverlay {
         _nextGo.Child = cnt;
         _nextAlt.Child = _nextAltText;
         _nextAltText.HorizontalAlignment = HorizontalAlignment.Center;
-        _nextAlt.Margin = new Avalonia.Thickness(Pk.P(14), 0, 0, 0);
+        _nextAlt.Margin = new Thickness(Pk.P(14), 0, 0, 0);
         var btns = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         Grid.SetColumn(_nextAlt, 1);
         btns.Children.Add(_nextGo);
@@ -56,8 +56,8 @@ public sealed partial class PlayerOverlay {
     }
 
     private Control BuildToast() {
-        _toastText.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
-        _toastText.TextTrimming = Avalonia.Media.TextTrimming.None;
+        _toastText.TextWrapping = TextWrapping.Wrap;
+        _toastText.TextTrimming = TextTrimming.None;
         _toastText.MaxWidth     = Pk.P(820);
         _toastBox.Child = new StackPanel {
             Orientation = Orientation.Horizontal, Spacing = Pk.P(16),
@@ -186,7 +186,7 @@ public sealed partial class PlayerOverlay {
         _speed.Label.Text = SpeedLabel(_s.Speed);
         // At 1× the button is a fixed square; NaN width lets it grow to fit the speed label.
         _speed.Width = off ? double.NaN : Pk.P(60);
-        _speed.Padding = off ? new Avalonia.Thickness(Pk.P(18), 0, Pk.P(24), 0) : default;
+        _speed.Padding = off ? new Thickness(Pk.P(18), 0, Pk.P(24), 0) : default;
         ToolTip.SetTip(_speed, off ? "Скорость: " + SpeedLabel(_s.Speed) : "Скорость");
         if (_stats) RenderStats();
         if (_nextCard.IsVisible) PlaceNextCard();
@@ -333,7 +333,7 @@ public sealed partial class PlayerOverlay {
     private string QText() {
         // An empty quality or the "—" placeholder yields no quality text at all.
         if (QLabel(_s.CurrentQuality) is not { Length: > 0 } q || q == "—") return "";
-        if (q.Contains("HDR", System.StringComparison.OrdinalIgnoreCase)) return q;
+        if (q.Contains("HDR", StringComparison.OrdinalIgnoreCase)) return q;
         var v = _s.CurrentVoice;
         // DV takes precedence over HDR when the voice has both.
         return q + (v?.Dv == true ? " DV" : v?.Hdr == true ? " HDR" : "");

@@ -151,7 +151,7 @@ public sealed partial class PlayerOverlay : Window
         _errorText.TextTrimming = TextTrimming.None;
         _errorText.MaxWidth = Pk.P(900);
         _errorBox.Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(16) }
-            .Add(Pk.Icon("info", 28, Brivebex.UI.Controls.Cards.Brush("#FF6B82")))
+            .Add(Pk.Icon("info", 28, Cards.Brush("#FF6B82")))
             .Add(_errorText);
 
         // All three centre items share one Panel and differ only in margin, so PlaceCentre has to

@@ -93,7 +93,7 @@ public sealed partial class PlayerOverlay : Window
             case "voice":
             {
                 var vl=r.Streams?.Voices??new();
-                Head("Озвучка",vl.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Озвучка",vl.Count.ToString(CultureInfo.InvariantCulture));
                 foreach(var v in vl)Row(v.Name,VoiceMeta(v),v==_s.CurrentVoice,null,false,
                     ()=>{CloseMenu(true);if(v==_s.CurrentVoice)return;Busy("Переключаем озвучку");_s.SwitchVoice(v);});
                 var vc=_s.CurrentVoice;
@@ -104,7 +104,7 @@ public sealed partial class PlayerOverlay : Window
                     // SourcePin of zero or less means automatic choice. A pinned server that no
                     // variant matches shows "—" in place of a number.
                     var srcMeta=_s.SourcePin<=0?"Авто"
-                        :"Источник "+(vc.Variants.FirstOrDefault(c=>c.Server==_s.SourcePin)?.N.ToString(System.Globalization.CultureInfo.InvariantCulture)??"—");
+                        :"Источник "+(vc.Variants.FirstOrDefault(c=>c.Server==_s.SourcePin)?.N.ToString(CultureInfo.InvariantCulture)??"—");
                     Row("Источник",srcMeta,false,null,true,
                         ()=>OpenMenu("source",_voice,true,"voice"),key:"source");
                 }
@@ -137,7 +137,7 @@ public sealed partial class PlayerOverlay : Window
                 // Qualities are listed from best to worst using QualityRank. With no current dub
                 // the list is empty and the header shows 0.
                 var qs=(_s.CurrentVoice?.ByQuality.Keys??Enumerable.Empty<string>()).OrderByDescending(VoiceOption.QualityRank).ToList();
-                Head("Качество",qs.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Качество",qs.Count.ToString(CultureInfo.InvariantCulture));
                 foreach(var q in qs)Row(q=="auto"?"Авто":q,QMeta(q),q==_s.CurrentQuality,null,false,
                     ()=>{CloseMenu(true);if(q==_s.CurrentQuality)return;Busy("Меняем качество");_s.SwitchQuality(q);});
                 break;
@@ -148,7 +148,7 @@ public sealed partial class PlayerOverlay : Window
             case "subs":
             {
                 var subs=_s.Tracks.Where(t=>t.Type=="sub").ToList();
-                Head("Субтитры",subs.Count>0?subs.Count.ToString(System.Globalization.CultureInfo.InvariantCulture):"");
+                Head("Субтитры",subs.Count>0?subs.Count.ToString(CultureInfo.InvariantCulture):"");
                 // "Выкл" counts as selected when no subtitle track is selected. Id 0 is what gets
                 // passed to turn subtitles off.
                 Row("Выкл",null,!subs.Any(t=>t.Selected),null,false,()=>{CloseMenu(true);_s.SetSubtitle(0);});
@@ -178,7 +178,7 @@ public sealed partial class PlayerOverlay : Window
                 break;
             }
             case "ytaudio":
-                Head("Дорожка",r.YtAudio.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Дорожка",r.YtAudio.Count.ToString(CultureInfo.InvariantCulture));
                 foreach(var t in r.YtAudio)
                     Row(t.Name,t.Original?"оригинал":null,t.Lang==r.YtAudioLang,null,false,
                         ()=>{CloseMenu(true);if(t.Lang==r.YtAudioLang)return;Busy("Переключаем дорожку");_s.SwitchYtAudio(t);});
@@ -200,7 +200,7 @@ public sealed partial class PlayerOverlay : Window
             case "channels":
             {
                 var chs=r.ChannelList??new List<TvChannel>();var cur=r.Channel!=null?chs.IndexOf(r.Channel):-1;
-                Head("Каналы",chs.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Каналы",chs.Count.ToString(CultureInfo.InvariantCulture));
                 // Lists over 150 channels show only a window of at most 121 rows, starting 60
                 // before the current channel. For example, with 400 channels and the current one
                 // at index 10, ci = 0 and ct = 121. With the current one at 300, rows 240 to 360

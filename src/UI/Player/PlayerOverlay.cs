@@ -127,7 +127,7 @@ public sealed partial class PlayerOverlay : Window
     // ----- toast ----------------------------------------------------------
     private readonly Border _toastBox;
     private readonly LoaderWheel _toastWheel;
-    private readonly Brivebex.UI.Controls.PlayerIcon _toastIcon;
+    private readonly PlayerIcon _toastIcon;
     private readonly PlText _toastText;
     private CancellationTokenSource? _toastCts;
     // ----- stats panel ----------------------------------------------------
