@@ -13,7 +13,6 @@ namespace Brivebex.UI.Player;
 
 public sealed partial class PlayerOverlay {
     private Control BuildNextCard() {
-        var art = _nextFrame;
         var artView = new Grid();
         artView.Children.Add(_nextStill);                                  // под градиентом —
         artView.Children.Add(new Border {                                   // виден, не тускнеет
@@ -22,30 +21,29 @@ public sealed partial class PlayerOverlay {
                     new GradientStop(Color.Parse("#73000000"), 0),
                     new GradientStop(Color.Parse("#1A000000"), 1)}}});
         artView.Children.Add(_nextRingBig);
-        art.Child = artView;
+        _nextFrame.Child = artView;
         _ringBigNum.HorizontalAlignment = _ringSmNum.HorizontalAlignment = HorizontalAlignment.Center;
         _nextRingBig.Children.Add(_ringBig);
         _nextRingBig.Children.Add(_ringBigNum);
         _nextRingSm.Children.Add(_ringSm);
         _nextRingSm.Children.Add(_ringSmNum);
-        _nextTitle.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+        _nextTitle.TextWrapping = TextWrapping.Wrap;
         _nextTitle.MaxLines     = 2;
         var info = new StackPanel { Spacing = Pk.P(6), VerticalAlignment = VerticalAlignment.Center,
             Children = { _nextCaps, _nextTitle, _nextSub } };
         var mid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"),
-            Margin = new Avalonia.Thickness(Pk.P(6), 0) };
+            Margin = new Thickness(Pk.P(6), 0) };
         Grid.SetColumn(info, 1);
         mid.Children.Add(_nextRingSm);
         mid.Children.Add(info);
-        var go = _nextGo;
         var cnt = new StackPanel { Orientation = Orientation.Horizontal, Spacing = Pk.P(12),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         cnt.Children.Add(Pk.Icon("play", 26));
         cnt.Children.Add(_nextGoText);
-        go.Child = cnt;
+        _nextGo.Child = cnt;
         _nextAlt.Child = _nextAltText;
         _nextAltText.HorizontalAlignment = HorizontalAlignment.Center;
-        _nextAlt.Margin = new Avalonia.Thickness(Pk.P(14), 0, 0, 0);
+        _nextAlt.Margin = new Thickness(Pk.P(14), 0, 0, 0);
         var btns = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         Grid.SetColumn(_nextAlt, 1);
         btns.Children.Add(_nextGo);
@@ -58,8 +56,8 @@ public sealed partial class PlayerOverlay {
     }
 
     private Control BuildToast() {
-        _toastText.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
-        _toastText.TextTrimming = Avalonia.Media.TextTrimming.None;
+        _toastText.TextWrapping = TextWrapping.Wrap;
+        _toastText.TextTrimming = TextTrimming.None;
         _toastText.MaxWidth     = Pk.P(820);
         _toastBox.Child = new StackPanel {
             Orientation = Orientation.Horizontal, Spacing = Pk.P(16),
@@ -86,9 +84,9 @@ public sealed partial class PlayerOverlay {
         }
         // Only the rising edge of Buffering restarts the clock; a fill that keeps on across many
         // renders keeps its first start time.
-        if (_s.Buffering && !_bufWas) {                                     // a new fill — clear it of others'
+        if (_s.Buffering && !_bufWas) {
             _bufSince = now;
-            _waitKick.Stop(); _waitKick.Start();                            // and watch it; no one may hold it
+            _waitKick.Stop(); _waitKick.Start();                            // renders again past the 400 ms mark
         }
         _bufWas = _s.Buffering;
         // Buffering under 400 ms shows no loader, so short refills during seeks do not flash the
@@ -96,7 +94,7 @@ public sealed partial class PlayerOverlay {
         var waiting = _s.Buffering && (now - _bufSince).TotalMilliseconds >= 400;
         // An error hides the loader even while busy or buffering; the error box is the only state
         // shown then.
-        var stalled = _s.Error == null && (_busy != "" || waiting);         // < .4 s reads as a door, not as surrender
+        var stalled = _s.Error == null && (_busy != "" || waiting);
         _loader.IsVisible = _wheel.IsVisible = stalled;
         if (stalled) {
             _loadText.Text = _busy != "" ? _busy : "Загружаем видео";       // и колесо уже крутится в нём
@@ -188,7 +186,7 @@ public sealed partial class PlayerOverlay {
         _speed.Label.Text = SpeedLabel(_s.Speed);
         // At 1× the button is a fixed square; NaN width lets it grow to fit the speed label.
         _speed.Width = off ? double.NaN : Pk.P(60);
-        _speed.Padding = off ? new Avalonia.Thickness(Pk.P(18), 0, Pk.P(24), 0) : default;
+        _speed.Padding = off ? new Thickness(Pk.P(18), 0, Pk.P(24), 0) : default;
         ToolTip.SetTip(_speed, off ? "Скорость: " + SpeedLabel(_s.Speed) : "Скорость");
         if (_stats) RenderStats();
         if (_nextCard.IsVisible) PlaceNextCard();
@@ -211,9 +209,9 @@ public sealed partial class PlayerOverlay {
             _title.IsVisible = true; _logo.IsVisible = false;
             var arch = r.IsArchive;
             _chipText.Text       = arch ? "АРХИВ" : "ЭФИР";
-            _chipText.Foreground = arch ? Cards.Brush("#F6C453", "#7C5CFF") : Cards.Brush("#FF8497", "#7C5CFF");
-            _chipDot.Fill        = arch ? Cards.Brush("#F6C453", "#7C5CFF") : Pk.LiveDot;
-            _chip.Background     = arch ? Cards.Brush("#29F6C453", "#7C5CFF") : Cards.Brush("#2EFF5470", "#7C5CFF");
+            _chipText.Foreground = arch ? Cards.Brush("#F6C453") : Cards.Brush("#FF8497");
+            _chipDot.Fill        = arch ? Cards.Brush("#F6C453") : Pk.LiveDot;
+            _chip.Background     = arch ? Cards.Brush("#29F6C453") : Cards.Brush("#2EFF5470");
             // The channel number is its 1-based position in the list; a channel not in the list,
             // or no list, shows "ТВ".
             var number = ch != null && r.ChannelList != null ? r.ChannelList.IndexOf(ch) : -1;
@@ -335,7 +333,7 @@ public sealed partial class PlayerOverlay {
     private string QText() {
         // An empty quality or the "—" placeholder yields no quality text at all.
         if (QLabel(_s.CurrentQuality) is not { Length: > 0 } q || q == "—") return "";
-        if (q.Contains("HDR", System.StringComparison.OrdinalIgnoreCase)) return q;
+        if (q.Contains("HDR", StringComparison.OrdinalIgnoreCase)) return q;
         var v = _s.CurrentVoice;
         // DV takes precedence over HDR when the voice has both.
         return q + (v?.Dv == true ? " DV" : v?.Hdr == true ? " HDR" : "");

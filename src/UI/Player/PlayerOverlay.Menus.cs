@@ -55,7 +55,7 @@ public sealed partial class PlayerOverlay : Window
         if(icon!=null)lead.Children.Add(Pk.Icon(icon,26));
         else if(sel)lead.Children.Add(Pk.Icon("check",24));
         g.Children.Add(lead);
-        var name=Pk.T(21,sel?FontWeight.Bold:FontWeight.SemiBold,1,false);name.Text=label;Grid.SetColumn(name,1);g.Children.Add(name);
+        var name=Pk.T(21,sel?FontWeight.Bold:FontWeight.SemiBold,1);name.Text=label;Grid.SetColumn(name,1);g.Children.Add(name);
         if(!string.IsNullOrEmpty(meta))
         {
             // The source and copyask menus allow wider meta text, because their descriptions are
@@ -93,7 +93,7 @@ public sealed partial class PlayerOverlay : Window
             case "voice":
             {
                 var vl=r.Streams?.Voices??new();
-                Head("Озвучка",vl.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Озвучка",vl.Count.ToString(CultureInfo.InvariantCulture));
                 foreach(var v in vl)Row(v.Name,VoiceMeta(v),v==_s.CurrentVoice,null,false,
                     ()=>{CloseMenu(true);if(v==_s.CurrentVoice)return;Busy("Переключаем озвучку");_s.SwitchVoice(v);});
                 var vc=_s.CurrentVoice;
@@ -104,7 +104,7 @@ public sealed partial class PlayerOverlay : Window
                     // SourcePin of zero or less means automatic choice. A pinned server that no
                     // variant matches shows "—" in place of a number.
                     var srcMeta=_s.SourcePin<=0?"Авто"
-                        :"Источник "+(vc.Variants.FirstOrDefault(c=>c.Server==_s.SourcePin)?.N.ToString(System.Globalization.CultureInfo.InvariantCulture)??"—");
+                        :"Источник "+(vc.Variants.FirstOrDefault(c=>c.Server==_s.SourcePin)?.N.ToString(CultureInfo.InvariantCulture)??"—");
                     Row("Источник",srcMeta,false,null,true,
                         ()=>OpenMenu("source",_voice,true,"voice"),key:"source");
                 }
@@ -113,7 +113,7 @@ public sealed partial class PlayerOverlay : Window
             case "source":
             {
                 var vc=_s.CurrentVoice;
-                Head("Источник","");
+                Head("Источник");
                 Row("Авто","рекомендуем",_s.SourcePin==0,null,false,
                     ()=>{CloseMenu(true);Busy("Переключаем источник");_s.PickSource(0);});
                 // The playing copy is found from the request URL. A row is skipped as a no-op only
@@ -126,7 +126,7 @@ public sealed partial class PlayerOverlay : Window
                 break;
             }
             case "copyask":
-                Head("Источник не отвечает","");
+                Head("Источник не отвечает");
                 Row("Включить другой источник","может быть другая студия",false,null,false,
                     ()=>{CloseMenu(true);Busy("Включаем запасной источник");_s.AcceptCopy();});
                 Row("Выбрать озвучку",null,false,null,false,
@@ -137,7 +137,7 @@ public sealed partial class PlayerOverlay : Window
                 // Qualities are listed from best to worst using QualityRank. With no current dub
                 // the list is empty and the header shows 0.
                 var qs=(_s.CurrentVoice?.ByQuality.Keys??Enumerable.Empty<string>()).OrderByDescending(VoiceOption.QualityRank).ToList();
-                Head("Качество",qs.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Качество",qs.Count.ToString(CultureInfo.InvariantCulture));
                 foreach(var q in qs)Row(q=="auto"?"Авто":q,QMeta(q),q==_s.CurrentQuality,null,false,
                     ()=>{CloseMenu(true);if(q==_s.CurrentQuality)return;Busy("Меняем качество");_s.SwitchQuality(q);});
                 break;
@@ -148,7 +148,7 @@ public sealed partial class PlayerOverlay : Window
             case "subs":
             {
                 var subs=_s.Tracks.Where(t=>t.Type=="sub").ToList();
-                Head("Субтитры",subs.Count>0?subs.Count.ToString(System.Globalization.CultureInfo.InvariantCulture):"");
+                Head("Субтитры",subs.Count>0?subs.Count.ToString(CultureInfo.InvariantCulture):"");
                 // "Выкл" counts as selected when no subtitle track is selected. Id 0 is what gets
                 // passed to turn subtitles off.
                 Row("Выкл",null,!subs.Any(t=>t.Selected),null,false,()=>{CloseMenu(true);_s.SetSubtitle(0);});
@@ -161,7 +161,7 @@ public sealed partial class PlayerOverlay : Window
             }
             case "audio":
             {
-                Head("Звук","");
+                Head("Звук");
                 Row("Без звука",null,_s.Muted,null,false,()=>{CloseMenu(true);_s.ToggleMute();});
                 var au=_s.Tracks.Where(t=>t.Type=="audio").ToList();
                 // The track section appears only when there is an actual choice, that is, two or
@@ -178,13 +178,13 @@ public sealed partial class PlayerOverlay : Window
                 break;
             }
             case "ytaudio":
-                Head("Дорожка",r.YtAudio.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Дорожка",r.YtAudio.Count.ToString(CultureInfo.InvariantCulture));
                 foreach(var t in r.YtAudio)
                     Row(t.Name,t.Original?"оригинал":null,t.Lang==r.YtAudioLang,null,false,
                         ()=>{CloseMenu(true);if(t.Lang==r.YtAudioLang)return;Busy("Переключаем дорожку");_s.SwitchYtAudio(t);});
                 break;
             case "nextmode":
-                Head("Следующая серия","");
+                Head("Следующая серия");
                 for(var i=0;i<PlayerSession.NextModes.Length;i++)
                 {
                     // Copy i into a local so each handler stores its own mode rather than the
@@ -200,7 +200,7 @@ public sealed partial class PlayerOverlay : Window
             case "channels":
             {
                 var chs=r.ChannelList??new List<TvChannel>();var cur=r.Channel!=null?chs.IndexOf(r.Channel):-1;
-                Head("Каналы",chs.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Head("Каналы",chs.Count.ToString(CultureInfo.InvariantCulture));
                 // Lists over 150 channels show only a window of at most 121 rows, starting 60
                 // before the current channel. For example, with 400 channels and the current one
                 // at index 10, ci = 0 and ct = 121. With the current one at 300, rows 240 to 360
@@ -231,15 +231,15 @@ public sealed partial class PlayerOverlay : Window
     {
         var r=_s.Request;
         // Live and archive streams hide the audio and next-episode entries.
-        var lehk=r.IsLive||r.IsArchive;
-        Head("Ещё","");
+        var tvish=r.IsLive||r.IsArchive;
+        Head("Ещё");
         if(r.IsLive)
         {
             if(_s.Tracks.Any(t=>t.Type=="sub"))
                 Row("Субтитры",SubsLabel(),false,"subs",true,()=>OpenMenu("subs",_more,SubByKey(),"more"),key:"subs");
         }
         var au=_s.Tracks.Where(t=>t.Type=="audio").ToList();
-        if(!lehk&&au.Count>1)
+        if(!tvish&&au.Count>1)
         {
             var muted=_s.Muted;var sel=au.FirstOrDefault(t=>t.Selected);
             Row("Звук",muted?"Без звука":sel!=null?Short(_s.TrackLabel(sel)):"",false,"sound",true,()=>OpenMenu("audio",_more,SubByKey(),"more"),key:"audio");
@@ -249,7 +249,7 @@ public sealed partial class PlayerOverlay : Window
             var cur=r.YtAudio.FirstOrDefault(t=>t.Lang==r.YtAudioLang);
             Row("Дорожка",cur?.Name,false,"voice",true,()=>OpenMenu("ytaudio",_more,SubByKey(),"more"),key:"ytaudio");
         }
-        if(!lehk&&(r.Type=="tv"||(r.IsTorrent&&_s.HasNextTorrentFile)))
+        if(!tvish&&(r.Type=="tv"||(r.IsTorrent&&_s.HasNextTorrentFile)))
             Row("Следующая серия",NextModeShort(PlayerSession.AutoNextMode),false,"next",true,
                 ()=>OpenMenu("nextmode",_more,SubByKey(),"more"),key:"nextmode");
         Row("Статистика",_stats?"Вкл":"Выкл",false,"stats",false,()=>{CloseMenu(true);SetStats(!_stats);});
@@ -269,8 +269,8 @@ public sealed partial class PlayerOverlay : Window
     {
         PlButton Step(string glyph,int dir,string tip)
         {
-            var g=Pk.T(26,FontWeight.Medium,1,false);g.Text=glyph;g.HorizontalAlignment=HorizontalAlignment.Center;
-            var b=new PlButton{Width=Pk.P(60),Height=Pk.P(52),CornerRadius=new CornerRadius(Pk.P(16)),Base=Cards.Brush("#12FFFFFF","#7C5CFF")};
+            var g=Pk.T(26,FontWeight.Medium,1);g.Text=glyph;g.HorizontalAlignment=HorizontalAlignment.Center;
+            var b=new PlButton{Width=Pk.P(60),Height=Pk.P(52),CornerRadius=new CornerRadius(Pk.P(16)),Base=Cards.Brush("#12FFFFFF")};
             // A step is disabled near the ends of the range. The thresholds sit just inside 0.25
             // and 3.0 so that floating-point drift from repeated 0.05 nudges still disables the
             // button at the limit.
@@ -283,7 +283,7 @@ public sealed partial class PlayerOverlay : Window
             b.Name="step"+dir;_menuRows.Add(b);
             return b;
         }
-        Head("Скорость","");
+        Head("Скорость");
         // These are the fixed presets. A speed is matched within 0.001, so a nudged value such as
         // 1.05 highlights no preset.
         double[] speeds={0.5,0.75,1.0,1.25,1.5,1.75,2.0};
@@ -297,7 +297,7 @@ public sealed partial class PlayerOverlay : Window
         cur.HorizontalAlignment=HorizontalAlignment.Center;
         Grid.SetColumn(cur,1);Grid.SetColumn(plus,2);
         panel.Children.Add(minus);panel.Children.Add(cur);panel.Children.Add(plus);
-        _menuList.Children.Add(new Border{Height=1,Background=Cards.Brush("#14FFFFFF","#7C5CFF"),Margin=new Thickness(Pk.P(10),Pk.P(6),Pk.P(10),0)});
+        _menuList.Children.Add(new Border{Height=1,Background=Cards.Brush("#14FFFFFF"),Margin=new Thickness(Pk.P(10),Pk.P(6),Pk.P(10),0)});
         _menuList.Children.Add(panel);
         // Reset is offered only when the speed differs from 1.
         if(Math.Abs(_s.Speed-1)>.001)
