@@ -1278,7 +1278,7 @@ public sealed class PlayerSession : IDisposable
         _guardActedAt = Environment.TickCount64;
         // With 15 s or more buffered ahead, two copies are probed; with less, only one, so the
         // decision comes sooner.
-        var cands = SpeedCandidates().Take(aheadMs >= 15000 ? 2 : 1).ToList();
+        var cands = SpeedCandidates().Take(aheadMs >= SegmentProbe.MinAheadMs ? SegmentProbe.Max : 1).ToList();
         if (cands.Count > 0) await ProbeCopies(cands);
         else GuardStepDown(aheadMs);
     }
@@ -1357,7 +1357,7 @@ public sealed class PlayerSession : IDisposable
         {
             foreach (var u in cands)
             {
-                var r = await SegmentProbe.Measure(Http.Client, u, posMs, durMs, 5000);
+                var r = await SegmentProbe.Measure(Http.Client, u, posMs, durMs);
                 int n = VoiceCopies.CopyOf(CurrentVoice, u)?.N ?? 0;
                 seen.Add($"{n}: {(r.Ok ? "×" + r.Speed.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "—")} ({r.Why})");
                 if (r.Ok) PlayReport.Speed("probe", u, CurrentQuality, CurrentVoice?.Name ?? "", r.Kbps, r.Speed);
@@ -1367,7 +1367,7 @@ public sealed class PlayerSession : IDisposable
                 // A copy wins only if it runs at 1.3× realtime or faster and is also at least 30%
                 // faster than the current source. At a current factor of 0.9 it needs 1.3; at 1.2
                 // it needs 1.56.
-                if (r.Speed >= 1.3 && r.Speed >= cur * 1.3) { win = (u, r); break; }
+                if (r.Speed >= SegmentProbe.Win && r.Speed >= cur * SegmentProbe.Gain) { win = (u, r); break; }
             }
         }
         finally { _guardProbing = false; }
