@@ -9,7 +9,7 @@ using Brivebex.UI.Player;
 
 namespace Brivebex.UI.Screens;
 
-// Телегид (EPG-01..03, 19.11). Один скролл-контейнер: слева колонка каналов, справа общая лента.
+// Телегид. Один скролл-контейнер: слева колонка каналов, справа общая лента.
 public sealed class GuideView : UserControl, IScreen
 {
     // 5.5 px/мин — эталон навигации: шапка, прокрутка и «сейчас» опираются на эту константу.
@@ -62,7 +62,7 @@ public sealed class GuideView : UserControl, IScreen
         // the left edge. With a start rounded to 30 minutes, that is between 3960 and 4125 px.
         _scrollPx = X(nowSec - 2700); // стартовая позиция: сейчас слева
 
-        // шапка: навигация по времени (EPG-02)
+        // шапка: навигация по времени
         var dock = new DockPanel();
         var top = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10,
             Margin = new Thickness(56, 44, 56, 10) };
@@ -136,7 +136,7 @@ public sealed class GuideView : UserControl, IScreen
 
         Content = dock;
 
-        // управление: колесо со Shift = временной сдвиг, без Shift = вертикаль, драг по линейке (EPG-02, Q-21.1)
+        // управление: колесо со Shift = временной сдвиг, без Shift = вертикаль, драг по линейке
         AddHandler(InputElement.PointerWheelChangedEvent, OnWheel, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         _ruler.PointerPressed += (_, e) => { _dragX = e.GetPosition(this).X; _dragStart = _scrollPx;
             e.Pointer.Capture(_ruler); };
@@ -155,7 +155,7 @@ public sealed class GuideView : UserControl, IScreen
         Focusable = true;
     }
 
-    // -------------------------------------------------------------- данные (11.5)
+    // -------------------------------------------------------------- данные
 
     // синтетический телегид без плейлиста/портала
     public static GuideView Demo()
@@ -216,7 +216,7 @@ public sealed class GuideView : UserControl, IScreen
             // One wheel notch (delta 1) moves 90 px, which is about 16 minutes at 5.5 px/min. The
             // minus sign makes scrolling down or right move toward later times.
             Scroll(-d * 90);
-            e.Handled = true; // взаимодействие с телегидом не должно скроллить страницу (22.11)
+            e.Handled = true; // взаимодействие с телегидом не должно скроллить страницу
         }
     }
 

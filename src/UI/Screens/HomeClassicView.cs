@@ -13,7 +13,7 @@ using Brivebex.UI.Controls;
 
 namespace Brivebex.UI.Screens;
 
-/// <summary>Главная по ТЗ §2: полноэкранный hero (backdrop) + горизонтальные dock-ряды под ним.
+/// <summary>Главная: полноэкранный hero (backdrop) + горизонтальные dock-ряды под ним.
 /// Ряды грузятся параллельно; «Продолжить просмотр» первым.</summary>
 public sealed class HomeClassicView : UserControl, IScreen, ISection
 {
