@@ -69,11 +69,11 @@ public sealed class GuideView : UserControl, IScreen
         top.Children.Add(new TextBlock { Text = "Телегид", Classes = { "h1" },
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) });
         var prev = new Button { Content = "‹  −3 ч" };
-        prev.Click += (_, _) => Scroll(-YHours(3));
+        prev.Click += (_, _) => Scroll(-HoursPx(3));
         var now = new Button { Classes = { "primary" }, Content = "Сейчас" };
         now.Click += (_, _) => ScrollTo(X(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 2700));
         var next = new Button { Content = "+3 ч  ›" };
-        next.Click += (_, _) => Scroll(YHours(3));
+        next.Click += (_, _) => Scroll(HoursPx(3));
         top.Children.Add(prev); top.Children.Add(now); top.Children.Add(next); top.Children.Add(_dateLabel);
         top.Children.Add(new TextBlock { Text = $"{_channels.Count} каналов  ·  колесо мыши со Shift — по времени",
             Classes = { "dim" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, FontSize = 12 });
@@ -222,8 +222,8 @@ public sealed class GuideView : UserControl, IScreen
 
     void OnKey(object? s, Avalonia.Input.KeyEventArgs e)
     {
-        if (e.Key == Avalonia.Input.Key.Left) { Scroll(-YHours(1)); e.Handled = true; }
-        else if (e.Key == Avalonia.Input.Key.Right) { Scroll(YHours(1)); e.Handled = true; }
+        if (e.Key == Avalonia.Input.Key.Left) { Scroll(-HoursPx(1)); e.Handled = true; }
+        else if (e.Key == Avalonia.Input.Key.Right) { Scroll(HoursPx(1)); e.Handled = true; }
     }
 
     /// <summary>
@@ -405,5 +405,5 @@ public sealed class GuideView : UserControl, IScreen
     /// Three hours equals 3 × 60 × 5.5 = 990 px. The buttons and arrow keys step by this value,
     /// scaled by the same PxPerMin as X.
     /// </summary>
-    static double YHours(double h) => h * 60 * PxPerMin;
+    static double HoursPx(double h) => h * 60 * PxPerMin;
 }
