@@ -222,7 +222,7 @@ public sealed partial class DetailsView
                 // details screen is pushed.
                 if (!cur) Nav.Push(new DetailsView(it.Type, it.Id));
             };
-            return (Control)card;
+            return card;
         }), 225, 16, 56).Root;
         return rail;
     }
@@ -278,7 +278,7 @@ public sealed partial class DetailsView
             };
             // The count appears only once at least one episode is watched.
             if (done > 0 && s.Episodes.Count > 0)
-                ((StackPanel)content).Children.Add(Tv.T($"{done}/{s.Episodes.Count}", 11.5, FontWeight.SemiBold, sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, 0, 1).Also(t =>
+                content.Children.Add(Tv.T($"{done}/{s.Episodes.Count}", 11.5, FontWeight.SemiBold, sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, 0, 1).Also(t =>
                     t.VerticalAlignment = VerticalAlignment.Center));
             var seg = new Button { Classes = { "seg" }, Content = content, Height = 34, CornerRadius = new CornerRadius(17), Padding = new Thickness(15, 0) };
             seg.Classes.Set("sel", sel);

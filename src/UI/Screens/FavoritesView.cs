@@ -51,7 +51,7 @@ public sealed class FavoritesView : UserControl, IScreen
             // hint.
             if (cont.Count > 0)
             {
-                var ctiles = cont.Select(c => (Control)Cards.Landscape(
+                var ctiles = cont.Select(c => Cards.Landscape(
                     c.Poster, c.Title, c.EpisodeLabel,
                     c.Resume ? c.Progress : 0,
                     () => Nav.Push(new DetailsView(c.Type, c.TmdbId, autoPlay: c)),

@@ -713,7 +713,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         var img = Frame(150, 225, 10, HF.Img(v.Poster, "w342"), 300);
         var badge = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5,
             Children = { Tv.Dot(6, Tv.LiveRed, true), Tv.T(v.Viewers.ToString(), 12, FontWeight.Bold, Tv.White) } };
-        ((Grid)((Border)img).Child!).Children.Add(new Border
+        ((Grid)img.Child!).Children.Add(new Border
         {
             Background = Cards.Brush("#C707080D", "#7C5CFF"), CornerRadius = new CornerRadius(99), Padding = new Thickness(7, 3),
             Margin = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,

@@ -186,7 +186,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
     Control Row(Platforms.Def p, string title, string type, bool fresh,
         List<CatalogItem> items)
     {
-        var header = (StackPanel)(object)Tv.RowHeader(title, p.Name);
+        var header = (StackPanel)Tv.RowHeader(title, p.Name);
         var all = new Button { Classes = { "link" }, Margin = new(10, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Bottom,
             Content = Tv.T("Все ›", 15, FontWeight.SemiBold, Tv.Text2) };
@@ -195,7 +195,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
         var posters = items.Select<CatalogItem, Control>(it =>
         {
             var c = Cards.Poster(it, i => Nav.Push(new DetailsView(i.Type, i.Id)), 150);
-            ((Button)c).Margin = new(0);
+            c.Margin = new(0);
             return c;
         });
         var rail = Cards.RailWith(header, posters, 225, 14, 56);
