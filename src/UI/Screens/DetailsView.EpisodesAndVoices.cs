@@ -210,7 +210,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         string? kp = _title is { KpId: > 0 } ? _title.KpId.ToString() : null;
         // The reviews, awards and collaborations requests start together and are awaited after the
         // trailer lookup, so they run alongside it.
-        var trTask = SafeJson(() => Capi.Instance.GetReviews(_d.Imdb, _d.Title, _d.Year, kp));
+        var reviewsTask = SafeJson(() => Capi.Instance.GetReviews(_d.Imdb, _d.Title, _d.Year, kp));
         var awTask = string.IsNullOrEmpty(_d.Imdb) ? Task.FromResult<System.Text.Json.JsonElement?>(null) : SafeJson(() => Capi.Instance.GetAwards(_d.Imdb));
         // For series, collaborations are never fetched; the null result becomes an empty list
         // further down.
@@ -225,20 +225,20 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 UpdateActions();
             }
         }
-        var tr = await trTask;
-        if (tr is { } trj)
+        var reviews = await reviewsTask;
+        if (reviews is { } rj)
         {
-            var r = trj.Obj("rating");
+            var r = rj.Obj("rating");
             if (r is { } ro && ro.Dbl("value") > 0)
             {
                 // The rating is rescaled to 10 from its own scale, which defaults to 5: 4.2 on a 5
                 // scale gives 8.4. A scale of 0 or less is treated as 1.
                 _myShows10 = ro.Dbl("value") * (10.0 / Math.Max(1, ro.Int("scale", 5)));
             }
-            _reviewSource = trj.Str("source") ?? "";
+            _reviewSource = rj.Str("source") ?? "";
             // Reviews with no id get a random one, and reviews with empty text after trimming are
             // dropped.
-            _reviews = trj.Arr("items").Select(x => new Review(
+            _reviews = rj.Arr("items").Select(x => new Review(
                     x.Str("id") ?? Guid.NewGuid().ToString("N"), x.Str("author") ?? "", x.Str("avatar") ?? "",
                     x.Dbl("rating"), (x.Str("content") ?? "").Trim(), x.Str("date") ?? "", x.Str("sentiment") ?? ""))
                 .Where(x => x.Content != "").ToList();
