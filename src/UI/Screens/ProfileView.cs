@@ -138,15 +138,13 @@ public sealed class ProfileView : UserControl, IScreen
         // the account name.
         head.Children.Add(Tv.ProfileAvatar(active ?? new Profile { Name = me?.Name ?? "" }, 72));
         var who = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var who_nm = new TextBlock { Text = active?.Name ?? me?.Name ?? "Аккаунт", Classes = { "h2" } };
-        who.Children.Add(who_nm);
+        who.Children.Add(new TextBlock { Text = active?.Name ?? me?.Name ?? "Аккаунт", Classes = { "h2" } });
         // Shows at most the first 10 characters of PremiumUntil; a shorter value is shown whole.
         string plan = me?.Premium == true ? (me.PremiumUntil != null ? "Premium до " + me.PremiumUntil[..Math.Min(10, me.PremiumUntil.Length)] : "Premium") : "Базовая подписка";
         // The account name is added only when a profile is active, because the title line above
         // already shows the account name when none is. Null entries are dropped before joining.
         string sub = string.Join("  ·  ", new[] { me?.Name != null && active != null ? me.Name : null, "Telegram", plan }.Where(x => x != null)!);
-        var who_sub = new TextBlock { Text = sub, Classes = { "muted" } };
-        who.Children.Add(who_sub);
+        who.Children.Add(new TextBlock { Text = sub, Classes = { "muted" } });
         head.Children.Add(who);
         // Список профилей аккаунта — справа от имени, по центру шапки по вертикали.
         if (Session.Profiles.Count > 1)
