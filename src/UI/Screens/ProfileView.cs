@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using log = Brivebex.Core.Diag;
 using Avalonia.VisualTree;
 using Tv = Brivebex.UI.Controls.Tv;
 using A = Brivebex.UI.Controls.ControlAlso;
@@ -63,9 +62,9 @@ public sealed class ProfileView : UserControl, IScreen
             _my = null;
             _counts = default;
             Build();
-            log.Log("profile", $"профиль сменён: «{pr.Name}»");
+            Diag.Log("profile", $"профиль сменён: «{pr.Name}»");
         }
-        catch (Exception e) { log.Log("profile", $"смена профиля на «{pr.Name}»: {e.GetType().Name}: {e.Message}"); MainWindow.Instance?.ShowToast(e.Message); }
+        catch (Exception e) { Diag.Log("profile", $"смена профиля на «{pr.Name}»: {e.GetType().Name}: {e.Message}"); MainWindow.Instance?.ShowToast(e.Message); }
     }
 
     /// <summary>
