@@ -39,10 +39,10 @@ public sealed partial class DetailsView
                 // A tile is labelled as a screen rip only when every voice offering that quality
                 // has a rip warning. Otherwise the raw quality key is shown under its label, but
                 // only when the label differs from the key.
-                string hone = vs.Count > 0 && vs.All(v => DetailsText.RipWarning(v.Rip)) ? "экранка"
+                string note = vs.Count > 0 && vs.All(v => DetailsText.RipWarning(v.Rip)) ? "экранка"
                     : DetailsText.QLabel(tile) != tile ? tile : "";
-                if (hone != "")
-                    inner.Children.Add(Tv.T(hone, 11.5, FontWeight.SemiBold,
+                if (note != "")
+                    inner.Children.Add(Tv.T(note, 11.5, FontWeight.SemiBold,
                         sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, 0, 1)
                         .Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
                 var btn = new Button

@@ -397,10 +397,10 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     Control AirCard(Row row, A.Item it)
     {
         DateTime now = DateTime.UtcNow;
-        var protoHolder = new Grid();
+        var g = new Grid();
         var pic = string.IsNullOrEmpty(it.Ch.Logo) ? (Control)Tv.T(it.Ch.Name, 16, FontWeight.Bold, Tv.White, 0, 2) :
             new AsyncImage { Url = it.Ch.Logo, Stretch = Stretch.Uniform, DecodeWidth = 200, HorizontalAlignment = HorizontalAlignment.Left };
-        protoHolder.Children.Add(new Border
+        g.Children.Add(new Border
         {
             Width = 90, Height = 54, HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(16, 13, 0, 0), VerticalAlignment = VerticalAlignment.Top,
@@ -409,14 +409,14 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         var info = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(16, 0, 16, 18), Spacing = 3 };
         info.Children.Add(Tv.T(it.Now?.Title ?? it.Ch.Name, 14.5, FontWeight.SemiBold, Tv.White));
         info.Children.Add(Tv.T(it.Now is null ? "программы нет" : A.Span(it.Now), 12.5, FontWeight.Medium, Tv.Muted));
-        protoHolder.Children.Add(info);
+        g.Children.Add(info);
         if (it.Now is not null)
-            protoHolder.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
+            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
                 Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF", "#7C5CFF"), double.NaN) });
         // The ring sits on a high ZIndex so it draws above the logo, text and progress bar.
-        protoHolder.Children.Add(Tv.Ring(13.5, false).Also(x => x.ZIndex = 100));
-        var proto = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C", "#7C5CFF"), Child = protoHolder };
-        return CardButton(row, AirKey(it.Ch), proto);
+        g.Children.Add(Tv.Ring(13.5, false).Also(x => x.ZIndex = 100));
+        var frame = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C", "#7C5CFF"), Child = g };
+        return CardButton(row, AirKey(it.Ch), frame);
     }
 
     /// <summary>Обновление ряда «Сейчас смотрят»: новый снимок сливается с известным, перестраивается только этот ряд,
