@@ -264,14 +264,14 @@ namespace Brivebex.UI.Screens
             // The guard caps the walk at 500 extra steps, so a long run of watched episodes, or a
             // NextEpisodeOf that keeps returning watched keys, cannot loop without end; past the
             // cap the last found episode is used even if it is watched.
-            while (next.HasValue && _watched.Contains($"{next.Value.Item1}:{next.Value.Item2}") && guard++ < 500)
-                next = NextEpisodeOf(next.Value.Item1, next.Value.Item2);
+            while (next.HasValue && _watched.Contains($"{next.Value.S}:{next.Value.E}") && guard++ < 500)
+                next = NextEpisodeOf(next.Value.S, next.Value.E);
             if (!next.HasValue) return null;
             var r = next.Value;
             // Offering the episode that is already selected as the next one would duplicate the
             // resume target, so it yields nothing.
-            if (r.Item1 == _season && r.Item2 == _selEp) return null;
-            var ep = _d!.Seasons.FirstOrDefault(s => s.Number == r.Item1)?.Episodes.FirstOrDefault(e => e.Number == r.Item2);
+            if (r.S == _season && r.E == _selEp) return null;
+            var ep = _d!.Seasons.FirstOrDefault(s => s.Number == r.S)?.Episodes.FirstOrDefault(e => e.Number == r.E);
             // An episode with a future air date is not offered; a missing season or episode entry
             // lets the reference through unchecked.
             if (ep != null && RuText.DaysFromToday(ep.AirDate) > 0) return null;

@@ -146,10 +146,10 @@ namespace Brivebex.UI.Screens
                 // season. Otherwise it follows the last episode only within the current season.
                 if (last.Progress >= 0.95 && NextEpisodeOf(last.Season, last.Episode) is { } next)
                 {
-                    if (next.Item1 != _season) await LoadSeason(next.Item1, true);
+                    if (next.S != _season) await LoadSeason(next.S, true);
                     // Set after LoadSeason, which may have reset the selection to the season's
                     // first episode.
-                    _selEp = next.Item2;
+                    _selEp = next.E;
                 }
                 else if (last.Season == _season)
                     _selEp = last.Episode;
