@@ -68,8 +68,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         // is non-empty; then the dub's first copy at this quality; then the dub's plain quality
         // map entry.
         var d = _d!; var voice = _voice!; var q = CurQuality();
-        // в источниках — одна по-настоящему своя копия озвучки (копии, если голоса совпали в левом регистре)
-        // одна копия озвучки = ОДИН линк (копия у агрегатора с тайтловыми/серийными отдельно — PinnedUrl/First)
+        // одна копия озвучки — одна ссылка: закреплённая за тайтлом (PinnedUrl), иначе первая копия в этом качестве (First)
         var url = VoiceCopies.PinnedUrl(voice, q, SourcePins.Get(SourcePins.Title(d.Type, d.Id), voice.Id)) is { Length: > 0 } pinned
             ? pinned
             : VoiceCopies.First(voice, q) ?? voice.ByQuality[q];
@@ -82,12 +81,10 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             TmdbId = d.Id, Type = d.Type, Poster = d.Poster, Backdrop = d.Backdrop,
             Season = season, Episode = episode, StartSeconds = startAt ?? 0, Streams = streams,
             VoiceId = voice.Id, Quality = q, Details = d,
-            // «Озвучек Х здесь нет — играет Y»: критично, когда в плеере не показаны «другие озвучки» (чип скрыт из-за префлайта или шарик сам на эту выбросило) —
-            // иначе просторов, как будто выбор забылся. Нет расхождения — не говорим, а то норма (аддон не отдал по-русски), напугает «пусто».
+            // «Озвучки X здесь нет — играет Y»: иначе подменённая озвучка в плеере выглядит как забытый выбор; без расхождения молчим.
             Notice = _voiceMissed.Count == 0 ? null : $"{(_voiceMissed.Count == 1 ? "Ранее выбранной озвучки" : "Озвучек")} {MissedNames()} здесь нет — играет «{voice.Name}»"
         };
-        // качество — напоминанием ниже картинки, а не в хвост заголовка: 1080p без озвучки — без фото.
-        // Капу (до 4K) водители отдают не всегда — note здесь раньше пропадал целиком.
+        // потолок качества ссылок — той же заметкой, а не в заголовке, и только если он опустил автовыбор (LinkCap.Note)
         if (!voice.ByQuality.ContainsKey(_quality) && LinkCap.Note(streams, PlayerSession.PickQuality(voice, 0), q) is { Length: > 0 } cn)
             req.Notice = req.Notice == null ? cn : req.Notice + ". " + cn;
         // Any toast still on screen is replaced by an empty one lasting 1 before the player opens
