@@ -75,8 +75,8 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
     private Border? _seasonCap;
     private StackPanel? _epsRailHost;
     private ScrollViewer? _epsScroll;
-    private int _actsFit;                   // последняя ширина, по которой ужат ряд действий
-    private readonly double[] _fitNeed;     // [Смотреть, Трейлер, В избранное, подбор]
+    private int _actsFit;                   // уровень ужатия ряда действий: 0 — полный, 3 — одни значки
+    private readonly double[] _fitNeed;     // ширина ряда, измеренная на каждом уровне ужатия; 0 — ещё не мерили
     private bool _deep;
     private bool _synOpen;
 
