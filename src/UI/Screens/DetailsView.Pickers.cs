@@ -49,9 +49,7 @@ public static class VoicePicker
         {
             bool isCur = ReferenceEquals(v, current);
             var row = DetailsView.VoiceRow(v, s, isCur, unsettled != null && unsettled(v), preferred);
-            // The loop variable is copied so that each click handler keeps its own voice.
-            var vv = v;
-            row.Click += delegate { chosen = vv; Modal.Close(); };
+            row.Click += delegate { chosen = v; Modal.Close(); };
             stack.Children.Add(row);
         }
         Modal.ShowSheet(title, sub ?? caption, stack, onClosed: () => tcs.TrySetResult(chosen));

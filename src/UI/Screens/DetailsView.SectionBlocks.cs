@@ -180,7 +180,7 @@ public sealed partial class DetailsView
     // 150-wide portrait cards.
     Control PosterRail(List<CatalogItem> items, bool parts)
     {
-        var rail = Tv.Rail(null, items.Select((it, i) =>
+        return Tv.Rail(null, items.Select((it, i) =>
         {
             var g = new Grid();
             g.Children.Add(new AsyncImage { Url = it.Poster, Stretch = Stretch.UniformToFill, DecodeWidth = 300 });
@@ -224,7 +224,6 @@ public sealed partial class DetailsView
             };
             return card;
         }), 225, 16, 56).Root;
-        return rail;
     }
 
     Control EpisodesSection()

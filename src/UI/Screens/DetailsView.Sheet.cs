@@ -53,12 +53,9 @@ public sealed partial class DetailsView
                     Margin = new(0, 0, 4, 4),
                 };
                 btn.Classes.Set("sel", sel);
-                // The loop value is copied before the click handler captures it, and the handler
-                // re-reads it when clicked.
-                string captured = tile;
                 // A quality click rebuilds the whole sheet so the selected highlight and the
                 // per-row check tags follow the new _quality.
-                btn.Click += (_, _) => { _quality = captured; FillSheet(); UpdateActions(); };
+                btn.Click += (_, _) => { _quality = tile; FillSheet(); UpdateActions(); };
                 seg.Children.Add(btn);
             }
             sb.Children.Add(new Border { Background = Tv.Glass08, CornerRadius = new(29), Padding = new(4, 4, 0, 0),
@@ -90,10 +87,9 @@ public sealed partial class DetailsView
         foreach (VoiceOption v in page)
         {
             var row = VoiceRow(v, s, ReferenceEquals(v, _voice), unsettled(v), q);
-            VoiceOption captured = v;
             // The sheet is rebuilt after the pick so the check mark and the selected styling move
             // to the new voice.
-            row.Click += (_, _) => { OnVoicePicked(captured); FillSheet(); };
+            row.Click += (_, _) => { OnVoicePicked(v); FillSheet(); };
             sb.Children.Add(row);
         }
         if (all.Count > 9)

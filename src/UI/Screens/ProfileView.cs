@@ -970,8 +970,7 @@ public sealed class ProfileView : UserControl, IScreen
             {
                 var pill = new Button { Classes = { "pill" }, Content = lab, FontSize = 13 };
                 pill.Classes.Set("selected", year == k);
-                var kk = k;
-                pill.Click += (_, _) => _ = Stats(kk);
+                pill.Click += (_, _) => _ = Stats(k);
                 tabs.Children.Add(pill);
             }
             col.Children.Add(tabs);
