@@ -13,7 +13,6 @@ using Brivebex.UI.Controls;
 using Brivebex.UI.Player;
 using HF = Brivebex.Core.HomeFeed;
 using A = Brivebex.Core.HomeAir;
-using CP = Brivebex.Core.CatalogPhrase;
 
 namespace Brivebex.UI.Screens;
 
@@ -886,7 +885,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         if (row.Kind == Kind.Explore)
         {
             var p = row.Phrases.FirstOrDefault(p => p.Key == key);
-            if (p is not null) Nav.Push(new CatalogView(new CP.Entry { Query = HF.CatalogQuery(p) }));
+            if (p is not null) Nav.Push(new CatalogView(new CatalogPhrase.Entry { Query = HF.CatalogQuery(p) }));
             return;
         }
         if (row.Kind == Kind.Air)
