@@ -45,7 +45,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             var loadRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             loadRow.Children.Add(new ProgressBar { IsIndeterminate = true, Width = 22, Height = 3, MinHeight = 3, VerticalAlignment = VerticalAlignment.Center });
             loadRow.Children.Add(Tv.T("Подбираем источники…", 16.5, FontWeight.SemiBold,
-                Cards.Brush("#B8FFFFFF", "#7C5CFF"), 0, 1));
+                Cards.Brush("#B8FFFFFF"), 0, 1));
             var spin = new Button { Content = loadRow, Height = 48, CornerRadius = new CornerRadius(24), Padding = new Thickness(22, 0) };
             spin.Classes.Add("glass");
             spin.Click += (_, _) => _ = PreResolve();
@@ -169,7 +169,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         var left = DetailsText.ResumeLeft(pos, CurRuntime());
         if (left != "")
         {
-            var l = Tv.T(left, 13.5, FontWeight.SemiBold, Cards.Brush("#8C0B0D14", "#7C5CFF"), 0, 1);
+            var l = Tv.T(left, 13.5, FontWeight.SemiBold, Cards.Brush("#8C0B0D14"), 0, 1);
             l.VerticalAlignment = VerticalAlignment.Center;
             content.Children.Add(l);
         }
@@ -184,7 +184,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             {
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 0, -9),
-                Child = Tv.Progress(_hist.Progress, 3, Tv.Ink, Cards.Brush("#290B0D14", "#7C5CFF")),
+                Child = Tv.Progress(_hist.Progress, 3, Tv.Ink, Cards.Brush("#290B0D14")),
             };
             grid.Children.Add(bar);
         }

@@ -58,7 +58,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         var thumb = new Grid();
         if (v.State == DetailsText.EpState.Soon)
         {
-            thumb.Children.Add(Tv.T(v.SoonDate, 19.5, FontWeight.Bold, Cards.Brush("#CCFFFFFF", "#7C5CFF")).Also(t =>
+            thumb.Children.Add(Tv.T(v.SoonDate, 19.5, FontWeight.Bold, Cards.Brush("#CCFFFFFF")).Also(t =>
             {
                 t.HorizontalAlignment = HorizontalAlignment.Center;
                 t.VerticalAlignment = VerticalAlignment.Center;
@@ -74,7 +74,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 Opacity = ep.Still == null ? 0.32 : v.State == DetailsText.EpState.Watched ? 0.5 : 1.0
             });
             thumb.Children.Add(Tv.BottomShade());
-            var num = Tv.T(ep.Number.ToString(), 33, FontWeight.ExtraBold, Cards.Brush("#EBFFFFFF", "#7C5CFF")).Also(t =>
+            var num = Tv.T(ep.Number.ToString(), 33, FontWeight.ExtraBold, Cards.Brush("#EBFFFFFF")).Also(t =>
             {
                 t.HorizontalAlignment = HorizontalAlignment.Left;
                 t.VerticalAlignment = VerticalAlignment.Bottom;
@@ -86,7 +86,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 thumb.Children.Add(new Border
                 {
                     Width = 25, Height = 25, CornerRadius = new CornerRadius(12.5),
-                    Background = Cards.Brush("#E6FFFFFF", "#7C5CFF"),
+                    Background = Cards.Brush("#E6FFFFFF"),
                     HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                     Margin = new Thickness(9),
                     Child = new Border
@@ -111,14 +111,14 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 thumb.Children.Add(new Border
                 {
                     VerticalAlignment = VerticalAlignment.Bottom,
-                    Child = Tv.Progress(v.Progress, 4.5, Tv.White, Cards.Brush("#40FFFFFF", "#7C5CFF"))
+                    Child = Tv.Progress(v.Progress, 4.5, Tv.White, Cards.Brush("#40FFFFFF"))
                 });
             }
             if (_pendingEp == ep.Number)
             {
                 thumb.Children.Add(new Border
                 {
-                    Background = Cards.Brush("#7307080D", "#7C5CFF"),
+                    Background = Cards.Brush("#7307080D"),
                     Child = new ProgressBar
                     {
                         IsIndeterminate = true, Width = 60, VerticalAlignment = VerticalAlignment.Center
@@ -130,7 +130,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         var thumbWrap = new Border
         {
             Width = 300, Height = 169, CornerRadius = new CornerRadius(13.5), ClipToBounds = true,
-            Background = v.State == DetailsText.EpState.Soon ? Cards.Brush("#0FFFFFFF", "#7C5CFF") : Cards.Brush("#151823", "#7C5CFF"),
+            Background = v.State == DetailsText.EpState.Soon ? Cards.Brush("#0FFFFFFF") : Cards.Brush("#151823"),
             Child = thumb
         };
         var stack = new StackPanel { Width = 300, Spacing = 3 };

@@ -142,12 +142,12 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         // them.
         tags.Children.Add(new Border
         {
-            Background = amber ? Cards.Brush(sel ? "#33F6C453" : "#29F6C453", "#7C5CFF") : hit ? (sel ? Tv.Ink : Tv.White) : tagBg,
+            Background = amber ? Cards.Brush(sel ? "#33F6C453" : "#29F6C453") : hit ? (sel ? Tv.Ink : Tv.White) : tagBg,
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(8, 3),
             Margin = new Thickness(0, 0, 6, 5),
             Child = Tv.T(t, 12.5, FontWeight.SemiBold,
-                amber ? (sel ? Cards.Brush("#8A6200", "#7C5CFF") : Tv.Gold) : hit ? (sel ? Tv.White : Tv.Ink) : tagFg,
+                amber ? (sel ? Cards.Brush("#8A6200") : Tv.Gold) : hit ? (sel ? Tv.White : Tv.Ink) : tagFg,
                 0, 1, double.NaN)
         });
     }

@@ -82,8 +82,8 @@ namespace Brivebex.UI.Screens
             if (IsTv && _watched.Count > 0 && totalEp > 0)
             {
                 var prog = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(0, 14, 0, 0) };
-                prog.Children.Add(Tv.T($"Просмотрено {_watched.Count} из {totalEp}", 15, FontWeight.SemiBold, Brush("#D9FFFFFF", "#7C5CFF"), 0, 1));
-                prog.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Center, Child = Tv.Progress((double)_watched.Count / totalEp, 4, Tv.White, Brush("#2EFFFFFF", "#7C5CFF"), 195) });
+                prog.Children.Add(Tv.T($"Просмотрено {_watched.Count} из {totalEp}", 15, FontWeight.SemiBold, Brush("#D9FFFFFF"), 0, 1));
+                prog.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Center, Child = Tv.Progress((double)_watched.Count / totalEp, 4, Tv.White, Brush("#2EFFFFFF"), 195) });
                 _hero.Children.Add(prog);
             }
 
@@ -108,7 +108,7 @@ namespace Brivebex.UI.Screens
             // Unknown tile kinds fall back to a neutral grey label.
             var overline = t.Kind switch { "kp" => "#FF7A2F", "imdb" => "#F5C518", "tmdb" => "#3CC6F0", "ms" => "#B3A4FF", _ => "#A3A9BF" };
             var inner = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            var label = Tv.T(t.Label, 12, FontWeight.ExtraBold, Brush(overline, "#7C5CFF"), 0.5, 1);
+            var label = Tv.T(t.Label, 12, FontWeight.ExtraBold, Brush(overline), 0.5, 1);
             label.VerticalAlignment = VerticalAlignment.Bottom; label.Margin = new Thickness(0, 0, 0, 3);
             inner.Children.Add(label);
             inner.Children.Add(Tv.T(t.Value, 24, FontWeight.ExtraBold, Tv.White, -0.4, 1));
@@ -122,18 +122,18 @@ namespace Brivebex.UI.Screens
             // Any status kind other than live, axed or soon is shown in white.
             var hue = kind == "live" ? "#6FD08C" : kind == "axed" ? "#FF8A8A" : kind == "soon" ? "#F6C453" : "#FFFFFF";
             return new Border { Background = Tv.Glass10, CornerRadius = new CornerRadius(13.5), Padding = new Thickness(13.5, 9), Margin = new Thickness(0, 0, 9, 8),
-                Child = Tv.T(status, 16.5, FontWeight.Bold, Brush(hue, "#7C5CFF"), 0, 1) };
+                Child = Tv.T(status, 16.5, FontWeight.Bold, Brush(hue), 0, 1) };
         }
 
         // A glass chip with an optional icon; a click runs the given action.
         static Control Chip(string text, string? icon, Action click)
         {
             var inner = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            if (icon != null) inner.Children.Add(Tv.Icon(icon, 15, Brush("#EBFFFFFF", "#7C5CFF"), false, 2));
-            inner.Children.Add(Tv.T(text, 14.5, FontWeight.SemiBold, Brush("#EBFFFFFF", "#7C5CFF"), 0, 1));
+            if (icon != null) inner.Children.Add(Tv.Icon(icon, 15, Brush("#EBFFFFFF"), false, 2));
+            inner.Children.Add(Tv.T(text, 14.5, FontWeight.SemiBold, Brush("#EBFFFFFF"), 0, 1));
             var b = new Button { Content = inner, Height = 30, Padding = new Thickness(12, 0), CornerRadius = new CornerRadius(15),
                 Margin = new Thickness(0, 0, 8, 8), VerticalAlignment = VerticalAlignment.Center };
-            b.Classes.Add("glass"); b.Background = Brush("#21FFFFFF", "#7C5CFF");
+            b.Classes.Add("glass"); b.Background = Brush("#21FFFFFF");
             b.Click += (_, _) => click();
             return b;
         }
@@ -146,7 +146,7 @@ namespace Brivebex.UI.Screens
             int lines = IsTv ? 2 : 3;
             // The fold state lives in _synOpen rather than the control, so a rebuild of the hero
             // keeps the synopsis open or folded.
-            var tb = Tv.T(text, 16.5, FontWeight.Normal, Brush("#C7FFFFFF", "#7C5CFF"), 0, _synOpen ? 0 : lines, 25.0);
+            var tb = Tv.T(text, 16.5, FontWeight.Normal, Brush("#C7FFFFFF"), 0, _synOpen ? 0 : lines, 25.0);
             tb.MaxWidth = 645; tb.HorizontalAlignment = HorizontalAlignment.Left;
             box.Children.Add(tb);
 
@@ -200,7 +200,7 @@ namespace Brivebex.UI.Screens
             // is shown.
             var rip = _streams != null && !_resolving ? DetailsText.BestRip(_streams.Voices) : "";
             if (DetailsText.RipWarning(rip))
-                g.Children.Add(new Border { Background = Brush("#29F6C453", "#7C5CFF"), CornerRadius = new CornerRadius(13.5), Padding = new Thickness(11, 5), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 13, 0),
+                g.Children.Add(new Border { Background = Brush("#29F6C453"), CornerRadius = new CornerRadius(13.5), Padding = new Thickness(11, 5), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 13, 0),
                     Child = Tv.T("Экранка · " + rip, 14.5, FontWeight.SemiBold, Tv.Gold, 0, 1) });
             var col = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
             col.Children.Add(Tv.T("В хорошем качестве — " + RuText.DayMonth(rel.Digital), 16.5, FontWeight.Bold, Tv.White, 0, 1));

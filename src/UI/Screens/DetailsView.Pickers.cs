@@ -84,7 +84,7 @@ public static class MatchPicker
             var poster = new Border
             {
                 Width = 54, Height = 80, CornerRadius = new CornerRadius(8), ClipToBounds = true,
-                Background = Cards.Brush("#1AFFFFFF", "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center,
+                Background = Cards.Brush("#1AFFFFFF"), VerticalAlignment = VerticalAlignment.Center,
                 Child = !string.IsNullOrEmpty(c.Img) ? new AsyncImage { Url = Hosts.Abs(c.Img), Stretch = Stretch.UniformToFill, DecodeWidth = 160 } : null
             };
             grid.Children.Add(poster);
@@ -95,9 +95,9 @@ public static class MatchPicker
             // separator.
             var meta = string.Join(" · ", new[] { c.Year, c.Details }.Where(x => !string.IsNullOrEmpty(x)));
             if (meta != "")
-                body.Children.Add(Tv.T(meta, 13, FontWeight.Medium, sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, maxLines: 2));
+                body.Children.Add(Tv.T(meta, 13, FontWeight.Medium, sel ? Cards.Brush("#8C0B0D14") : Tv.Muted, maxLines: 2));
             body.Children.Add(Tv.T((sel ? "Сейчас выбран · " : "") + "Это нужный " + what, 13, FontWeight.SemiBold,
-                sel ? Cards.Brush("#0E8F83", "#7C5CFF") : Cards.Brush("#17C0B0", "#7C5CFF"), maxLines: 1));
+                sel ? Cards.Brush("#0E8F83") : Cards.Brush("#17C0B0"), maxLines: 1));
             Grid.SetColumn(body, 1);
             grid.Children.Add(body);
             var row = new Button { Classes = { "vrow" }, Content = grid };

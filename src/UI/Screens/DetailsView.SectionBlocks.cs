@@ -67,7 +67,7 @@ public sealed partial class DetailsView
         if (pct >= 0) inl.Add(new Avalonia.Controls.Documents.Run($"{pct}% положительных")
         {
             FontWeight = FontWeight.SemiBold,
-            Foreground = Cards.Brush(pct < 50 ? "#FF9D9D" : "#7CE3A8", "#7C5CFF")
+            Foreground = Cards.Brush(pct < 50 ? "#FF9D9D" : "#7CE3A8")
         });
         return new TextBlock
         {
@@ -99,14 +99,14 @@ public sealed partial class DetailsView
                 head.Children.Add(Tv.T("★ " + RuText.Rating(rv.Rating), 14, FontWeight.Bold, Tv.Gold));
             if (rv.Sentiment is "positive" or "negative")
                 head.Children.Add(Tv.T(rv.Sentiment == "positive" ? "положительная" : "отрицательная",
-                    13, FontWeight.SemiBold, Cards.Brush(rv.Sentiment == "positive" ? "#7CE3A8" : "#FF9D9D", "#7C5CFF")));
+                    13, FontWeight.SemiBold, Cards.Brush(rv.Sentiment == "positive" ? "#7CE3A8" : "#FF9D9D")));
             var date = RuText.FullDate(rv.Date);
             if (date != "") head.Children.Add(Tv.T(date, 13, FontWeight.Medium, Tv.Muted));
             body.Children.Add(head);
             var open = _revOpen.Contains(rv.Id);
             // A closed card clamps the text to four lines; an open card passes 0, which lifts the
             // clamp.
-            var full = Tv.T(rv.Content, 15, FontWeight.Normal, Cards.Brush("#D1FFFFFF", "#7C5CFF"), 0, open ? 0 : 4, 22);
+            var full = Tv.T(rv.Content, 15, FontWeight.Normal, Cards.Brush("#D1FFFFFF"), 0, open ? 0 : 4, 22);
             body.Children.Add(full);
             // The expand/collapse hint appears only for texts over 280 characters, but a click
             // toggles any card, shorter ones included.
@@ -151,7 +151,7 @@ public sealed partial class DetailsView
             // The razzie key takes precedence over the won flag for both the mark and its colour.
             var mark = a.Key == "razzie" ? "▼" : a.Won ? "★" : "☆";
             row.Children.Add(Tv.T(mark, 16, FontWeight.Bold,
-                a.Key == "razzie" ? Cards.Brush("#FF9D9D", "#7C5CFF") : a.Won ? Tv.Gold : Tv.Muted));
+                a.Key == "razzie" ? Cards.Brush("#FF9D9D") : a.Won ? Tv.Gold : Tv.Muted));
             var col = new StackPanel { Spacing = 1 };
             col.Children.Add(Tv.T(a.Title, 16, FontWeight.SemiBold, Tv.White, 0, 2));
             // Empty parts are dropped, so a zero year or an empty For leaves no stray separators.
@@ -190,7 +190,7 @@ public sealed partial class DetailsView
             if (parts)
                 g.Children.Add(new Border
                 {
-                    Background = cur ? Tv.White : Cards.Brush("#C707080D", "#7C5CFF"),
+                    Background = cur ? Tv.White : Cards.Brush("#C707080D"),
                     CornerRadius = new CornerRadius(8),
                     Padding = new Thickness(8, 3),
                     Margin = new Thickness(8),
@@ -271,13 +271,13 @@ public sealed partial class DetailsView
                 Spacing = 6,
                 Children =
                 {
-                    Tv.T(s.Number == 0 ? "Спецвыпуски" : s.Number + " сезон", 14.5, FontWeight.SemiBold, sel ? Tv.Ink : Cards.Brush("#C7FFFFFF", "#7C5CFF"), 0, 1).Also(t =>
+                    Tv.T(s.Number == 0 ? "Спецвыпуски" : s.Number + " сезон", 14.5, FontWeight.SemiBold, sel ? Tv.Ink : Cards.Brush("#C7FFFFFF"), 0, 1).Also(t =>
                         t.VerticalAlignment = VerticalAlignment.Center)
                 }
             };
             // The count appears only once at least one episode is watched.
             if (done > 0 && s.Episodes.Count > 0)
-                content.Children.Add(Tv.T($"{done}/{s.Episodes.Count}", 11.5, FontWeight.SemiBold, sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, 0, 1).Also(t =>
+                content.Children.Add(Tv.T($"{done}/{s.Episodes.Count}", 11.5, FontWeight.SemiBold, sel ? Cards.Brush("#8C0B0D14") : Tv.Muted, 0, 1).Also(t =>
                     t.VerticalAlignment = VerticalAlignment.Center));
             var seg = new Button { Classes = { "seg" }, Content = content, Height = 34, CornerRadius = new CornerRadius(17), Padding = new Thickness(15, 0) };
             seg.Classes.Set("sel", sel);

@@ -43,7 +43,7 @@ public sealed partial class DetailsView
                     : DetailsText.QLabel(tile) != tile ? tile : "";
                 if (note != "")
                     inner.Children.Add(Tv.T(note, 11.5, FontWeight.SemiBold,
-                        sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, 0, 1)
+                        sel ? Cards.Brush("#8C0B0D14") : Tv.Muted, 0, 1)
                         .Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
                 var btn = new Button
                 {
@@ -120,8 +120,8 @@ public sealed partial class DetailsView
         {
             var star = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
             star.Children.Add(Tv.Icon("M12 3.5 L14.6 8.9 L20.5 9.7 L16.2 13.8 L17.2 19.7 L12 17 L6.8 19.7 L7.8 13.8 L3.5 9.7 L9.4 8.9 Z",
-                13.0, sel ? Cards.Brush("#B98A1E", "#7C5CFF") : Tv.Gold, true, 2.0));
-            star.Children.Add(Tv.T("любимая", 13.0, FontWeight.Bold, sel ? Cards.Brush("#B98A1E", "#7C5CFF") : Tv.Gold, 0, 1));
+                13.0, sel ? Cards.Brush("#B98A1E") : Tv.Gold, true, 2.0));
+            star.Children.Add(Tv.T("любимая", 13.0, FontWeight.Bold, sel ? Cards.Brush("#B98A1E") : Tv.Gold, 0, 1));
             lefts.Children.Add(star);
         }
         if (v.Torrent)
@@ -130,8 +130,8 @@ public sealed partial class DetailsView
         row.Children.Add(lefts);
 
         var tags = new WrapPanel { Margin = new(0, 7, 0, 0) };
-        var tagBg = sel ? Cards.Brush("#140B0D14", "#7C5CFF") : Tv.Glass10;
-        var tagFg = sel ? Cards.Brush("#D90B0D14", "#7C5CFF") : Cards.Brush("#D9FFFFFF", "#7C5CFF");
+        var tagBg = sel ? Cards.Brush("#140B0D14") : Tv.Glass10;
+        var tagFg = sel ? Cards.Brush("#D90B0D14") : Cards.Brush("#D9FFFFFF");
         void Tag(string t, bool warn, bool check)
         {
             var tp = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };

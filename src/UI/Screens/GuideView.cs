@@ -28,7 +28,7 @@ public sealed class GuideView : UserControl, IScreen
     readonly HashSet<string> _pending = new();
     readonly Dictionary<TvChannel, Canvas> _rows = new();
     readonly Canvas _ruler = new() { Height = RulerH, ClipToBounds = true };
-    readonly Border _nowLine = new() { Width = 2, Background = Cards.Brush("#FF5C6C", "#7C5CFF"),
+    readonly Border _nowLine = new() { Width = 2, Background = Cards.Brush("#FF5C6C"),
         HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, IsHitTestVisible = false };
     readonly Grid _nowHost = new() { IsHitTestVisible = false };
     readonly TextBlock _infoTitle = new() { FontSize = 18, FontWeight = FontWeight.SemiBold };
@@ -81,7 +81,7 @@ public sealed class GuideView : UserControl, IScreen
         dock.Children.Add(top);
 
         // панель информации о выбранной передаче — внизу
-        var info = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"),
+        var info = new Border { Background = Cards.Brush("#0DFFFFFF"),
             CornerRadius = new CornerRadius(16), Padding = new Thickness(20, 12), Margin = new Thickness(44, 8, 44, 16), Height = 96 };
         var infoStack = new StackPanel { Spacing = 2 };
         infoStack.Children.Add(_infoTitle);
@@ -258,7 +258,7 @@ public sealed class GuideView : UserControl, IScreen
                 FontSize = 12, FontWeight = dt.Minute == 0 ? FontWeight.SemiBold : FontWeight.Normal };
             Canvas.SetLeft(lbl, x + 6); Canvas.SetTop(lbl, RulerH - 26);
             _ruler.Children.Add(lbl);
-            var tick = new Border { Width = 1, Height = dt.Minute == 0 ? 14 : 8, Background = Cards.Brush("#33FFFFFF", "#7C5CFF") };
+            var tick = new Border { Width = 1, Height = dt.Minute == 0 ? 14 : 8, Background = Cards.Brush("#33FFFFFF") };
             Canvas.SetLeft(tick, x); Canvas.SetTop(tick, RulerH - (dt.Minute == 0 ? 14 : 8));
             _ruler.Children.Add(tick);
         }
@@ -285,7 +285,7 @@ public sealed class GuideView : UserControl, IScreen
         // компакт: сетка внутри кнопки (лого+текст)
         var cg = new Grid { ColumnDefinitions = new ColumnDefinitions("60,*") };
         cg.Children.Add(new Border { Width = 48, Height = RulerH, CornerRadius = new CornerRadius(8),
-            ClipToBounds = true, Background = Cards.Brush("#14FFFFFF", "#7C5CFF"),
+            ClipToBounds = true, Background = Cards.Brush("#14FFFFFF"),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
             Child = new AsyncImage { Url = c.Logo, Stretch = Avalonia.Media.Stretch.Uniform, DecodeWidth = 120,
                 Margin = new Thickness(3) } });
@@ -370,7 +370,7 @@ public sealed class GuideView : UserControl, IScreen
             var bg = p.IsNow ? "#33FFFFFF" : archive ? "#1AFFFFFF" : p.IsPast ? "#08FFFFFF" : "#12FFFFFF";
             var block = new Border
             {
-                Background = Cards.Brush(bg, "#7C5CFF"), CornerRadius = new CornerRadius(10),
+                Background = Cards.Brush(bg), CornerRadius = new CornerRadius(10),
                 Width = Math.Max(4, x2 - x1 - 3), Height = RowH - 8, Padding = new Thickness(10, 6),
                 Cursor = (archive || p.IsNow) ? new Cursor(Avalonia.Input.StandardCursorType.Hand) : Cursor.Default,
                 ClipToBounds = true
@@ -378,7 +378,7 @@ public sealed class GuideView : UserControl, IScreen
             var sp = new StackPanel();
             sp.Children.Add(new TextBlock { Text = p.Title, FontSize = 13,
                 FontWeight = p.IsNow ? FontWeight.SemiBold : FontWeight.Medium,
-                Foreground = p.IsPast && !archive ? Cards.Brush("#5E6478", "#7C5CFF") : Cards.Brush("#EDEFF5", "#7C5CFF") });
+                Foreground = p.IsPast && !archive ? Cards.Brush("#5E6478") : Cards.Brush("#EDEFF5") });
             sp.Children.Add(new TextBlock { Text = p.TimeRange + (archive ? "  ·  запись" : ""),
                 Classes = { "muted" }, FontSize = 11 });
             block.Child = sp;

@@ -267,7 +267,7 @@ public sealed class HomeClassicView : UserControl, IScreen, ISection
         left.Children.Add(new TextBlock { Text = it.Subtitle, Classes = { "muted" }, FontSize = 16 });
         if (!string.IsNullOrEmpty(it.Overview))
             left.Children.Add(new TextBlock { Text = it.Overview, TextWrapping = TextWrapping.Wrap, MaxLines = 3, FontSize = 15,
-                Foreground = Cards.Brush("#CFD3E0", "#7C5CFF"), MaxWidth = 640 });
+                Foreground = Cards.Brush("#CFD3E0"), MaxWidth = 640 });
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
         var play = new Button { Classes = { "primary" }, Content = "▶   Смотреть", MinWidth = 160 };
         play.Click += (_, _) => Nav.Push(new DetailsView(it.Type, it.Id, autoStart: true));

@@ -411,10 +411,10 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         g.Children.Add(info);
         if (it.Now is not null)
             g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
-                Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF", "#7C5CFF"), double.NaN) });
+                Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF"), double.NaN) });
         // The ring sits on a high ZIndex so it draws above the logo, text and progress bar.
         g.Children.Add(Tv.Ring(13.5, false).Also(x => x.ZIndex = 100));
-        var frame = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C", "#7C5CFF"), Child = g };
+        var frame = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C"), Child = g };
         return CardButton(row, AirKey(it.Ch), frame);
     }
 
@@ -703,7 +703,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         info.Children.Add(meta);
         g.Children.Add(info);
         if (c.Progress > 0)
-            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom, Child = Tv.Progress(c.Progress, 4, Tv.White, Cards.Brush("#38FFFFFF", "#7C5CFF"), double.NaN) });
+            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom, Child = Tv.Progress(c.Progress, 4, Tv.White, Cards.Brush("#38FFFFFF"), double.NaN) });
         return CardButton(row, c.Key, img);
     }
 
@@ -714,7 +714,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             Children = { Tv.Dot(6, Tv.LiveRed, true), Tv.T(v.Viewers.ToString(), 12, FontWeight.Bold, Tv.White) } };
         ((Grid)img.Child!).Children.Add(new Border
         {
-            Background = Cards.Brush("#C707080D", "#7C5CFF"), CornerRadius = new CornerRadius(99), Padding = new Thickness(7, 3),
+            Background = Cards.Brush("#C707080D"), CornerRadius = new CornerRadius(99), Padding = new Thickness(7, 3),
             Margin = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
             Child = badge,
         });
@@ -730,7 +730,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         // крупный номер места слева от постера
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto") };
         if (v.Rank > 0)
-            grid.Children.Add(new OutlineText(v.Rank.ToString(), 112, Cards.Brush("#8CFFFFFF", "#7C5CFF"), thickness: 2)
+            grid.Children.Add(new OutlineText(v.Rank.ToString(), 112, Cards.Brush("#8CFFFFFF"), thickness: 2)
                 { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, -14, 38) });
         Grid.SetColumn(c, 1);
         grid.Children.Add(c);
@@ -769,7 +769,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     Control PhraseWord(Row row, HF.Phrase p)
     {
         var col = new StackPanel { Spacing = 5, Children = { Tv.T(p.Label, 30, FontWeight.Bold, Tv.White, spacing: -0.4, maxLines: 1) } };
-        col.Children.Add(new Border { Height = 2.5, CornerRadius = new CornerRadius(1.5), Background = Cards.Brush("#47FFFFFF", "#7C5CFF") });
+        col.Children.Add(new Border { Height = 2.5, CornerRadius = new CornerRadius(1.5), Background = Cards.Brush("#47FFFFFF") });
         var b = new Button { Classes = { "word" }, Content = col, Margin = new Thickness(0, 0, 22, 12), Padding = new Thickness(8, 4) };
         Tv.Hover(b, () => Select(row.Id, p.Key));
         b.Click += (_, _) => { Select(row.Id, p.Key); Act(row, p.Key); };
@@ -792,7 +792,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         var g = new Grid();
         g.Children.Add(new AsyncImage { Url = url, Stretch = Stretch.UniformToFill, DecodeWidth = decode });
         g.Children.Add(Tv.Ring(r, false).Also(x => x.ZIndex = 100));
-        return new Border { Width = w, Height = h, CornerRadius = new CornerRadius(r), ClipToBounds = true, Background = Cards.Brush("#151823", "#7C5CFF"), Child = g };
+        return new Border { Width = w, Height = h, CornerRadius = new CornerRadius(r), ClipToBounds = true, Background = Cards.Brush("#151823"), Child = g };
     }
 
     // ============================= контекстное меню =============================

@@ -50,7 +50,7 @@ public sealed class PersonView : UserControl, IScreen
                     new Border
                     {
                         Width = 96, Height = 96, CornerRadius = new CornerRadius(48), ClipToBounds = true,
-                        Background = Cards.Brush("#1AFFFFFF", "#7C5CFF"),
+                        Background = Cards.Brush("#1AFFFFFF"),
                         Child = new AsyncImage { Url = _p.Photo, Stretch = Stretch.UniformToFill, DecodeWidth = 300 }
                     },
                     new StackPanel

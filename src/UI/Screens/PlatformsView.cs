@@ -154,7 +154,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
         {
             if (!_tiles.TryGetValue(p.Id, out var t)) continue;
             bool on = p.Id == id;
-            t.Item2.BorderBrush = on ? Cards.Brush("#D9FFFFFF", "#7C5CFF") : Brushes.Transparent;
+            t.Item2.BorderBrush = on ? Cards.Brush("#D9FFFFFF") : Brushes.Transparent;
             t.Item1.BoxShadow = Shadow(p, on);
         }
     }

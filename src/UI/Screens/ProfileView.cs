@@ -341,7 +341,7 @@ public sealed class ProfileView : UserControl, IScreen
             Row("Диагностика", diag)
         }));
 
-        var act = new Button { Content = "Выйти из аккаунта", Foreground = Cards.Brush("#FF5C6C", "#7C5CFF"), Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        var act = new Button { Content = "Выйти из аккаунта", Foreground = Cards.Brush("#FF5C6C"), Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         // Session.Me is cleared after Logout completes and before the login screen is shown.
         act.Click += async (_, _) => { await Auth.Logout(); Session.Me = null; MainWindow.Instance?.ShowLogin(); };
         col.Children.Add(act);
@@ -410,7 +410,7 @@ public sealed class ProfileView : UserControl, IScreen
                 var o = UiPrefs.ColorOptions.First(x => x.key == id);
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9 };
                 row.Children.Add(new Avalonia.Controls.Shapes.Ellipse
-                { Width = 14, Height = 14, Fill = Cards.Brush(o.hex, "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center });
+                { Width = 14, Height = 14, Fill = Cards.Brush(o.hex), VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(new TextBlock { Text = o.name, VerticalAlignment = VerticalAlignment.Center });
                 return row;
             })
@@ -573,7 +573,7 @@ public sealed class ProfileView : UserControl, IScreen
         {
             var inner = new Grid();
             inner.Children.Add(new TextBlock { Text = "Пример", FontSize = 13, FontWeight = FontWeight.Bold,
-                Foreground = Cards.Brush("#D9FFFFFF", "#7C5CFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 10) });
+                Foreground = Cards.Brush("#D9FFFFFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 10) });
             if (on) inner.Children.Add(A.Also(Tv.Ring(14, true), r => r.Classes.Add("demo")));
             var card = new Border
             {
@@ -620,7 +620,7 @@ public sealed class ProfileView : UserControl, IScreen
                     up.Click += (_, _) => { VoicePrefs.SetChain(new[] { name }.Concat(chain.Where((_, j) => j != idx))); RebuildChain(); };
                     tools.Children.Add(up);
                 }
-                var rm = new Button { Content = "Убрать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C", "#7C5CFF") };
+                var rm = new Button { Content = "Убрать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C") };
                 rm.Click += (_, _) => { VoicePrefs.SetChain(chain.Where((_, j) => j != idx)); RebuildChain(); };
                 tools.Children.Add(rm);
                 // Only the first two entries get a role suffix, "основная" and "запасная"; the
@@ -789,7 +789,7 @@ public sealed class ProfileView : UserControl, IScreen
             }
             var change = new Button { Content = "Сменить", Classes = { "ghost" } };
             change.Click += (_, _) => _ = Change(async () => { if (await NewPin()) MainWindow.Instance?.ShowToast("PIN изменён"); });
-            var off = new Button { Content = "Снять", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C", "#7C5CFF") };
+            var off = new Button { Content = "Снять", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C") };
             off.Click += (_, _) => _ = Change(async () =>
             {
                 // Any answer but "off", including closing the dialog, keeps the PIN.
@@ -841,8 +841,8 @@ public sealed class ProfileView : UserControl, IScreen
             foreach (var d in list.OrderByDescending(d => d.Current).ThenByDescending(d => d.LastSeen))
             {
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("44,*,Auto") };
-                var tile = new Border { Width = 36, Height = 36, CornerRadius = new CornerRadius(18), Background = Cards.Brush(d.Current ? "#FFFFFF" : "#1AFFFFFF", "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
-                    Child = new TextBlock { Text = DeviceGlyph(d.Label), FontSize = 14, Foreground = Cards.Brush(d.Current ? "#0B0C10" : "#EDEFF5", "#7C5CFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+                var tile = new Border { Width = 36, Height = 36, CornerRadius = new CornerRadius(18), Background = Cards.Brush(d.Current ? "#FFFFFF" : "#1AFFFFFF"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
+                    Child = new TextBlock { Text = DeviceGlyph(d.Label), FontSize = 14, Foreground = Cards.Brush(d.Current ? "#0B0C10" : "#EDEFF5"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
                 grid.Children.Add(tile);
                 var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
                 // An empty label becomes "Устройство".
@@ -855,7 +855,7 @@ public sealed class ProfileView : UserControl, IScreen
                 // The current device never gets an unbind button.
                 if (!d.Current)
                 {
-                    var rm = new Button { Content = "Отвязать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C", "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center };
+                    var rm = new Button { Content = "Отвязать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C"), VerticalAlignment = VerticalAlignment.Center };
                     rm.Click += async (_, _) =>
                     {
                         rm.IsEnabled = false;
@@ -867,7 +867,7 @@ public sealed class ProfileView : UserControl, IScreen
                     Grid.SetColumn(rm, 2);
                     grid.Children.Add(rm);
                 }
-                var container = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(16), Padding = new Thickness(14, 10), Child = grid };
+                var container = new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(16), Padding = new Thickness(14, 10), Child = grid };
                 col.Children.Add(container);
             }
             _page.Children.Add(col);
@@ -924,12 +924,12 @@ public sealed class ProfileView : UserControl, IScreen
                     _ => ("#9298AD", "нет данных"),
                 };
                 var tile = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-                tile.Children.Add(new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Cards.Brush(color, "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center });
+                tile.Children.Add(new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Cards.Brush(color), VerticalAlignment = VerticalAlignment.Center });
                 // A title is shown only when it is non-empty and differs from Name; otherwise the
                 // tile gets the positional "Сервер N".
                 tile.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(h.Title) || h.Title == h.Name ? $"Сервер {i}" : h.Title, FontWeight = FontWeight.Medium, VerticalAlignment = VerticalAlignment.Center });
                 tile.Children.Add(new TextBlock { Text = label, Classes = { "muted" }, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
-                var card = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(14), Padding = new Thickness(14, 10), Margin = new Thickness(0, 0, 10, 10), Child = tile };
+                var card = new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(14), Padding = new Thickness(14, 10), Margin = new Thickness(0, 0, 10, 10), Child = tile };
                 grid.Children.Add(card);
             }
             col.Children.Add(grid);
@@ -979,7 +979,7 @@ public sealed class ProfileView : UserControl, IScreen
             var tiles = new WrapPanel();
             void Tile(string v, string l)
             {
-                var t = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(22, 16), Margin = new Thickness(0, 0, 12, 12), MinWidth = 170 };
+                var t = new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(22, 16), Margin = new Thickness(0, 0, 12, 12), MinWidth = 170 };
                 var s = new StackPanel();
                 s.Children.Add(new TextBlock { Text = v, FontSize = 32, FontWeight = FontWeight.Bold, LetterSpacing = -1 });
                 s.Children.Add(new TextBlock { Text = l, Classes = { "caps" } });
@@ -1045,7 +1045,7 @@ public sealed class ProfileView : UserControl, IScreen
         col.Children.Add(new TextBlock { Text = title.ToUpperInvariant(), Classes = { "caps" }, Margin = new Thickness(4, 0, 0, 8) });
         var inner = new StackPanel { Spacing = 2 };
         foreach (var r in rows) inner.Children.Add(r);
-        col.Children.Add(new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(8), Child = inner });
+        col.Children.Add(new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(8), Child = inner });
         return col;
     }
 

@@ -82,7 +82,7 @@ public sealed class YouTubeView : UserControl, IScreen
                 row.Children.Add(new Border
                 {
                     Width = 28, Height = 28, CornerRadius = new(14), ClipToBounds = true,
-                    Background = Cards.Brush("#1AFFFFFF", "#7C5CFF"),
+                    Background = Cards.Brush("#1AFFFFFF"),
                     Child = new AsyncImage { Url = c.Thumb, Stretch = Stretch.UniformToFill, DecodeWidth = 64 },
                 });
                 row.Children.Add(new TextBlock { Text = c.Title, VerticalAlignment = VerticalAlignment.Center, FontSize = 14 });
@@ -258,7 +258,7 @@ public sealed class YouTubeView : UserControl, IScreen
         if (v.Duration != "")
             overlay.Children.Add(new Border
             {
-                Background = Cards.Brush("#CC0B0C10", "#7C5CFF"), CornerRadius = new(6), Padding = new(6, 2),
+                Background = Cards.Brush("#CC0B0C10"), CornerRadius = new(6), Padding = new(6, 2),
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(8),
                 Child = new TextBlock { Text = v.Duration, FontSize = 11, FontWeight = FontWeight.SemiBold },
             });
