@@ -293,7 +293,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
     {
         // Only the first section has no top gap; the rest get 42.
         var section = new StackPanel { Margin = new Thickness(0, _sections.Children.Count == 0 ? 0 : 42, 0, 0) };
-        var head = (StackPanel)Tv.RowHeader(title, sub, false, 56);
+        var head = (StackPanel)Tv.RowHeader(title, sub);
         if (subCtl != null) head.Children.Add(subCtl);
         ((TextBlock)head.Children[0]).FontSize = 24;
         section.Children.Add(head);
@@ -319,7 +319,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
             var role = DetailsText.FirstRole(p.Roles);
             if (role != "") tag.Children.Add(Tv.T(role, 13, FontWeight.Normal, Tv.Muted2, 0, 1).Mt(3));
             return new Button { Focusable = true, Content = tag }.Also(b => b.Click += (_, _) => Nav.Push(new PersonView(p)));
-        }), 112, 14, 56).Root;
+        }), 112, 14).Root;
 
     private static string Initials(string name)
         => string.Concat(name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(p => char.ToUpperInvariant(p[0])));

@@ -321,7 +321,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         if (_playWhenReady && _streams is { Voices.Count: > 0 })
         {
             _playWhenReady = false;
-            await Play(0, 0, null);
+            await Play();
         }
         else
         {

@@ -106,7 +106,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
             });
         // The ring is added after the photo or initials, so it draws on top of them.
-        face.Children.Add(Tv.Ring(56, false));
+        face.Children.Add(Tv.Ring(56));
         var circle = new Border
         {
             Width = 112, Height = 112, CornerRadius = new CornerRadius(56), ClipToBounds = true,

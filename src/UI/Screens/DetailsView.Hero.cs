@@ -129,7 +129,7 @@ namespace Brivebex.UI.Screens
         static Control Chip(string text, string? icon, Action click)
         {
             var inner = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            if (icon != null) inner.Children.Add(Tv.Icon(icon, 15, Brush("#EBFFFFFF"), false, 2));
+            if (icon != null) inner.Children.Add(Tv.Icon(icon, 15, Brush("#EBFFFFFF")));
             inner.Children.Add(Tv.T(text, 14.5, FontWeight.SemiBold, Brush("#EBFFFFFF"), 0, 1));
             var b = new Button { Content = inner, Height = 30, Padding = new Thickness(12, 0), CornerRadius = new CornerRadius(15),
                 Margin = new Thickness(0, 0, 8, 8), VerticalAlignment = VerticalAlignment.Center };
@@ -210,7 +210,7 @@ namespace Brivebex.UI.Screens
             bool sub = Subscribed;
             var bell = Tv.Pill(sub ? "Напомним" : "Напомнить",
                 sub, sub ? Tv.Icon("M5 12.5 L9.5 17 L19 7.5", 16, Tv.Ink, false, 2.6)
-                         : Tv.Icon("M12 3 A6 6 0 0 0 6 9 C6 13 4 14 4 14 H20 S18 13 18 9 A6 6 0 0 0 12 3 Z M10.5 20 A1.8 1.8 0 0 0 13.5 20", 16, Tv.White, false, 2.0), h: 39, font: 15);
+                         : Tv.Icon("M12 3 A6 6 0 0 0 6 9 C6 13 4 14 4 14 H20 S18 13 18 9 A6 6 0 0 0 12 3 Z M10.5 20 A1.8 1.8 0 0 0 13.5 20", 16, Tv.White), h: 39, font: 15);
             // The pill is built icon first; when subscribed the check icon is moved behind the
             // label. This only runs when the content is a two-child StackPanel, otherwise the
             // order stays.

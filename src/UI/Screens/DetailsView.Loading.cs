@@ -48,12 +48,12 @@ namespace Brivebex.UI.Screens
                 if (_d.IsTv) await LoadSeason(_season, true);
                 LoadExtras();
                 if (_autoPlay != null) await PlayContinue(_autoPlay);
-                else if (_autoStart) await Play(0, 0);
-                else await PreResolve(false);
+                else if (_autoStart) await Play();
+                else await PreResolve();
 
                 // dev-only: exercise the title sheet
                 if (Brivebex.Core.DevFixtures.On && DevAction == "voices") await OpenSourceSheet();
-                else if (Brivebex.Core.DevFixtures.On && DevAction == "play") await Play(0, 0);
+                else if (Brivebex.Core.DevFixtures.On && DevAction == "play") await Play();
                 else if (Brivebex.Core.DevFixtures.On && DevAction == "scroll")
                     // lands below the hero on the rail
                     Dispatcher.UIThread.Post(() => _sv.Offset =
@@ -78,7 +78,7 @@ namespace Brivebex.UI.Screens
             if (railHost != null && (s?.Episodes.Count ?? 0) == 0)
             {
                 railHost.Children.Clear();
-                railHost.Children.Add(Cards.Spinner(null));
+                railHost.Children.Add(Cards.Spinner());
             }
             try
             {
@@ -128,7 +128,7 @@ namespace Brivebex.UI.Screens
                 .Where(x => x != ""));
             Modal.ShowSheet("Озвучка и качество", sub, _sheetBody,
                 "Источники подбираются автоматически · выбор запоминается для следующих " + (IsTv ? "серий" : "фильмов"),
-                () => _sheetBody = null, 540);
+                () => _sheetBody = null);
         }
 
         async Task RefreshHistory()

@@ -223,7 +223,7 @@ public sealed partial class DetailsView
                 if (!cur) Nav.Push(new DetailsView(it.Type, it.Id));
             };
             return card;
-        }), 225, 16, 56).Root;
+        }), 225).Root;
     }
 
     Control EpisodesSection()
@@ -233,10 +233,10 @@ public sealed partial class DetailsView
         // rebuilding it.
         if (_epsSection is not null) return _epsSection;
         var col = new StackPanel();
-        _epsHead = (StackPanel)Tv.RowHeader("Серии", DetailsText.SeriesSub(_d), false, 56);
+        _epsHead = (StackPanel)Tv.RowHeader("Серии", DetailsText.SeriesSub(_d));
         ((TextBlock)_epsHead.Children[0]).FontSize = 24;
         col.Children.Add(_epsHead);
-        var rp = Tv.Rail(null, [], 169, 21, 56);
+        var rp = Tv.Rail(null, [], 169, 21);
         _epsScroll = rp.Scroll;
         _epsRailHost = rp.Items;
         col.Children.Add(rp.Root);
@@ -308,8 +308,8 @@ public sealed partial class DetailsView
     {
         // Reselecting the current season skips the reload.
         if (n == _season) return;
-        await LoadSeason(n, false);
-        await PreResolve(false);
+        await LoadSeason(n);
+        await PreResolve();
     }
 
 }

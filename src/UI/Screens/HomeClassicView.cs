@@ -233,7 +233,7 @@ public sealed class HomeClassicView : UserControl, IScreen, ISection
 
     /// <summary>Тап по «Продолжить просмотр»: страница деталей с сохранённой позицией.</summary>
     private static void OpenContinue(ContinueItem c) =>
-        Nav.Push(new DetailsView(c.Type, c.TmdbId, autoStart: false, autoPlay: c));
+        Nav.Push(new DetailsView(c.Type, c.TmdbId, autoPlay: c));
     private void BuildHero(CatalogItem it)
     {
         // _heroItem has to track the built hero, so that ApplyCamFilter checks the title actually

@@ -143,7 +143,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         _root.Children.Add(_body);
         _root.Children.Add(_state);
         Content = _root;
-        ShowState("Загружаем главную…", false, rowsOnly: false);
+        ShowState("Загружаем главную…", false);
 
         // герой можно выключить в настройках — тогда сверху остаётся узкая полоса
         bool hero = HomePrefs.Hero;
@@ -411,9 +411,9 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         g.Children.Add(info);
         if (it.Now is not null)
             g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
-                Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF"), double.NaN) });
+                Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF")) });
         // The ring sits on a high ZIndex so it draws above the logo, text and progress bar.
-        g.Children.Add(Tv.Ring(13.5, false).Also(x => x.ZIndex = 100));
+        g.Children.Add(Tv.Ring(13.5).Also(x => x.ZIndex = 100));
         var frame = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C"), Child = g };
         return CardButton(row, AirKey(it.Ch), frame);
     }
@@ -657,7 +657,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             hint.Inlines = inl;
             return hint;
         }
-        var header = Tv.RowHeader(row.Title, row.Sub, row.Live, 56);
+        var header = Tv.RowHeader(row.Title, row.Sub, row.Live);
         if (row.Kind == Kind.Explore)
         {
             var wrap = new WrapPanel { Margin = new Thickness(48, 4, 56, 20) };
@@ -677,7 +677,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         int height = row.Kind switch { Kind.Continue => 162, Kind.Air => 142, _ => 225 };
         // Weekly top cards sit 6 px apart instead of 16 so the large rank numbers, pulled left by
         // a negative margin, overlap the previous poster.
-        rail = Tv.Rail(header, cards, height, row.Kind == Kind.Popular ? 6 : 16, 56);
+        rail = Tv.Rail(header, cards, height, row.Kind == Kind.Popular ? 6 : 16);
         return rail.Root;
     }
 
@@ -703,7 +703,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         info.Children.Add(meta);
         g.Children.Add(info);
         if (c.Progress > 0)
-            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom, Child = Tv.Progress(c.Progress, 4, Tv.White, Cards.Brush("#38FFFFFF"), double.NaN) });
+            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom, Child = Tv.Progress(c.Progress, 4, Tv.White, Cards.Brush("#38FFFFFF")) });
         return CardButton(row, c.Key, img);
     }
 
@@ -791,7 +791,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     {
         var g = new Grid();
         g.Children.Add(new AsyncImage { Url = url, Stretch = Stretch.UniformToFill, DecodeWidth = decode });
-        g.Children.Add(Tv.Ring(r, false).Also(x => x.ZIndex = 100));
+        g.Children.Add(Tv.Ring(r).Also(x => x.ZIndex = 100));
         return new Border { Width = w, Height = h, CornerRadius = new CornerRadius(r), ClipToBounds = true, Background = Cards.Brush("#151823"), Child = g };
     }
 
@@ -941,7 +941,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             var item = new ContinueItem { TmdbId = id, Type = type, Title = title,
                 Resume = p.Resume, Position = p.Position, Season = p.Season, Episode = p.Episode,
                 NextSeason = p.Season, NextEpisode = p.Episode };
-            Nav.Push(new DetailsView(type, id, autoStart: false, autoPlay: item));
+            Nav.Push(new DetailsView(type, id, autoPlay: item));
         }
         else Nav.Push(new DetailsView(type, id, autoStart: true));
     }
@@ -950,9 +950,9 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     static void OpenTitle(string type, int id, HF.Play? p)
     {
         if (type == "tv" && p is not null && p.Season > 0 && p.Episode > 0)
-            Nav.Push(new DetailsView(type, id, autoStart: false, season: p.Season, episode: p.Episode));
+            Nav.Push(new DetailsView(type, id, season: p.Season, episode: p.Episode));
         else
-            Nav.Push(new DetailsView(type, id, autoStart: false));
+            Nav.Push(new DetailsView(type, id));
     }
 
     /// <summary>Герой от сервера — с приветствием по имени профиля.</summary>

@@ -73,7 +73,7 @@ public sealed class NotificationsView : UserControl, IScreen, ISection
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 16 };
         grid.Children.Add(poster);
         grid.Children.Add(texts.Also(x => Grid.SetColumn(x, 1)));
-        if (!it.Read) grid.Children.Add(Tv.Dot(10, Tv.Gold, false).Also(x => Grid.SetColumn(x, 2)));
+        if (!it.Read) grid.Children.Add(Tv.Dot(10, Tv.Gold).Also(x => Grid.SetColumn(x, 2)));
         var b = new Button { Classes = { "vrow" }, Content = grid };
         // Only a notice about a known title opens something.
         if (it.TmdbId > 0) b.Click += (_, _) => Nav.Push(new DetailsView(it.Type, it.TmdbId));

@@ -69,7 +69,7 @@ public sealed class PersonView : UserControl, IScreen
             {
                 // Each card opens the details of its own title, taken from the card's item rather
                 // than from the loop variable.
-                var card = Cards.Poster(item, i => Nav.Push(new DetailsView(i.Type, i.Id, false)));
+                var card = Cards.Poster(item, i => Nav.Push(new DetailsView(i.Type, i.Id)));
                 card.Margin = new Thickness(0, 0, 14, 18);
                 grid.Children.Add(card);
             }

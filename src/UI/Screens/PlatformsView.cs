@@ -53,7 +53,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
             Foreground = Tv.White, Margin = new(56, 0, 56, 8) });
 
         var r = Cards.RailWith(null,
-            Platforms.All.Select(Tile), 84, 12, 56);
+            Platforms.All.Select(Tile), 84, 12);
         _tileScroll = r.Scroll;
         root.Children.Add(r.Root);
 

@@ -551,7 +551,7 @@ public sealed class ProfileView : UserControl, IScreen
 
         Rebuild();
         Modal.ShowSheet("Категории на главной", "Галка — показывать ряд на Главной, стрелки — порядок. Применяется сразу.", body,
-            Family.KidsOnly ? "Детский режим: здесь только детские ряды" : "Настройка этого компьютера — для всех профилей", null, 540);
+            Family.KidsOnly ? "Детский режим: здесь только детские ряды" : "Настройка этого компьютера — для всех профилей");
     }
 
     static string RingHint() => UiPrefs.RingOptions.FirstOrDefault(o => o.key == UiPrefs.Ring).hint ?? "";

@@ -30,7 +30,7 @@ public static class Trailer
         try
         {
             win.ShowToast("Загружаем трейлер…", 20000);
-            var r = await Youtube.Resolve(key, title + " — трейлер", "", false);
+            var r = await Youtube.Resolve(key, title + " — трейлер");
             if (r == null)
             {
                 win.ShowToast("Трейлер сейчас недоступен", 3000);
