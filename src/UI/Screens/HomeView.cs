@@ -12,7 +12,6 @@ using Brivebex.Core;
 using Brivebex.UI.Controls;
 using Brivebex.UI.Player;
 using HF = Brivebex.Core.HomeFeed;
-using A = Brivebex.Core.HomeAir;
 
 namespace Brivebex.UI.Screens;
 
@@ -98,7 +97,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         public List<HF.Show> Shows = new();
         public List<CatalogItem> Items = new();
         public List<HF.Phrase> Phrases = new();
-        public List<A.Item> Air = new();
+        public List<HomeAir.Item> Air = new();
         public string MoreLabel = "";
         public Action? More;
     }
@@ -342,7 +341,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         // _airBusy keeps overlapping timer ticks and menu actions from running two EPG requests at
         // once; after a 401/403 the row stays off for this view's lifetime.
         if (_airOff || _airBusy || NavPrefs.Hidden().Contains("tv")) return;
-        var chs = A.Channels(Family.KidsOnly);
+        var chs = HomeAir.Channels(Family.KidsOnly);
         string key = string.Join(",", chs.Select(c => c.Id));
         if (chs.Count == 0)
         {
@@ -360,7 +359,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             _airBusy = true;
             try
             {
-                _airEpg = await A.Epg(chs);
+                _airEpg = await HomeAir.Epg(chs);
                 _airAt = DateTime.UtcNow;
             }
             catch (HttpError e) when (e.Status is 401 or 403) { _airOff = true; _airChs = new(); }
@@ -381,7 +380,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         if (selAir != "") { _heroId = ""; Select("air", selAir, force: true); }
     }
 
-    List<A.Item> AirItems() => A.Items(_airChs, _airEpg, DateTime.UtcNow);
+    List<HomeAir.Item> AirItems() => HomeAir.Items(_airChs, _airEpg, DateTime.UtcNow);
     static string AirKey(TvChannel c) => "ch:" + c.Id;
 
     /// <summary>Запуск канала; каналы стенда на фикстурах не играют.</summary>
@@ -393,7 +392,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     }
 
     /// <summary>Карточка канала: логотип (или имя), текущая программа, время и полоска прогресса.</summary>
-    Control AirCard(Row row, A.Item it)
+    Control AirCard(Row row, HomeAir.Item it)
     {
         DateTime now = DateTime.UtcNow;
         var g = new Grid();
@@ -407,11 +406,11 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         });
         var info = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(16, 0, 16, 18), Spacing = 3 };
         info.Children.Add(Tv.T(it.Now?.Title ?? it.Ch.Name, 14.5, FontWeight.SemiBold, Tv.White));
-        info.Children.Add(Tv.T(it.Now is null ? "программы нет" : A.Span(it.Now), 12.5, FontWeight.Medium, Tv.Muted));
+        info.Children.Add(Tv.T(it.Now is null ? "программы нет" : HomeAir.Span(it.Now), 12.5, FontWeight.Medium, Tv.Muted));
         g.Children.Add(info);
         if (it.Now is not null)
             g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
-                Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF")) });
+                Child = Tv.Progress(HomeAir.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF")) });
         // The ring sits on a high ZIndex so it draws above the logo, text and progress bar.
         g.Children.Add(Tv.Ring(13.5).Also(x => x.ZIndex = 100));
         var frame = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C"), Child = g };
@@ -1029,10 +1028,10 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             case Kind.Air:                                                  // герой канала — текущая программа
                 if (row.Air.FirstOrDefault(a => AirKey(a.Ch) == key) is { } ai)
                 {
-                    string span = A.Span(ai.Now);
+                    string span = HomeAir.Span(ai.Now);
                     string line = "В эфире · " + ai.Ch.Name + (span != "" ? " · " + span : "");
                     return new HeroView(gid, "", line, "live", ai.Now?.Title ?? ai.Ch.Name,
-                        A.Left(ai.Now, DateTime.UtcNow), "", null, A.Progress(ai.Now, DateTime.UtcNow),
+                        HomeAir.Left(ai.Now, DateTime.UtcNow), "", null, HomeAir.Progress(ai.Now, DateTime.UtcNow),
                         "Смотреть канал", "Телегид", true);
                 }
                 break;
