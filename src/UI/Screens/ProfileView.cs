@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Tv = Brivebex.UI.Controls.Tv;
-using A = Brivebex.UI.Controls.ControlAlso;
 
 namespace Brivebex.UI.Screens;
 
@@ -485,7 +484,7 @@ public sealed class ProfileView : UserControl, IScreen
             var none = new Button { Classes = { "soft" }, Content = Tv.T("Снять все", 14, FontWeight.SemiBold, Tv.Text2) };
             none.Click += (_, _) => { HomePrefs.SetAll(ids, false); Rebuild(); changed(); };
             strip.Children.Add(all); strip.Children.Add(none);
-            strip.Children.Add(A.Also(Tv.T($"{rows.Count(r => !hidden.Contains(r.key))} из {rows.Count}", 14, FontWeight.Medium, Tv.Muted),
+            strip.Children.Add(ControlAlso.Also(Tv.T($"{rows.Count(r => !hidden.Contains(r.key))} из {rows.Count}", 14, FontWeight.Medium, Tv.Muted),
                 t => t.VerticalAlignment = VerticalAlignment.Center));
             body.Children.Add(strip);
 
@@ -498,7 +497,7 @@ public sealed class ProfileView : UserControl, IScreen
                     ColumnDefinitions = new ColumnDefinitions("30,*,Auto,Auto"),
                     Opacity = on ? 1 : 0.5
                 };
-                item.Children.Add(A.Also(Tv.T((i + 1).ToString(), 15, FontWeight.SemiBold, Tv.Muted),
+                item.Children.Add(ControlAlso.Also(Tv.T((i + 1).ToString(), 15, FontWeight.SemiBold, Tv.Muted),
                     t => t.VerticalAlignment = VerticalAlignment.Center));
 
                 // Строка сама — переключатель: кружок с галкой слева, затем название.
@@ -512,9 +511,9 @@ public sealed class ProfileView : UserControl, IScreen
                         {
                             new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
                                 Background = on ? Tv.White : Tv.Glass12,
-                                Child = on ? A.Also(Tv.Icon("M5 12.5 L9.5 17 L19 7.5", 14, Tv.Ink, false, 2.8),
+                                Child = on ? ControlAlso.Also(Tv.Icon("M5 12.5 L9.5 17 L19 7.5", 14, Tv.Ink, false, 2.8),
                                     c => { c.HorizontalAlignment = HorizontalAlignment.Center; c.VerticalAlignment = VerticalAlignment.Center; }) : null },
-                            A.Also(Tv.T(label, 16, FontWeight.SemiBold, Tv.White), t => t.VerticalAlignment = VerticalAlignment.Center)
+                            ControlAlso.Also(Tv.T(label, 16, FontWeight.SemiBold, Tv.White), t => t.VerticalAlignment = VerticalAlignment.Center)
                         }
                     }
                 };
@@ -574,7 +573,7 @@ public sealed class ProfileView : UserControl, IScreen
             var inner = new Grid();
             inner.Children.Add(new TextBlock { Text = "Пример", FontSize = 13, FontWeight = FontWeight.Bold,
                 Foreground = Cards.Brush("#D9FFFFFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 10) });
-            if (on) inner.Children.Add(A.Also(Tv.Ring(14, true), r => r.Classes.Add("demo")));
+            if (on) inner.Children.Add(ControlAlso.Also(Tv.Ring(14, true), r => r.Classes.Add("demo")));
             var card = new Border
             {
                 Width = 96, Height = 136, CornerRadius = new CornerRadius(14), ClipToBounds = true,
