@@ -39,11 +39,11 @@ public sealed partial class DetailsView
                 // A tile is labelled as a screen rip only when every voice offering that quality
                 // has a rip warning. Otherwise the raw quality key is shown under its label, but
                 // only when the label differs from the key.
-                string hone = vs.Count > 0 && vs.All(v => DetailsText.RipWarning(v.Rip)) ? "экранка"
+                string note = vs.Count > 0 && vs.All(v => DetailsText.RipWarning(v.Rip)) ? "экранка"
                     : DetailsText.QLabel(tile) != tile ? tile : "";
-                if (hone != "")
-                    inner.Children.Add(Tv.T(hone, 11.5, FontWeight.SemiBold,
-                        sel ? Cards.Brush("#8C0B0D14", "#7C5CFF") : Tv.Muted, 0, 1)
+                if (note != "")
+                    inner.Children.Add(Tv.T(note, 11.5, FontWeight.SemiBold,
+                        sel ? Cards.Brush("#8C0B0D14") : Tv.Muted, 0, 1)
                         .Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
                 var btn = new Button
                 {
@@ -53,12 +53,9 @@ public sealed partial class DetailsView
                     Margin = new(0, 0, 4, 4),
                 };
                 btn.Classes.Set("sel", sel);
-                // The loop value is copied before the click handler captures it, and the handler
-                // re-reads it when clicked.
-                string captured = tile;
                 // A quality click rebuilds the whole sheet so the selected highlight and the
                 // per-row check tags follow the new _quality.
-                btn.Click += (_, _) => { _quality = captured; FillSheet(); UpdateActions(); };
+                btn.Click += (_, _) => { _quality = tile; FillSheet(); UpdateActions(); };
                 seg.Children.Add(btn);
             }
             sb.Children.Add(new Border { Background = Tv.Glass08, CornerRadius = new(29), Padding = new(4, 4, 0, 0),
@@ -90,10 +87,9 @@ public sealed partial class DetailsView
         foreach (VoiceOption v in page)
         {
             var row = VoiceRow(v, s, ReferenceEquals(v, _voice), unsettled(v), q);
-            VoiceOption captured = v;
             // The sheet is rebuilt after the pick so the check mark and the selected styling move
             // to the new voice.
-            row.Click += (_, _) => { OnVoicePicked(captured); FillSheet(); };
+            row.Click += (_, _) => { OnVoicePicked(v); FillSheet(); };
             sb.Children.Add(row);
         }
         if (all.Count > 9)
@@ -124,8 +120,8 @@ public sealed partial class DetailsView
         {
             var star = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
             star.Children.Add(Tv.Icon("M12 3.5 L14.6 8.9 L20.5 9.7 L16.2 13.8 L17.2 19.7 L12 17 L6.8 19.7 L7.8 13.8 L3.5 9.7 L9.4 8.9 Z",
-                13.0, sel ? Cards.Brush("#B98A1E", "#7C5CFF") : Tv.Gold, true, 2.0));
-            star.Children.Add(Tv.T("любимая", 13.0, FontWeight.Bold, sel ? Cards.Brush("#B98A1E", "#7C5CFF") : Tv.Gold, 0, 1));
+                13.0, sel ? Cards.Brush("#B98A1E") : Tv.Gold, true, 2.0));
+            star.Children.Add(Tv.T("любимая", 13.0, FontWeight.Bold, sel ? Cards.Brush("#B98A1E") : Tv.Gold, 0, 1));
             lefts.Children.Add(star);
         }
         if (v.Torrent)
@@ -134,8 +130,8 @@ public sealed partial class DetailsView
         row.Children.Add(lefts);
 
         var tags = new WrapPanel { Margin = new(0, 7, 0, 0) };
-        var tagBg = sel ? Cards.Brush("#140B0D14", "#7C5CFF") : Tv.Glass10;
-        var tagFg = sel ? Cards.Brush("#D90B0D14", "#7C5CFF") : Cards.Brush("#D9FFFFFF", "#7C5CFF");
+        var tagBg = sel ? Cards.Brush("#140B0D14") : Tv.Glass10;
+        var tagFg = sel ? Cards.Brush("#D90B0D14") : Cards.Brush("#D9FFFFFF");
         void Tag(string t, bool warn, bool check)
         {
             var tp = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };

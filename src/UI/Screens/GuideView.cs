@@ -9,7 +9,7 @@ using Brivebex.UI.Player;
 
 namespace Brivebex.UI.Screens;
 
-// Телегид (EPG-01..03, 19.11). Один скролл-контейнер: слева колонка каналов, справа общая лента.
+// Телегид. Один скролл-контейнер: слева колонка каналов, справа общая лента.
 public sealed class GuideView : UserControl, IScreen
 {
     // 5.5 px/мин — эталон навигации: шапка, прокрутка и «сейчас» опираются на эту константу.
@@ -28,7 +28,7 @@ public sealed class GuideView : UserControl, IScreen
     readonly HashSet<string> _pending = new();
     readonly Dictionary<TvChannel, Canvas> _rows = new();
     readonly Canvas _ruler = new() { Height = RulerH, ClipToBounds = true };
-    readonly Border _nowLine = new() { Width = 2, Background = Cards.Brush("#FF5C6C", "#7C5CFF"),
+    readonly Border _nowLine = new() { Width = 2, Background = Cards.Brush("#FF5C6C"),
         HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, IsHitTestVisible = false };
     readonly Grid _nowHost = new() { IsHitTestVisible = false };
     readonly TextBlock _infoTitle = new() { FontSize = 18, FontWeight = FontWeight.SemiBold };
@@ -62,18 +62,18 @@ public sealed class GuideView : UserControl, IScreen
         // the left edge. With a start rounded to 30 minutes, that is between 3960 and 4125 px.
         _scrollPx = X(nowSec - 2700); // стартовая позиция: сейчас слева
 
-        // шапка: навигация по времени (EPG-02)
+        // шапка: навигация по времени
         var dock = new DockPanel();
         var top = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10,
             Margin = new Thickness(56, 44, 56, 10) };
         top.Children.Add(new TextBlock { Text = "Телегид", Classes = { "h1" },
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 14, 0) });
         var prev = new Button { Content = "‹  −3 ч" };
-        prev.Click += (_, _) => Scroll(-YHours(3));
+        prev.Click += (_, _) => Scroll(-HoursPx(3));
         var now = new Button { Classes = { "primary" }, Content = "Сейчас" };
         now.Click += (_, _) => ScrollTo(X(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 2700));
         var next = new Button { Content = "+3 ч  ›" };
-        next.Click += (_, _) => Scroll(YHours(3));
+        next.Click += (_, _) => Scroll(HoursPx(3));
         top.Children.Add(prev); top.Children.Add(now); top.Children.Add(next); top.Children.Add(_dateLabel);
         top.Children.Add(new TextBlock { Text = $"{_channels.Count} каналов  ·  колесо мыши со Shift — по времени",
             Classes = { "dim" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, FontSize = 12 });
@@ -81,7 +81,7 @@ public sealed class GuideView : UserControl, IScreen
         dock.Children.Add(top);
 
         // панель информации о выбранной передаче — внизу
-        var info = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"),
+        var info = new Border { Background = Cards.Brush("#0DFFFFFF"),
             CornerRadius = new CornerRadius(16), Padding = new Thickness(20, 12), Margin = new Thickness(44, 8, 44, 16), Height = 96 };
         var infoStack = new StackPanel { Spacing = 2 };
         infoStack.Children.Add(_infoTitle);
@@ -136,7 +136,7 @@ public sealed class GuideView : UserControl, IScreen
 
         Content = dock;
 
-        // управление: колесо со Shift = временной сдвиг, без Shift = вертикаль, драг по линейке (EPG-02, Q-21.1)
+        // управление: колесо со Shift = временной сдвиг, без Shift = вертикаль, драг по линейке
         AddHandler(InputElement.PointerWheelChangedEvent, OnWheel, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         _ruler.PointerPressed += (_, e) => { _dragX = e.GetPosition(this).X; _dragStart = _scrollPx;
             e.Pointer.Capture(_ruler); };
@@ -155,7 +155,7 @@ public sealed class GuideView : UserControl, IScreen
         Focusable = true;
     }
 
-    // -------------------------------------------------------------- данные (11.5)
+    // -------------------------------------------------------------- данные
 
     // синтетический телегид без плейлиста/портала
     public static GuideView Demo()
@@ -216,14 +216,14 @@ public sealed class GuideView : UserControl, IScreen
             // One wheel notch (delta 1) moves 90 px, which is about 16 minutes at 5.5 px/min. The
             // minus sign makes scrolling down or right move toward later times.
             Scroll(-d * 90);
-            e.Handled = true; // взаимодействие с телегидом не должно скроллить страницу (22.11)
+            e.Handled = true; // взаимодействие с телегидом не должно скроллить страницу
         }
     }
 
     void OnKey(object? s, Avalonia.Input.KeyEventArgs e)
     {
-        if (e.Key == Avalonia.Input.Key.Left) { Scroll(-YHours(1)); e.Handled = true; }
-        else if (e.Key == Avalonia.Input.Key.Right) { Scroll(YHours(1)); e.Handled = true; }
+        if (e.Key == Avalonia.Input.Key.Left) { Scroll(-HoursPx(1)); e.Handled = true; }
+        else if (e.Key == Avalonia.Input.Key.Right) { Scroll(HoursPx(1)); e.Handled = true; }
     }
 
     /// <summary>
@@ -258,7 +258,7 @@ public sealed class GuideView : UserControl, IScreen
                 FontSize = 12, FontWeight = dt.Minute == 0 ? FontWeight.SemiBold : FontWeight.Normal };
             Canvas.SetLeft(lbl, x + 6); Canvas.SetTop(lbl, RulerH - 26);
             _ruler.Children.Add(lbl);
-            var tick = new Border { Width = 1, Height = dt.Minute == 0 ? 14 : 8, Background = Cards.Brush("#33FFFFFF", "#7C5CFF") };
+            var tick = new Border { Width = 1, Height = dt.Minute == 0 ? 14 : 8, Background = Cards.Brush("#33FFFFFF") };
             Canvas.SetLeft(tick, x); Canvas.SetTop(tick, RulerH - (dt.Minute == 0 ? 14 : 8));
             _ruler.Children.Add(tick);
         }
@@ -285,7 +285,7 @@ public sealed class GuideView : UserControl, IScreen
         // компакт: сетка внутри кнопки (лого+текст)
         var cg = new Grid { ColumnDefinitions = new ColumnDefinitions("60,*") };
         cg.Children.Add(new Border { Width = 48, Height = RulerH, CornerRadius = new CornerRadius(8),
-            ClipToBounds = true, Background = Cards.Brush("#14FFFFFF", "#7C5CFF"),
+            ClipToBounds = true, Background = Cards.Brush("#14FFFFFF"),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
             Child = new AsyncImage { Url = c.Logo, Stretch = Avalonia.Media.Stretch.Uniform, DecodeWidth = 120,
                 Margin = new Thickness(3) } });
@@ -370,7 +370,7 @@ public sealed class GuideView : UserControl, IScreen
             var bg = p.IsNow ? "#33FFFFFF" : archive ? "#1AFFFFFF" : p.IsPast ? "#08FFFFFF" : "#12FFFFFF";
             var block = new Border
             {
-                Background = Cards.Brush(bg, "#7C5CFF"), CornerRadius = new CornerRadius(10),
+                Background = Cards.Brush(bg), CornerRadius = new CornerRadius(10),
                 Width = Math.Max(4, x2 - x1 - 3), Height = RowH - 8, Padding = new Thickness(10, 6),
                 Cursor = (archive || p.IsNow) ? new Cursor(Avalonia.Input.StandardCursorType.Hand) : Cursor.Default,
                 ClipToBounds = true
@@ -378,7 +378,7 @@ public sealed class GuideView : UserControl, IScreen
             var sp = new StackPanel();
             sp.Children.Add(new TextBlock { Text = p.Title, FontSize = 13,
                 FontWeight = p.IsNow ? FontWeight.SemiBold : FontWeight.Medium,
-                Foreground = p.IsPast && !archive ? Cards.Brush("#5E6478", "#7C5CFF") : Cards.Brush("#EDEFF5", "#7C5CFF") });
+                Foreground = p.IsPast && !archive ? Cards.Brush("#5E6478") : Cards.Brush("#EDEFF5") });
             sp.Children.Add(new TextBlock { Text = p.TimeRange + (archive ? "  ·  запись" : ""),
                 Classes = { "muted" }, FontSize = 11 });
             block.Child = sp;
@@ -405,5 +405,5 @@ public sealed class GuideView : UserControl, IScreen
     /// Three hours equals 3 × 60 × 5.5 = 990 px. The buttons and arrow keys step by this value,
     /// scaled by the same PxPerMin as X.
     /// </summary>
-    static double YHours(double h) => h * 60 * PxPerMin;
+    static double HoursPx(double h) => h * 60 * PxPerMin;
 }

@@ -13,7 +13,7 @@ using Brivebex.UI.Controls;
 
 namespace Brivebex.UI.Screens;
 
-/// <summary>Главная по ТЗ §2: полноэкранный hero (backdrop) + горизонтальные dock-ряды под ним.
+/// <summary>Главная: полноэкранный hero (backdrop) + горизонтальные dock-ряды под ним.
 /// Ряды грузятся параллельно; «Продолжить просмотр» первым.</summary>
 public sealed class HomeClassicView : UserControl, IScreen, ISection
 {
@@ -233,7 +233,7 @@ public sealed class HomeClassicView : UserControl, IScreen, ISection
 
     /// <summary>Тап по «Продолжить просмотр»: страница деталей с сохранённой позицией.</summary>
     private static void OpenContinue(ContinueItem c) =>
-        Nav.Push(new DetailsView(c.Type, c.TmdbId, autoStart: false, autoPlay: c));
+        Nav.Push(new DetailsView(c.Type, c.TmdbId, autoPlay: c));
     private void BuildHero(CatalogItem it)
     {
         // _heroItem has to track the built hero, so that ApplyCamFilter checks the title actually
@@ -267,7 +267,7 @@ public sealed class HomeClassicView : UserControl, IScreen, ISection
         left.Children.Add(new TextBlock { Text = it.Subtitle, Classes = { "muted" }, FontSize = 16 });
         if (!string.IsNullOrEmpty(it.Overview))
             left.Children.Add(new TextBlock { Text = it.Overview, TextWrapping = TextWrapping.Wrap, MaxLines = 3, FontSize = 15,
-                Foreground = Cards.Brush("#CFD3E0", "#7C5CFF"), MaxWidth = 640 });
+                Foreground = Cards.Brush("#CFD3E0"), MaxWidth = 640 });
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
         var play = new Button { Classes = { "primary" }, Content = "▶   Смотреть", MinWidth = 160 };
         play.Click += (_, _) => Nav.Push(new DetailsView(it.Type, it.Id, autoStart: true));

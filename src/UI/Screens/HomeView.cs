@@ -12,8 +12,6 @@ using Brivebex.Core;
 using Brivebex.UI.Controls;
 using Brivebex.UI.Player;
 using HF = Brivebex.Core.HomeFeed;
-using A = Brivebex.Core.HomeAir;
-using CP = Brivebex.Core.CatalogPhrase;
 
 namespace Brivebex.UI.Screens;
 
@@ -99,7 +97,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         public List<HF.Show> Shows = new();
         public List<CatalogItem> Items = new();
         public List<HF.Phrase> Phrases = new();
-        public List<A.Item> Air = new();
+        public List<HomeAir.Item> Air = new();
         public string MoreLabel = "";
         public Action? More;
     }
@@ -144,7 +142,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         _root.Children.Add(_body);
         _root.Children.Add(_state);
         Content = _root;
-        ShowState("Загружаем главную…", false, rowsOnly: false);
+        ShowState("Загружаем главную…", false);
 
         // герой можно выключить в настройках — тогда сверху остаётся узкая полоса
         bool hero = HomePrefs.Hero;
@@ -343,7 +341,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         // _airBusy keeps overlapping timer ticks and menu actions from running two EPG requests at
         // once; after a 401/403 the row stays off for this view's lifetime.
         if (_airOff || _airBusy || NavPrefs.Hidden().Contains("tv")) return;
-        var chs = A.Channels(Family.KidsOnly);
+        var chs = HomeAir.Channels(Family.KidsOnly);
         string key = string.Join(",", chs.Select(c => c.Id));
         if (chs.Count == 0)
         {
@@ -361,7 +359,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             _airBusy = true;
             try
             {
-                _airEpg = await A.Epg(chs);
+                _airEpg = await HomeAir.Epg(chs);
                 _airAt = DateTime.UtcNow;
             }
             catch (HttpError e) when (e.Status is 401 or 403) { _airOff = true; _airChs = new(); }
@@ -382,7 +380,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         if (selAir != "") { _heroId = ""; Select("air", selAir, force: true); }
     }
 
-    List<A.Item> AirItems() => A.Items(_airChs, _airEpg, DateTime.UtcNow);
+    List<HomeAir.Item> AirItems() => HomeAir.Items(_airChs, _airEpg, DateTime.UtcNow);
     static string AirKey(TvChannel c) => "ch:" + c.Id;
 
     /// <summary>Запуск канала; каналы стенда на фикстурах не играют.</summary>
@@ -394,13 +392,13 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     }
 
     /// <summary>Карточка канала: логотип (или имя), текущая программа, время и полоска прогресса.</summary>
-    Control AirCard(Row row, A.Item it)
+    Control AirCard(Row row, HomeAir.Item it)
     {
         DateTime now = DateTime.UtcNow;
-        var protoHolder = new Grid();
+        var g = new Grid();
         var pic = string.IsNullOrEmpty(it.Ch.Logo) ? (Control)Tv.T(it.Ch.Name, 16, FontWeight.Bold, Tv.White, 0, 2) :
             new AsyncImage { Url = it.Ch.Logo, Stretch = Stretch.Uniform, DecodeWidth = 200, HorizontalAlignment = HorizontalAlignment.Left };
-        protoHolder.Children.Add(new Border
+        g.Children.Add(new Border
         {
             Width = 90, Height = 54, HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(16, 13, 0, 0), VerticalAlignment = VerticalAlignment.Top,
@@ -408,15 +406,15 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         });
         var info = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(16, 0, 16, 18), Spacing = 3 };
         info.Children.Add(Tv.T(it.Now?.Title ?? it.Ch.Name, 14.5, FontWeight.SemiBold, Tv.White));
-        info.Children.Add(Tv.T(it.Now is null ? "программы нет" : A.Span(it.Now), 12.5, FontWeight.Medium, Tv.Muted));
-        protoHolder.Children.Add(info);
+        info.Children.Add(Tv.T(it.Now is null ? "программы нет" : HomeAir.Span(it.Now), 12.5, FontWeight.Medium, Tv.Muted));
+        g.Children.Add(info);
         if (it.Now is not null)
-            protoHolder.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
-                Child = Tv.Progress(A.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF", "#7C5CFF"), double.NaN) });
+            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom,
+                Child = Tv.Progress(HomeAir.Progress(it.Now, now), 4, Tv.LiveRed, Cards.Brush("#24FFFFFF")) });
         // The ring sits on a high ZIndex so it draws above the logo, text and progress bar.
-        protoHolder.Children.Add(Tv.Ring(13.5, false).Also(x => x.ZIndex = 100));
-        var proto = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C", "#7C5CFF"), Child = protoHolder };
-        return CardButton(row, AirKey(it.Ch), proto);
+        g.Children.Add(Tv.Ring(13.5).Also(x => x.ZIndex = 100));
+        var frame = new Border { Width = 240, Height = 142, CornerRadius = new CornerRadius(13.5), ClipToBounds = true, Background = Cards.Brush("#11131C"), Child = g };
+        return CardButton(row, AirKey(it.Ch), frame);
     }
 
     /// <summary>Обновление ряда «Сейчас смотрят»: новый снимок сливается с известным, перестраивается только этот ряд,
@@ -658,7 +656,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             hint.Inlines = inl;
             return hint;
         }
-        var header = Tv.RowHeader(row.Title, row.Sub, row.Live, 56);
+        var header = Tv.RowHeader(row.Title, row.Sub, row.Live);
         if (row.Kind == Kind.Explore)
         {
             var wrap = new WrapPanel { Margin = new Thickness(48, 4, 56, 20) };
@@ -678,7 +676,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         int height = row.Kind switch { Kind.Continue => 162, Kind.Air => 142, _ => 225 };
         // Weekly top cards sit 6 px apart instead of 16 so the large rank numbers, pulled left by
         // a negative margin, overlap the previous poster.
-        rail = Tv.Rail(header, cards, height, row.Kind == Kind.Popular ? 6 : 16, 56);
+        rail = Tv.Rail(header, cards, height, row.Kind == Kind.Popular ? 6 : 16);
         return rail.Root;
     }
 
@@ -704,7 +702,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         info.Children.Add(meta);
         g.Children.Add(info);
         if (c.Progress > 0)
-            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom, Child = Tv.Progress(c.Progress, 4, Tv.White, Cards.Brush("#38FFFFFF", "#7C5CFF"), double.NaN) });
+            g.Children.Add(new Border { VerticalAlignment = VerticalAlignment.Bottom, Child = Tv.Progress(c.Progress, 4, Tv.White, Cards.Brush("#38FFFFFF")) });
         return CardButton(row, c.Key, img);
     }
 
@@ -713,9 +711,9 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         var img = Frame(150, 225, 10, HF.Img(v.Poster, "w342"), 300);
         var badge = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5,
             Children = { Tv.Dot(6, Tv.LiveRed, true), Tv.T(v.Viewers.ToString(), 12, FontWeight.Bold, Tv.White) } };
-        ((Grid)((Border)img).Child!).Children.Add(new Border
+        ((Grid)img.Child!).Children.Add(new Border
         {
-            Background = Cards.Brush("#C707080D", "#7C5CFF"), CornerRadius = new CornerRadius(99), Padding = new Thickness(7, 3),
+            Background = Cards.Brush("#C707080D"), CornerRadius = new CornerRadius(99), Padding = new Thickness(7, 3),
             Margin = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
             Child = badge,
         });
@@ -731,7 +729,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         // крупный номер места слева от постера
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto") };
         if (v.Rank > 0)
-            grid.Children.Add(new OutlineText(v.Rank.ToString(), 112, Cards.Brush("#8CFFFFFF", "#7C5CFF"), thickness: 2)
+            grid.Children.Add(new OutlineText(v.Rank.ToString(), 112, Cards.Brush("#8CFFFFFF"), thickness: 2)
                 { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, -14, 38) });
         Grid.SetColumn(c, 1);
         grid.Children.Add(c);
@@ -770,7 +768,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     Control PhraseWord(Row row, HF.Phrase p)
     {
         var col = new StackPanel { Spacing = 5, Children = { Tv.T(p.Label, 30, FontWeight.Bold, Tv.White, spacing: -0.4, maxLines: 1) } };
-        col.Children.Add(new Border { Height = 2.5, CornerRadius = new CornerRadius(1.5), Background = Cards.Brush("#47FFFFFF", "#7C5CFF") });
+        col.Children.Add(new Border { Height = 2.5, CornerRadius = new CornerRadius(1.5), Background = Cards.Brush("#47FFFFFF") });
         var b = new Button { Classes = { "word" }, Content = col, Margin = new Thickness(0, 0, 22, 12), Padding = new Thickness(8, 4) };
         Tv.Hover(b, () => Select(row.Id, p.Key));
         b.Click += (_, _) => { Select(row.Id, p.Key); Act(row, p.Key); };
@@ -792,8 +790,8 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     {
         var g = new Grid();
         g.Children.Add(new AsyncImage { Url = url, Stretch = Stretch.UniformToFill, DecodeWidth = decode });
-        g.Children.Add(Tv.Ring(r, false).Also(x => x.ZIndex = 100));
-        return new Border { Width = w, Height = h, CornerRadius = new CornerRadius(r), ClipToBounds = true, Background = Cards.Brush("#151823", "#7C5CFF"), Child = g };
+        g.Children.Add(Tv.Ring(r).Also(x => x.ZIndex = 100));
+        return new Border { Width = w, Height = h, CornerRadius = new CornerRadius(r), ClipToBounds = true, Background = Cards.Brush("#151823"), Child = g };
     }
 
     // ============================= контекстное меню =============================
@@ -886,7 +884,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
         if (row.Kind == Kind.Explore)
         {
             var p = row.Phrases.FirstOrDefault(p => p.Key == key);
-            if (p is not null) Nav.Push(new CatalogView(new CP.Entry { Query = HF.CatalogQuery(p) }));
+            if (p is not null) Nav.Push(new CatalogView(new CatalogPhrase.Entry { Query = HF.CatalogQuery(p) }));
             return;
         }
         if (row.Kind == Kind.Air)
@@ -942,7 +940,7 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             var item = new ContinueItem { TmdbId = id, Type = type, Title = title,
                 Resume = p.Resume, Position = p.Position, Season = p.Season, Episode = p.Episode,
                 NextSeason = p.Season, NextEpisode = p.Episode };
-            Nav.Push(new DetailsView(type, id, autoStart: false, autoPlay: item));
+            Nav.Push(new DetailsView(type, id, autoPlay: item));
         }
         else Nav.Push(new DetailsView(type, id, autoStart: true));
     }
@@ -951,9 +949,9 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
     static void OpenTitle(string type, int id, HF.Play? p)
     {
         if (type == "tv" && p is not null && p.Season > 0 && p.Episode > 0)
-            Nav.Push(new DetailsView(type, id, autoStart: false, season: p.Season, episode: p.Episode));
+            Nav.Push(new DetailsView(type, id, season: p.Season, episode: p.Episode));
         else
-            Nav.Push(new DetailsView(type, id, autoStart: false));
+            Nav.Push(new DetailsView(type, id));
     }
 
     /// <summary>Герой от сервера — с приветствием по имени профиля.</summary>
@@ -1030,10 +1028,10 @@ public sealed class HomeView : UserControl, IScreen, ISection, IFullBleed
             case Kind.Air:                                                  // герой канала — текущая программа
                 if (row.Air.FirstOrDefault(a => AirKey(a.Ch) == key) is { } ai)
                 {
-                    string span = A.Span(ai.Now);
+                    string span = HomeAir.Span(ai.Now);
                     string line = "В эфире · " + ai.Ch.Name + (span != "" ? " · " + span : "");
                     return new HeroView(gid, "", line, "live", ai.Now?.Title ?? ai.Ch.Name,
-                        A.Left(ai.Now, DateTime.UtcNow), "", null, A.Progress(ai.Now, DateTime.UtcNow),
+                        HomeAir.Left(ai.Now, DateTime.UtcNow), "", null, HomeAir.Progress(ai.Now, DateTime.UtcNow),
                         "Смотреть канал", "Телегид", true);
                 }
                 break;

@@ -50,7 +50,7 @@ public sealed class PersonView : UserControl, IScreen
                     new Border
                     {
                         Width = 96, Height = 96, CornerRadius = new CornerRadius(48), ClipToBounds = true,
-                        Background = Cards.Brush("#1AFFFFFF", "#7C5CFF"),
+                        Background = Cards.Brush("#1AFFFFFF"),
                         Child = new AsyncImage { Url = _p.Photo, Stretch = Stretch.UniformToFill, DecodeWidth = 300 }
                     },
                     new StackPanel
@@ -69,7 +69,7 @@ public sealed class PersonView : UserControl, IScreen
             {
                 // Each card opens the details of its own title, taken from the card's item rather
                 // than from the loop variable.
-                var card = Cards.Poster(item, i => Nav.Push(new DetailsView(i.Type, i.Id, false)));
+                var card = Cards.Poster(item, i => Nav.Push(new DetailsView(i.Type, i.Id)));
                 card.Margin = new Thickness(0, 0, 14, 18);
                 grid.Children.Add(card);
             }

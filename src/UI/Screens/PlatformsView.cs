@@ -53,7 +53,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
             Foreground = Tv.White, Margin = new(56, 0, 56, 8) });
 
         var r = Cards.RailWith(null,
-            Platforms.All.Select(Tile), 84, 12, 56);
+            Platforms.All.Select(Tile), 84, 12);
         _tileScroll = r.Scroll;
         root.Children.Add(r.Root);
 
@@ -154,7 +154,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
         {
             if (!_tiles.TryGetValue(p.Id, out var t)) continue;
             bool on = p.Id == id;
-            t.Item2.BorderBrush = on ? Cards.Brush("#D9FFFFFF", "#7C5CFF") : Brushes.Transparent;
+            t.Item2.BorderBrush = on ? Cards.Brush("#D9FFFFFF") : Brushes.Transparent;
             t.Item1.BoxShadow = Shadow(p, on);
         }
     }
@@ -186,7 +186,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
     Control Row(Platforms.Def p, string title, string type, bool fresh,
         List<CatalogItem> items)
     {
-        var header = (StackPanel)(object)Tv.RowHeader(title, p.Name);
+        var header = (StackPanel)Tv.RowHeader(title, p.Name);
         var all = new Button { Classes = { "link" }, Margin = new(10, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Bottom,
             Content = Tv.T("Все ›", 15, FontWeight.SemiBold, Tv.Text2) };
@@ -195,7 +195,7 @@ public sealed class PlatformsView : UserControl, IScreen, ISection
         var posters = items.Select<CatalogItem, Control>(it =>
         {
             var c = Cards.Poster(it, i => Nav.Push(new DetailsView(i.Type, i.Id)), 150);
-            ((Button)c).Margin = new(0);
+            c.Margin = new(0);
             return c;
         });
         var rail = Cards.RailWith(header, posters, 225, 14, 56);

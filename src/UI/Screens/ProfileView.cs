@@ -6,10 +6,8 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using log = Brivebex.Core.Diag;
 using Avalonia.VisualTree;
 using Tv = Brivebex.UI.Controls.Tv;
-using A = Brivebex.UI.Controls.ControlAlso;
 
 namespace Brivebex.UI.Screens;
 
@@ -63,9 +61,9 @@ public sealed class ProfileView : UserControl, IScreen
             _my = null;
             _counts = default;
             Build();
-            log.Log("profile", $"профиль сменён: «{pr.Name}»");
+            Diag.Log("profile", $"профиль сменён: «{pr.Name}»");
         }
-        catch (Exception e) { log.Log("profile", $"смена профиля на «{pr.Name}»: {e.GetType().Name}: {e.Message}"); MainWindow.Instance?.ShowToast(e.Message); }
+        catch (Exception e) { Diag.Log("profile", $"смена профиля на «{pr.Name}»: {e.GetType().Name}: {e.Message}"); MainWindow.Instance?.ShowToast(e.Message); }
     }
 
     /// <summary>
@@ -138,15 +136,13 @@ public sealed class ProfileView : UserControl, IScreen
         // the account name.
         head.Children.Add(Tv.ProfileAvatar(active ?? new Profile { Name = me?.Name ?? "" }, 72));
         var who = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var who_nm = new TextBlock { Text = active?.Name ?? me?.Name ?? "Аккаунт", Classes = { "h2" } };
-        who.Children.Add(who_nm);
+        who.Children.Add(new TextBlock { Text = active?.Name ?? me?.Name ?? "Аккаунт", Classes = { "h2" } });
         // Shows at most the first 10 characters of PremiumUntil; a shorter value is shown whole.
         string plan = me?.Premium == true ? (me.PremiumUntil != null ? "Premium до " + me.PremiumUntil[..Math.Min(10, me.PremiumUntil.Length)] : "Premium") : "Базовая подписка";
         // The account name is added only when a profile is active, because the title line above
         // already shows the account name when none is. Null entries are dropped before joining.
         string sub = string.Join("  ·  ", new[] { me?.Name != null && active != null ? me.Name : null, "Telegram", plan }.Where(x => x != null)!);
-        var who_sub = new TextBlock { Text = sub, Classes = { "muted" } };
-        who.Children.Add(who_sub);
+        who.Children.Add(new TextBlock { Text = sub, Classes = { "muted" } });
         head.Children.Add(who);
         // Список профилей аккаунта — справа от имени, по центру шапки по вертикали.
         if (Session.Profiles.Count > 1)
@@ -344,7 +340,7 @@ public sealed class ProfileView : UserControl, IScreen
             Row("Диагностика", diag)
         }));
 
-        var act = new Button { Content = "Выйти из аккаунта", Foreground = Cards.Brush("#FF5C6C", "#7C5CFF"), Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        var act = new Button { Content = "Выйти из аккаунта", Foreground = Cards.Brush("#FF5C6C"), Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         // Session.Me is cleared after Logout completes and before the login screen is shown.
         act.Click += async (_, _) => { await Auth.Logout(); Session.Me = null; MainWindow.Instance?.ShowLogin(); };
         col.Children.Add(act);
@@ -413,7 +409,7 @@ public sealed class ProfileView : UserControl, IScreen
                 var o = UiPrefs.ColorOptions.First(x => x.key == id);
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9 };
                 row.Children.Add(new Avalonia.Controls.Shapes.Ellipse
-                { Width = 14, Height = 14, Fill = Cards.Brush(o.hex, "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center });
+                { Width = 14, Height = 14, Fill = Cards.Brush(o.hex), VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(new TextBlock { Text = o.name, VerticalAlignment = VerticalAlignment.Center });
                 return row;
             })
@@ -488,7 +484,7 @@ public sealed class ProfileView : UserControl, IScreen
             var none = new Button { Classes = { "soft" }, Content = Tv.T("Снять все", 14, FontWeight.SemiBold, Tv.Text2) };
             none.Click += (_, _) => { HomePrefs.SetAll(ids, false); Rebuild(); changed(); };
             strip.Children.Add(all); strip.Children.Add(none);
-            strip.Children.Add(A.Also(Tv.T($"{rows.Count(r => !hidden.Contains(r.key))} из {rows.Count}", 14, FontWeight.Medium, Tv.Muted),
+            strip.Children.Add(ControlAlso.Also(Tv.T($"{rows.Count(r => !hidden.Contains(r.key))} из {rows.Count}", 14, FontWeight.Medium, Tv.Muted),
                 t => t.VerticalAlignment = VerticalAlignment.Center));
             body.Children.Add(strip);
 
@@ -501,7 +497,7 @@ public sealed class ProfileView : UserControl, IScreen
                     ColumnDefinitions = new ColumnDefinitions("30,*,Auto,Auto"),
                     Opacity = on ? 1 : 0.5
                 };
-                item.Children.Add(A.Also(Tv.T((i + 1).ToString(), 15, FontWeight.SemiBold, Tv.Muted),
+                item.Children.Add(ControlAlso.Also(Tv.T((i + 1).ToString(), 15, FontWeight.SemiBold, Tv.Muted),
                     t => t.VerticalAlignment = VerticalAlignment.Center));
 
                 // Строка сама — переключатель: кружок с галкой слева, затем название.
@@ -515,9 +511,9 @@ public sealed class ProfileView : UserControl, IScreen
                         {
                             new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
                                 Background = on ? Tv.White : Tv.Glass12,
-                                Child = on ? A.Also(Tv.Icon("M5 12.5 L9.5 17 L19 7.5", 14, Tv.Ink, false, 2.8),
+                                Child = on ? ControlAlso.Also(Tv.Icon("M5 12.5 L9.5 17 L19 7.5", 14, Tv.Ink, false, 2.8),
                                     c => { c.HorizontalAlignment = HorizontalAlignment.Center; c.VerticalAlignment = VerticalAlignment.Center; }) : null },
-                            A.Also(Tv.T(label, 16, FontWeight.SemiBold, Tv.White), t => t.VerticalAlignment = VerticalAlignment.Center)
+                            ControlAlso.Also(Tv.T(label, 16, FontWeight.SemiBold, Tv.White), t => t.VerticalAlignment = VerticalAlignment.Center)
                         }
                     }
                 };
@@ -554,7 +550,7 @@ public sealed class ProfileView : UserControl, IScreen
 
         Rebuild();
         Modal.ShowSheet("Категории на главной", "Галка — показывать ряд на Главной, стрелки — порядок. Применяется сразу.", body,
-            Family.KidsOnly ? "Детский режим: здесь только детские ряды" : "Настройка этого компьютера — для всех профилей", null, 540);
+            Family.KidsOnly ? "Детский режим: здесь только детские ряды" : "Настройка этого компьютера — для всех профилей");
     }
 
     static string RingHint() => UiPrefs.RingOptions.FirstOrDefault(o => o.key == UiPrefs.Ring).hint ?? "";
@@ -576,8 +572,8 @@ public sealed class ProfileView : UserControl, IScreen
         {
             var inner = new Grid();
             inner.Children.Add(new TextBlock { Text = "Пример", FontSize = 13, FontWeight = FontWeight.Bold,
-                Foreground = Cards.Brush("#D9FFFFFF", "#7C5CFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 10) });
-            if (on) inner.Children.Add(A.Also(Tv.Ring(14, true), r => r.Classes.Add("demo")));
+                Foreground = Cards.Brush("#D9FFFFFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 10) });
+            if (on) inner.Children.Add(ControlAlso.Also(Tv.Ring(14, true), r => r.Classes.Add("demo")));
             var card = new Border
             {
                 Width = 96, Height = 136, CornerRadius = new CornerRadius(14), ClipToBounds = true,
@@ -623,7 +619,7 @@ public sealed class ProfileView : UserControl, IScreen
                     up.Click += (_, _) => { VoicePrefs.SetChain(new[] { name }.Concat(chain.Where((_, j) => j != idx))); RebuildChain(); };
                     tools.Children.Add(up);
                 }
-                var rm = new Button { Content = "Убрать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C", "#7C5CFF") };
+                var rm = new Button { Content = "Убрать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C") };
                 rm.Click += (_, _) => { VoicePrefs.SetChain(chain.Where((_, j) => j != idx)); RebuildChain(); };
                 tools.Children.Add(rm);
                 // Only the first two entries get a role suffix, "основная" and "запасная"; the
@@ -792,7 +788,7 @@ public sealed class ProfileView : UserControl, IScreen
             }
             var change = new Button { Content = "Сменить", Classes = { "ghost" } };
             change.Click += (_, _) => _ = Change(async () => { if (await NewPin()) MainWindow.Instance?.ShowToast("PIN изменён"); });
-            var off = new Button { Content = "Снять", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C", "#7C5CFF") };
+            var off = new Button { Content = "Снять", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C") };
             off.Click += (_, _) => _ = Change(async () =>
             {
                 // Any answer but "off", including closing the dialog, keeps the PIN.
@@ -844,8 +840,8 @@ public sealed class ProfileView : UserControl, IScreen
             foreach (var d in list.OrderByDescending(d => d.Current).ThenByDescending(d => d.LastSeen))
             {
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("44,*,Auto") };
-                var tile = new Border { Width = 36, Height = 36, CornerRadius = new CornerRadius(18), Background = Cards.Brush(d.Current ? "#FFFFFF" : "#1AFFFFFF", "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
-                    Child = new TextBlock { Text = DeviceGlyph(d.Label), FontSize = 14, Foreground = Cards.Brush(d.Current ? "#0B0C10" : "#EDEFF5", "#7C5CFF"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+                var tile = new Border { Width = 36, Height = 36, CornerRadius = new CornerRadius(18), Background = Cards.Brush(d.Current ? "#FFFFFF" : "#1AFFFFFF"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
+                    Child = new TextBlock { Text = DeviceGlyph(d.Label), FontSize = 14, Foreground = Cards.Brush(d.Current ? "#0B0C10" : "#EDEFF5"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
                 grid.Children.Add(tile);
                 var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
                 // An empty label becomes "Устройство".
@@ -858,7 +854,7 @@ public sealed class ProfileView : UserControl, IScreen
                 // The current device never gets an unbind button.
                 if (!d.Current)
                 {
-                    var rm = new Button { Content = "Отвязать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C", "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center };
+                    var rm = new Button { Content = "Отвязать", Classes = { "ghost" }, Foreground = Cards.Brush("#FF5C6C"), VerticalAlignment = VerticalAlignment.Center };
                     rm.Click += async (_, _) =>
                     {
                         rm.IsEnabled = false;
@@ -870,7 +866,7 @@ public sealed class ProfileView : UserControl, IScreen
                     Grid.SetColumn(rm, 2);
                     grid.Children.Add(rm);
                 }
-                var container = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(16), Padding = new Thickness(14, 10), Child = grid };
+                var container = new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(16), Padding = new Thickness(14, 10), Child = grid };
                 col.Children.Add(container);
             }
             _page.Children.Add(col);
@@ -927,12 +923,12 @@ public sealed class ProfileView : UserControl, IScreen
                     _ => ("#9298AD", "нет данных"),
                 };
                 var tile = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-                tile.Children.Add(new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Cards.Brush(color, "#7C5CFF"), VerticalAlignment = VerticalAlignment.Center });
+                tile.Children.Add(new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = Cards.Brush(color), VerticalAlignment = VerticalAlignment.Center });
                 // A title is shown only when it is non-empty and differs from Name; otherwise the
                 // tile gets the positional "Сервер N".
                 tile.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(h.Title) || h.Title == h.Name ? $"Сервер {i}" : h.Title, FontWeight = FontWeight.Medium, VerticalAlignment = VerticalAlignment.Center });
                 tile.Children.Add(new TextBlock { Text = label, Classes = { "muted" }, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
-                var card = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(14), Padding = new Thickness(14, 10), Margin = new Thickness(0, 0, 10, 10), Child = tile };
+                var card = new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(14), Padding = new Thickness(14, 10), Margin = new Thickness(0, 0, 10, 10), Child = tile };
                 grid.Children.Add(card);
             }
             col.Children.Add(grid);
@@ -973,8 +969,7 @@ public sealed class ProfileView : UserControl, IScreen
             {
                 var pill = new Button { Classes = { "pill" }, Content = lab, FontSize = 13 };
                 pill.Classes.Set("selected", year == k);
-                var kk = k;
-                pill.Click += (_, _) => _ = Stats(kk);
+                pill.Click += (_, _) => _ = Stats(k);
                 tabs.Children.Add(pill);
             }
             col.Children.Add(tabs);
@@ -983,7 +978,7 @@ public sealed class ProfileView : UserControl, IScreen
             var tiles = new WrapPanel();
             void Tile(string v, string l)
             {
-                var t = new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(22, 16), Margin = new Thickness(0, 0, 12, 12), MinWidth = 170 };
+                var t = new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(22, 16), Margin = new Thickness(0, 0, 12, 12), MinWidth = 170 };
                 var s = new StackPanel();
                 s.Children.Add(new TextBlock { Text = v, FontSize = 32, FontWeight = FontWeight.Bold, LetterSpacing = -1 });
                 s.Children.Add(new TextBlock { Text = l, Classes = { "caps" } });
@@ -1049,7 +1044,7 @@ public sealed class ProfileView : UserControl, IScreen
         col.Children.Add(new TextBlock { Text = title.ToUpperInvariant(), Classes = { "caps" }, Margin = new Thickness(4, 0, 0, 8) });
         var inner = new StackPanel { Spacing = 2 };
         foreach (var r in rows) inner.Children.Add(r);
-        col.Children.Add(new Border { Background = Cards.Brush("#0DFFFFFF", "#7C5CFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(8), Child = inner });
+        col.Children.Add(new Border { Background = Cards.Brush("#0DFFFFFF"), CornerRadius = new CornerRadius(18), Padding = new Thickness(8), Child = inner });
         return col;
     }
 

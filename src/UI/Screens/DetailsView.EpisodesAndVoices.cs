@@ -58,7 +58,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         var thumb = new Grid();
         if (v.State == DetailsText.EpState.Soon)
         {
-            thumb.Children.Add(Tv.T(v.SoonDate, 19.5, FontWeight.Bold, Cards.Brush("#CCFFFFFF", "#7C5CFF")).Also(t =>
+            thumb.Children.Add(Tv.T(v.SoonDate, 19.5, FontWeight.Bold, Cards.Brush("#CCFFFFFF")).Also(t =>
             {
                 t.HorizontalAlignment = HorizontalAlignment.Center;
                 t.VerticalAlignment = VerticalAlignment.Center;
@@ -74,7 +74,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 Opacity = ep.Still == null ? 0.32 : v.State == DetailsText.EpState.Watched ? 0.5 : 1.0
             });
             thumb.Children.Add(Tv.BottomShade());
-            var num = Tv.T(ep.Number.ToString(), 33, FontWeight.ExtraBold, Cards.Brush("#EBFFFFFF", "#7C5CFF")).Also(t =>
+            var num = Tv.T(ep.Number.ToString(), 33, FontWeight.ExtraBold, Cards.Brush("#EBFFFFFF")).Also(t =>
             {
                 t.HorizontalAlignment = HorizontalAlignment.Left;
                 t.VerticalAlignment = VerticalAlignment.Bottom;
@@ -86,7 +86,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 thumb.Children.Add(new Border
                 {
                     Width = 25, Height = 25, CornerRadius = new CornerRadius(12.5),
-                    Background = Cards.Brush("#E6FFFFFF", "#7C5CFF"),
+                    Background = Cards.Brush("#E6FFFFFF"),
                     HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                     Margin = new Thickness(9),
                     Child = new Border
@@ -111,14 +111,14 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 thumb.Children.Add(new Border
                 {
                     VerticalAlignment = VerticalAlignment.Bottom,
-                    Child = Tv.Progress(v.Progress, 4.5, Tv.White, Cards.Brush("#40FFFFFF", "#7C5CFF"))
+                    Child = Tv.Progress(v.Progress, 4.5, Tv.White, Cards.Brush("#40FFFFFF"))
                 });
             }
             if (_pendingEp == ep.Number)
             {
                 thumb.Children.Add(new Border
                 {
-                    Background = Cards.Brush("#7307080D", "#7C5CFF"),
+                    Background = Cards.Brush("#7307080D"),
                     Child = new ProgressBar
                     {
                         IsIndeterminate = true, Width = 60, VerticalAlignment = VerticalAlignment.Center
@@ -130,7 +130,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         var thumbWrap = new Border
         {
             Width = 300, Height = 169, CornerRadius = new CornerRadius(13.5), ClipToBounds = true,
-            Background = v.State == DetailsText.EpState.Soon ? Cards.Brush("#0FFFFFFF", "#7C5CFF") : Cards.Brush("#151823", "#7C5CFF"),
+            Background = v.State == DetailsText.EpState.Soon ? Cards.Brush("#0FFFFFFF") : Cards.Brush("#151823"),
             Child = thumb
         };
         var stack = new StackPanel { Width = 300, Spacing = 3 };
@@ -210,7 +210,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         string? kp = _title is { KpId: > 0 } ? _title.KpId.ToString() : null;
         // The reviews, awards and collaborations requests start together and are awaited after the
         // trailer lookup, so they run alongside it.
-        var trTask = SafeJson(() => Capi.Instance.GetReviews(_d.Imdb, _d.Title, _d.Year, kp));
+        var reviewsTask = SafeJson(() => Capi.Instance.GetReviews(_d.Imdb, _d.Title, _d.Year, kp));
         var awTask = string.IsNullOrEmpty(_d.Imdb) ? Task.FromResult<System.Text.Json.JsonElement?>(null) : SafeJson(() => Capi.Instance.GetAwards(_d.Imdb));
         // For series, collaborations are never fetched; the null result becomes an empty list
         // further down.
@@ -225,20 +225,20 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
                 UpdateActions();
             }
         }
-        var tr = await trTask;
-        if (tr is { } trj)
+        var reviews = await reviewsTask;
+        if (reviews is { } rj)
         {
-            var r = trj.Obj("rating");
+            var r = rj.Obj("rating");
             if (r is { } ro && ro.Dbl("value") > 0)
             {
                 // The rating is rescaled to 10 from its own scale, which defaults to 5: 4.2 on a 5
                 // scale gives 8.4. A scale of 0 or less is treated as 1.
                 _myShows10 = ro.Dbl("value") * (10.0 / Math.Max(1, ro.Int("scale", 5)));
             }
-            _reviewSource = trj.Str("source") ?? "";
+            _reviewSource = rj.Str("source") ?? "";
             // Reviews with no id get a random one, and reviews with empty text after trimming are
             // dropped.
-            _reviews = trj.Arr("items").Select(x => new Review(
+            _reviews = rj.Arr("items").Select(x => new Review(
                     x.Str("id") ?? Guid.NewGuid().ToString("N"), x.Str("author") ?? "", x.Str("avatar") ?? "",
                     x.Dbl("rating"), (x.Str("content") ?? "").Trim(), x.Str("date") ?? "", x.Str("sentiment") ?? ""))
                 .Where(x => x.Content != "").ToList();
@@ -321,7 +321,7 @@ public sealed partial class DetailsView : UserControl, IScreen, IFullBleed
         if (_playWhenReady && _streams is { Voices.Count: > 0 })
         {
             _playWhenReady = false;
-            await Play(0, 0, null);
+            await Play();
         }
         else
         {
